@@ -22,11 +22,11 @@ namespace NecromancerTome
 			if (summonAction == null || !Patch_ItemActionSpawnEntity_Spawn_PetLimit.LimitedPets.TryGetValue(summonAction.entityToSpawn, out info) || !info.CommandsAttack)
 				return true;
 			if ((!_guiInGame.showCrosshair || Event.current.type != EventType.Repaint || __instance.IsDead() || __instance.emodel.IsRagdollActive ||
-				__instance.AttachedToEntity != null || !GamePrefs.GetBool(EnumGamePrefs.CrosshairEnabled)) || bModalWindowOpen ||
+				__instance.AttachedToEntity != null || !GamePrefs.GetBool(EnumGamePrefs.OptionsUiCrosshairEnabled)) || bModalWindowOpen ||
 				_guiInGame.CrosshairSquare == null)
 				return false;
-			float alpha = GamePrefs.GetFloat(EnumGamePrefs.CrosshairOpacity);
-			int colourIndex = GamePrefs.GetInt(EnumGamePrefs.CrosshairColor);
+			float alpha = GamePrefs.GetFloat(EnumGamePrefs.OptionsUiCrosshairOpacity);
+			int colourIndex = GamePrefs.GetInt(EnumGamePrefs.OptionsUiCrosshairColor);
 			if (colourIndex < 0 || colourIndex >= EntityPlayerLocal.crosshairColors.Count)
 				colourIndex = 0;
 			Color colour = EntityPlayerLocal.crosshairColors[colourIndex];
@@ -35,8 +35,8 @@ namespace NecromancerTome
 				colour = OnTarget;
 			Vector2 crosshairPosition2D = __instance.GetCrosshairPosition2D();
 			crosshairPosition2D.y = Screen.height - crosshairPosition2D.y;
-			float min = Screen.height * 0.059f * GamePrefs.GetFloat(EnumGamePrefs.CrosshairSize);
-			EntityPlayerLocal.DrawDynamicCrosshair(crosshairPosition2D.x, crosshairPosition2D.y, min * 0.22f, min * 0.22f, min / 3f, GamePrefs.GetFloat(EnumGamePrefs.CrosshairSpeed), colour.a, colour);
+			float min = Screen.height * 0.059f * GamePrefs.GetFloat(EnumGamePrefs.OptionsUiCrosshairSize);
+			EntityPlayerLocal.DrawDynamicCrosshair(crosshairPosition2D.x, crosshairPosition2D.y, min * 0.22f, min * 0.22f, min / 3f, GamePrefs.GetFloat(EnumGamePrefs.OptionsUiCrosshairSpeed), colour.a, colour);
 			return false;
 		}
 

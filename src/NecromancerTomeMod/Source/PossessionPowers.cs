@@ -253,7 +253,7 @@ namespace NecromancerTome
             }
             _hordeStep = Time.time + HordeSpawnStep;
             Vector3 pos = Vector3.zero;
-            if (!_world.GetMobRandomSpawnPosWithWater(_hordeAt, HordeMinRange, HordeMaxRange, 0, false, ref pos))
+            if (!_world.GetMobRandomSpawnPosWithWater(_hordeAt, HordeMinRange, HordeMaxRange, 0, false, out pos))
             {
                 if (++_hordeFails > 20)
                 {

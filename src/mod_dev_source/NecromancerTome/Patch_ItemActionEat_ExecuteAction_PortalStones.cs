@@ -92,8 +92,8 @@ namespace NecromancerTome
                 "",
                 mb =>
                 {
-                    mb.Buttons[0].DefaultConfirm("xuiYes", () => ActivateBlackPortal(player));
-                    mb.Buttons[2].DefaultCancel("xuiNo");
+                    mb.buttons[0].DefaultConfirm("xuiYes", () => ActivateBlackPortal(player));
+                    mb.buttons[2].DefaultCancel("xuiNo");
                 },
                 false,
                 true,

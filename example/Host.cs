@@ -1,0 +1,216 @@
+// The game's part, as far as the mod needs it: a world with one local player, the game's own data and the mod's
+// Config/, the mod loaded through its IModApi, the console, and one frame after each console line.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Xml.Linq;
+using UnityEngine;
+
+namespace Example
+{
+    public static class Host
+    {
+        public static string ModFolder;
+        public static World World;
+        public static EntityPlayerLocal Player;
+        public static readonly List<ConsoleCmdAbstract> Commands = new List<ConsoleCmdAbstract>();
+
+        // Starts the game: data, world, player, then the mod from its folder (the folder of this program by default).
+        public static void Start(string _modFolder = null)
+        {
+            ModFolder = _modFolder ?? AppContext.BaseDirectory;
+            LoadData(Path.Combine(AppContext.BaseDirectory, "GameData.xml"));
+            string config = Path.Combine(ModFolder, "Config");
+            if (Directory.Exists(config))
+            {
+                foreach (string file in Directory.GetFiles(config, "*.xml").OrderBy(f => f))
+                {
+                    LoadData(file);
+                }
+                string localization = Path.Combine(config, "Localization.txt");
+                if (File.Exists(localization))
+                {
+                    LoadLocalization(localization);
+                }
+            }
+
+            GameManager.Instance = new GameObject("GameManager").AddComponent<GameManager>();
+            World = new World();
+            GameManager.Instance.World = World;
+            Player = new GameObject("Player").AddComponent<EntityPlayerLocal>();
+            Player.entityClass = EntityClass.FromString("playerMale");
+            Camera camera = new GameObject("Camera").AddComponent<Camera>();
+            camera.tag = "MainCamera";
+            Player.playerCamera = camera;
+            Player.cameraTransform = camera.transform;
+            Player.PlayerUI = new LocalPlayerUI(Player, Player.playerInput);
+            Player.SetPosition(new Vector3(100f, 60f, 100f));
+            World.SpawnEntityInWorld(Player);
+
+            LoadMod();
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                foreach (Type type in SafeTypes(assembly))
+                {
+                    if (typeof(ConsoleCmdAbstract).IsAssignableFrom(type) && !type.IsAbstract)
+                    {
+                        Commands.Add((ConsoleCmdAbstract)Activator.CreateInstance(type));
+                    }
+                }
+            }
+            Debug.Log("Console: " + Commands.Count + " commands registered");
+        }
+
+        // Loads NecromancerTome.dll from the mod folder and calls its IModApi.InitMod with a Mod made from ModInfo.xml.
+        private static void LoadMod()
+        {
+            XElement info = XDocument.Load(Path.Combine(ModFolder, "ModInfo.xml")).Root;
+            Mod mod = new Mod
+            {
+                Path = ModFolder,
+                VersionString = info.Element("Version")?.Attribute("value")?.Value
+            };
+            Assembly assembly = Assembly.LoadFrom(Path.Combine(ModFolder, "NecromancerTome.dll"));
+            Type api = SafeTypes(assembly).FirstOrDefault(t => typeof(IModApi).IsAssignableFrom(t) && !t.IsAbstract);
+            if (api == null)
+            {
+                Debug.Log("Mods: no IModApi found in " + assembly.GetName().Name);
+                return;
+            }
+            Debug.Log("Mods: loading " + info.Element("Name")?.Attribute("value")?.Value + " " + mod.VersionString);
+            ((IModApi)Activator.CreateInstance(api)).InitMod(mod);
+        }
+
+        private static IEnumerable<Type> SafeTypes(Assembly _assembly)
+        {
+            try
+            {
+                return _assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null);
+            }
+        }
+
+        // Runs one console line as the game's console does, then one frame; returns what the console and the log received.
+        public static List<string> Run(string _line)
+        {
+            int console = SdtdConsole.Lines.Count, log = Debug.Logged.Count;
+            List<string> words = Split(_line);
+            if (words.Count > 0)
+            {
+                ConsoleCmdAbstract command = Commands.FirstOrDefault(c => c.getCommands().Contains(words[0], StringComparer.OrdinalIgnoreCase));
+                if (command == null)
+                {
+                    SdtdConsole.Instance.Output("*** ERROR: unknown command '" + words[0] + "'");
+                }
+                else
+                {
+                    try
+                    {
+                        command.Execute(words.Skip(1).ToList(), new CommandSenderInfo());
+                    }
+                    catch (Exception e)
+                    {
+                        Debug.LogException(e);
+                    }
+                }
+            }
+            Frame();
+            return SdtdConsole.Lines.Skip(console).Concat(Debug.Logged.Skip(log)).ToList();
+        }
+
+        // One frame of the game: the mods' update event, the world's entities, MonoBehaviours and OnGUI, open windows.
+        public static void Frame()
+        {
+            ModEvents.SUnityUpdateData data = default;
+            ModEvents.UnityUpdate.Invoke(ref data);
+            foreach (Entity entity in World.Entities.list.ToArray())
+            {
+                entity.OnUpdateEntity();
+            }
+            UnityHost.Frame();
+            Player.PlayerUI.xui?.Update(Time.deltaTime);
+        }
+
+        private static List<string> Split(string _line)
+        {
+            List<string> words = new List<string>();
+            string[] quoted = _line.Split('"');
+            for (int i = 0; i < quoted.Length; i++)
+            {
+                if (i % 2 == 1)
+                {
+                    words.Add(quoted[i]);
+                }
+                else
+                {
+                    words.AddRange(quoted[i].Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                }
+            }
+            return words;
+        }
+
+        // The game's XML data in its own shape: <items>/<blocks>/<entity_classes>/<buffs>/<progression>, directly or
+        // inside <configs><append xpath="/items"> as a mod's Config/ has it.
+        public static void LoadData(string _file)
+        {
+            XElement root = XDocument.Load(_file).Root;
+            IEnumerable<XElement> lists = root.Name == "configs" ? root.Elements("append").Select(a => new XElement(a.Attribute("xpath").Value.Trim('/'), a.Elements())) : root.Elements();
+            foreach (XElement list in lists)
+            {
+                foreach (XElement e in list.Elements())
+                {
+                    string name = e.Attribute("name")?.Value;
+                    DynamicProperties props = Properties(e);
+                    switch (e.Name.LocalName)
+                    {
+                        case "item":
+                            ItemClass.Register(new ItemClass(name) { Properties = props });
+                            break;
+                        case "block":
+                            Block.AddBlock(new Block { blockName = name, Properties = props });
+                            break;
+                        case "entity_class":
+                            EntityClass.Add(new EntityClass(name, props));
+                            break;
+                        case "buff":
+                            BuffManager.AddBuffClass(new BuffClass(name));
+                            break;
+                        case "skill":
+                        case "perk":
+                        case "attribute":
+                            Progression.ProgressionClasses[name] = new ProgressionClass(name, int.Parse(e.Attribute("max_level")?.Value ?? "1"));
+                            break;
+                    }
+                }
+            }
+        }
+
+        private static DynamicProperties Properties(XElement _e)
+        {
+            DynamicProperties props = new DynamicProperties();
+            foreach (XElement p in _e.Elements("property"))
+            {
+                props.SetValue(p.Attribute("name").Value, p.Attribute("value")?.Value ?? "");
+            }
+            return props;
+        }
+
+        // Localization.txt: key,english per line (the first line names the columns).
+        private static void LoadLocalization(string _file)
+        {
+            foreach (string line in File.ReadAllLines(_file).Skip(1))
+            {
+                int comma = line.IndexOf(',');
+                if (comma > 0)
+                {
+                    Localization.dictionary[line.Substring(0, comma)] = line.Substring(comma + 1);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,21 @@
+// The example: starts the game's part with the mod, then serves as the game's console (one command per line).
+using System;
+using System.Collections.Generic;
+
+namespace Example
+{
+    public static class Program
+    {
+        public static void Main()
+        {
+            Host.Start();
+            Host.Frame();
+            Console.WriteLine("Type a console command (necroneck show, necrotome, ...); an empty line or end of input quits.");
+            string line;
+            while (!string.IsNullOrWhiteSpace(line = Console.ReadLine()))
+            {
+                Host.Run(line);
+            }
+        }
+    }
+}

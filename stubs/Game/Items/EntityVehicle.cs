@@ -1,0 +1,56 @@
+// Stand-in for 7 Days to Die's EntityVehicle (the real game cannot be had here); only what src/ uses.
+public partial class EntityVehicle : EntityAlive
+{
+    public static float VehicleFuelUsageModifier = 1f;
+
+    public Vehicle vehicle;
+    public bool HasDriver;
+
+    public Vehicle GetVehicle()
+    {
+        return vehicle;
+    }
+
+    // Links the parts to the vehicle and shows the lights as they are.
+    public virtual void PostInit()
+    {
+        if (vehicle == null)
+        {
+            return;
+        }
+        vehicle.entity = this;
+        foreach (VehiclePart p in vehicle.vehicleParts)
+        {
+            p.vehicle = vehicle;
+            if (p is VPHeadlight h)
+            {
+                h.UpdateOn();
+            }
+        }
+    }
+
+    // Fills the tank from the fuel item in the player's backpack, one fuel per item.
+    public virtual bool AddFuelFromInventory(EntityAlive _entity)
+    {
+        VPFuelTank tank = vehicle?.FindPart<VPFuelTank>();
+        Bag bag = (_entity as EntityPlayer)?.bag;
+        string fuel = vehicle?.GetFuelItem();
+        if (tank == null || bag == null || string.IsNullOrEmpty(fuel))
+        {
+            return false;
+        }
+        ItemValue fuelItem = ItemClass.GetItem(fuel);
+        int need = (int)System.Math.Ceiling(tank.GetMaxFuelLevel() - tank.GetFuelLevel());
+        if (fuelItem.IsEmpty() || need <= 0)
+        {
+            return false;
+        }
+        int taken = bag.DecItem(fuelItem, need);
+        if (taken <= 0)
+        {
+            return false;
+        }
+        tank.AddFuel(taken);
+        return true;
+    }
+}

@@ -1,0 +1,249 @@
+// Stand-in for 7 Days to Die's ItemAction family (the real game cannot be had here); only what src/ uses.
+using UnityEngine;
+
+public partial class ItemActionData
+{
+    public ItemInventoryData invData;
+    public int indexInEntityOfAction;
+
+    public ItemActionData(ItemInventoryData _invData, int _indexInEntityOfAction)
+    {
+        invData = _invData;
+        indexInEntityOfAction = _indexInEntityOfAction;
+    }
+}
+
+public partial class ItemAction
+{
+    public ItemClass item;
+    public DynamicProperties Properties = new DynamicProperties();
+
+    public virtual ItemActionData CreateModifierData(ItemInventoryData _invData, int _indexInEntityOfAction)
+    {
+        return new ItemActionData(_invData, _indexInEntityOfAction);
+    }
+
+    public virtual void ExecuteAction(ItemActionData _actionData, bool _bReleased)
+    {
+    }
+
+    public virtual bool IsActionRunning(ItemActionData _actionData)
+    {
+        return false;
+    }
+
+    public virtual void OnHoldingUpdate(ItemActionData _actionData)
+    {
+    }
+
+    public virtual bool HasRadial()
+    {
+        return false;
+    }
+
+    public virtual void SetupRadial(XUiC_Radial _xuiRadialWindow, EntityPlayerLocal _epl)
+    {
+    }
+}
+
+public partial class ItemActionAttack : ItemAction
+{
+    public partial class AttackHitInfo
+    {
+        public bool isCriticalHit;
+        public Entity hitEntity;
+        public float entityDamageGiven;
+        public float blockDamageGiven;
+    }
+
+    // Records on _attackDetails what the hit did: the entity the ray hit and the damage it got, or the block damage.
+    public static void Hit(WorldRayHitInfo hitInfo, int _attackerEntityId, float _blockDamage, float _entityDamage, ItemActionAttack.AttackHitInfo _attackDetails, ItemValue damagingItemValue = null, bool _isGrazingHit = false)
+    {
+        if (hitInfo == null || _attackDetails == null)
+        {
+            return;
+        }
+        Entity target = GetEntityFromHit(hitInfo);
+        if (target != null)
+        {
+            _attackDetails.hitEntity = target;
+            _attackDetails.entityDamageGiven += _entityDamage;
+        }
+        else
+        {
+            _attackDetails.blockDamageGiven += _blockDamage;
+        }
+    }
+
+    public static Entity GetEntityFromHit(WorldRayHitInfo hitInfo)
+    {
+        return hitInfo?.transform != null ? hitInfo.transform.GetComponentInParent<Entity>() : null;
+    }
+}
+
+public partial class ItemActionMelee : ItemActionAttack
+{
+    public partial class InventoryDataMelee : ItemActionData
+    {
+        public bool bAttackStarted;
+
+        public InventoryDataMelee(ItemInventoryData _invData, int _indexInEntityOfAction) : base(_invData, _indexInEntityOfAction)
+        {
+        }
+    }
+
+    public override ItemActionData CreateModifierData(ItemInventoryData _invData, int _indexInEntityOfAction)
+    {
+        return new InventoryDataMelee(_invData, _indexInEntityOfAction);
+    }
+
+    // A press starts the swing; the next holding update lands it.
+    public override void ExecuteAction(ItemActionData _actionData, bool _bReleased)
+    {
+        if (!_bReleased && _actionData is InventoryDataMelee d)
+        {
+            d.bAttackStarted = true;
+        }
+    }
+
+    public override bool IsActionRunning(ItemActionData _actionData)
+    {
+        return _actionData is InventoryDataMelee d && d.bAttackStarted;
+    }
+
+    public override void OnHoldingUpdate(ItemActionData _actionData)
+    {
+        if (_actionData is InventoryDataMelee d && d.bAttackStarted)
+        {
+            d.bAttackStarted = false;
+        }
+    }
+}
+
+public partial class ItemActionDynamicMelee : ItemActionMelee
+{
+    public override void ExecuteAction(ItemActionData _actionData, bool _bReleased)
+    {
+        base.ExecuteAction(_actionData, _bReleased);
+    }
+}
+
+public partial class ItemActionEat : ItemAction
+{
+    // Eating happens on release.
+    public override void ExecuteAction(ItemActionData _actionData, bool _bReleased)
+    {
+        if (_bReleased)
+        {
+            consume(_actionData);
+        }
+    }
+
+    // Takes one off the held stack.
+    public virtual void consume(ItemActionData _actionData)
+    {
+        ItemStack s = _actionData?.invData?.itemStack;
+        if (s == null || s.IsEmpty())
+        {
+            return;
+        }
+        s.count--;
+        if (s.count <= 0)
+        {
+            s.itemValue = ItemValue.None.Clone();
+            s.count = 0;
+        }
+    }
+}
+
+public partial class ItemActionSpawnEntity : ItemAction
+{
+    public partial class ItemActionDataSpawnEntity : ItemActionData
+    {
+        public enum State
+        {
+            Idle,
+            Cooldown
+        }
+
+        public State state;
+
+        public ItemActionDataSpawnEntity(ItemInventoryData _invData, int _indexInEntityOfAction) : base(_invData, _indexInEntityOfAction)
+        {
+        }
+    }
+
+    public string entityToSpawn;
+    public string soundWarn;
+
+    public override ItemActionData CreateModifierData(ItemInventoryData _invData, int _indexInEntityOfAction)
+    {
+        return new ItemActionDataSpawnEntity(_invData, _indexInEntityOfAction);
+    }
+
+    // A press spawns; the action then cools down until the next holding update.
+    public override void ExecuteAction(ItemActionData _actionData, bool _bReleased)
+    {
+        if (_bReleased || IsActionRunning(_actionData))
+        {
+            return;
+        }
+        Spawn(_actionData);
+        if (_actionData is ItemActionDataSpawnEntity d)
+        {
+            d.state = ItemActionDataSpawnEntity.State.Cooldown;
+        }
+    }
+
+    public override bool IsActionRunning(ItemActionData _actionData)
+    {
+        return _actionData is ItemActionDataSpawnEntity d && d.state != ItemActionDataSpawnEntity.State.Idle;
+    }
+
+    public override void OnHoldingUpdate(ItemActionData _actionData)
+    {
+        if (_actionData is ItemActionDataSpawnEntity d)
+        {
+            d.state = ItemActionDataSpawnEntity.State.Idle;
+        }
+    }
+
+    // Creates entityToSpawn two metres in front of the holder and puts it in the holder's world.
+    public virtual void Spawn(ItemActionData _actionData)
+    {
+        EntityAlive holder = _actionData?.invData?.holdingEntity;
+        if (holder == null || holder.world == null || string.IsNullOrEmpty(entityToSpawn))
+        {
+            return;
+        }
+        int classId = EntityClass.FromString(entityToSpawn);
+        Entity e = EntityFactory.CreateEntity(classId, holder.position + holder.GetForwardVector() * 2f, holder.rotation);
+        if (e != null)
+        {
+            holder.world.SpawnEntityInWorld(e);
+        }
+    }
+}
+
+public partial class ItemActionVomit : ItemActionAttack
+{
+    // One projectile, from the holder's head along its forward vector.
+    public virtual int GetActionEffectsValues(ItemActionData _actionData, out Vector3 _startPos, out Vector3 _direction)
+    {
+        EntityAlive holder = _actionData?.invData?.holdingEntity;
+        if (holder == null)
+        {
+            _startPos = default;
+            _direction = default;
+            return 0;
+        }
+        _startPos = holder.getHeadPosition();
+        _direction = holder.GetForwardVector();
+        return 1;
+    }
+}
+
+public partial class ItemActionProjectile : ItemActionAttack
+{
+    public float FlyTime;
+}

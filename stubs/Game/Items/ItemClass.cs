@@ -1,0 +1,104 @@
+// Stand-in for 7 Days to Die's ItemClass (the real game cannot be had here); only what src/ uses.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class ItemClass : XMLData.Item.ItemData
+{
+    // Index is the item type; type 0 is no item.
+    public static readonly List<ItemClass> list = new List<ItemClass> { null };
+    public static readonly Dictionary<string, ItemClass> nameToItem = new Dictionary<string, ItemClass>();
+
+    public int Id;
+    public DynamicProperties Properties = new DynamicProperties();
+    public ItemAction[] Actions = new ItemAction[0];
+    public DataItem<int> HoldType = new DataItem<int>(0);
+    public DataItem<int> Stacknumber = new DataItem<int>(1);
+    public DataItem<int> MaxUseTimes = new DataItem<int>(0);
+    public string MeshFile;
+    public string DisplayType;
+
+    public ItemClass()
+    {
+    }
+
+    public ItemClass(string _name)
+    {
+        Name = _name;
+    }
+
+    // Adds the class to the list; its Id becomes its item type.
+    public static ItemClass Register(ItemClass _itemClass)
+    {
+        _itemClass.Id = list.Count;
+        list.Add(_itemClass);
+        nameToItem[_itemClass.Name] = _itemClass;
+        foreach (ItemAction action in _itemClass.Actions)
+        {
+            if (action != null)
+            {
+                action.item = _itemClass;
+            }
+        }
+        return _itemClass;
+    }
+
+    public static ItemClass GetForId(int _type)
+    {
+        return _type > 0 && _type < list.Count ? list[_type] : null;
+    }
+
+    public static ItemClass GetItemClass(string _name, bool _caseInsensitive = false)
+    {
+        if (_name == null)
+        {
+            return null;
+        }
+        if (nameToItem.TryGetValue(_name, out ItemClass ic))
+        {
+            return ic;
+        }
+        if (_caseInsensitive)
+        {
+            foreach (KeyValuePair<string, ItemClass> kv in nameToItem)
+            {
+                if (string.Equals(kv.Key, _name, StringComparison.OrdinalIgnoreCase))
+                {
+                    return kv.Value;
+                }
+            }
+        }
+        return null;
+    }
+
+    public static ItemValue GetItem(string _name, bool _caseInsensitive = false)
+    {
+        ItemClass ic = GetItemClass(_name, _caseInsensitive);
+        return ic != null ? new ItemValue(ic.Id) : new ItemValue();
+    }
+
+    public string GetItemName()
+    {
+        return Name;
+    }
+
+    public string GetLocalizedItemName()
+    {
+        return Localization.Get(Name);
+    }
+
+    public virtual void ExecuteAction(int _actionIdx, ItemInventoryData _data, bool _bReleased, PlayerActionsLocal _playerActions = null)
+    {
+        if (_data == null || _actionIdx < 0 || _actionIdx >= Actions.Length || Actions[_actionIdx] == null)
+        {
+            return;
+        }
+        Actions[_actionIdx].ExecuteAction(_data.actionData[_actionIdx], _bReleased);
+    }
+
+    // No model is loaded here: the clone is a bare GameObject named after the item.
+    public virtual AssetManagement.InstanceHandle<GameObject> CloneModel(ItemValue _itemValue)
+    {
+        return new AssetManagement.InstanceHandle<GameObject>(new GameObject(Name));
+    }
+}

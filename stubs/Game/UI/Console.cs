@@ -1,0 +1,49 @@
+// Stand-in for 7 Days to Die's console (SdtdConsole, ConsoleCmdAbstract) and SingletonMonoBehaviour (the real game cannot be had here); only what src/ uses.
+using System;
+using System.Collections.Generic;
+
+public partial class SingletonMonoBehaviour<T> : UnityEngine.MonoBehaviour where T : class
+{
+    private static T instance;
+
+    // Made on first use.
+    public static T Instance
+    {
+        get
+        {
+            if (instance == null)
+            {
+                instance = (T)Activator.CreateInstance(typeof(T), true);
+            }
+            return instance;
+        }
+        set { instance = value; }
+    }
+}
+
+// Every line a command prints goes to Lines and to the standard output.
+public partial class SdtdConsole : SingletonMonoBehaviour<SdtdConsole>
+{
+    public static readonly List<string> Lines = new List<string>();
+
+    public void Output(string _line)
+    {
+        Lines.Add(_line);
+        Console.Out.WriteLine(_line);
+    }
+}
+
+public abstract partial class ConsoleCmdAbstract
+{
+    public abstract string[] getCommands();
+
+    public abstract string getDescription();
+
+    public virtual string getHelp() => null;
+
+    public virtual bool IsExecuteOnClient => false;
+
+    public virtual bool AllowedInMainMenu => false;
+
+    public abstract void Execute(List<string> _params, CommandSenderInfo _senderInfo);
+}

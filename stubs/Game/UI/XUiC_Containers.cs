@@ -1,0 +1,260 @@
+// Stand-in for 7 Days to Die's item slot and container controllers (item stacks, grids, loot and bag windows) (the real game cannot be had here); only what src/ uses.
+using System;
+using System.Collections.Generic;
+
+public partial class XUiC_ItemStack : XUiController
+{
+    public enum StackLocationTypes { Equipment }
+
+    public ItemStack ItemStack { get; set; }
+    public bool isOver;
+    public bool IsLocked;
+
+    public override void Update(float _dt)
+    {
+        base.Update(_dt);
+    }
+}
+
+public partial class XUiC_RequiredItemStack : XUiC_ItemStack
+{
+    public int OverrideStackCount = -1;
+    public bool RequiredItemOnly;
+    public ItemClass[] AllowedItemClasses;
+
+    public void SetAllowedItemClasses(ItemClass[] _itemClasses)
+    {
+        AllowedItemClasses = _itemClasses;
+    }
+}
+
+public partial class XUiC_ItemPartStack : XUiC_ItemStack
+{
+    public ItemValue ItemValue { get; set; }
+
+    public virtual bool CanSwap(ItemStack stack)
+    {
+        return !IsLocked;
+    }
+}
+
+// A grid's slots are its item stack children, gathered at Init.
+public partial class XUiC_ItemStackGrid : XUiController
+{
+    public XUiC_ItemStack[] itemControllers = new XUiC_ItemStack[0];
+
+    public override void Init()
+    {
+        base.Init();
+        List<XUiC_ItemStack> slots = new List<XUiC_ItemStack>();
+        foreach (XUiController child in Children)
+        {
+            if (child is XUiC_ItemStack slot)
+            {
+                slots.Add(slot);
+            }
+        }
+        itemControllers = slots.ToArray();
+    }
+}
+
+public partial class XUiC_Backpack : XUiC_ItemStackGrid
+{
+}
+
+public partial class XUiC_BackpackWindow : XUiController
+{
+}
+
+public partial class XUiC_LootContainer : XUiC_ItemStackGrid
+{
+}
+
+public partial class XUiC_DewCollectorModGrid : XUiC_ItemStackGrid
+{
+    public TileEntityCollector tileEntity;
+
+    public virtual void SetTileEntity(TileEntityCollector te)
+    {
+        tileEntity = te;
+    }
+}
+
+public partial class XUiC_BagContainer : XUiC_ItemStackGrid
+{
+    public XUiC_ContainerStandardControls standardControls;
+
+    public XUiC_BagContainer()
+    {
+        standardControls = (XUiC_ContainerStandardControls)AddChild(new XUiC_ContainerStandardControls());
+    }
+}
+
+// The container buttons; each press is written to Actions (moving the items is the windows' business, not drawn here).
+public partial class XUiC_ContainerStandardControls : XUiController
+{
+    public static readonly List<string> Actions = new List<string>();
+
+    public virtual void MoveAll()
+    {
+        Actions.Add("MoveAll");
+    }
+
+    public virtual void Sort()
+    {
+        Actions.Add("Sort");
+    }
+
+    public virtual void MoveFillAndSmart()
+    {
+        Actions.Add("MoveFillAndSmart");
+    }
+
+    public virtual void MoveFillStacks()
+    {
+        Actions.Add("MoveFillStacks");
+    }
+
+    public virtual void MoveSmart()
+    {
+        Actions.Add("MoveSmart");
+    }
+
+    public virtual void ToggleLockMode()
+    {
+        Actions.Add("ToggleLockMode");
+    }
+}
+
+public partial class XUiC_LootWindow : XUiController
+{
+    public TEFeatureStorage te;
+    public XUiC_LootContainer lootContainer;
+
+    public XUiC_LootWindow()
+    {
+        ViewComponent = new XUiView("lootWindow") { IsVisible = false };
+        lootContainer = (XUiC_LootContainer)AddChild(new XUiC_LootContainer());
+    }
+
+    public override void Update(float _dt)
+    {
+        base.Update(_dt);
+    }
+}
+
+// The loot window group shows the container beside the player's backpack.
+public partial class XUiC_LootWindowGroup : XUiController
+{
+    public const string BackpackWindow = "backpack";
+
+    public XUiC_LootWindow lootWindow;
+
+    public XUiC_LootWindowGroup()
+    {
+        lootWindow = (XUiC_LootWindow)AddChild(new XUiC_LootWindow());
+    }
+
+    public override void OnOpen()
+    {
+        base.OnOpen();
+        openContainer();
+    }
+
+    public virtual void openContainer()
+    {
+        xui.playerUI.windowManager.Open(BackpackWindow, false);
+        lootWindow.ViewComponent.IsVisible = true;
+    }
+
+    // The search timer was closed before the container opened: the group closes.
+    public virtual void openTimerClosedManually()
+    {
+        if (windowGroup != null)
+        {
+            xui.playerUI.windowManager.Close(windowGroup);
+        }
+    }
+
+    public override void OnClose()
+    {
+        base.OnClose();
+        lootWindow.ViewComponent.IsVisible = false;
+        xui.playerUI.windowManager.Close(BackpackWindow);
+    }
+}
+
+// A window for a Bag (a drone's, a vault's...) shown beside the player's backpack.
+public partial class XUiC_BagStorageWindowGroup : XUiController
+{
+    public const string WindowName = "bagStorage";
+    public const string BackpackWindow = "backpack";
+
+    public XUiC_BagContainer containerWindow;
+    public EntityAlive entity;
+    public Bag bag;
+    public LootContainer lootContainer;
+    public string title;
+    public Action onChanged;
+    public Action onClose;
+    public Action onCancel;
+    public bool flag;
+
+    public XUiC_BagStorageWindowGroup()
+    {
+        containerWindow = (XUiC_BagContainer)AddChild(new XUiC_BagContainer());
+    }
+
+    public static void Open(XUi _xui, EntityAlive _entity, Bag _bag, LootContainer _lootContainer, string _title, Action _onChanged = null, Action _onClose = null, Action _onCancel = null, bool _flag = false)
+    {
+        XUiC_BagStorageWindowGroup group = _xui.GetChildByType<XUiC_BagStorageWindowGroup>();
+        if (group == null)
+        {
+            group = new XUiC_BagStorageWindowGroup();
+            _xui.AddWindowGroup(WindowName, group);
+        }
+        _xui.playerUI.windowManager.Close(group.windowGroup);
+        group.entity = _entity;
+        group.bag = _bag;
+        group.lootContainer = _lootContainer;
+        group.title = _title;
+        group.onChanged = _onChanged;
+        group.onClose = _onClose;
+        group.onCancel = _onCancel;
+        group.flag = _flag;
+        _xui.playerUI.windowManager.Open(WindowName, true);
+    }
+
+    public override void OnOpen()
+    {
+        base.OnOpen();
+        xui.playerUI.windowManager.Open(BackpackWindow, false);
+    }
+
+    public override void OnClose()
+    {
+        base.OnClose();
+        xui.playerUI.windowManager.Close(BackpackWindow);
+        Action closed = onClose;
+        onClose = null;
+        closed?.Invoke();
+    }
+
+    // Opening was refused (the bag is in use): nothing opens.
+    public virtual void CancelOpen()
+    {
+        Action cancelled = onCancel;
+        onClose = null;
+        onCancel = null;
+        if (windowGroup != null)
+        {
+            xui.playerUI.windowManager.Close(windowGroup);
+        }
+        cancelled?.Invoke();
+    }
+
+    public override void Update(float _dt)
+    {
+        base.Update(_dt);
+    }
+}

@@ -1,0 +1,133 @@
+// Stand-in for 7 Days to Die's single XUi windows and widgets (HUD bars, compass, map, main menu, buttons, prompts, recipes, vehicle) (the real game cannot be had here); only what src/ uses.
+using System.Collections.Generic;
+using UnityEngine;
+
+public enum HUDStatTypes { Health, Stamina }
+
+public partial class XUiC_HUDStatBar : XUiController
+{
+    public HUDStatTypes statType;
+
+    public override void Update(float _dt)
+    {
+        base.Update(_dt);
+    }
+}
+
+public partial class XUiC_CompassWindow : XUiController
+{
+    public override void Update(float _dt)
+    {
+        base.Update(_dt);
+    }
+}
+
+// Nothing is drawn: the map keeps the world position it is centred on.
+public partial class XUiC_MapArea : XUiController
+{
+    public Vector3 mapMiddlePosition;
+
+    public override void OnOpen()
+    {
+        base.OnOpen();
+    }
+
+    public virtual void onPlayerIconPressed(XUiController _sender, int _mouseButton)
+    {
+    }
+
+    public void PositionMapAt(Vector3 _worldPosition)
+    {
+        mapMiddlePosition = _worldPosition;
+    }
+}
+
+public partial class XUiC_MainMenu : XUiController
+{
+    public override void OnOpen()
+    {
+        base.OnOpen();
+    }
+}
+
+public partial class XUiC_SimpleButton : XUiController
+{
+    public event XUiEvent_OnPressEventHandler OnPressed;
+    public string Text;
+    public bool Enabled = true;
+
+    public void Press(int _mouseButton = -1)
+    {
+        if (Enabled)
+        {
+            OnPressed?.Invoke(this, _mouseButton);
+        }
+    }
+}
+
+// The "press E to ..." line; Text is what it shows now (null when hidden), Shown every text it showed.
+public partial class XUiC_InteractionPrompt : XUiController
+{
+    public static string Text;
+    public static readonly List<string> Shown = new List<string>();
+
+    public static void SetText(LocalPlayerUI _playerUi, string _text)
+    {
+        Text = _text;
+        if (_text != null)
+        {
+            Shown.Add(_text);
+        }
+    }
+}
+
+// The side list of collected items and skill notices; keeps what it was given.
+public partial class XUiC_CollectedItemList : XUiController
+{
+    public List<ItemStack> RemovedItemStacks = new List<ItemStack>();
+    public List<ProgressionValue> CraftingSkillNotifications = new List<ProgressionValue>();
+
+    public void RemoveItemStack(ItemStack _stack)
+    {
+        RemovedItemStacks.Add(_stack);
+    }
+
+    public void AddCraftingSkillNotification(ProgressionValue _skill, bool _flag)
+    {
+        CraftingSkillNotifications.Add(_skill);
+    }
+}
+
+public partial class XUiC_RecipeStack : XUiController
+{
+    public Recipe recipe;
+
+    public virtual bool SetRecipe(Recipe _recipe, bool recipeModification = false)
+    {
+        recipe = _recipe;
+        return true;
+    }
+
+    // The crafted stack goes out when there is a recipe.
+    public virtual bool outputStack()
+    {
+        return recipe != null;
+    }
+}
+
+public partial class XUiC_VehicleFrameWindow : XUiController
+{
+    public EntityVehicle Vehicle;
+    public XUiV_Button btnRefuel_Background;
+
+    public override void Update(float _dt)
+    {
+        base.Update(_dt);
+    }
+
+    // No binding of this window is known here.
+    public virtual bool GetBindingValueInternal(ref string value, string bindingName)
+    {
+        return false;
+    }
+}

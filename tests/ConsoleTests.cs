@@ -1,0 +1,59 @@
+using System.IO;
+using System.Linq;
+using Example;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class ConsoleTests
+    {
+        [Fact]
+        public void TheGameStartsWithTheModsConsoleCommands()
+        {
+            Game.Start();
+            string[] names = Host.Commands.SelectMany(c => c.getCommands()).ToArray();
+            Assert.Contains("necrotome", names);
+            Assert.Contains("necrodream", names);
+            Assert.Contains("necroburst", names);
+            Assert.Contains("unknown command", Game.Run("necronothing"));
+        }
+
+        [Fact]
+        public void NecrodreamSetsTheDreamEffectStrength()
+        {
+            Assert.Contains("hot 0.5", Game.Run("necrodream hot 0.5"));
+            Assert.Equal(0.5f, NecromancerTome.MindControl.Hot);
+            // a value that is not a number changes nothing
+            Assert.Contains("hot 0.5", Game.Run("necrodream hot much"));
+        }
+
+        [Fact]
+        public void NecrotomeOpensTheTomeForThePlayer()
+        {
+            Game.Run("necrotome");
+            Assert.True(Game.Player.PlayerUI.windowManager.IsWindowOpen("necroTome"));
+        }
+
+        [Fact]
+        public void NecroskulldecorMovesTheSkullModel()
+        {
+            string said = Game.Run("necroskulldecor center pos 1 2 3");
+            Assert.Contains("сдвиг (см) 1 2 3", said);
+            Assert.Contains("center|back", Game.Run("necroskulldecor"));
+        }
+
+        [Fact]
+        public void NecromodelAndNecroobjDescribeAModel()
+        {
+            Assert.Contains("Нет блока", Game.Run("necromodel noSuchBlock"));
+            Assert.Contains("Префаб не загрузился", Game.Run("necroobj @:none.prefab skull"));
+        }
+
+        [Fact]
+        public void NecroburstNeedsAZombieInSight()
+        {
+            Assert.Contains("не вижу зомби", Game.Run("necroburst"));
+        }
+    }
+}

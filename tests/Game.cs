@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+using System.Linq;
+using Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    // One loaded game per test run, started through the example's own setup, as the program starts it.
+    public static class Game
+    {
+        private static readonly object Gate = new object();
+        private static bool _started;
+
+        public static void Start()
+        {
+            lock (Gate)
+            {
+                if (!_started)
+                {
+                    Host.Start();
+                    Host.Frame();
+                    _started = true;
+                }
+            }
+        }
+
+        // Runs a console line as the player types it; returns what the console and the log received.
+        public static string Run(string _line)
+        {
+            Start();
+            return string.Join("\n", Host.Run(_line));
+        }
+
+        public static EntityPlayerLocal Player
+        {
+            get
+            {
+                Start();
+                return Host.Player;
+            }
+        }
+    }
+}
