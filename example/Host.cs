@@ -16,6 +16,7 @@ namespace Example
         public static World World;
         public static EntityPlayerLocal Player;
         public static readonly List<ConsoleCmdAbstract> Commands = new List<ConsoleCmdAbstract>();
+        private static readonly List<string> ScreenEffectNames = new List<string>();
 
         // Starts the game: data, world, player, then the mod from its folder (the folder of this program by default).
         public static void Start(string _modFolder = null)
@@ -46,6 +47,10 @@ namespace Example
             Player.playerCamera = camera;
             Player.cameraTransform = camera.transform;
             Player.PlayerUI = new LocalPlayerUI(Player, Player.playerInput);
+            foreach (string effect in ScreenEffectNames)
+            {
+                Player.ScreenEffectManager.loadedEffects.Add(new ScreenEffects.ScreenEffect { Name = effect, Material = new Material(Shader.Find(effect)) });
+            }
             Player.SetPosition(new Vector3(100f, 60f, 100f));
             World.SpawnEntityInWorld(Player);
 
@@ -179,6 +184,9 @@ namespace Example
                             break;
                         case "buff":
                             BuffManager.AddBuffClass(new BuffClass(name));
+                            break;
+                        case "screen_effect":
+                            ScreenEffectNames.Add(name);
                             break;
                         case "skill":
                         case "perk":

@@ -55,5 +55,27 @@ namespace Tests
         {
             Assert.Contains("не вижу зомби", Game.Run("necroburst"));
         }
+    
+        [Fact]
+        public void NecrovisionTintsTheSnakeVisionFilter()
+        {
+            Game.Run("necrovision on");
+            Assert.Contains("RGBA(1.00, 0.00, 0.00", Game.Run("necrovision color 1 0 0"));
+            Assert.True(Game.Player.ScreenEffectManager.GetScreenEffect("Vibrant") > 0f);
+            Game.Run("necrovision off");
+            Assert.Equal(0f, Game.Player.ScreenEffectManager.GetScreenEffect("Vibrant"));
+        }
+
+        [Fact]
+        public void NecroheldMovesTheHeldModel()
+        {
+            Assert.Contains("сдвиг (см) 1 2 3", Game.Run("necroheld pos 1 2 3"));
+        }
+
+        [Fact]
+        public void NecroauthorSetsTheAuthorLabelSize()
+        {
+            Assert.Contains("h 0.05", Game.Run("necroauthor h 0.05"));
+        }
     }
 }
