@@ -55,6 +55,10 @@ namespace Example
             World.SpawnEntityInWorld(Player);
 
             LoadMod();
+            // the game shows its main menu once the mods are loaded
+            Player.PlayerUI.xui.AddWindowGroup("mainMenu", new XUiC_MainMenu());
+            Player.PlayerUI.windowManager.Open("mainMenu", true);
+            Player.PlayerUI.windowManager.Close("mainMenu");
             foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
                 foreach (Type type in SafeTypes(assembly))
@@ -126,6 +130,20 @@ namespace Example
             }
             Frame();
             return SdtdConsole.Lines.Skip(console).Concat(Debug.Logged.Skip(log)).ToList();
+        }
+
+        private static int _windows, _tooltips, _sounds;
+
+        // What the player saw or heard since the last call, beside the console and the log: windows, tooltips, sounds.
+        public static List<string> Seen()
+        {
+            List<string> seen = GUIWindowManager.Log.Skip(_windows).Select(w => "window: " + w)
+                .Concat(GameManager.Tooltips.Skip(_tooltips).Select(t => "tooltip: " + t))
+                .Concat(Audio.Manager.Played.Skip(_sounds).Select(p => "sound: " + p)).ToList();
+            _windows = GUIWindowManager.Log.Count;
+            _tooltips = GameManager.Tooltips.Count;
+            _sounds = Audio.Manager.Played.Count;
+            return seen;
         }
 
         // One frame of the game: the mods' update event, the world's entities, MonoBehaviours and OnGUI, open windows.

@@ -10,11 +10,22 @@ namespace Example
         {
             Host.Start();
             Host.Frame();
+            Print();
             Console.WriteLine("Type a console command (necroneck show, necrotome, ...); an empty line or end of input quits.");
             string line;
             while (!string.IsNullOrWhiteSpace(line = Console.ReadLine()))
             {
                 Host.Run(line);
+                Print();
+            }
+        }
+
+        // The console and the log print themselves; the rest of what the player saw or heard is printed here.
+        private static void Print()
+        {
+            foreach (string seen in Host.Seen())
+            {
+                Console.WriteLine(seen);
             }
         }
     }
