@@ -38,6 +38,16 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5;
 
+        // Collider pairs told not to collide with each other (nothing collides here; the pairs are kept).
+        public static readonly List<(Collider, Collider)> ignoredCollisions = new List<(Collider, Collider)>();
+
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+        {
+            ignoredCollisions.Remove((collider1, collider2));
+            ignoredCollisions.Remove((collider2, collider1));
+            if (ignore) ignoredCollisions.Add((collider1, collider2));
+        }
+
         private static IEnumerable<(Collider, Bounds)> Placed(int layerMask, QueryTriggerInteraction q)
         {
             foreach (BoxCollider c in Resources.FindObjectsOfTypeAll<BoxCollider>())
