@@ -204,6 +204,18 @@ public partial class EntityAlive : Entity
 
     public virtual bool IsAttackImpact() => emodel?.avatarController != null && emodel.avatarController.IsAttackImpact();
 
+    // An attack with the first action of the held item: a press starts only when the entity may attack and no
+    // attack animation is playing; the release lets the action go.
+    public virtual bool Attack(bool _bAttackReleased)
+    {
+        if (!_bAttackReleased && (!IsAttackValid() || (emodel?.avatarController != null && emodel.avatarController.IsAnimationAttackPlaying()))) return false;
+        ItemInventoryData data = inventory?.holdingItemData;
+        if (data?.item?.Actions == null || data.item.Actions.Length == 0 || data.item.Actions[0] == null || data.actionData.Count == 0) return false;
+        if (!_bAttackReleased) emodel?.avatarController?.StartAnimationAttack();
+        data.item.Actions[0].ExecuteAction(data.actionData[0], _bAttackReleased);
+        return true;
+    }
+
     public virtual void SetStun(EnumEntityStunType _stun)
     {
         bodyDamage.CurrentStun = _stun;

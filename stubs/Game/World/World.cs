@@ -46,7 +46,6 @@ public partial class World : WorldBase
     public readonly DictionaryList<int, Entity> Entities = new DictionaryList<int, Entity>();
     public readonly List<EntityAlive> EntityAlives = new List<EntityAlive>();
     public readonly DictionaryList<int, EntityPlayer> Players = new DictionaryList<int, EntityPlayer>();
-    public int nextEntityId = 1;
 
     public ulong worldTime;
     public int DuskHour = 22;
@@ -224,9 +223,10 @@ public partial class World : WorldBase
         }
         if (_entity.entityId <= 0 || Entities.dict.ContainsKey(_entity.entityId))
         {
-            _entity.entityId = nextEntityId;
+            _entity.entityId = EntityFactory.nextEntityId;
         }
-        nextEntityId = Math.Max(nextEntityId, _entity.entityId + 1);
+        // one id counter with the entity factory
+        EntityFactory.nextEntityId = Math.Max(EntityFactory.nextEntityId, _entity.entityId + 1);
         _entity.world = this;
         Entities.Add(_entity.entityId, _entity);
         if (_entity is EntityAlive alive)
