@@ -15,7 +15,7 @@ namespace Example
         public static string ModFolder;
         public static World World;
         public static EntityPlayerLocal Player;
-        public static readonly List<ConsoleCmdAbstract> Commands = new List<ConsoleCmdAbstract>();
+        public static List<ConsoleCmdAbstract> Commands => SdtdConsole.Instance.Commands;
         private static readonly List<string> ScreenEffectNames = new List<string>();
 
         // Starts the game: data, world, player, then the mod from its folder (the folder of this program by default).
@@ -108,25 +108,13 @@ namespace Example
         public static List<string> Run(string _line)
         {
             int console = SdtdConsole.Lines.Count, log = Debug.Logged.Count;
-            List<string> words = Split(_line);
-            if (words.Count > 0)
+            try
             {
-                ConsoleCmdAbstract command = Commands.FirstOrDefault(c => c.getCommands().Contains(words[0], StringComparer.OrdinalIgnoreCase));
-                if (command == null)
-                {
-                    SdtdConsole.Instance.Output("*** ERROR: unknown command '" + words[0] + "'");
-                }
-                else
-                {
-                    try
-                    {
-                        command.Execute(words.Skip(1).ToList(), new CommandSenderInfo());
-                    }
-                    catch (Exception e)
-                    {
-                        Debug.LogException(e);
-                    }
-                }
+                SdtdConsole.Instance.ExecuteSync(_line, null);
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
             }
             Frame();
             return SdtdConsole.Lines.Skip(console).Concat(Debug.Logged.Skip(log)).ToList();
@@ -157,24 +145,6 @@ namespace Example
             }
             UnityHost.Frame();
             Player.PlayerUI.xui?.Update(Time.deltaTime);
-        }
-
-        private static List<string> Split(string _line)
-        {
-            List<string> words = new List<string>();
-            string[] quoted = _line.Split('"');
-            for (int i = 0; i < quoted.Length; i++)
-            {
-                if (i % 2 == 1)
-                {
-                    words.Add(quoted[i]);
-                }
-                else
-                {
-                    words.AddRange(quoted[i].Split(' ', StringSplitOptions.RemoveEmptyEntries));
-                }
-            }
-            return words;
         }
 
         // The game's XML data in its own shape: <items>/<blocks>/<entity_classes>/<buffs>/<progression>, directly or

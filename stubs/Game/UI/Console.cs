@@ -26,11 +26,43 @@ public partial class SdtdConsole : SingletonMonoBehaviour<SdtdConsole>
 {
     public static readonly List<string> Lines = new List<string>();
 
+    // The console's commands; the host registers every ConsoleCmdAbstract here.
+    public readonly List<ConsoleCmdAbstract> Commands = new List<ConsoleCmdAbstract>();
+
     public void Output(string _line)
     {
         Lines.Add(_line);
         Console.Out.WriteLine(_line);
     }
+
+    // Runs a command line: the first word is a command's name (case ignored), the other words its parameters.
+    public void ExecuteSync(string _command, ClientInfo _cInfo)
+    {
+        List<string> words = new List<string>(_command.Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+        if (words.Count == 0)
+        {
+            return;
+        }
+        string name = words[0];
+        words.RemoveAt(0);
+        foreach (ConsoleCmdAbstract cmd in Commands)
+        {
+            foreach (string cmdName in cmd.getCommands())
+            {
+                if (string.Equals(cmdName, name, StringComparison.OrdinalIgnoreCase))
+                {
+                    cmd.Execute(words, new CommandSenderInfo());
+                    return;
+                }
+            }
+        }
+        Output("*** ERROR: unknown command '" + name + "'");
+    }
+}
+
+// A remote client; a command run by the local console has none (null).
+public partial class ClientInfo
+{
 }
 
 public abstract partial class ConsoleCmdAbstract

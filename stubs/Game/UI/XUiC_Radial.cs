@@ -74,6 +74,12 @@ public partial class XUiC_Radial : XUiController
         ResetRadialEntries();
     }
 
+    // The handler of a chosen block shape: the game sets the held block's shape here. The stand-in's blocks have
+    // no shapes to choose from (SetupBlockShapeData makes no entries), so nothing changes.
+    public static void handleBlockShapeCommand(XUiC_Radial _sender, int _commandIndex, RadialContextAbs _context)
+    {
+    }
+
     // The menu stays valid while it was opened for a holding slot.
     public static bool RadialValidSameHoldingSlotIndex(XUiC_Radial _sender, RadialContextAbs _context)
     {

@@ -43,6 +43,7 @@ namespace UnityEngine
         public TextClipping clipping;
         public int fontSize;
         public FontStyle fontStyle;
+        public bool wordWrap;
         public GUIStyleState normal = new GUIStyleState();
 
         public GUIStyle() {}
@@ -53,6 +54,7 @@ namespace UnityEngine
             clipping = other.clipping;
             fontSize = other.fontSize;
             fontStyle = other.fontStyle;
+            wordWrap = other.wordWrap;
             normal = new GUIStyleState { textColor = other.normal.textColor };
         }
     }
