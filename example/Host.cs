@@ -17,6 +17,7 @@ namespace Example
         public static EntityPlayerLocal Player;
         public static List<ConsoleCmdAbstract> Commands => SdtdConsole.Instance.Commands;
         private static readonly List<string> ScreenEffectNames = new List<string>();
+        private static readonly List<XElement> Windows = new List<XElement>();
 
         // Starts the game: data, world, player, then the mod from its folder (the folder of this program by default).
         public static void Start(string _modFolder = null)
@@ -26,7 +27,7 @@ namespace Example
             string config = Path.Combine(ModFolder, "Config");
             if (Directory.Exists(config))
             {
-                foreach (string file in Directory.GetFiles(config, "*.xml").OrderBy(f => f))
+                foreach (string file in Directory.GetFiles(config, "*.xml", SearchOption.AllDirectories).OrderBy(f => f))
                 {
                     LoadData(file);
                 }
@@ -55,6 +56,10 @@ namespace Example
             World.SpawnEntityInWorld(Player);
 
             LoadMod();
+            foreach (XElement window in Windows)
+            {
+                Player.PlayerUI.xui.AddWindowGroup(window.Attribute("name").Value, Controller(window));
+            }
             // the game shows its main menu once the mods are loaded
             Player.PlayerUI.xui.AddWindowGroup("mainMenu", new XUiC_MainMenu());
             Player.PlayerUI.windowManager.Open("mainMenu", true);
@@ -162,7 +167,7 @@ namespace Example
                     switch (e.Name.LocalName)
                     {
                         case "item":
-                            ItemClass.Register(new ItemClass(name) { Properties = props });
+                            ItemClass.Register(new ItemClass(name) { Properties = props, Actions = Actions(e) });
                             break;
                         case "block":
                             Block.AddBlock(new Block { blockName = name, Properties = props });
@@ -172,6 +177,9 @@ namespace Example
                             break;
                         case "buff":
                             BuffManager.AddBuffClass(new BuffClass(name));
+                            break;
+                        case "window":
+                            Windows.Add(e);
                             break;
                         case "screen_effect":
                             ScreenEffectNames.Add(name);
@@ -186,14 +194,53 @@ namespace Example
             }
         }
 
+        // <property class="Action0"><property name="Class" value="Eat"/>...</property> makes an ItemActionEat in slot 0.
+        private static ItemAction[] Actions(XElement _item)
+        {
+            ItemAction[] actions = new ItemAction[2];
+            foreach (XElement a in _item.Elements("property").Where(p => (p.Attribute("class")?.Value ?? "").StartsWith("Action")))
+            {
+                DynamicProperties props = Properties(a);
+                ItemAction action = (ItemAction)Activator.CreateInstance(typeof(ItemAction).Assembly.GetType("ItemAction" + props.GetString("Class")));
+                action.ReadFrom(props);
+                actions[int.Parse(a.Attribute("class").Value.Substring(6))] = action;
+            }
+            return actions;
+        }
+
         private static DynamicProperties Properties(XElement _e)
         {
             DynamicProperties props = new DynamicProperties();
-            foreach (XElement p in _e.Elements("property"))
+            foreach (XElement p in _e.Elements("property").Where(p => p.Attribute("name") != null))
             {
                 props.SetValue(p.Attribute("name").Value, p.Attribute("value")?.Value ?? "");
             }
             return props;
+        }
+
+        // An XUi window's controller tree: a controller="..." names the controller's class (XUiC_ left out, as the game
+        // writes it), the element names the view (label, texture, sprite, videoplayer, button), name="..." is its id.
+        private static XUiController Controller(XElement _e)
+        {
+            string name = _e.Attribute("controller")?.Value;
+            Type type = name == null ? typeof(XUiController)
+                : AppDomain.CurrentDomain.GetAssemblies().SelectMany(SafeTypes).First(t => t.Name == "XUiC_" + name || t.Name == name);
+            XUiController controller = (XUiController)Activator.CreateInstance(type);
+            string id = _e.Attribute("name")?.Value;
+            switch (_e.Name.LocalName)
+            {
+                case "label": controller.ViewComponent = new XUiV_Label(id); break;
+                case "texture": controller.ViewComponent = new XUiV_Texture(id); break;
+                case "sprite": controller.ViewComponent = new XUiV_Sprite(id); break;
+                case "videoplayer": controller.ViewComponent = new XUiV_Video(id); break;
+                case "button": controller.ViewComponent = new XUiV_Button(id); break;
+                default: controller.ViewComponent = new XUiView(id); break;
+            }
+            foreach (XElement child in _e.Elements())
+            {
+                controller.AddChild(Controller(child));
+            }
+            return controller;
         }
 
         // Localization.txt: key,english per line (the first line names the columns).

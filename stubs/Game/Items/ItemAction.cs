@@ -18,6 +18,12 @@ public partial class ItemAction
     public ItemClass item;
     public DynamicProperties Properties = new DynamicProperties();
 
+    // The action's properties from its item's XML.
+    public virtual void ReadFrom(DynamicProperties _props)
+    {
+        Properties = _props;
+    }
+
     public virtual ItemActionData CreateModifierData(ItemInventoryData _invData, int _indexInEntityOfAction)
     {
         return new ItemActionData(_invData, _indexInEntityOfAction);
@@ -175,6 +181,12 @@ public partial class ItemActionSpawnEntity : ItemAction
 
     public string entityToSpawn;
     public string soundWarn;
+
+    public override void ReadFrom(DynamicProperties _props)
+    {
+        base.ReadFrom(_props);
+        entityToSpawn = _props.GetString("Entity");
+    }
 
     public override ItemActionData CreateModifierData(ItemInventoryData _invData, int _indexInEntityOfAction)
     {
