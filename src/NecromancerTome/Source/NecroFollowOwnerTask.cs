@@ -1,3 +1,4 @@
+using GamePath;
 using UnityEngine;
 
 namespace NecromancerTome

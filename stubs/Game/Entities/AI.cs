@@ -1,6 +1,7 @@
 // Stand-in for 7 Days to Die's entity AI (EAIManager, tasks, path finding) (the real game cannot be had here); only what src/ uses.
 using System;
 using System.Collections.Generic;
+using GamePath;
 using UnityEngine;
 
 public abstract partial class EAIBase
@@ -347,18 +348,21 @@ public partial class EntityMoveHelper
     }
 }
 
-public partial class PathFinderThread
+namespace GamePath
 {
-    public static PathFinderThread Instance = new PathFinderThread();
-
-    public HashSet<int> calculating = new HashSet<int>();
-
-    public void RemovePathsFor(int _entityId)
+    public partial class PathFinderThread
     {
-        calculating.Remove(_entityId);
-    }
+        public static PathFinderThread Instance = new PathFinderThread();
 
-    public bool IsCalculatingPath(int _entityId) => calculating.Contains(_entityId);
+        public HashSet<int> calculating = new HashSet<int>();
+
+        public void RemovePathsFor(int _entityId)
+        {
+            calculating.Remove(_entityId);
+        }
+
+        public bool IsCalculatingPath(int _entityId) => calculating.Contains(_entityId);
+    }
 }
 
 public partial class AstarManager

@@ -103,3 +103,8 @@ public static partial class BuffManager
 
     public static void AddBuffClass(BuffClass _class) => Buffs[_class.Name] = _class;
 }
+
+public partial class EntityBuffs
+{
+    public enum BuffStatus { Added, FailedInvalidName, FailedImmune, FailedFriendlyFire, FailedEditor, FailedGameStat }
+}

@@ -1,5 +1,6 @@
 // Stand-in for 7 Days to Die's player input and camera (PlayerMoveController, vp_FPCamera, PlayerActionsLocal) (the real game cannot be had here); only what src/ uses.
 using System.Collections.Generic;
+using InControl;
 using UnityEngine;
 
 public partial class PlayerMoveController : MonoBehaviour
@@ -64,25 +65,28 @@ public partial class vp_FPCamera : MonoBehaviour
 }
 
 // A bound input action; its state is what the player pressed this frame.
-public partial class PlayerAction
+namespace InControl
 {
-    public string Name;
-    public bool WasPressed;
-    public bool IsPressed;
-    public bool WasReleased;
-    public List<string> Bindings = new List<string>();
-
-    public PlayerAction() { }
-
-    public PlayerAction(string _name, params string[] _bindings)
+    public partial class PlayerAction
     {
-        Name = _name;
-        Bindings.AddRange(_bindings);
-    }
+        public string Name;
+        public bool WasPressed;
+        public bool IsPressed;
+        public bool WasReleased;
+        public List<string> Bindings = new List<string>();
 
-    public string GetBindingString(bool _forController, PlayerInputManager.InputStyle _inputStyle)
-    {
-        return Bindings.Count > 0 ? Bindings[0] : "";
+        public PlayerAction() { }
+
+        public PlayerAction(string _name, params string[] _bindings)
+        {
+            Name = _name;
+            Bindings.AddRange(_bindings);
+        }
+
+        public string GetBindingString(bool _forController, PlayerInputManager.InputStyle _inputStyle)
+        {
+            return Bindings.Count > 0 ? Bindings[0] : "";
+        }
     }
 }
 

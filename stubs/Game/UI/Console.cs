@@ -79,3 +79,7 @@ public abstract partial class ConsoleCmdAbstract
 
     public abstract void Execute(List<string> _params, CommandSenderInfo _senderInfo);
 }
+
+public partial class CommandSenderInfo
+{
+}

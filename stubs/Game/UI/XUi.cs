@@ -1,5 +1,6 @@
 // Stand-in for 7 Days to Die's XUi (the player's UI root and its window groups) (the real game cannot be had here); only what src/ uses.
 using System.Collections.Generic;
+using InControl;
 
 public partial class XUi
 {

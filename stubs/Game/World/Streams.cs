@@ -114,3 +114,7 @@ public partial class PlayerDataFile
 
     private static UnityEngine.Vector3 ReadVector(BinaryReader _br) => new UnityEngine.Vector3(_br.ReadSingle(), _br.ReadSingle(), _br.ReadSingle());
 }
+
+public enum StreamModeRead { Persistency, FromServer, FromClient }
+
+public enum StreamModeWrite { Persistency, ToServer, ToClient }
