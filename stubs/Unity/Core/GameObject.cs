@@ -54,6 +54,8 @@ namespace UnityEngine
         {
             Component c = (Component)Activator.CreateInstance(componentType, true);
             AttachComponent(c);
+            // a TextMesh comes with the MeshRenderer it requires, as in Unity
+            if (c is TextMesh && GetComponent<MeshRenderer>() == null) AddComponent(typeof(MeshRenderer));
             if (c is MonoBehaviour mb && activeInHierarchy) UnityHost.Wake(mb);
             return c;
         }

@@ -1,0 +1,305 @@
+using System;
+using System.IO;
+using System.Linq;
+using Example;
+using NecromancerTome;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class TomeTests
+    {
+        private static GUIWindowManager Windows => Game.Player.PlayerUI.windowManager;
+
+        private static XUiC_NecroTome OpenTome()
+        {
+            Windows.Close("necroTome");
+            Game.Run("necrotome");
+            return Game.Player.PlayerUI.xui.GetChildByType<XUiC_NecroTome>();
+        }
+
+        private static T View<T>(XUiController _c, string _id) where T : XUiView => (T)_c.GetChildById(_id).ViewComponent;
+
+        private static string Label(XUiController _c, string _id) => View<XUiV_Label>(_c, _id).Text;
+
+        private static XUiC_SimpleButton Button(XUiController _c, string _id) => (XUiC_SimpleButton)_c.GetChildById(_id);
+
+        private static string[] Contents(XUiController _tome) =>
+            Enumerable.Range(1, 20).Select(i => Button(_tome, "btnCh" + i)).Where(b => b.ViewComponent.IsVisible).Select(b => b.Text).ToArray();
+
+        // Runs _body with the user game data folder (NecroMailbox's parent) in a folder of its own.
+        private static void InOwnDataDir(Action<string> _body)
+        {
+            string old = GameIO.userGameDataDir;
+            string dir = Path.Combine(Path.GetTempPath(), "necro-tome-" + Path.GetRandomFileName());
+            GameIO.userGameDataDir = dir;
+            try
+            {
+                _body(dir);
+            }
+            finally
+            {
+                GameIO.userGameDataDir = old;
+                if (Directory.Exists(dir))
+                {
+                    Directory.Delete(dir, true);
+                }
+            }
+        }
+
+        [Fact]
+        public void TheTomeOpensOnItsContentsAndTurnsAChaptersPages()
+        {
+            ulong time = Host.World.worldTime;
+            Host.World.worldTime = 0;
+            try
+            {
+                TocAndPages();
+            }
+            finally
+            {
+                Host.World.worldTime = time;
+                Windows.Close("necroTome");
+            }
+        }
+
+        private static void TocAndPages()
+        {
+            XUiC_NecroTome tome = OpenTome();
+            Assert.True(tome.IsOpen);
+            Assert.Equal("Contents", Label(tome, "lblTitle"));
+            // the chapters open from the start, in one centred column, on one page
+            Assert.Equal(new[] { "The Necromancer", "The Knife", "Possession", "The Rat" }, Contents(tome));
+            Assert.Equal(370, Button(tome, "btnCh4").ViewComponent.Position.x);
+            Assert.False(Button(tome, "btnNext").ViewComponent.IsVisible);
+            Assert.False(Button(tome, "btnToc").ViewComponent.IsVisible);
+
+            Button(tome, "btnCh2").Press();
+            Assert.Equal("The Knife", Label(tome, "lblTitle"));
+            Assert.Equal("1 / 3", Label(tome, "lblPage"));
+            XUiV_Texture image = View<XUiV_Texture>(tome, "imgPage");
+            Assert.Equal("@modfolder(NecromancerTome):Textures/necroTomeKnife.png", image.Path);
+            Assert.True(image.IsVisible);
+            Assert.False(View<XUiV_Video>(tome, "vidPage").IsVisible);
+            Assert.Empty(Contents(tome));
+            // no page before the first
+            Button(tome, "btnPrev").Press();
+            Assert.Equal("1 / 3", Label(tome, "lblPage"));
+            Button(tome, "btnNext").Press();
+            Button(tome, "btnNext").Press();
+            Assert.Equal("3 / 3", Label(tome, "lblPage"));
+            Assert.Equal("necroTomeKnifeP3", Label(tome, "lblText"));
+            Assert.False(Button(tome, "btnNext").Enabled);
+
+            Button(tome, "btnToc").Press();
+            Assert.Equal("Contents", Label(tome, "lblTitle"));
+            Assert.False(image.IsVisible);
+            Assert.Null(image.Path);
+            Assert.Equal(4, Contents(tome).Length);
+
+            Button(tome, "btnClose").Press();
+            Assert.False(Windows.IsWindowOpen("necroTome"));
+        }
+
+        [Fact]
+        public void ChaptersOpenWithTheLetterTheirRecipesAndTheFifthDay()
+        {
+            EntityPlayerLocal player = Game.Player;
+            ulong time = Host.World.worldTime;
+            Recipe dog = new Recipe { itemValueType = ItemClass.GetItem("bookSummonZombieDog").type, unlocked = true };
+            Recipe wolf = new Recipe { itemValueType = ItemClass.GetItem("bookSummonZombieWolf").type, unlocked = false };
+            CraftingManager.recipes.Add(dog);
+            CraftingManager.recipes.Add(wolf);
+            player.Buffs.SetCustomVar(NecroTomeBook.LetterReadCVar, 1f);
+            Host.World.worldTime = 4 * 24000 - 1;
+            try
+            {
+                // the letter is read, the dog's book learnt, the wolf's not; day 4 is too early for the tide
+                XUiC_NecroTome tome = OpenTome();
+                Assert.Equal(new[] { "The Duke's Letter", "The Necromancer", "The Knife", "Possession", "The Rat", "The Dog" }, Contents(tome));
+                Host.World.worldTime = 4 * 24000;
+                tome = OpenTome();
+                Assert.Equal("The Blood Tide", Contents(tome).Last());
+
+                // the letter plays its flashback beside the text
+                Button(tome, "btnCh1").Press();
+                XUiV_Video video = View<XUiV_Video>(tome, "vidPage");
+                Assert.Equal(Patch_XUiC_MessageBoxWindowGroup_ShowOkCancel_NoteFlashback.NoteFlashbackVideoPath, video.VideoUri);
+                Assert.True(video.IsVisible);
+                Assert.Equal(590, View<XUiV_Label>(tome, "lblText").Size.x);
+                Windows.Close("necroTome");
+                Assert.Equal("", video.VideoUri);
+            }
+            finally
+            {
+                CraftingManager.recipes.Remove(dog);
+                CraftingManager.recipes.Remove(wolf);
+                player.Buffs.CVars.Remove(NecroTomeBook.LetterReadCVar);
+                Host.World.worldTime = time;
+            }
+        }
+
+        [Fact]
+        public void TheDukesNoteWaitsForItsFlashback()
+        {
+            XUi xui = Game.Player.PlayerUI.xui;
+            bool read = false;
+            XUiC_MessageBoxWindowGroup.ShowOkCancel(xui, Localization.Get("noteDuke01"), "Dear friend", "", () => read = true, null, false, true, false);
+            Assert.Equal(Patch_XUiC_MessageBoxWindowGroup_ShowOkCancel_NoteFlashback.NoteFlashbackVideoPath, XUiC_VideoPlayer.Played.Last());
+            Assert.True(GameManager.Instance.IsPaused());
+            Assert.False(Windows.IsWindowOpen(XUiC_MessageBoxWindowGroup.WindowName));
+
+            xui.GetChildByType<XUiC_VideoPlayer>().EndVideo(true);
+            Assert.False(GameManager.Instance.IsPaused());
+            XUiC_MessageBoxWindowGroup box = XUiC_MessageBoxWindowGroup.Get(xui);
+            Assert.True(Windows.IsWindowOpen(XUiC_MessageBoxWindowGroup.WindowName));
+            Assert.Equal("Dear friend", box.Text);
+            box.buttons[0].Press();
+            Assert.True(read);
+
+            // any other message box opens at once
+            int played = XUiC_VideoPlayer.Played.Count;
+            XUiC_MessageBoxWindowGroup.ShowOkCancel(xui, "Other", "text", "", null, null, false, true, false);
+            Assert.Equal(played, XUiC_VideoPlayer.Played.Count);
+            Assert.Equal("Other", box.Title);
+            box.buttons[2].Press();
+            Assert.False(Windows.IsWindowOpen(XUiC_MessageBoxWindowGroup.WindowName));
+        }
+
+        [Fact]
+        public void TheMemoryBookOpensTheTomeAndBearsItsAuthor()
+        {
+            Block book = new BlockNecroMemoryBook();
+            Vector3i pos = new Vector3i(90, 60, 90);
+            BlockValue value = Block.GetBlockValue("necroMemoryBook");
+            EntityPlayerLocal player = Game.Player;
+            BlockActivationCommand read = book.GetBlockActivationCommands(Host.World, value, pos, player).Single();
+            Assert.Equal(("read", "book"), (read.text, read.icon));
+            Assert.Equal("Read the book of memories", book.GetActivationText(Host.World, value, pos, player));
+            Windows.Close("necroTome");
+            Assert.False(book.OnBlockActivated("take", Host.World, pos, value, player));
+            Assert.False(Windows.IsWindowOpen("necroTome"));
+            Assert.True(book.OnBlockActivated("read", Host.World, pos, value, player));
+            Assert.True(Windows.IsWindowOpen("necroTome"));
+            Windows.Close("necroTome");
+
+            float height = BlockNecroMemoryBook.AuthorHeight, width = BlockNecroMemoryBook.AuthorMaxWidth;
+            GameObject model = new GameObject("necroMemoryBook");
+            try
+            {
+                book.OnBlockEntityTransformAfterActivated(Host.World, pos, value, new BlockEntityData { transform = model.transform });
+                Transform author = model.transform.Find("NecroAuthor");
+                Assert.Equal(player.PlayerDisplayName, author.GetComponent<TextMesh>().text);
+                // the text is not built yet: the fit waits
+                Host.Frame();
+                Assert.Equal(Vector3.one, author.localScale);
+                // built: scaled to the spine's height, or to its width when the name is long
+                author.GetComponent<MeshRenderer>().localBounds = new Bounds(Vector3.zero, new Vector3(0.6f, 0.1f, 0f));
+                Assert.Contains("h 0.02", Game.Run("necroauthor h 0.02"));
+                Assert.Equal(0.2f, author.localScale.y, 4);
+                author.GetComponent<MeshRenderer>().localBounds = new Bounds(Vector3.zero, new Vector3(3f, 0.1f, 0f));
+                Game.Run("necroauthor w 0.3");
+                Assert.Equal(0.1f, author.localScale.y, 4);
+            }
+            finally
+            {
+                BlockNecroMemoryBook.AuthorHeight = height;
+                BlockNecroMemoryBook.AuthorMaxWidth = width;
+                UnityEngine.Object.Destroy(model);
+            }
+        }
+
+        [Fact]
+        public void NecroshotSavesTheScreenIntoTheMailbox()
+        {
+            InOwnDataDir(dir =>
+            {
+                string said = Game.Run("necroshot tome");
+                string shot = Path.Combine(dir, "NecroMailbox", "shots", "tome.png");
+                Assert.True(File.Exists(shot));
+                Assert.Contains("снимок: " + shot, said);
+            });
+        }
+
+        [Fact]
+        public void TheMailboxRunsTheCommandsOfCmdTxt()
+        {
+            float hot = MindControl.Hot;
+            InOwnDataDir(dir =>
+            {
+                string cmd = Path.Combine(NecroMailbox.Dir, "cmd.txt");
+                Directory.CreateDirectory(NecroMailbox.Dir);
+                File.WriteAllLines(cmd, new[] { "necronothing", "", "necrodream hot 0.25" });
+                int console = SdtdConsole.Lines.Count;
+                for (int i = 0; i < 60 && File.ReadAllText(cmd).Length > 0; i++)
+                {
+                    Host.Frame();
+                }
+                // a wrong line does not stop the next one; each runs once
+                Assert.Equal("", File.ReadAllText(cmd));
+                Assert.Contains(SdtdConsole.Lines.Skip(console), l => l.Contains("unknown command"));
+                Assert.Equal(0.25f, MindControl.Hot);
+            });
+            MindControl.Hot = hot;
+        }
+
+        [Fact]
+        public void APossessedBodyIsMarkedOnTheMap()
+        {
+            EntityAlive zombie = (EntityAlive)EntityFactory.CreateEntity(EntityClass.FromString("zombieArlene"), Game.Player.position + Vector3.forward * 2f, Vector3.zero);
+            Host.World.SpawnEntityInWorld(zombie);
+            try
+            {
+                Assert.True(Possession.Enter(Game.Player, zombie));
+                NavObject marker = NavObjectManager.Instance.NavObjectList.Single(n => n.NavObjectClassName == NecroMapMarker.PossessedClass);
+                Assert.True(marker.IsTrackedTransform(zombie.transform));
+                Possession.Exit("test");
+                Assert.DoesNotContain(marker, NavObjectManager.Instance.NavObjectList);
+            }
+            finally
+            {
+                Host.World.RemoveEntity(zombie.entityId, EnumRemoveEntityReason.Killed);
+            }
+        }
+
+        [Fact]
+        public void AVictimsCorpseMayHoldTheSkull()
+        {
+            EntityAlive zombie = (EntityAlive)EntityFactory.CreateEntity(EntityClass.FromString("zombieArlene"), Game.Player.position + Vector3.forward * 2f, Vector3.zero);
+            Host.World.SpawnEntityInWorld(zombie);
+            zombie.Buffs.AddBuff(Patch_EntityAlive_dropItemOnDeath_VictimBag.VictimBuffName);
+            var drops = GameManager.Instance.droppedLootContainers;
+            int before = drops.Count;
+            try
+            {
+                // a roll under the chance puts the skull in the corpse
+                UnityEngine.Random.InitState(Seed(true));
+                zombie.dropItemOnDeath();
+                Assert.Equal(before + 1, drops.Count);
+                Assert.Equal(NecroSkull.ItemName, drops.Last().items[0].itemValue.ItemClass.Name);
+                // a roll over it leaves the corpse empty
+                UnityEngine.Random.InitState(Seed(false));
+                zombie.dropItemOnDeath();
+                Assert.Equal(before + 1, drops.Count);
+            }
+            finally
+            {
+                UnityEngine.Random.InitState(Environment.TickCount);
+                drops.RemoveRange(before, drops.Count - before);
+                Host.World.RemoveEntity(zombie.entityId, EnumRemoveEntityReason.Killed);
+            }
+        }
+
+        // A seed whose first roll falls under (or over) the skull's chance.
+        private static int Seed(bool _under)
+        {
+            int seed = 0;
+            while (new System.Random(seed).NextDouble() < NecroSkull.Chance != _under)
+            {
+                seed++;
+            }
+            return seed;
+        }
+    }
+}
