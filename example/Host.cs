@@ -157,7 +157,7 @@ namespace Example
         public static void LoadData(string _file)
         {
             XElement root = XDocument.Load(_file).Root;
-            IEnumerable<XElement> lists = root.Name == "configs" ? root.Elements("append").Select(a => new XElement(a.Attribute("xpath").Value.Trim('/'), a.Elements())) : root.Elements();
+            IEnumerable<XElement> lists = root.Name == "configs" ? root.Elements("append").Select(a => new XElement(a.Attribute("xpath").Value.Split('/').Last(), a.Elements())) : root.Elements();
             foreach (XElement list in lists)
             {
                 foreach (XElement e in list.Elements())
@@ -167,7 +167,8 @@ namespace Example
                     switch (e.Name.LocalName)
                     {
                         case "item":
-                            ItemClass.Register(new ItemClass(name) { Properties = props, Actions = Actions(e) });
+                        case "item_modifier":
+                            ItemClass.Register(new ItemClass(name) { Properties = props, Actions = Actions(e), MaxUseTimes = new DataItem<int>(DegradationMax(e)) });
                             break;
                         case "block":
                             Block.AddBlock(new Block { blockName = name, Properties = props });
@@ -189,6 +190,9 @@ namespace Example
                         case "attribute":
                             Progression.ProgressionClasses[name] = new ProgressionClass(name, int.Parse(e.Attribute("max_level")?.Value ?? "1"));
                             break;
+                        case "crafting_skill":
+                            Progression.ProgressionClasses[name] = new ProgressionClass(name, int.Parse(e.Attribute("max_level")?.Value ?? "1"), true);
+                            break;
                     }
                 }
             }
@@ -206,6 +210,13 @@ namespace Example
                 actions[int.Parse(a.Attribute("class").Value.Substring(6))] = action;
             }
             return actions;
+        }
+
+        // An item's wear limit: its passive_effect DegradationMax (0 when it has none).
+        private static int DegradationMax(XElement _item)
+        {
+            XElement effect = _item.Descendants("passive_effect").FirstOrDefault(p => p.Attribute("name")?.Value == "DegradationMax");
+            return effect != null ? (int)float.Parse(effect.Attribute("value").Value, System.Globalization.CultureInfo.InvariantCulture) : 0;
         }
 
         private static DynamicProperties Properties(XElement _e)
