@@ -30,11 +30,13 @@ public partial class EModelBase : MonoBehaviour
         createModel(_entity.position, _entity.EntityClass);
     }
 
-    // The model is the entity's own transform here; nothing is drawn.
+    // The model is the entity's own transform here, with a copy of the class's Mesh prefab (a registered asset) under it; nothing is drawn.
     public virtual void createModel(Vector3 _position, EntityClass _entityClass)
     {
         modelsCreated++;
         modelTransform = entity?.transform;
+        GameObject prefab = DataLoader.LoadAsset<GameObject>(_entityClass?.GetString("Mesh"));
+        if (prefab != null && modelTransform != null) Object.Instantiate(prefab, modelTransform);
     }
 
     public Transform GetModelTransform() => modelTransform ?? entity?.transform;

@@ -38,7 +38,7 @@ public partial class EntityPlayerLocal : EntityPlayer
     // The crosshair colour choices of the options (white, red, green, blue, yellow, black).
     public static List<Color> crosshairColors = new List<Color> { new Color(1f, 1f, 1f), new Color(1f, 0f, 0f), new Color(0f, 1f, 0f),
         new Color(0f, 0.5f, 1f), new Color(1f, 1f, 0f), new Color(0f, 0f, 0f) };
-    // Crosshairs drawn by DrawDynamicCrosshair: x, y, size, colour alpha.
+    // Crosshairs drawn by DrawDynamicCrosshair: x, y, size, colour alpha, colour r, g, b.
     public static List<float[]> drawnCrosshairs = new List<float[]>();
 
     public Camera playerCamera;
@@ -87,7 +87,7 @@ public partial class EntityPlayerLocal : EntityPlayer
 
     public static void DrawDynamicCrosshair(float _x, float _y, float _width, float _height, float _spread, float _speed, float _alpha, Color _color)
     {
-        drawnCrosshairs.Add(new[] { _x, _y, _width, _alpha });
+        drawnCrosshairs.Add(new[] { _x, _y, _width, _alpha, _color.r, _color.g, _color.b });
     }
 
     public virtual void guiDrawCrosshair(NGuiWdwInGameHUD _guiInGame, bool bModalWindowOpen)

@@ -1,0 +1,403 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Example;
+using NecromancerTome;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Tests
+{
+    // The pets: summon books, orders, possession, recall, swarm targets, victim drop, necroneck, the follow patch.
+    public class PetTests : IDisposable
+    {
+        private static EntityPlayerLocal Player => Game.Player;
+        private static World World => Host.World;
+        private readonly ItemStack[] slots;
+        private readonly int holding, tips, drops;
+        private readonly WorldRayHitInfo hitInfo;
+        private readonly HashSet<int> entities;
+        private readonly List<Object> made = new List<Object>();
+        private readonly List<EntityClass> modelled = new List<EntityClass>();
+
+        public PetTests()
+        {
+            Game.Start();
+            slots = (ItemStack[])Player.inventory.slots.Clone();
+            holding = Player.inventory.holdingItemIdx;
+            hitInfo = Player.HitInfo;
+            tips = GameManager.Tooltips.Count;
+            drops = GameManager.Instance.droppedLootContainers.Count;
+            entities = new HashSet<int>(World.Entities.dict.Keys);
+            Time.time += 1f;
+        }
+
+        // Leaves possession, removes the pets and creatures the test made, puts back the hands, the aim and the models.
+        public void Dispose()
+        {
+            if (Possession.Active) Possession.Exit("test");
+            foreach (Entity e in World.Entities.list.Where(e => !entities.Contains(e.entityId)).ToList())
+            {
+                World.RemoveEntity(e.entityId, EnumRemoveEntityReason.Despawned);
+                PetFollowPatch.Unregister(e.entityId);
+            }
+            foreach (string pet in Patch_ItemActionSpawnEntity_Spawn_PetLimit.LimitedPets.Keys)
+            {
+                foreach (OwnedEntityData d in Player.GetOwnedEntities(EntityClass.GetId(pet)))
+                {
+                    Player.RemoveOwnedEntity(d.Id);
+                    PetFollowPatch.Unregister(d.Id);
+                }
+            }
+            Player.inventory.slots = slots;
+            Player.inventory.SetHoldingItemIdx(holding);
+            Player.HitInfo = hitInfo;
+            GameManager.Instance.droppedLootContainers.RemoveRange(drops, GameManager.Instance.droppedLootContainers.Count - drops);
+            foreach (Waypoint w in Player.Waypoints.Collection.list.Where(w => w.name.Text == WolfBag.WaypointName).ToList())
+            {
+                Player.Waypoints.Collection.Remove(w);
+                NavObjectManager.Instance.UnRegisterNavObject(w.navObject);
+            }
+            foreach (EntityClass c in modelled)
+            {
+                DataLoader.assets.Remove(c.GetString("Mesh"));
+                c.Properties.Values.Remove("Mesh");
+            }
+            Physics.ignoredCollisions.RemoveAll(p => made.Contains(p.Item1));
+            foreach (Object o in made) Object.Destroy(o);
+        }
+
+        private List<string> Tips => GameManager.Tooltips.Skip(tips).ToList();
+
+        private void Hold(string _item, int _count = 1)
+        {
+            Player.inventory.SetItem(holding, new ItemStack(ItemClass.GetItem(_item, false), _count));
+        }
+
+        // The book's first (summon/order) or second (possess) action, pressed.
+        private static void Use(int _action)
+        {
+            ItemInventoryData data = Player.inventory.holdingItemData;
+            data.item.Actions[_action].ExecuteAction(data.actionData[_action], false);
+        }
+
+        private static EntityAlive Pet(string _class)
+        {
+            List<OwnedEntityData> owned = Player.GetOwnedEntities(EntityClass.GetId(_class));
+            return owned.Count == 1 ? World.GetEntity(owned[0].Id) as EntityAlive : null;
+        }
+
+        private static EntityAlive Spawn(string _class, Vector3 _offset)
+        {
+            Entity e = EntityFactory.CreateEntity(EntityClass.FromString(_class), Player.position + _offset, Vector3.zero);
+            World.SpawnEntityInWorld(e);
+            return (EntityAlive)e;
+        }
+
+        private void Aim(Entity _at)
+        {
+            Player.HitInfo = new WorldRayHitInfo { bHitValid = true, transform = _at.transform };
+        }
+
+        // The class's model: an eye renderer with an emissive material and a collider.
+        private void GiveModel(string _class)
+        {
+            GameObject model = new GameObject(_class + "Model");
+            model.AddComponent<BoxCollider>();
+            GameObject eyes = new GameObject("Eyes");
+            eyes.transform.parent = model.transform;
+            Material material = new Material(Shader.Find("Standard"));
+            material.SetColor("_EmissionColor", Color.black);
+            eyes.AddComponent<MeshRenderer>().sharedMaterials = new[] { material };
+            DataLoader.assets["@:" + _class] = model;
+            EntityClass ec = EntityClass.list[EntityClass.GetId(_class)];
+            ec.Properties.SetValue("Mesh", "@:" + _class);
+            modelled.Add(ec);
+            made.Add(model);
+        }
+
+        private static void Tick()
+        {
+            Time.time += 1f;
+            Host.Frame();
+        }
+
+        private static PetFollowPatch.TrackedPet Tracked(Entity _pet) => PetFollowPatch.TrackedPets.FirstOrDefault(t => t.PetEntityId == _pet.entityId);
+
+        private static float[] Crosshair()
+        {
+            Player.guiDrawCrosshair(new NGuiWdwInGameHUD { CrosshairSquare = new Texture2D(1, 1) }, false);
+            return EntityPlayerLocal.drawnCrosshairs.Last();
+        }
+
+        [Fact]
+        public void ABookSummonsOneOwnedFollowingPetWithGlowingEyesAndSendsTheOtherCompanionHome()
+        {
+            Hold("bookSummonZombieWolf");
+            Use(0);
+            EntityAlive wolf = Pet("necroZombieWolf");
+            Assert.Same(wolf, World.GetEntity(wolf.entityId));
+            Assert.Equal(Player.entityId, Tracked(wolf).OwnerEntityId);
+            NecroFollowOwnerTask follow = wolf.aiManager.tasks.GetTask<NecroFollowOwnerTask>();
+            Assert.Equal(Player.entityId, follow.OwnerEntityId);
+            Assert.Equal(3f, follow.SlotDistance);
+            Assert.Contains("necroPetRecallHint", Tips);
+
+            GiveModel("necroZombieDog");
+            Hold("bookSummonZombieDog");
+            Use(0);
+            Assert.Null(World.GetEntity(wolf.entityId));
+            Assert.Empty(Player.GetOwnedEntities(wolf.entityClass));
+            Assert.Contains("necroZombieWolfRecalled", Tips);
+            EntityAlive dog = Pet("necroZombieDog");
+            Material eye = dog.GetComponentsInChildren<MeshRenderer>(true).Single().sharedMaterial;
+            Assert.Equal(PetEyeGlow.EyeColour * PetEyeGlow.EmissionIntensity, eye.GetColor("_EmissionColor"));
+
+            // the swarm costs its book and comes once; the dog stays
+            Hold("bookSummonInsectSwarm", 2);
+            Use(0);
+            Assert.NotNull(Pet("necroInsectSwarm"));
+            Assert.Equal(1, Player.inventory.GetItem(holding).count);
+            Use(0);
+            Assert.Contains("necroInsectSwarmAlreadyActive", Tips);
+            Assert.Equal(1, Player.inventory.GetItem(holding).count);
+            Assert.NotNull(Pet("necroInsectSwarm"));
+            Assert.NotNull(Pet("necroZombieDog"));
+        }
+
+        [Fact]
+        public void TheBookOrdersThePetOntoWhatTheRedCrosshairIsOn()
+        {
+            Hold("bookSummonZombieDog");
+            Assert.Equal(1f, Crosshair()[5]);
+            Use(0);
+            EntityAlive dog = Pet("necroZombieDog");
+            EntityAlive zombie = Spawn("zombieArlene", new Vector3(0f, 0f, 6f));
+            Aim(zombie);
+            float[] red = Crosshair();
+            Assert.Equal(new[] { 1f, 0.15f, 0.1f }, red.Skip(4));
+            Use(0);
+            Assert.Same(zombie, dog.GetAttackTarget());
+            Assert.Equal(zombie.entityId, Tracked(dog).OrderTargetId);
+        }
+
+        [Fact]
+        public void AnOrderNeedsALivingStrangerUnderTheCrosshair()
+        {
+            Hold("bookSummonZombieDog");
+            Use(0);
+            EntityAlive dog = Pet("necroZombieDog");
+            // nothing aimed at, the pet itself, a dead zombie: no order, the white crosshair
+            Player.HitInfo = null;
+            Use(0);
+            Aim(dog);
+            Assert.Equal(1f, Crosshair()[5]);
+            Use(0);
+            EntityAlive zombie = Spawn("zombieArlene", new Vector3(0f, 0f, 6f));
+            zombie.Kill(DamageResponse.New(new DamageSource(EnumDamageSource.Internal, EnumDamageTypes.Suicide), true));
+            Aim(zombie);
+            Use(0);
+            Assert.Equal(3, Tips.Count(t => t == "necroPetNoTarget"));
+            Assert.Null(dog.GetAttackTarget());
+            Assert.Equal(-1, Tracked(dog).OrderTargetId);
+        }
+
+        [Fact]
+        public void TheSecondActionPossessesThePetAndTheBookIsFreeDuringItsCooldown()
+        {
+            Hold("bookSummonZombieWolf");
+            Use(1);
+            Assert.Contains("necroPetNothingToPossess", Tips);
+            // a second press within half a second is not taken
+            Use(1);
+            Assert.Single(Tips, "necroPetNothingToPossess");
+            Assert.Null(Pet("necroZombieWolf"));
+
+            Use(0);
+            ItemInventoryData data = Player.inventory.holdingItemData;
+            ItemActionSpawnEntity.ItemActionDataSpawnEntity spawnData = (ItemActionSpawnEntity.ItemActionDataSpawnEntity)data.actionData[0];
+            Assert.Equal(ItemActionSpawnEntity.ItemActionDataSpawnEntity.State.Cooldown, spawnData.state);
+            Assert.False(data.item.Actions[0].IsActionRunning(spawnData));
+            Time.time += 1f;
+            Use(1);
+            Assert.True(Possession.Active);
+            Assert.True(Possession.IsPet);
+            Assert.Same(Pet("necroZombieWolf"), Possession.Zombie);
+            Possession.Exit("test");
+        }
+
+        [Fact]
+        public void TheRecallKeyDropsTheWolfsBagRemovesThePetAndTheOrphans()
+        {
+            Hold("bookSummonZombieWolf");
+            Use(0);
+            EntityAlive wolf = Pet("necroZombieWolf");
+            WolfBag.Get().AddItem(new ItemStack(ItemClass.GetItem("necroSkull", false), 1));
+            PressInteract();
+            Assert.Null(World.GetEntity(wolf.entityId));
+            Assert.Null(Tracked(wolf));
+            Assert.Contains("necroZombieWolfRecalled", Tips);
+            (Vector3 pos, ItemStack[] items) sack = GameManager.Instance.droppedLootContainers.Last();
+            Assert.Equal("necroSkull", sack.items.Single().itemValue.ItemClass.GetItemName());
+            Assert.True(WolfBag.Get().IsEmpty());
+            Assert.Contains(Player.Waypoints.Collection.list, w => w.name.Text == WolfBag.WaypointName);
+
+            // a bear that nobody owns any more goes with the next recall
+            EntityAlive bear = Spawn("necroZombieBear", new Vector3(3f, 0f, 0f));
+            Player.RemoveOwnedEntity(bear.entityId);
+            Hold("bookSummonZombieBear");
+            PressInteract();
+            Assert.Null(World.GetEntity(bear.entityId));
+            Assert.Contains("necroZombieBearRecalled", Tips);
+            PressInteract();
+            Assert.Contains("necroZombieBearNothingToRecall", Tips);
+        }
+
+        [Fact]
+        public void TheRecallKeyIsLeftAloneWhenItPointsAtSomethingOrTheBookHasNoRecall()
+        {
+            Hold("bookSummonZombieBear");
+            Use(0);
+            EntityAlive bear = Pet("necroZombieBear");
+            Player.moveController.strTextLabelPointingTo = "door";
+            PressInteract();
+            Player.moveController.strTextLabelPointingTo = null;
+            Hold("bookSummonInsectSwarm");
+            PressInteract();
+            Assert.Same(bear, World.GetEntity(bear.entityId));
+            Assert.DoesNotContain(Tips, t => t.StartsWith("necroZombieBear"));
+        }
+
+        private static void PressInteract()
+        {
+            Player.playerInput.Activate.WasPressed = true;
+            Player.moveController.Update();
+            Player.playerInput.Activate.WasPressed = false;
+        }
+
+        [Fact]
+        public void TheSwarmAndTheGriffinTurnFromPlayersToZombiesAndTurretsLeaveNecroCreaturesAlone()
+        {
+            Hold("bookSummonInsectSwarm");
+            Use(0);
+            EntityAlive swarm = Pet("necroInsectSwarm");
+            EntityAlive griffin = Spawn("necroZombieGriffin", new Vector3(-3f, 0f, 0f));
+            griffin.SetAttackTarget(Player, 100);
+            Assert.Null(griffin.GetAttackTarget());
+            EntityAlive zombie = Spawn("zombieArlene", new Vector3(0f, 0f, 20f));
+            swarm.SetAttackTarget(Player, 100);
+            griffin.SetAttackTarget(Player, 100);
+            Assert.Same(zombie, swarm.GetAttackTarget());
+            Assert.Same(zombie, griffin.GetAttackTarget());
+
+            GameObject turrets = new GameObject("turrets");
+            made.Add(turrets);
+            AutoTurretFireController auto = turrets.AddComponent<AutoTurretFireController>();
+            MiniTurretFireController mini = turrets.AddComponent<MiniTurretFireController>();
+            Assert.True(auto.shouldIgnoreTarget(swarm));
+            Assert.True(mini.shouldIgnoreTarget(griffin));
+            Assert.False(auto.shouldIgnoreTarget(zombie));
+            Assert.False(mini.shouldIgnoreTarget(Player));
+        }
+
+        [Fact]
+        public void AVictimRollsItsBagAndLeavesItsShareInTheCorpseUnlessTheWorldHasNoLoot()
+        {
+            EntityAlive victim = Spawn("zombieArlene", new Vector3(0f, 0f, 4f));
+            victim.Buffs.AddBuff(Patch_EntityAlive_dropItemOnDeath_VictimBag.VictimBuffName);
+            victim.lootDropProb = 1f;
+            // the skull's 2 % roll comes up
+            UnityEngine.Random.InitState(Enumerable.Range(0, 1000).First(s => new System.Random(s).NextDouble() < NecroSkull.Chance));
+            victim.DamageEntity(new DamageSourceEntity(EnumDamageSource.External, EnumDamageTypes.Piercing, Player.entityId), 100000, false, 1f);
+            Assert.True(victim.IsDead());
+            Assert.Equal(1, victim.bagsDropped);
+            (Vector3 pos, ItemStack[] items) share = GameManager.Instance.droppedLootContainers.Last();
+            Assert.Equal(victim.position + Vector3.up * 0.5f, share.pos);
+            Assert.Equal("necroSkull", share.items.Single().itemValue.ItemClass.GetItemName());
+
+            EntityAlive other = Spawn("zombieArlene", new Vector3(0f, 0f, 5f));
+            other.Buffs.AddBuff(Patch_EntityAlive_dropItemOnDeath_VictimBag.VictimBuffName);
+            other.lootDropProb = 1f;
+            LootContainer.NoLoot = true;
+            try
+            {
+                other.DamageEntity(new DamageSourceEntity(EnumDamageSource.External, EnumDamageTypes.Piercing, Player.entityId), 100000, false, 1f);
+            }
+            finally
+            {
+                LootContainer.NoLoot = false;
+            }
+            Assert.Equal(0, other.bagsDropped);
+            Assert.Equal(drops + 1, GameManager.Instance.droppedLootContainers.Count);
+        }
+
+        [Fact]
+        public void NecroneckTurnsTheNeckPoseOnAndOffAndSetsItsMix()
+        {
+            float mix = VultureNeck.Mix;
+            try
+            {
+                Assert.Contains("выключен", Game.Run("necroneck off"));
+                Assert.False(VultureNeck.Enabled);
+                Assert.Contains("включён", Game.Run("necroneck on"));
+                Assert.Contains("mix 0.7", Game.Run("necroneck mix 0,7"));
+                Assert.Contains("mix 1.5", Game.Run("necroneck mix 9"));
+                Assert.Contains("mix 1.5", Game.Run("necroneck mix much"));
+                Assert.Contains("костей нет", Game.Run("necroneck show"));
+            }
+            finally
+            {
+                VultureNeck.Mix = mix;
+                VultureNeck.Enabled = true;
+            }
+        }
+
+        [Fact]
+        public void TrackedPetsFollowGuardHoldOrdersStayHomeAndIgnoreTheOwnersCollider()
+        {
+            BoxCollider body = Player.gameObject.AddComponent<BoxCollider>();
+            made.Add(body);
+            GiveModel("necroZombieBear");
+            Hold("bookSummonZombieBear");
+            Use(0);
+            EntityAlive bear = Pet("necroZombieBear");
+            Assert.True(Tracked(bear).IgnoresOwnerCollision);
+            Assert.Contains(Physics.ignoredCollisions, p => p.Item1 == body);
+
+            // follow: the bear walks to three metres from its owner
+            bear.SetPosition(Player.position + new Vector3(10f, 0f, 0f));
+            Tick();
+            Assert.Equal(3f, (bear.navigator.getPath().Target - Player.position).magnitude, 2);
+
+            // guard: what hurt the owner
+            EntityAlive biter = Spawn("zombieArlene", new Vector3(0f, 0f, 5f));
+            Player.SetRevengeTarget(biter);
+            Tick();
+            Player.SetRevengeTarget(null);
+            Assert.Same(biter, bear.GetAttackTarget());
+
+            // an order holds until its target is dead
+            EntityAlive other = Spawn("zombieArlene", new Vector3(0f, 0f, -5f));
+            Aim(other);
+            Use(0);
+            bear.SetAttackTarget(biter, 100);
+            Tick();
+            Assert.Same(other, bear.GetAttackTarget());
+            other.Kill(DamageResponse.New(new DamageSource(EnumDamageSource.Internal, EnumDamageTypes.Suicide), true));
+            Tick();
+            Assert.Equal(-1, Tracked(bear).OrderTargetId);
+
+            // the griffin is brought back within fifteen metres; a pet gone from the world is no longer tracked
+            Hold("bookSummonZombieGriffin");
+            Use(0);
+            EntityAlive griffin = Pet("necroZombieGriffin");
+            griffin.SetPosition(Player.position + new Vector3(0f, 0f, 40f));
+            Tick();
+            Assert.Equal(15f, (griffin.position - Player.position).magnitude, 2);
+            World.RemoveEntity(griffin.entityId, EnumRemoveEntityReason.Despawned);
+            Tick();
+            Assert.Null(Tracked(griffin));
+        }
+    }
+}
