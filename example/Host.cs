@@ -18,6 +18,7 @@ namespace Example
         public static List<ConsoleCmdAbstract> Commands => SdtdConsole.Instance.Commands;
         private static readonly List<string> ScreenEffectNames = new List<string>();
         private static readonly List<XElement> Windows = new List<XElement>();
+        private static readonly List<XElement> Atlases = new List<XElement>();
 
         // Starts the game: data, world, player, then the mod from its folder (the folder of this program by default).
         public static void Start(string _modFolder = null)
@@ -48,6 +49,15 @@ namespace Example
             Player.playerCamera = camera;
             Player.cameraTransform = camera.transform;
             Player.PlayerUI = new LocalPlayerUI(Player, Player.playerInput);
+            foreach (XElement atlas in Atlases)
+            {
+                INGUIAtlas a = new INGUIAtlas { texture = new Texture2D(int.Parse(atlas.Attribute("width").Value), int.Parse(atlas.Attribute("height").Value)) };
+                foreach (XElement sprite in atlas.Elements("sprite"))
+                {
+                    a.sprites[sprite.Attribute("name").Value] = new UISpriteData { x = int.Parse(sprite.Attribute("x").Value), y = int.Parse(sprite.Attribute("y").Value), width = int.Parse(sprite.Attribute("width").Value), height = int.Parse(sprite.Attribute("height").Value) };
+                }
+                Player.PlayerUI.xui.atlases[atlas.Attribute("name").Value] = a;
+            }
             foreach (string effect in ScreenEffectNames)
             {
                 Player.ScreenEffectManager.loadedEffects.Add(new ScreenEffects.ScreenEffect { Name = effect, Material = new Material(Shader.Find(effect)) });
@@ -181,6 +191,9 @@ namespace Example
                             break;
                         case "window":
                             Windows.Add(e);
+                            break;
+                        case "atlas":
+                            Atlases.Add(e);
                             break;
                         case "screen_effect":
                             ScreenEffectNames.Add(name);

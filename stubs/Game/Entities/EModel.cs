@@ -30,13 +30,28 @@ public partial class EModelBase : MonoBehaviour
         createModel(_entity.position, _entity.EntityClass);
     }
 
-    // The model is the entity's own transform here, with a copy of the class's Mesh prefab (a registered asset) under it; nothing is drawn.
+    // The model is the entity's own transform here; nothing is drawn. A class that names its Mesh gets a copy of that
+    // prefab (a registered asset) under the model, or a bare renderer of that name when none is registered.
     public virtual void createModel(Vector3 _position, EntityClass _entityClass)
     {
         modelsCreated++;
         modelTransform = entity?.transform;
-        GameObject prefab = DataLoader.LoadAsset<GameObject>(_entityClass?.GetString("Mesh"));
-        if (prefab != null && modelTransform != null) Object.Instantiate(prefab, modelTransform);
+        string mesh = _entityClass?.GetString("Mesh");
+        if (string.IsNullOrEmpty(mesh) || modelTransform == null)
+        {
+            return;
+        }
+        GameObject prefab = DataLoader.LoadAsset<GameObject>(mesh);
+        if (prefab != null)
+        {
+            Object.Instantiate(prefab, modelTransform);
+        }
+        else if (modelTransform.Find(mesh) == null)
+        {
+            GameObject go = new GameObject(mesh);
+            go.transform.SetParent(modelTransform, false);
+            go.AddComponent<SkinnedMeshRenderer>();
+        }
     }
 
     public Transform GetModelTransform() => modelTransform ?? entity?.transform;

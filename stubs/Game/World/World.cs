@@ -207,10 +207,25 @@ public partial class World : WorldBase
 
     public bool IsChunkAreaCollidersLoaded(Vector3 _pos) => true;
 
-    // Sleeper and trigger volumes are not modelled here; there is nothing to wake.
-    public void CheckSleeperVolumeTouching(EntityPlayer _player) {}
+    // Sleeper and trigger volumes as boxes; a player standing inside one touches it (wakes or triggers it).
+    public readonly List<Bounds> sleeperVolumes = new List<Bounds>();
+    public readonly List<Bounds> triggerVolumes = new List<Bounds>();
+    public readonly List<Bounds> touchedVolumes = new List<Bounds>();
 
-    public void CheckTriggerVolumeTrigger(EntityPlayer _player) {}
+    public void CheckSleeperVolumeTouching(EntityPlayer _player) => TouchVolumes(sleeperVolumes, _player);
+
+    public void CheckTriggerVolumeTrigger(EntityPlayer _player) => TouchVolumes(triggerVolumes, _player);
+
+    private void TouchVolumes(List<Bounds> _volumes, EntityPlayer _player)
+    {
+        foreach (Bounds volume in _volumes)
+        {
+            if (volume.Contains(_player.position) && !touchedVolumes.Contains(volume))
+            {
+                touchedVolumes.Add(volume);
+            }
+        }
+    }
 
     // ---- entities
 

@@ -39,6 +39,7 @@ namespace UnityEngine
             Time.time += frameStep;
             Time.unscaledTime += frameStep;
             GUI.Drawn.Clear();
+            GUI.DrawnTextures.Clear();
 
             behaviours.RemoveAll(b => b.wasDestroyed);
             foreach (MonoBehaviour mb in Live())
