@@ -181,7 +181,11 @@ namespace Example
                             ItemClass.Register(new ItemClass(name) { Properties = props, Actions = Actions(e), MaxUseTimes = new DataItem<int>(DegradationMax(e)) });
                             break;
                         case "block":
-                            Block.AddBlock(new Block { blockName = name, Properties = props });
+                            Block block = NewBlock(props.GetString("Class"));
+                            block.blockName = name;
+                            block.Properties = props;
+                            block.shape.isTerrain = props.GetString("Shape") == "Terrain";
+                            Block.AddBlock(block);
                             break;
                         case "entity_class":
                             EntityClass.Add(new EntityClass(name, props));
@@ -239,7 +243,22 @@ namespace Example
             {
                 props.SetValue(p.Attribute("name").Value, p.Attribute("value")?.Value ?? "");
             }
+            // a composite block's <property class="CompositeFeatures"><property class="TEFeatureDoor"/>... as one list
+            foreach (XElement p in _e.Elements("property").Where(p => p.Attribute("class")?.Value == "CompositeFeatures"))
+            {
+                props.SetValue("CompositeFeatures", string.Join(";", p.Elements("property").Select(f => f.Attribute("class")?.Value)));
+            }
             return props;
+        }
+
+        // <property name="Class" value="Door"/> makes a BlockDoor of the game; "NecroMemoryBook, NecromancerTome" the
+        // mod's BlockNecroMemoryBook from the mod folder's assembly.
+        private static Block NewBlock(string _class)
+        {
+            string[] parts = _class.Split(',');
+            Assembly assembly = parts.Length > 1 ? Assembly.LoadFrom(Path.Combine(ModFolder, parts[1].Trim() + ".dll")) : typeof(Block).Assembly;
+            Type type = _class.Length > 0 ? SafeTypes(assembly).FirstOrDefault(t => t.Name == "Block" + parts[0].Trim()) : null;
+            return type != null ? (Block)Activator.CreateInstance(type) : new Block();
         }
 
         // An XUi window's controller tree: a controller="..." names the controller's class (XUiC_ left out, as the game

@@ -101,6 +101,9 @@ public partial class Block
 
     public virtual bool OnBlockActivated(string _commandName, WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, EntityPlayerLocal _player) => false;
 
+    // The world calls this when the block was placed.
+    public virtual void OnBlockAdded(WorldBase _world, Chunk _chunk, Vector3i _blockPos, BlockValue _blockValue) {}
+
     public virtual void OnBlockEntityTransformAfterActivated(WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, BlockEntityData _ebcd) {}
 
     public override string ToString() => blockName;
@@ -161,6 +164,27 @@ public partial class BlockEntityData
 public partial class BlockCompositeTileEntity : Block
 {
     public static TileEntityComposite CompositeAt(WorldBase _world, Vector3i _blockPos) => (_world as World)?.GetTileEntity(_blockPos) as TileEntityComposite;
+
+    // A placed composite block gets its tile entity with the features its XML lists (CompositeFeatures: type names
+    // split by ';', "Name, Assembly" for a mod's).
+    public override void OnBlockAdded(WorldBase _world, Chunk _chunk, Vector3i _blockPos, BlockValue _blockValue)
+    {
+        TileEntityComposite te = new TileEntityComposite { worldPos = _blockPos };
+        foreach (string entry in Properties.GetString("CompositeFeatures").Split(';', StringSplitOptions.RemoveEmptyEntries))
+        {
+            string[] parts = entry.Split(',');
+            System.Reflection.Assembly assembly = parts.Length < 2 ? typeof(TEFeatureAbs).Assembly
+                : Array.Find(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == parts[1].Trim());
+            Type type = assembly == null ? null : Array.Find(assembly.GetTypes(), t => t.Name == parts[0].Trim() && typeof(TEFeatureAbs).IsAssignableFrom(t));
+            if (type != null)
+            {
+                TEFeatureAbs feature = (TEFeatureAbs)Activator.CreateInstance(type);
+                te.features.Add(feature);
+                feature.Init(te, new TileEntityFeatureData { Name = type.Name });
+            }
+        }
+        (_world as World)?.AddTileEntity(te);
+    }
 
     public override string GetActivationText(WorldBase _world, BlockValue _blockValue, Vector3i _blockPos, EntityAlive _entityFocusing) =>
         CompositeAt(_world, _blockPos)?.GetActivationText(_world, _blockPos, _blockValue, _entityFocusing, "[E]");

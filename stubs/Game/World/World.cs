@@ -97,7 +97,7 @@ public partial class World : WorldBase
 
     public long GetTextureFullArray(int _x, int _y, int _z) => textures.TryGetValue(new Vector3i(_x, _y, _z), out long tex) ? tex : 0L;
 
-    // Sets the block; a block of another type drops the tile entity that was there.
+    // Sets the block; a block of another type drops the tile entity that was there and is told it was added.
     public void SetBlock(Vector3i _pos, BlockValue _blockValue)
     {
         BlockValue old = GetBlock(_pos);
@@ -114,6 +114,10 @@ public partial class World : WorldBase
         else
         {
             blocks[_pos] = _blockValue;
+            if (old.type != _blockValue.type && !_blockValue.ischild)
+            {
+                _blockValue.Block?.OnBlockAdded(this, GetChunkFromWorldPos(_pos), _pos, _blockValue);
+            }
         }
     }
 
