@@ -223,6 +223,13 @@ public partial class EAIApproachAndAttackTarget : EAIBase
     };
     public EntityAlive entityTarget;
 
+    // It walks the entity: a task that also moves it with a higher priority keeps it from running.
+    public override void Init(EntityAlive _theEntity)
+    {
+        base.Init(_theEntity);
+        MutexBits = 1;
+    }
+
     public override bool CanExecute()
     {
         EntityAlive target = theEntity.GetAttackTarget();

@@ -30,12 +30,13 @@ public partial class EModelBase : MonoBehaviour
         createModel(_entity.position, _entity.EntityClass);
     }
 
-    // The model is the entity's own transform here; nothing is drawn. A class that names its Mesh gets a copy of that
-    // prefab (a registered asset) under the model, or a bare renderer of that name when none is registered.
+    // The model and its mesh are the entity's own transform here; nothing is drawn. A class that names its Mesh gets a
+    // copy of that prefab (a registered asset) under the model, or a bare renderer of that name when none is registered.
     public virtual void createModel(Vector3 _position, EntityClass _entityClass)
     {
         modelsCreated++;
         modelTransform = entity?.transform;
+        meshTransform = modelTransform;
         string mesh = _entityClass?.GetString("Mesh");
         if (string.IsNullOrEmpty(mesh) || modelTransform == null)
         {

@@ -14,7 +14,9 @@ public partial class EntityPlayer : EntityAlive
     public EntityPlayer()
     {
         Stats = new PlayerEntityStats(this);
+        // the backpack: 9 x 5 slots
         bag = new Bag();
+        bag.Resize(new Vector2i(9, 5));
     }
 
     // Experience for a kill: the killed entity's experience value.
@@ -56,6 +58,7 @@ public partial class EntityPlayerLocal : EntityPlayer
     public int lateUpdates;
     public int selfCameraFrameUpdates;
     public int crosshairsDrawn;
+    public Color crosshairColor;
 
     public EntityPlayerLocal()
     {
@@ -90,10 +93,13 @@ public partial class EntityPlayerLocal : EntityPlayer
         drawnCrosshairs.Add(new[] { _x, _y, _width, _alpha, _color.r, _color.g, _color.b });
     }
 
+    // Draws the crosshair in the colour the options choose.
     public virtual void guiDrawCrosshair(NGuiWdwInGameHUD _guiInGame, bool bModalWindowOpen)
     {
         if (bModalWindowOpen || IsDead()) return;
         crosshairsDrawn++;
+        int index = GamePrefs.GetInt(EnumGamePrefs.OptionsUiCrosshairColor);
+        crosshairColor = crosshairColors[index >= 0 && index < crosshairColors.Count ? index : 0];
     }
 
     // Camera placement for the frame.

@@ -30,14 +30,16 @@ public partial class PlayerEntityStats : EntityStats
         UpdatePlayerStaminaOT(_dt);
     }
 
-    // Health regained over time.
+    // Health regained over time: the tick's regen is the passive effect's value per second.
     public virtual void UpdatePlayerHealthOT(float _dt)
     {
+        Health.regenAmount = EffectManager.GetValue(PassiveEffects.HealthOverTimePercent, null, 0f, m_entity);
         Health.Tick(_dt);
     }
 
     public virtual void UpdatePlayerStaminaOT(float _dt)
     {
+        Stamina.regenAmount = EffectManager.GetValue(PassiveEffects.StaminaChangeOT, null, 0f, m_entity);
         Stamina.Tick(_dt);
     }
 }

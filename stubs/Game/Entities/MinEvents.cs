@@ -15,10 +15,17 @@ public partial class MinEventActionAttachParticleEffectToEntity
     // Entities the particle effect was attached to.
     public List<EntityAlive> attachedTo = new List<EntityAlive>();
 
+    // The particle is attached once to the entity's mesh, as "Ptl_" and its name.
     public virtual void Execute(MinEventParams _params)
     {
         if (_params?.Self == null || goToInstantiate == null) return;
         attachedTo.Add(_params.Self);
+        Transform parent = _params.Self.emodel?.meshTransform ?? _params.Self.transform;
+        string name = "Ptl_" + goToInstantiate.name;
+        if (parent.Find(name) == null)
+        {
+            UnityEngine.Object.Instantiate(goToInstantiate, parent).name = name;
+        }
     }
 }
 

@@ -33,6 +33,7 @@ public partial class ItemClass : XMLData.Item.ItemData
         _itemClass.Id = list.Count;
         list.Add(_itemClass);
         nameToItem[_itemClass.Name] = _itemClass;
+        _itemClass.ReadProperties();
         foreach (ItemAction action in _itemClass.Actions)
         {
             if (action != null)
@@ -41,6 +42,16 @@ public partial class ItemClass : XMLData.Item.ItemData
             }
         }
         return _itemClass;
+    }
+
+    // The fields its XML properties of the same name give.
+    public void ReadProperties()
+    {
+        if (Properties == null) return;
+        if (Properties.Contains("HoldType")) HoldType.Value = Properties.GetInt("HoldType");
+        if (Properties.Contains("MaxUseTimes")) MaxUseTimes.Value = Properties.GetInt("MaxUseTimes");
+        if (Properties.Contains("MeshFile")) MeshFile = Properties.GetString("MeshFile");
+        if (Properties.Contains("DisplayType")) DisplayType = Properties.GetString("DisplayType");
     }
 
     public static ItemClass GetForId(int _type)
@@ -96,9 +107,10 @@ public partial class ItemClass : XMLData.Item.ItemData
         Actions[_actionIdx].ExecuteAction(_data.actionData[_actionIdx], _bReleased);
     }
 
-    // No model is loaded here: the clone is a bare GameObject named after the item.
+    // A copy of the model its MeshFile names, if that asset was registered; else a bare GameObject named after the item.
     public virtual AssetManagement.InstanceHandle<GameObject> CloneModel(ItemValue _itemValue)
     {
-        return new AssetManagement.InstanceHandle<GameObject>(new GameObject(Name));
+        GameObject model = DataLoader.LoadAsset<GameObject>(MeshFile);
+        return new AssetManagement.InstanceHandle<GameObject>(model != null ? UnityEngine.Object.Instantiate(model) : new GameObject(Name));
     }
 }

@@ -1,0 +1,412 @@
+using System.Linq;
+using Example;
+using NecromancerTome;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class HandsTests
+    {
+        private static void Frames(int _n)
+        {
+            for (int i = 0; i < _n; i++) Host.Frame();
+        }
+
+        // Takes the item of the toolbelt's slot 8 in hand; returns the slot held before.
+        private static int Hold(string _item)
+        {
+            EntityPlayerLocal p = Game.Player;
+            int held = p.inventory.holdingItemIdx;
+            p.inventory.SetItem(8, new ItemStack(ItemClass.GetItem(_item), 1));
+            p.inventory.SetHoldingItemIdx(8);
+            return held;
+        }
+
+        private static void Unhold(int _held)
+        {
+            Game.Player.inventory.SetItem(8, null);
+            Game.Player.inventory.SetHoldingItemIdx(_held);
+        }
+
+        // The gesture wheel of the held bare hand; picks the entry.
+        private static XUiC_Radial Wheel(int _pick)
+        {
+            EntityPlayerLocal p = Game.Player;
+            ItemAction hand = p.inventory.holdingItem.Actions[0];
+            Assert.True(hand.HasRadial());
+            var radial = new XUiC_Radial();
+            radial.SetXui(p.PlayerUI.xui, null);
+            hand.SetupRadial(radial, p);
+            radial.CommandHandler(radial, _pick, radial.Context);
+            return radial;
+        }
+
+        // A press of the primary action with what is in hand, as the game runs it.
+        private static void Press()
+        {
+            ItemInventoryData data = Game.Player.inventory.holdingItemData;
+            data.item.ExecuteAction(0, data, false);
+            data.item.ExecuteAction(0, data, true);
+        }
+
+        private static EntityZombie Zombie(float _ahead)
+        {
+            EntityPlayerLocal p = Game.Player;
+            var z = (EntityZombie)EntityFactory.CreateEntity(EntityClass.FromString("zombieBoe"), p.position + Vector3.forward * _ahead, Vector3.zero);
+            Host.World.SpawnEntityInWorld(z);
+            return z;
+        }
+
+        // The camera at the player's eyes looking ahead (+z); returns where it was.
+        private static Vector3 LookAhead()
+        {
+            Vector3 was = Game.Player.cameraTransform.position;
+            Game.Player.cameraTransform.SetPositionAndRotation(Game.Player.position + Vector3.up * 1.6f, Quaternion.identity);
+            return was;
+        }
+
+        // The first-person arms rig of the player's model: Hips/RightArm/RightForeArm/RightHand; returns the hand.
+        private static Transform Rig()
+        {
+            var rig = new GameObject("baseRigFP");
+            Transform bone = rig.transform;
+            foreach (string name in new[] { "Hips", "RightArm", "RightForeArm", "RightHand" })
+            {
+                var b = new GameObject(name).transform;
+                b.SetParent(bone, false);
+                bone = b;
+            }
+            ((EModelSDCS)Game.Player.emodel).baseRigFP = rig;
+            return bone;
+        }
+
+        private static void Unrig()
+        {
+            var model = (EModelSDCS)Game.Player.emodel;
+            Object.Destroy(model.baseRigFP);
+            model.baseRigFP = null;
+        }
+
+        [Fact]
+        public void TheHandCommandsShowThePoseBonesAndMoveTheHeldModel()
+        {
+            Game.Start();
+            Assert.Contains("риг рук от первого лица не найден", Game.Run("necrobones"));
+            Transform hand = Rig();
+            string bones = Game.Run("necrobones");
+            Assert.Contains("костей рук: 5", bones);
+            Assert.Contains("necrobones:         RightHand  пов.", bones);
+
+            // necropose sets a bone, shows it, prints it as code, and knows no bone that is not there
+            Assert.Contains("RightHand = 10 20 30", Game.Run("necropose RightHand 10 20 30"));
+            Assert.Equal(Quaternion.Euler(10f, 20f, 30f), hand.localRotation);
+            Assert.Contains("RightHand = 10 20 30 (задана)", Game.Run("necropose show RightHand"));
+            Assert.Contains("Overrides[\"RightHand\"] = new Vector3(10f, 20f, 30f);", Game.Run("necropose save"));
+            Assert.Contains("нет кости Tail", Game.Run("necropose Tail 1 2 3"));
+            Assert.Contains("on|off|clear", Game.Run("necropose dance"));
+            Game.Run("necropose clear");
+            Game.Run("necropose off");
+            Unrig();
+
+            // necroheld moves the held item's model from its own seat and puts it back
+            var model = new GameObject("heldItem");
+            var mesh = new GameObject("mesh").transform;
+            mesh.SetParent(model.transform, false);
+            mesh.localPosition = new Vector3(0.1f, 0f, 0f);
+            Game.Player.inventory.holdingItemTransform = model.transform;
+            Game.Run("necroheld pos 1 2 3");
+            Assert.True((new Vector3(0.11f, 0.02f, 0.03f) - mesh.localPosition).magnitude < 1e-5f);
+            Assert.Contains("масштаб 2", Game.Run("necroheld scale 2"));
+            Assert.True((new Vector3(0.21f, 0.02f, 0.03f) - mesh.localPosition).magnitude < 1e-5f);
+            Assert.Contains("rot x y z", Game.Run("necroheld scale -1"));
+            Assert.Contains("посадка сброшена", Game.Run("necroheld off"));
+            Assert.True((new Vector3(0.1f, 0f, 0f) - mesh.localPosition).magnitude < 1e-5f);
+            Game.Player.inventory.holdingItemTransform = null;
+            Object.Destroy(model);
+        }
+
+        [Fact]
+        public void TheBareHandDeniesAZombieAndPossessesAnother()
+        {
+            Game.Start();
+            EntityPlayerLocal p = Game.Player;
+            int held = Hold("meleeHandPlayer");
+            Vector3 camera = LookAhead();
+            Transform bone = Rig();
+            EntityZombie zombie = Zombie(6f);
+            Frames(2);
+            Assert.Same(p, zombie.GetAttackTarget());
+
+            // the wheel: open hand, deny, pif-paf; deny takes the hand into its pose
+            XUiC_Radial wheel = Wheel(HandHolds.Deny);
+            Assert.Equal(new[] { "Open hand", "Deny", "Pif-paf" }, wheel.Entries.Select(e => e.SelectionText));
+            Host.Frame();
+            Assert.Equal(Quaternion.Euler(45f, 0f, 0f), bone.localRotation);
+            // a zombie in sight turns the crosshair red
+            p.guiDrawCrosshair(null, false);
+            Assert.Equal(new Color(1f, 0.15f, 0.1f), p.crosshairColor);
+            // the jab: the zombie forgets the player and runs
+            Host.Seen();
+            Press();
+            Assert.Contains("sound: snakeattack", Host.Seen());
+            Assert.Null(zombie.GetAttackTarget());
+            Assert.Contains(Debug.Logged, l => l.Contains("зомби " + zombie.entityId + " отрицание - бежит"));
+            // its path leads away from the player
+            Frames(40);
+            Assert.True(zombie.navigator.getPath().Target.z > zombie.position.z + 10f);
+
+            // pif-paf at it: the player's spirit takes the zombie
+            Wheel(HandHolds.PifPaf);
+            Host.Frame();
+            Press();
+            Frames(5);
+            Assert.True(Possession.Active);
+            Assert.Same(zombie, Possession.Zombie);
+            Assert.Contains("sound: lockpick_success", Host.Seen());
+            Possession.Exit("test");
+
+            HandHolds.Hold = HandHolds.None;
+            Host.Frame();
+            Unrig();
+            Host.World.RemoveEntity(zombie.entityId, EnumRemoveEntityReason.Killed);
+            p.cameraTransform.position = camera;
+            Unhold(held);
+        }
+
+        [Fact]
+        public void AGestureWithoutItsTargetOrInTheBloodTideDoesNothing()
+        {
+            Game.Start();
+            EntityPlayerLocal p = Game.Player;
+            int held = Hold("meleeHandPlayer");
+            Vector3 camera = LookAhead();
+            ulong time = Host.World.worldTime;
+
+            // pif-paf with no zombie in sight: glass breaks, no possession, a plain crosshair
+            Wheel(HandHolds.PifPaf);
+            Frames(20);
+            p.guiDrawCrosshair(null, false);
+            Assert.Equal(EntityPlayerLocal.crosshairColors[0], p.crosshairColor);
+            Host.Seen();
+            Press();
+            Frames(5);
+            Assert.False(Possession.Active);
+            Assert.Contains("sound: glassdestroy", Host.Seen());
+            Assert.Contains(Debug.Logged, l => l.Contains("пиф-паф - в прицеле нет зомби"));
+
+            // the blood tide: deny only reminds of the tide, the zombie keeps its prey
+            EntityZombie zombie = Zombie(6f);
+            Host.World.worldTime = 6 * 24000 + 22000;
+            Wheel(HandHolds.Deny);
+            Frames(20);
+            Assert.Same(p, zombie.GetAttackTarget());
+            Press();
+            Assert.Contains("tooltip: " + Localization.Get("necroBloodTide"), Host.Seen());
+            Assert.Same(p, zombie.GetAttackTarget());
+            Assert.Null(zombie.aiManager.tasks.GetTask<NecroFleeSnakeTask>());
+            // with something else in hand the gesture is off
+            Unhold(held);
+            p.guiDrawCrosshair(null, false);
+            Assert.Equal(EntityPlayerLocal.crosshairColors[0], p.crosshairColor);
+
+            Host.World.worldTime = time;
+            HandHolds.Hold = HandHolds.None;
+            Frames(20);
+            Host.World.RemoveEntity(zombie.entityId, EnumRemoveEntityReason.Killed);
+            p.cameraTransform.position = camera;
+        }
+
+        [Fact]
+        public void TheKnifesPowerAttackNeedsHealth()
+        {
+            Game.Start();
+            EntityPlayerLocal p = Game.Player;
+            int held = Hold("necroWpnBladeNecroKnife");
+            int health = p.Health;
+            ulong time = Host.World.worldTime;
+            // which attack the press started: the power attack (1) or a plain one (0)
+            int Power()
+            {
+                ItemInventoryData data = p.inventory.holdingItemData;
+                data.item.ExecuteAction(1, data, false);
+                int started = data.actionData.FindIndex(a => ((ItemActionMelee.InventoryDataMelee)a).bAttackStarted);
+                data.actionData.ForEach(a => ((ItemActionMelee.InventoryDataMelee)a).bAttackStarted = false);
+                return started;
+            }
+            Host.Seen();
+
+            p.Health = 21;
+            Assert.Equal(1, Power());
+            p.Health = 20;
+            Assert.Equal(0, Power());
+            Assert.Equal(new[] { "tooltip: Too little health for the knife's power attack", "sound: itembreak" }, Host.Seen());
+            // the storm mod costs 40; in the blood tide half of it
+            p.inventory.holdingItemData.itemValue.modifications = new[] { ItemClass.GetItem("necroModKnifeDeadStorm") };
+            p.Health = 30;
+            Assert.Equal(0, Power());
+            Host.World.worldTime = 6 * 24000 + 22000;
+            Host.Frame();
+            Assert.Equal(1, Power());
+
+            Host.World.worldTime = time;
+            Frames(20);
+            p.Health = health;
+            Unhold(held);
+        }
+
+        [Fact]
+        public void BedsCoolersAndBoxesCanBeTaken()
+        {
+            Game.Start();
+            EntityPlayerLocal p = Game.Player;
+            var at = new Vector3i(95, 60, 95);
+            string[] Commands(Block _block, BlockValue _bv) => _block.GetBlockActivationCommands(Host.World, _bv, at, p).Select(c => c.text).ToArray();
+
+            // a bed: "take" puts it into the backpack
+            BlockValue bed = Block.GetBlockValue("bedMadeNoFrame");
+            Host.World.SetBlock(at, bed);
+            Assert.True(bed.Block.HasBlockActivationCommands(Host.World, bed, at, p));
+            Assert.Equal(new[] { "take" }, Commands(bed.Block, bed));
+            Assert.True(bed.Block.OnBlockActivated("take", Host.World, at, bed, p));
+            Assert.True(Host.World.GetBlock(at).isair);
+            ItemValue bedItem = ItemClass.GetItem("bedMadeNoFrame");
+            Assert.Equal(1, p.bag.DecItem(bedItem, 1));
+            Assert.Contains(Debug.Logged, l => l.Contains("take activated on bedMadeNoFrame at"));
+
+            // a box is a container block: its own commands and "take"
+            BlockValue box = Block.GetBlockValue("cntCardboardBox");
+            var container = new BlockCompositeTileEntity { blockName = "cntCardboardBox" };
+            Host.World.SetBlock(at, box);
+            Assert.Equal(new[] { "take" }, Commands(container, box));
+            Assert.True(container.OnBlockActivated("take", Host.World, at, box, p));
+            Assert.Equal(1, p.bag.DecItem(ItemClass.GetItem("cntCardboardBox"), 1));
+
+            // another block has no "take", and another command on a bed is the bed's own
+            BlockValue urn = Block.GetBlockValue("necroGeoOssuary");
+            Assert.False(urn.Block.HasBlockActivationCommands(Host.World, urn, at, p));
+            Assert.Empty(Commands(urn.Block, urn));
+            Host.World.SetBlock(at, bed);
+            Assert.False(bed.Block.OnBlockActivated("sleep", Host.World, at, bed, p));
+            Assert.False(Host.World.GetBlock(at).isair);
+            Host.World.SetBlock(at, BlockValue.Air);
+        }
+
+        [Fact]
+        public void TheBlockAtlasIsReportedAfterTheTexturesReloadAtMostFourTimes()
+        {
+            Game.Start();
+            MeshDescription[] meshes = MeshDescription.meshes;
+            BlockTextureData[] paints = BlockTextureData.list;
+            var opaque = new MeshDescription { textureAtlas = new TextureAtlasBlocks { uvMapping = new UVRectTiling[3], diffuseTexture = new Texture2DArray(512, 512, 4, TextureFormat.RGBA32, true) } };
+            MeshDescription.meshes = new[] { opaque };
+            BlockTextureData.list = new[] { new BlockTextureData(), null, null };
+
+            opaque.ReloadTextureArrays();
+            string report = Debug.Logged.Last();
+            Assert.Contains("opaque block atlas", report);
+            Assert.Contains("uvMapping entries: 3", report);
+            Assert.Contains("diffuse : 512x512 slices=4 format=RGBA32", report);
+            Assert.Contains("normal  : null", report);
+            Assert.Contains("paint slots: 1 used, 2 free, 3 total", report);
+            for (int i = 0; i < 5; i++) opaque.ReloadTextureArrays();
+            Assert.Equal(4, Debug.Logged.Count(l => l.Contains("BlockAtlasProbe #")));
+
+            MeshDescription.meshes = meshes;
+            BlockTextureData.list = paints;
+        }
+
+        [Fact]
+        public void TheBansheeBookCallsAHordeOfFive()
+        {
+            Game.Start();
+            EntityPlayerLocal p = Game.Player;
+            int held = Hold("bookBanshee");
+            var before = Host.World.EntityAlives.ToList();
+            Host.Seen();
+
+            ItemInventoryData data = p.inventory.holdingItemData;
+            data.item.ExecuteAction(0, data, true);
+            Assert.True(p.inventory.GetItem(8).IsEmpty());
+            Assert.Contains("sound: zombiefemalescoutalert", Host.Seen());
+            EntityAlive[] horde = Host.World.EntityAlives.Except(before).ToArray();
+            Assert.Equal(5, horde.Length);
+            Assert.All(horde, z =>
+            {
+                Assert.IsType<EntityZombie>(z);
+                float d = new Vector2(z.position.x - p.position.x, z.position.z - p.position.z).magnitude;
+                Assert.InRange(d, 14f, 31f);
+            });
+
+            foreach (EntityAlive z in horde) Host.World.RemoveEntity(z.entityId, EnumRemoveEntityReason.Killed);
+            Unhold(held);
+        }
+
+        [Fact]
+        public void TheSkullDecorIsFittedAndItsWheelSwitchesTheHeldSkull()
+        {
+            Game.Start();
+            EntityPlayerLocal p = Game.Player;
+            // a placed centre skull decoration: the block's model with its skull and collider
+            var block = new GameObject("necroSkullDecorCenterPrefab(Clone)");
+            BoxCollider box = block.AddComponent<BoxCollider>();
+            var skull = new GameObject("skull");
+            skull.transform.SetParent(block.transform, false);
+            skull.transform.localPosition = new Vector3(0f, 0.2f, 0f);
+            skull.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(0.4f, 0.4f, 0.4f)) };
+
+            string said = Game.Run("necroskulldecor center pos 10 0 0");
+            Assert.Contains("center: черепов 1, сдвиг (см) 10 0 0", said);
+            Assert.Contains("габарит (м) от -0.1 0 -0.2 до 0.3 0.4 0.2 - в клетке", said);
+            Assert.Equal(new Vector3(0.1f, 0.2f, 0f), skull.transform.localPosition);
+            Assert.Contains("ВЫЛЕЗАЕТ ИЗ КЛЕТКИ", Game.Run("necroskulldecor center scale 3"));
+            Assert.Contains("center|back", Game.Run("necroskulldecor center scale 0"));
+            Game.Run("necroskulldecor center off");
+            Assert.Equal(new Vector3(0f, 0.2f, 0f), skull.transform.localPosition);
+            Assert.Equal(new Vector3(0.4f, 0.4f, 0.4f), box.size);
+            Object.Destroy(block);
+
+            // the block-shape wheel of the held decoration: leave decoration mode, or centre/back
+            int held = Hold("necroSkullDecorCenter");
+            p.inventory.GetItem(8).count = 3;
+            var wheel = new XUiC_Radial();
+            wheel.SetXui(p.PlayerUI.xui, null);
+            wheel.SetupBlockShapeData();
+            Assert.Equal(new[] { 40, 42 }, wheel.Entries.Select(e => e.CommandIndex));
+            Assert.Equal("Skull at the back", wheel.Entries[1].SelectionText);
+            wheel.CommandHandler(wheel, 42, wheel.Context);
+            Assert.Equal("necroSkullDecorBack", p.inventory.holdingItem.Name);
+            Assert.Equal(3, p.inventory.GetItem(8).count);
+            wheel.SetupBlockShapeData();
+            Assert.Equal(new[] { 40, 41 }, wheel.Entries.Select(e => e.CommandIndex));
+            wheel.CommandHandler(wheel, 40, wheel.Context);
+            Assert.Equal("necroSkull", p.inventory.holdingItem.Name);
+            // a plain skull has no decoration wheel
+            wheel.SetupBlockShapeData();
+            Assert.Empty(wheel.Entries);
+            Unhold(held);
+        }
+
+        [Fact]
+        public void TheGeoOssuaryTakesOneOfEachOfItsResourcesOnly()
+        {
+            Game.Start();
+            // the collector window's mod grid with its slots
+            var grid = new XUiC_DewCollectorModGrid();
+            for (int i = 0; i < 5; i++) grid.AddChild(new XUiC_RequiredItemStack());
+            grid.Init();
+            var urn = new TileEntityCollector { blockValue = Block.GetBlockValue("necroGeoOssuary") };
+
+            grid.SetTileEntity(urn);
+            Assert.All(grid.itemControllers.Cast<XUiC_RequiredItemStack>(), slot =>
+            {
+                Assert.Equal(1, slot.OverrideStackCount);
+                Assert.True(slot.RequiredItemOnly);
+                Assert.Equal(new[] { "resourceRockSmall", "resourceCoal", "resourcePotassiumNitratePowder", "resourceScrapIron", "resourceOilShale" }, slot.AllowedItemClasses.Select(c => c.Name));
+            });
+            // an ordinary collector's slots hold any count
+            grid.SetTileEntity(new TileEntityCollector { blockValue = Block.GetBlockValue("cntDewCollector") });
+            Assert.All(grid.itemControllers.Cast<XUiC_RequiredItemStack>(), slot => Assert.Equal(-1, slot.OverrideStackCount));
+        }
+    }
+}

@@ -1,0 +1,407 @@
+using System.Linq;
+using Example;
+using NecromancerTome;
+using UnityEngine;
+using UnityEngine.Rendering;
+using Xunit;
+
+namespace Tests
+{
+    public class SteedTests
+    {
+        private static readonly Color Red = new Color(1f, 0f, 0f);
+        private const string VanillaPrefab = "@:Entities/Vehicles/VMotorcycle/VMotorcycleP.prefab";
+
+        // A steed as the game spawns it: the entity, its vehicle with tank, engine and headlight, and its item.
+        private static EntityVehicle Steed(params string[] _mods)
+        {
+            var steed = (EntityVehicle)EntityFactory.CreateEntity(EntityClass.FromString("necroBoneSteed"), Game.Player.position + Vector3.right * 3f, Vector3.zero);
+            steed.vehicle = new Vehicle(steed);
+            steed.vehicle.AddPart(new VPFuelTank { maxFuelLevel = 100f });
+            steed.vehicle.AddPart(new VPEngine());
+            steed.vehicle.AddPart(new VPHeadlight());
+            ItemValue item = ItemClass.GetItem("necroBoneSteedPlaceable");
+            item.modifications = _mods.Select(m => ItemClass.GetItem(m)).ToArray();
+            item.CosmeticMods = new[] { ItemClass.GetItem("resourceBone") };
+            steed.vehicle.SetItemValue(item);
+            return steed;
+        }
+
+        private static Shader Rmom(string _name)
+        {
+            var s = new Shader { name = _name };
+            s.properties.Add(("_RMOM", ShaderPropertyType.Texture));
+            return s;
+        }
+
+        private static GameObject Part(Transform _parent, string _name, Shader _shader)
+        {
+            var go = new GameObject(_name);
+            go.transform.SetParent(_parent, false);
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(_shader);
+            return go;
+        }
+
+        [Fact]
+        public void TheBoneSteedRunsSilentlyOnTheBloodInItsSlots()
+        {
+            Game.Start();
+            // the game's motorcycle, whose tags and shader the steed's model takes
+            Shader shader = Rmom("Game/Vehicle"), bundled = Rmom("Bundle/Vehicle");
+            var vanilla = new GameObject("VMotorcycleP");
+            GameObject fork = Part(vanilla.transform, "frontFork_LOD0", shader);
+            fork.tag = "T_Vehicle";
+            fork.layer = 21;
+            DataLoader.assets[VanillaPrefab] = vanilla.transform;
+
+            EntityVehicle steed = Steed("resourceBloodSphere");
+            GameObject eyes = Part(steed.transform, "frontFork_LOD0", bundled);
+            steed.PostInit();
+            Vehicle v = steed.GetVehicle();
+            var tank = v.FindPart<VPFuelTank>();
+            var engine = v.FindPart<VPEngine>();
+            Host.Seen();
+
+            // four slots, no paint, steed health, model fixed like the motorcycle
+            Assert.Equal(4, v.itemValue.ModificationCount);
+            Assert.Equal(0, v.itemValue.CosmeticModCount);
+            Assert.Equal(4000, v.GetMaxHealth());
+            Assert.Equal("T_Vehicle", eyes.tag);
+            Assert.Same(shader, eyes.GetComponent<MeshRenderer>().sharedMaterial.shader);
+            // one sphere of blood is the fuel; the tank's own figures do not count
+            Assert.Equal(120f, tank.GetFuelLevel());
+            Assert.Equal(480f, tank.GetMaxFuelLevel());
+            Assert.Equal("resourceBloodSphere", v.GetFuelItem());
+
+            // the rider sits: the engine starts by itself, silent, and burns the sphere away
+            steed.HasDriver = true;
+            v.Update(1f);
+            Assert.True(engine.isRunning);
+            v.Update(60f);
+            Assert.Equal(60f, tank.GetFuelLevel(), 3);
+            v.Update(60f);
+            Assert.False(engine.isRunning);
+            Assert.True(v.itemValue.GetModification(0).IsEmpty());
+            engine.startEngine();
+            Assert.False(engine.isRunning);
+            Assert.DoesNotContain(Host.Seen(), s => s.Contains("vehicle_engine"));
+
+            // no refuelling from the backpack, and the frame window's refuel button is off
+            ItemValue sphere = ItemClass.GetItem("resourceBloodSphere");
+            Game.Player.bag.AddItem(new ItemStack(sphere, 3));
+            Assert.False(steed.AddFuelFromInventory(Game.Player));
+            Assert.Equal(3, Game.Player.bag.DecItem(sphere, 10));
+            var frame = new XUiC_VehicleFrameWindow { Vehicle = steed, btnRefuel_Background = new XUiV_Button("btnRefuel") };
+            frame.Update(0f);
+            Assert.False(frame.btnRefuel_Background.Enabled);
+            string text = "Refuel";
+            frame.GetBindingValueInternal(ref text, "refueltext");
+            Assert.Equal(Localization.Get("xuiRefuelNotAllowed"), text);
+
+            // the eyes glow with the headlight
+            v.FindPart<VPHeadlight>().SetOn(true);
+            Assert.Equal(Color.white, eyes.GetComponent<MeshRenderer>().m_PropertyBlock.colors["_EmissionColor"]);
+
+            DataLoader.assets.Remove(VanillaPrefab);
+            Object.Destroy(vanilla);
+            Object.Destroy(steed.gameObject);
+        }
+
+        [Fact]
+        public void TheSteedIsMendedWithBonesAndTakesOnlyBloodParts()
+        {
+            Game.Start();
+            EntityVehicle steed = Steed();
+            steed.PostInit();
+            Vehicle v = steed.GetVehicle();
+            v.itemValue.UseTimes = 2500f;
+            XUi xui = Game.Player.PlayerUI.xui;
+            ItemValue bone = ItemClass.GetItem("resourceBone");
+            Game.Player.inventory.SetItem(9, new ItemStack(bone, 30));
+            Host.Seen();
+
+            // 30 bones are not enough: denied, nothing taken
+            Assert.False(XUiM_Vehicle.RepairVehicle(xui, v));
+            Assert.Equal(new[] { "tooltip: You need 50 bones to mend the bone steed", "sound: misc/missingitemtorepair" }, Host.Seen());
+            Assert.Equal(1500, v.GetHealth());
+            // 30 more in the backpack: 1000 health mended, the toolbelt's bones first
+            Game.Player.bag.AddItem(new ItemStack(bone, 30));
+            Assert.True(XUiM_Vehicle.RepairVehicle(xui, v));
+            Assert.Equal(2500, v.GetHealth());
+            Assert.Null(Game.Player.inventory.GetItem(9));
+            Assert.Equal(10, Game.Player.bag.DecItem(bone, 100));
+            Assert.Contains("sound: craft_complete_item", Host.Seen());
+
+            // the assemble window takes a blood stone (a full tank), not a bone nor a spent sphere
+            xui.AssembleItem.CurrentItem = new ItemStack(v.itemValue, 1);
+            var slot = new XUiC_ItemPartStack { ItemValue = ItemValue.None };
+            slot.SetXui(xui, null);
+            ItemValue spent = ItemClass.GetItem("resourceBloodSphere");
+            spent.UseTimes = 100f;
+            Assert.False(slot.CanSwap(new ItemStack(spent, 1)));
+            Assert.False(xui.AssembleItem.AddPartToItem(new ItemStack(bone, 1), out ItemStack back));
+            Assert.True(xui.AssembleItem.AddPartToItem(new ItemStack(ItemClass.GetItem("resourceBloodStone"), 1), out back));
+            Assert.True(back.IsEmpty());
+            Assert.Equal(480f, v.FindPart<VPFuelTank>().GetFuelLevel());
+            xui.AssembleItem.CurrentItem = null;
+            Object.Destroy(steed.gameObject);
+        }
+
+        // 20 frames: past the blood tide driver's half-second buff check.
+        private static void Frames(int _n = 20)
+        {
+            for (int i = 0; i < _n; i++) Host.Frame();
+        }
+
+        // Takes the item in hand from toolbelt slot 8; returns the slot held before.
+        private static int Hold(string _item)
+        {
+            int held = Game.Player.inventory.holdingItemIdx;
+            Game.Player.inventory.SetItem(8, new ItemStack(ItemClass.GetItem(_item), 1));
+            Game.Player.inventory.SetHoldingItemIdx(8);
+            return held;
+        }
+
+        private static void Unhold(int _held)
+        {
+            Game.Player.inventory.SetItem(8, null);
+            Game.Player.inventory.SetHoldingItemIdx(_held);
+        }
+
+        private const ulong BloodMoonNight = 6 * 24000 + 22000;
+
+        [Fact]
+        public void TheBloodTideArmsTheKnife()
+        {
+            Game.Start();
+            EntityPlayerLocal p = Game.Player;
+            ulong time = Host.World.worldTime;
+            int held = Hold("necroWpnBladeNecroKnife");
+            ItemClass knife = p.inventory.holdingItem;
+            // the knife's data in another hand slot
+            var other = new ItemInventoryData(knife, null, p, 7) { physicalItemValue = ItemClass.GetItem(knife.Name) };
+            p.Hand.slotDatas.Add(other);
+            var bar = new XUiC_HUDStatBar { statType = HUDStatTypes.Health };
+            var sprite = new XUiV_Sprite("BarContent") { Color = Red, UiTransform = new GameObject("BarContent").transform };
+            bar.AddChild(new XUiController { ViewComponent = sprite });
+
+            Host.World.worldTime = BloodMoonNight;
+            Frames();
+            Assert.Contains(Debug.Logged, l => l.Contains("BloodTide: прилив начался"));
+            Assert.True(p.Buffs.HasBuff("buffNecroBloodTide"));
+            Assert.Equal(47, knife.HoldType.Value);
+            Assert.Contains("necroKnifeTidePrefab.prefab", knife.MeshFile);
+            Assert.Equal(1, other.physicalItemValue.Seed);
+            AudioSource heart = Resources.FindObjectsOfTypeAll<AudioSource>().Single(a => a.name == "NecroBloodTideHeart");
+            Assert.True(heart.isPlaying);
+            // the health bar beats purple with the heart
+            bar.Update(0f);
+            Assert.True(sprite.Color.b > 0f);
+            // regeneration doubled: 1 a second becomes 2
+            EffectManager.entityModifiers[(p.entityId, PassiveEffects.HealthOverTimePercent)] = 1f;
+            int health = p.Health;
+            p.Health = 50;
+            p.Stats.Tick(1f);
+            Assert.Equal(52, p.Health);
+
+            // the tide ebbs: all back
+            Host.World.worldTime = time;
+            Frames();
+            p.Stats.Tick(1f);
+            Assert.Equal(53, p.Health);
+            EffectManager.entityModifiers.Remove((p.entityId, PassiveEffects.HealthOverTimePercent));
+            p.Health = health;
+            Assert.False(p.Buffs.HasBuff("buffNecroBloodTide"));
+            Assert.Equal(13, knife.HoldType.Value);
+            Assert.DoesNotContain("Tide", knife.MeshFile);
+            Assert.False(heart.isPlaying);
+            bar.Update(0f);
+            Assert.Equal(Red, sprite.Color);
+            p.Hand.slotDatas.Remove(other);
+            Unhold(held);
+        }
+
+        [Fact]
+        public void OnlyTheArmedKnifeHitsCritically()
+        {
+            Game.Start();
+            EntityPlayerLocal p = Game.Player;
+            ulong time = Host.World.worldTime;
+            int held = Hold("necroWpnBladeNecroKnife");
+            var zombie = (EntityAlive)EntityFactory.CreateEntity(EntityClass.FromString("zombieArlene"), p.position + Vector3.forward, Vector3.zero);
+            // the damage of 60 hits of 10
+            float[] Hits(string _item, string _tag = "E_BP_Head", int _attacker = -1) => Enumerable.Range(0, 60).Select(i =>
+            {
+                var details = new ItemActionAttack.AttackHitInfo();
+                ItemActionAttack.Hit(new WorldRayHitInfo { tag = _tag, transform = zombie.transform }, _attacker < 0 ? p.entityId : _attacker, 0f, 10f, details, ItemClass.GetItem(_item));
+                return details.entityDamageGiven;
+            }).ToArray();
+
+            Host.World.worldTime = BloodMoonNight;
+            Frames();
+            // in the tide about one knife hit in four is a double critical one
+            float[] tide = Hits("necroWpnBladeNecroKnife");
+            Assert.Contains(20f, tide);
+            Assert.All(tide, d => Assert.True(d == 10f || d == 20f));
+            // but not another weapon, nor a hit on a block, nor someone else's hit
+            Assert.All(Hits("resourceBone"), d => Assert.Equal(10f, d));
+            Assert.All(Hits("necroWpnBladeNecroKnife", "T_Block"), d => Assert.Equal(10f, d));
+            Assert.All(Hits("necroWpnBladeNecroKnife", "E_BP_Head", zombie.entityId), d => Assert.Equal(10f, d));
+
+            Host.World.worldTime = time;
+            Frames();
+            Unhold(held);
+            Object.Destroy(zombie.gameObject);
+        }
+
+        [Fact]
+        public void TheDeviatorCharmTurnsAZombieOnItsOwnKindAndGlowsGreen()
+        {
+            Game.Start();
+            EntityPlayerLocal p = Game.Player;
+            EntityZombie Spawn(string _class, float _x)
+            {
+                var z = (EntityZombie)EntityFactory.CreateEntity(EntityClass.FromString(_class), p.position + new Vector3(_x, 0f, 5f), Vector3.zero);
+                Host.World.SpawnEntityInWorld(z);
+                return z;
+            }
+            EntityZombie charmed = Spawn("zombieBoe", 0f);
+            EntityZombie other = Spawn("zombieYo", 3f);
+            Host.Frame();
+            Assert.Same(p, charmed.GetAttackTarget());
+
+            charmed.Buffs.AddBuff("buffNecroDeviatorCharm");
+            Assert.True(NecroCharmSide.IsCharmed(charmed));
+            Assert.Null(charmed.GetAttackTarget());
+            Frames(2);
+            Assert.Same(other, charmed.GetAttackTarget());
+            Assert.Same(p, other.GetAttackTarget());
+
+            // the buff's radiated glow shrinks and turns green; charmed and victim at once mixes the tints
+            var prefab = new GameObject("RadiatedParticlesOnMesh");
+            prefab.AddComponent<ParticleSystem>();
+            var attach = new MinEventActionAttachParticleEffectToEntity { goToInstantiate = prefab };
+            attach.Execute(new MinEventParams { Self = charmed });
+            Transform glow = charmed.emodel.meshTransform.Find("Ptl_RadiatedParticlesOnMesh");
+            Assert.Equal(0.2f, glow.localScale.x, 3);
+            Assert.Equal(new Color(0.2f, 1f, 0.3f, 0.5f), glow.GetComponent<ParticleSystem>().main.startColor.color);
+            other.Buffs.AddBuff("buffNecroVictim");
+            other.Buffs.AddBuff("buffNecroDeviatorCharm");
+            attach.Execute(new MinEventParams { Self = other });
+            Color mixed = other.emodel.meshTransform.Find("Ptl_RadiatedParticlesOnMesh").GetComponent<ParticleSystem>().main.startColor.color;
+            Assert.Equal(0.375f, mixed.r, 3);
+            // a zombie without those buffs keeps the game's glow
+            EntityZombie plain = Spawn("zombieJoe", -3f);
+            attach.Execute(new MinEventParams { Self = plain });
+            Assert.Equal(1f, plain.emodel.meshTransform.Find("Ptl_RadiatedParticlesOnMesh").localScale.x);
+
+            foreach (EntityZombie z in new[] { charmed, other, plain }) Host.World.RemoveEntity(z.entityId, EnumRemoveEntityReason.Killed);
+            Object.Destroy(prefab);
+        }
+
+        [Fact]
+        public void BundledModelsGetTheGameShaderAndThePortalChannelTurnsTheWorldGrey()
+        {
+            Game.Start();
+            EntityPlayerLocal p = Game.Player;
+            // the knife's bundled model: a material on a look-alike "Standard" shader, one on a shader of its own
+            ItemClass knife = ItemClass.GetItemClass("necroWpnBladeNecroKnife");
+            var model = new GameObject("necroKnifePrefab");
+            var blade = new Material(new Shader { name = "Standard" }) { name = "blade", renderQueue = 2450 };
+            var glass = new Material(Shader.Find("Custom/Glass"));
+            model.AddComponent<MeshRenderer>().sharedMaterials = new[] { blade, glass };
+            DataLoader.assets[knife.MeshFile] = model;
+            GameObject held = knife.CloneModel(ItemClass.GetItem(knife.Name)).Instance;
+            Assert.Same(Shader.Find("Standard"), blade.shader);
+            Assert.Equal(2450, blade.renderQueue);
+            Assert.Same(Shader.Find("Custom/Glass"), glass.shader);
+            DataLoader.assets.Remove(knife.MeshFile);
+            Object.Destroy(held);
+            Object.Destroy(model);
+
+            // a portal stone's channel fades the world to grey; cancelled, the colour comes back
+            int slot = Hold("thrownStonePortalBlue");
+            ItemInventoryData data = p.inventory.holdingItemData;
+            data.item.ExecuteAction(0, data, true);
+            Assert.Equal(1f, p.ScreenEffectManager.GetScreenEffect("Greyscale"));
+            Assert.Equal(3f, p.ScreenEffectManager.loadedEffects.Find(e => e.Name == "Greyscale").FadeTime);
+            p.PlayerUI.windowManager.Close("timer");
+            Assert.Equal(0f, p.ScreenEffectManager.GetScreenEffect("Greyscale"));
+            Unhold(slot);
+        }
+
+        // A chalkboard block placed in the world with its sign tile entity, as the game places it.
+        private static TEFeatureSignable Board(string _block, Vector3i _pos)
+        {
+            Host.World.SetBlock(_pos, Block.GetBlockValue(_block));
+            var te = new TileEntityComposite { worldPos = _pos };
+            TEFeatureSignable sign = te.AddFeature(new TEFeatureSignable());
+            Host.World.AddTileEntity(te);
+            return sign;
+        }
+
+        [Fact]
+        public void TheChalkboardWritesWithTheFontAtlasAndOnlyWritersMayEditIt()
+        {
+            Game.Start();
+            EntityPlayerLocal p = Game.Player;
+            var main = new Vector3i(90, 60, 90);
+            var own = new Vector3i(91, 60, 90);
+            TEFeatureSignable board = Board("necroChalkboard", main);
+            TEFeatureSignable mine = Board("necroChalkboardPlayer", own);
+            string[] Edit(TEFeatureSignable _s) => _s.Parent.GetBlockActivationCommands(Host.World, _s.ToWorldPos(), _s.Parent.blockValue, p).Where(c => c.enabled).Select(c => c.text).ToArray();
+            string Prompt(TEFeatureSignable _s) => _s.Parent.GetActivationText(Host.World, _s.ToWorldPos(), _s.Parent.blockValue, p, "[E]");
+
+            // the text's material takes the font's atlas, and again when the font rebuilds it
+            var font = new Font { material = new Material(Shader.Find("GUI/Text Shader")) };
+            font.material.mainTexture = new Texture2D(8, 8);
+            var model = new GameObject("necroChalkboard");
+            model.AddComponent<TextMesh>().font = font;
+            Material ink = model.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("GUI/Text Shader"));
+            board.SetBlockEntityData(new BlockEntityData { bHasTransform = true, transform = model.transform });
+            Assert.Same(font.material.mainTexture, ink.mainTexture);
+            font.material.mainTexture = new Texture2D(16, 16);
+            Font.OnTextureRebuilt(font);
+            Assert.Same(font.material.mainTexture, ink.mainTexture);
+
+            // the main board is locked: no edit, no prompt; the player's board is not
+            Assert.DoesNotContain("edit", Edit(board));
+            Assert.Null(Prompt(board));
+            Assert.Contains("edit", Edit(mine));
+            // with the creative menu one may write on it
+            GameStats.Set(EnumGameStats.IsCreativeMenuEnabled, true);
+            Assert.Contains("edit", Edit(board));
+            GameStats.Set(EnumGameStats.IsCreativeMenuEnabled, false);
+
+            Host.World.SetBlock(main, BlockValue.Air);
+            Host.World.SetBlock(own, BlockValue.Air);
+            Object.Destroy(model);
+        }
+
+        [Fact]
+        public void NecromancerBloodNeedsAKnifeAndCostsNineTenthsOfTheHealth()
+        {
+            Game.Start();
+            EntityPlayerLocal p = Game.Player;
+            var stack = new XUiC_RecipeStack();
+            stack.SetXui(p.PlayerUI.xui, null);
+            var blood = new Recipe { itemValueType = ItemClass.GetItem("resourceNecromancerBlood").type };
+            Host.Seen();
+
+            // no knife anywhere: the recipe is refused
+            Assert.False(stack.SetRecipe(blood));
+            Assert.Null(stack.recipe);
+            Assert.Contains("tooltip: resourceNecromancerBloodNeedsKnife", Host.Seen());
+            // a knife in the backpack will do; the blood costs 90% of the health
+            ItemValue knife = ItemClass.GetItem("necroWpnBladeNecroKnife");
+            p.bag.AddItem(new ItemStack(knife, 1));
+            Assert.True(stack.SetRecipe(blood));
+            int health = p.Health;
+            p.Health = 80;
+            Assert.True(stack.outputStack());
+            Assert.Equal(8, p.Health);
+            p.Health = health;
+            p.bag.DecItem(knife, 1);
+        }
+    }
+}
