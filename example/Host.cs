@@ -202,6 +202,19 @@ namespace Example
                         case "screen_effect":
                             ScreenEffectNames.Add(name);
                             break;
+                        case "spawner":
+                            GameStageDefinition spawner = new GameStageDefinition(name);
+                            foreach (XElement stage in e.Elements("gamestage"))
+                            {
+                                GameStageDefinition.Stage st = new GameStageDefinition.Stage { stageNum = int.Parse(stage.Attribute("stage").Value) };
+                                st.spawnGroups.AddRange(stage.Elements("spawn").Select(g => new GameStageDefinition.SpawnGroup { groupName = g.Attribute("group").Value, spawnCount = int.Parse(g.Attribute("num").Value) }));
+                                spawner.stages.Add(st);
+                            }
+                            GameStageDefinition.gameStages[name] = spawner;
+                            break;
+                        case "entitygroup":
+                            EntityGroups.list[name] = e.Value.Split(',').Select(c => new SEntityClassAndProb { entityClassId = EntityClass.FromString(c.Trim()), prob = 1f }).ToList();
+                            break;
                         case "skill":
                         case "perk":
                         case "attribute":

@@ -312,7 +312,7 @@ namespace Tests
         {
             EntityAlive snake = EnterSnake();
             EntityAlive zombie = Spawn("zombieArlene", snake.position + Vector3.forward * 10f);
-            Frames(40);
+            Frames(80); // the flee task starts its route after a random 0-29 ticks
             Assert.Contains(SnakeControl.SenseNavObject, zombie.navObjects);
             NecroFleeSnakeTask flee = zombie.aiManager.tasks.GetTask<NecroFleeSnakeTask>();
             Assert.NotNull(flee);

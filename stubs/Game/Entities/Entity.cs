@@ -52,8 +52,17 @@ public partial class Entity : MonoBehaviour
         this.scale = scale;
     }
 
-    // The lock manager's answer to a lock request on this entity (a loot bag): true when it may be opened.
-    public virtual bool OnLockResponseLocal(bool _success) => _success;
+    // The lock manager's answer to a lock request on this entity (a loot bag): true when it may be opened; the bag
+    // then opens in the bag window.
+    public virtual bool OnLockResponseLocal(bool _success)
+    {
+        XUi xui = LocalPlayerUI.GetUIForPrimaryPlayer()?.xui;
+        if (_success && this is EntityContainerAbs container && xui != null)
+        {
+            XUiC_BagStorageWindowGroup.Open(xui, null, container.bag, null, LocalizedEntityName);
+        }
+        return _success;
+    }
 
     // Sounds go through the game's audio manager, which records them.
     public virtual void PlayOneShot(string _clipName, bool _is2D = false, bool _serverSignalOnly = false, bool _isUnique = false, Transform _at = null, float _volumeScale = 1f)

@@ -105,6 +105,8 @@ public partial class EntityAlive : Entity
         }
         if (int.TryParse(_class.GetString("ExperienceGain"), out int xp)) experienceValue = xp;
         if (float.TryParse(_class.GetString("LootDropProb"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float prob)) lootDropProb = prob;
+        string hand = _class.GetString("HandItem");
+        if (!string.IsNullOrEmpty(hand)) inventory.SetItem(0, new ItemStack(ItemClass.GetItem(hand), 1));
         aiManager?.CopyPropertiesFromEntityClass(_class);
         emodel?.Init(this);
     }
@@ -252,7 +254,10 @@ public partial class EntityAlive : Entity
 
     public Vector3i GetBlockPosition() => new Vector3i((int)Math.Floor(position.x), (int)Math.Floor(position.y), (int)Math.Floor(position.z));
 
-    public virtual bool IsInElevator() => false;
+    // On a ladder (an elevator block).
+    public bool isInElevator;
+
+    public virtual bool IsInElevator() => isInElevator;
 
     // Movement
 

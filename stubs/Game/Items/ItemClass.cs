@@ -31,6 +31,7 @@ public partial class ItemClass : XMLData.Item.ItemData
     public static ItemClass Register(ItemClass _itemClass)
     {
         _itemClass.Id = list.Count;
+        if (int.TryParse(_itemClass.Properties.GetString("Stacknumber"), out int stack)) _itemClass.Stacknumber = new DataItem<int>(stack);
         list.Add(_itemClass);
         nameToItem[_itemClass.Name] = _itemClass;
         _itemClass.ReadProperties();

@@ -135,6 +135,7 @@ public partial class XUiC_LootWindow : XUiController
     {
         ViewComponent = new XUiView("lootWindow") { IsVisible = false };
         lootContainer = (XUiC_LootContainer)AddChild(new XUiC_LootContainer());
+        AddChild(new XUiC_ContainerStandardControls());
     }
 
     public override void Update(float _dt)
@@ -147,6 +148,7 @@ public partial class XUiC_LootWindow : XUiController
 public partial class XUiC_LootWindowGroup : XUiController
 {
     public const string BackpackWindow = "backpack";
+    public const string WindowName = "looting";
 
     public XUiC_LootWindow lootWindow;
 

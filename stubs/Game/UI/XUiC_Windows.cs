@@ -27,13 +27,22 @@ public partial class XUiC_MapArea : XUiController
 {
     public Vector3 mapMiddlePosition;
 
+    // The map opens centred on the player, and the player icon centres it again.
     public override void OnOpen()
     {
         base.OnOpen();
+        CentreOnPlayer();
     }
 
     public virtual void onPlayerIconPressed(XUiController _sender, int _mouseButton)
     {
+        CentreOnPlayer();
+    }
+
+    private void CentreOnPlayer()
+    {
+        EntityPlayerLocal player = xui?.playerUI?.entityPlayer;
+        if (player != null) PositionMapAt(player.GetPosition());
     }
 
     public void PositionMapAt(Vector3 _worldPosition)

@@ -281,10 +281,21 @@ public partial class TEFeatureStorage : TEFeatureAbs, ILockTarget
     public override string GetActivationText(WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, EntityAlive _entityFocusing, string _activateHotkeyMarkup, string _focusedTileEntityName) =>
         _activateHotkeyMarkup + " " + _focusedTileEntityName;
 
-    // Answer of LockManager to a lock request: on success the container is open for the local player.
+    // Answer of LockManager to a lock request: on success the container is open for the local player, in the loot window.
     public void OnLockResponseLocal(bool _success)
     {
         Parent?.SetUserAccessing(_success);
+        XUi xui = LocalPlayerUI.GetUIForPrimaryPlayer()?.xui;
+        if (!_success || xui == null) return;
+        XUiC_LootWindowGroup group = xui.GetChildByType<XUiC_LootWindowGroup>();
+        if (group == null)
+        {
+            group = new XUiC_LootWindowGroup();
+            xui.AddWindowGroup(XUiC_LootWindowGroup.WindowName, group);
+        }
+        xui.playerUI.windowManager.Close(XUiC_LootWindowGroup.WindowName);
+        group.lootWindow.te = this;
+        xui.playerUI.windowManager.Open(XUiC_LootWindowGroup.WindowName, true);
     }
 }
 
@@ -397,5 +408,6 @@ public class LockManager
     {
         requests.Add(_target);
         (_target as TEFeatureStorage)?.OnLockResponseLocal(_target != null);
+        (_target as Entity)?.OnLockResponseLocal(true);
     }
 }

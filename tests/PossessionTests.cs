@@ -1,0 +1,543 @@
+using System.IO;
+using System.Linq;
+using Example;
+using InControl;
+using NecromancerTome;
+using UnityEngine;
+using Xunit;
+using Debug = UnityEngine.Debug;
+
+namespace Tests
+{
+    public class PossessionTests
+    {
+        private static EntityPlayerLocal P => Game.Player;
+        private static PlayerActionsLocal In => Game.Player.playerInput;
+        private static GUIWindowManager Windows => Game.Player.PlayerUI.windowManager;
+        private static readonly string Saves = GameIO.saveGameDir;
+
+        // No window left open by other tests (the body takes no input then), nor a possession left by a failed test.
+        public PossessionTests()
+        {
+            Game.Start();
+            Possession.Exit("test");
+            Windows.CloseAllOpenModalWindows();
+        }
+
+        private static Vector3 V(float _x, float _z) => new Vector3(_x, 0f, _z);
+
+        private static EntityAlive Spawn(string _class, Vector3 _at)
+        {
+            EntityAlive e = (EntityAlive)EntityFactory.CreateEntity(EntityClass.FromString(_class), _at, Vector3.zero);
+            Host.World.SpawnEntityInWorld(e);
+            return e;
+        }
+
+        // Also takes back pets (the nearest player owns them from their creation) and the camera.
+        private static void Remove(params Entity[] _es)
+        {
+            foreach (Entity e in _es)
+            {
+                Host.World.RemoveEntity(e.entityId, EnumRemoveEntityReason.Killed);
+                P.RemoveOwnedEntity(e.entityId);
+                PetFollowPatch.Unregister(e.entityId);
+            }
+            P.cameraTransform.SetPositionAndRotation(P.getHeadPosition() - Origin.position, Quaternion.identity);
+        }
+
+        // The camera at the eyes of _from, looking at _at.
+        private static void LookAt(EntityAlive _from, Vector3 _at)
+        {
+            Vector3 eye = _from.getHeadPosition() - Origin.position;
+            P.cameraTransform.SetPositionAndRotation(eye, Quaternion.LookRotation(_at - Origin.position - eye));
+        }
+
+        private static void Frames(int _n)
+        {
+            for (int i = 0; i < _n; i++) Host.Frame();
+        }
+
+        private static void Tap(PlayerAction _a)
+        {
+            _a.WasPressed = _a.IsPressed = true;
+            Host.Frame();
+            _a.WasPressed = _a.IsPressed = false;
+            Host.Frame();
+        }
+
+        private static bool Logged(string _end) => Debug.Logged.Any(l => l.EndsWith(_end));
+
+        // With the bare hand: the pif-paf gesture chosen on its radial, then a swing.
+        private static void PifPaf()
+        {
+            ItemStack held = P.inventory.GetItem(0);
+            P.inventory.SetItem(0, new ItemStack(ItemClass.GetItem("meleeHandPlayer"), 1));
+            HandHolds.OnRadialCommand(null, HandHolds.PifPaf, null);
+            Frames(20);
+            ItemInventoryData hand = P.inventory.holdingItemData;
+            hand.item.Actions[0].ExecuteAction(hand.actionData[0], false);
+            Frames(6);
+            HandHolds.OnRadialCommand(null, HandHolds.None, null);
+            P.inventory.SetItem(0, held);
+        }
+
+        private static ItemStack Bones(int _n) => new ItemStack(ItemClass.GetItem("resourceBone"), _n);
+
+        private static EntityItem Drop(ItemStack _stack, Vector3 _at)
+        {
+            EntityItem item = new GameObject("item").AddComponent<EntityItem>();
+            item.entityId = EntityFactory.nextEntityId++;
+            item.itemStack = _stack;
+            item.SetPosition(_at);
+            Host.World.SpawnEntityInWorld(item);
+            return item;
+        }
+
+        private static TEFeatureStorage Box(Vector3 _at, bool _locked, params ItemStack[] _items)
+        {
+            TileEntityComposite box = new TileEntityComposite { worldPos = World.worldToBlockPos(_at) };
+            Host.World.SetBlock(box.worldPos, Block.GetBlockValue("woodFrameBlock"));
+            Host.World.AddTileEntity(box);
+            return box.AddFeature(new TEFeatureStorage { ItemGrid = new ItemStackGrid(_items), lockFeature = new TEFeatureLockable { locked = _locked } });
+        }
+
+        private static void Unbox(TEFeatureStorage _box)
+        {
+            Host.World.SetBlock(_box.ToWorldPos(), BlockValue.Air);
+            Host.World.tileEntities.Remove(_box.ToWorldPos());
+        }
+
+        // A save game folder of the test's own, for the bags' files; with the folder given, the usual one comes back.
+        private static string SaveDir(string _done = null)
+        {
+            WolfBag.Forget();
+            ZombieBag.Forget();
+            if (_done != null)
+            {
+                Directory.Delete(_done, true);
+                return GameIO.saveGameDir = Saves;
+            }
+            GameIO.saveGameDir = Path.Combine(Path.GetTempPath(), "necro-possess-" + Path.GetRandomFileName());
+            return Directory.CreateDirectory(GameIO.saveGameDir).FullName;
+        }
+
+        [Fact]
+        public void PifPafWithTheBareHandPossessesTheZombieInSightAndReloadLeavesIt()
+        {
+            EntityAlive zombie = Spawn("zombieArlene", P.position + V(0f, 4f));
+            Host.Seen();
+            PifPaf();
+            Assert.Contains("sound: lockpick_success", Host.Seen());
+            Assert.Same(zombie, Possession.Zombie);
+            Assert.False(P.bFirstPersonView);
+            Assert.Contains(NavObjectManager.Instance.NavObjectList, n => n.NavObjectClassName == NecroMapMarker.PossessedClass);
+            Tap(In.Reload);
+            Assert.False(Possession.Active || !P.bFirstPersonView);
+            Assert.DoesNotContain(NavObjectManager.Instance.NavObjectList, n => n.NavObjectClassName == NecroMapMarker.PossessedClass);
+            Remove(zombie);
+        }
+
+        [Fact]
+        public void OnlyALivingZombieCanBePossessedAndItsDeathEndsIt()
+        {
+            Host.Seen();
+            PifPaf();
+            Assert.Contains("sound: glassdestroy", Host.Seen());
+            Assert.True(Logged("пиф-паф - в прицеле нет зомби"));
+            EntityAlive rabbit = Spawn("animalRabbit", P.position + V(0f, 3f));
+            EntityAlive dead = Spawn("zombieArlene", P.position + V(0f, 3f));
+            EntityAlive zombie = Spawn("zombieArlene", P.position + V(0f, 4f));
+            dead.Health = 0;
+            Assert.False(Possession.Enter(P, rabbit) || Possession.Enter(P, dead));
+            Assert.True(Possession.Enter(P, zombie));
+            Assert.False(Possession.Enter(P, rabbit));
+            zombie.Health = 0;
+            Host.Frame();
+            Assert.False(Possession.Active);
+            Assert.True(Logged("Possession: выход - тело погибло"));
+            Remove(rabbit, dead, zombie);
+        }
+
+        [Fact]
+        public void ThePlayerDrivesThePossessedBody()
+        {
+            EntityAlive z = Spawn("zombieBoe", P.position + V(0f, 5f));
+            z.RootMotion = true;
+            z.crouchType = 1;
+            vp_FPCamera fp = new GameObject("fpCamera").AddComponent<vp_FPCamera>();
+            Assert.True(Possession.Enter(P, z));
+            // the mouse turns the body right, the keys walk it; the own body stands, the body's AI rests
+            P.moveController.mouseLookSensitivity = Vector2.one;
+            Input.axes["Mouse X"] = 90f;
+            In.Move.Y = 1f;
+            Host.Frame();
+            Input.axes.Remove("Mouse X");
+            Frames(5);
+            P.moveController.Update();
+            In.Move.Y = 0f;
+            Assert.False(P.moveController.isMoving);
+            Assert.True(z.position.x > P.position.x + 0.1f);
+            Assert.Null(z.GetAttackTarget());
+            Assert.True((fp.transform.position + Origin.position - z.getHeadPosition()).magnitude < 0.01f);
+            // crouch, then up a ladder
+            In.Crouch.IsPressed = true;
+            Frames(6);
+            In.Crouch.IsPressed = false;
+            Assert.Equal(8, z.walkType);
+            z.isInElevator = In.Jump.IsPressed = true;
+            float y = z.position.y;
+            Frames(3);
+            z.isInElevator = In.Jump.IsPressed = false;
+            Assert.True(z.position.y > y + 0.2f);
+            // two blows in a row; the right button zooms while held
+            Tap(In.Primary);
+            Tap(In.Primary);
+            Assert.Equal(2, z.emodel.avatarController.attacksStarted);
+            In.Secondary.IsPressed = true;
+            Frames(2);
+            Assert.Equal(Possession.ZoomFovDeg, P.playerCamera.fieldOfView);
+            In.Secondary.IsPressed = false;
+            Frames(2);
+            Assert.Equal(60f, P.playerCamera.fieldOfView);
+            // the mod draws the crosshair itself
+            P.guiDrawCrosshair(new NGuiWdwInGameHUD { CrosshairTexture = new Texture2D(2, 2) { name = "crosshair" } }, false);
+            Assert.Contains("crosshair", GUI.DrawnTextures);
+            Possession.Exit("test");
+            P.moveController.mouseLookSensitivity = Vector2.zero;
+            Object.Destroy(fp.gameObject);
+            Remove(z);
+        }
+
+        [Fact]
+        public void TheHudShowsTheBodysHealthBeltCooldownsAndDanger()
+        {
+            EntityAlive z = Spawn("zombieRancher", P.position + V(0f, 30f));
+            Assert.True(Possession.Enter(P, z));
+            z.Health = 40;
+            Host.Frame();
+            Assert.Superset(new[] { "1", "2", "40/100", "E", "RMB" }.ToHashSet(), GUI.Drawn.ToHashSet());
+            // the fading runs its bar down; a zombie at the own body raises the warning
+            Tap(In.Activate);
+            Assert.Contains("E  15", GUI.Drawn);
+            EntityAlive foe = Spawn("zombieArlene", P.position + V(2f, 0f));
+            Frames(16);
+            Assert.Contains("Your body is in danger!", GUI.Drawn);
+            Possession.Exit("test");
+            PossessionPowers.Clear();
+            Host.Frame();
+            Assert.DoesNotContain("40/100", GUI.Drawn);
+            Remove(z, foe);
+        }
+
+        [Fact]
+        public void TheRancherFadesAndSpitsASwarmAndTheScreamerCallsHerHorde()
+        {
+            EntityAlive rancher = Spawn("zombieRancher", P.position + V(0f, 10f));
+            EntityAlive hunter = Spawn("zombieArlene", rancher.position + V(2f, 0f));
+            hunter.SetAttackTarget(rancher, 400);
+            Assert.True(Possession.Enter(P, rancher));
+            Host.Seen();
+            Tap(In.Activate);
+            Assert.Equal(PossessionPowers.InvisFade, rancher.renderFadeMax);
+            Assert.Contains("sound: plaguesense", Host.Seen());
+            Assert.Null(hunter.GetAttackTarget());
+            // RMB spits one swarm, then it recharges
+            Entity[] before = Host.World.Entities.list.ToArray();
+            Tap(In.Secondary);
+            Tap(In.Secondary);
+            EntityAlive swarm = Host.World.EntityAlives.Except(before).OfType<EntityAlive>().Single();
+            Assert.Equal(PossessionPowers.SwarmEntity, swarm.EntityClass.entityClassName);
+            Assert.Contains(Debug.Logged, l => l.Contains("Possession: рой не готов"));
+            Possession.Exit("test");
+
+            EntityAlive screamer = Spawn("zombieScreamer", P.position + V(0f, 10f));
+            Assert.True(Possession.Enter(P, screamer));
+            before = Host.World.Entities.list.ToArray();
+            Tap(In.Activate);
+            Assert.Contains("sound: zombiefemalescreamerscream", Host.Seen());
+            Frames(20);
+            EntityAlive[] horde = Host.World.EntityAlives.Except(before).OfType<EntityAlive>().ToArray();
+            Assert.Equal(3, horde.Length);
+            Assert.All(horde, z => Assert.True(z.Buffs.HasBuff("buffNecroDeviatorCharm") && Vector3.Distance(z.position, screamer.position) < 15f));
+            Possession.Exit("test");
+            PossessionPowers.Clear();
+            Remove(horde.Concat(new[] { rancher, hunter, swarm, screamer }).ToArray());
+        }
+
+        [Fact]
+        public void TheThrowerAndTheMutantAimWhereThePlayerLooks()
+        {
+            EntityAlive chuck = Spawn("zombieChuck", P.position + V(0f, 3f));
+            EntityAlive mutant = Spawn("zombieMutated", chuck.position);
+            EntityAlive target = Spawn("zombieArlene", chuck.position + V(10f, 0f));
+            // the bodies face +z, the player looks at the target on their right
+            LookAt(chuck, chuck.getHeadPosition() + V(1f, 0f));
+            Assert.True(Possession.Enter(P, chuck));
+            Tap(In.Secondary);
+            ItemActionData throwing = chuck.inventory.holdingItemData.actionData[1];
+            ((ItemActionVomit)throwing.invData.item.Actions[1]).GetActionEffectsValues(throwing, out Vector3 _, out Vector3 direction);
+            Assert.True(Vector3.Angle(direction, target.getChestPosition() - chuck.getHeadPosition()) < 1f);
+            Possession.Exit("test");
+            Assert.True(Possession.Enter(P, mutant));
+            ProjectileMoveScript spit = new GameObject("spit").AddComponent<ProjectileMoveScript>();
+            spit.itemActionProjectile = new ItemActionProjectile();
+            spit.speed = 20f;
+            spit.Fire(mutant.getHeadPosition(), mutant.GetForwardVector(), mutant);
+            Assert.True(spit.velocity.x > 5f && Mathf.Abs(spit.velocity.z) < 1f);
+            Possession.Exit("test");
+            Object.Destroy(spit.gameObject);
+            Remove(chuck, mutant, target);
+        }
+
+        [Fact]
+        public void AHumanZombieShowsItsArmsAndNecroarmsTunesThem()
+        {
+            Assert.Contains("рук нет", Game.Run("necroarms"));
+            EntityAlive boe = Spawn("zombieBoe", P.position + V(0f, 3f));
+            Assert.True(Possession.Enter(P, boe));
+            Assert.Contains("сдвиг (0.00, -1.00, 0.10)", Game.Run("necroarms pos 0 -1 0.1"));
+            Assert.NotNull(P.cameraTransform.Find("necroZombieArmsFP"));
+            // the arms' swing lands the body's blow at its impact time, until the blow is over
+            Tap(In.Primary);
+            new AnimatorMeleeAttackState().OnStateEnter(new GameObject("swing").AddComponent<Animator>(), 0);
+            Assert.False(boe.IsAttackImpact());
+            Frames(12);
+            Assert.True(boe.IsAttackImpact());
+            ItemActionData blow = boe.inventory.holdingItemData.actionData[0];
+            blow.invData.item.Actions[0].OnHoldingUpdate(blow);
+            Assert.False(boe.IsAttackImpact());
+            Possession.Exit("test");
+            Assert.Null(P.cameraTransform.Find("necroZombieArmsFP"));
+            FpArms.Offset = new Vector3(0f, -1.7f, 0.02f);
+            Remove(boe);
+        }
+
+        [Fact]
+        public void TheBearRoarsRearsUpSmashesAndItsSkinHalvesTheDamage()
+        {
+            EntityAlive bear = Spawn("necroZombieBear", P.position + V(0f, 10f));
+            EntityAlive near = Spawn("zombieArlene", bear.position + V(2f, 0f));
+            EntityAlive far = Spawn("zombieArlene", bear.position + V(20f, 0f));
+            TEFeatureStorage box = Box(bear.getHeadPosition() + V(0f, 1.5f), false);
+            LookAt(bear, bear.getHeadPosition() + V(0f, 1f));
+            Assert.True(Possession.EnterPet(P, bear));
+            Host.Seen();
+            // E: the roar calls the zombies around onto the bear, and only those may take it for a target
+            Tap(In.Activate);
+            Assert.Same(bear, near.GetAttackTarget());
+            Assert.Null(far.GetAttackTarget());
+            EAISetNearestEntityAsTarget sense = new EAISetNearestEntityAsTarget();
+            sense.Init(near);
+            Assert.True(sense.check(bear));
+            sense.Init(far);
+            Assert.False(sense.check(bear));
+            Tap(In.Activate);
+            // RMB: rear up, the zombie beside is knocked down
+            Tap(In.Secondary);
+            Assert.Equal(EnumEntityStunType.Kneel, near.bodyDamage.CurrentStun);
+            Assert.Equal(new[] { "tooltip: The roar calls 1 undead", "tooltip: The bear can roar again in 8 s", "tooltip: The bear knocks down 1",
+                "sound: bearalert", "sound: bearattack" }, Host.Seen());
+            // LMB: the paw smashes the block in front
+            Tap(In.Primary);
+            Assert.True(Host.World.GetBlock(box.ToWorldPos()).isair);
+            bear.DamageEntity(new DamageSource(EnumDamageSource.External, EnumDamageTypes.Bashing), 40, false, 1f);
+            Assert.Equal(80, bear.Health);
+            Possession.Exit("test");
+            Unbox(box);
+            Remove(bear, near, far);
+        }
+
+        [Fact]
+        public void TheRatWearsItsModelAndOnlyLooksIntoABox()
+        {
+            // the rat's art in the mod's bundle goes on the dire wolf model; the rat is small
+            AssetBundle art = AssetBundle.ForPath(Path.Combine(ModEntry.Instance.Path, "Resources/necrorat"));
+            art.assets["necroRatMesh"] = new Mesh { bindposes = new Matrix4x4[1] };
+            art.assets["necroRat_body"] = new Material(Shader.Find("Standard")) { name = "necroRat_body" };
+            EntityAlive rat = Spawn("necroRatSpirit", P.position + V(0f, 10f));
+            SkinnedMeshRenderer skin = new GameObject("DireWolf").AddComponent<SkinnedMeshRenderer>();
+            skin.bones = new Transform[1];
+            skin.transform.SetParent(rat.emodel.transform, false);
+            rat.m_characterController = new CharacterControllerAbstract();
+            rat.SetScale(0.4f);
+            Assert.Equal(0.12f, rat.m_characterController.GetRadius(), 3);
+            TEFeatureStorage box = Box(rat.getHeadPosition() + V(0f, 1.5f), false, Bones(5));
+            LookAt(rat, rat.getHeadPosition() + V(0f, 1f));
+            Assert.True(Possession.EnterPet(P, rat));
+            Assert.Same(art.assets["necroRatMesh"], skin.sharedMesh);
+            Assert.Equal("necroRat_body_ghost", skin.sharedMaterials[0].name);
+            // E: the box opens for looking only, without the backpack
+            Tap(In.Activate);
+            Assert.True(Windows.IsWindowOpen("looting") && !Windows.IsWindowOpen("backpack"));
+            Host.Seen();
+            P.PlayerUI.xui.GetChildByType<XUiC_LootWindow>().GetChildByType<XUiC_ContainerStandardControls>().MoveAll();
+            Assert.Contains("tooltip: xuiInventoryFullForPickup", Host.Seen());
+            Assert.Equal(5, box.ItemGrid.items[0].count);
+            Possession.Exit("test");
+            Assert.Equal("necroRat_body", skin.sharedMaterials[0].name);
+            Unbox(box);
+            Remove(rat);
+        }
+
+        [Fact]
+        public void TheWolfBagPicksUpOpensUnloadsAtTheBodyAndFallsOnRecall()
+        {
+            string dir = SaveDir(), file = Path.Combine(dir, "NecromancerTome_wolfbag.bin");
+            EntityAlive wolf = Spawn("necroZombieWolf", P.position + V(0f, 10f));
+            EntityItem bones = Drop(Bones(2), wolf.position + V(0f, 1.5f));
+            LookAt(wolf, bones.position);
+            Assert.True(Possession.EnterPet(P, wolf));
+            Host.Seen();
+            // E picks the bones up into the bag, kept in the save game
+            Tap(In.Activate);
+            Assert.Null(Host.World.GetEntity(bones.entityId));
+            Assert.Contains("tooltip: Wolf's bag (1/3): resourceBone x2", Host.Seen());
+            WolfBag.Forget();
+            Assert.Equal(2, WolfBag.Get().ItemGrid.items[0].count);
+            // RMB opens the bag without the player's own backpack
+            Tap(In.Secondary);
+            Assert.True(Windows.IsWindowOpen("bagStorage") && !Windows.IsWindowOpen("backpack"));
+            Windows.Close("bagStorage");
+            // E at the own body unloads into the backpack
+            ItemStack[] backpack = P.bag.GetSlots();
+            P.bag.SetSlots(ItemStack.CreateArray(8));
+            wolf.SetPosition(P.position + V(1f, 0f));
+            Tap(In.Activate);
+            Assert.Equal(2, P.bag.GetItemCount(ItemClass.GetItem("resourceBone")));
+            Assert.False(File.Exists(file));
+            P.bag.SetSlots(backpack);
+            // filled again, left and recalled with its book: the bag falls as a sack with a map marker
+            bones = Drop(Bones(1), wolf.position + V(0f, 1.5f));
+            LookAt(wolf, bones.position);
+            Tap(In.Activate);
+            Possession.Exit("test");
+            ItemStack held = P.inventory.GetItem(0);
+            P.inventory.SetItem(0, new ItemStack(ItemClass.GetItem("bookSummonZombieWolf"), 1));
+            In.Activate.WasPressed = true;
+            P.moveController.Update();
+            In.Activate.WasPressed = false;
+            P.inventory.SetItem(0, held);
+            Assert.Null(Host.World.GetEntity(wolf.entityId));
+            Assert.Equal(1, GameManager.Instance.droppedLootContainers.Last().items[0].count);
+            Waypoint marker = P.Waypoints.Collection.list.Single(w => w.name.Text == WolfBag.WaypointName);
+            // the sack picked up takes its marker away
+            EntityFactory.CreateEntity(EntityClass.FromString("DroppedLootContainer"), marker.pos.ToVector3(), Vector3.zero).GetComponent<EntityLootContainer>().removeBackpack();
+            Assert.DoesNotContain(marker, P.Waypoints.Collection.list);
+            SaveDir(dir);
+            Remove(bones);
+        }
+
+        [Fact]
+        public void TheZombieBagFillsFromTheSecondBeltSlotAndFallsWhenTheZombieIsLeft()
+        {
+            string dir = SaveDir(), file = Path.Combine(dir, "NecromancerTome_zombiebag.bin");
+            EntityAlive boe = Spawn("zombieBoe", P.position + V(0f, 10f));
+            EntityItem bones = Drop(Bones(4), boe.position + V(0f, 1.5f));
+            LookAt(boe, bones.position);
+            Assert.True(Possession.Enter(P, boe));
+            Host.Seen();
+            Input.axes["Mouse ScrollWheel"] = 1f;
+            Host.Frame();
+            Input.axes.Remove("Mouse ScrollWheel");
+            Tap(In.Primary);
+            Assert.Null(Host.World.GetEntity(bones.entityId));
+            Assert.Contains("tooltip: Zombie's bag (1/3): resourceBone x4", Host.Seen());
+            Assert.True(File.Exists(file));
+            Assert.Equal(0, boe.emodel.avatarController.attacksStarted);
+            // with nothing to pick up, the hand opens the bag; leaving the zombie drops the bag with a marker
+            Tap(In.Primary);
+            Assert.True(Windows.IsWindowOpen("bagStorage"));
+            int sacks = GameManager.Instance.droppedLootContainers.Count;
+            Possession.Exit("test");
+            Assert.False(Windows.IsWindowOpen("bagStorage") || File.Exists(file));
+            Assert.Equal(sacks + 1, GameManager.Instance.droppedLootContainers.Count);
+            P.Waypoints.Collection.Remove(P.Waypoints.Collection.list.Single(w => w.name.Text == ZombieBag.WaypointName));
+            SaveDir(dir);
+            Remove(boe);
+        }
+
+        [Fact]
+        public void TheWolfTakesFromASackButNotFromALockedBoxNorIntoAFullBag()
+        {
+            string dir = SaveDir();
+            EntityAlive wolf = Spawn("necroZombieWolf", P.position + V(0f, 10f));
+            EntityLootContainer sack = (EntityLootContainer)EntityFactory.CreateEntity(EntityClass.FromString("DroppedLootContainer"), wolf.position + V(0f, 1.5f), Vector3.zero);
+            sack.bag = new Bag(new Vector2i(2, 1), XUiC_ItemStack.StackLocationTypes.Equipment);
+            sack.bag.SetSlot(0, Bones(3));
+            Host.World.SpawnEntityInWorld(sack);
+            LookAt(wolf, sack.position);
+            Assert.True(Possession.EnterPet(P, wolf));
+            Host.Seen();
+            // E opens the sack beside the backpack; take all moves it into the wolf's bag
+            Tap(In.Activate);
+            Assert.True(Windows.IsWindowOpen("bagStorage") && Windows.IsWindowOpen("backpack"));
+            P.PlayerUI.xui.GetChildByType<XUiC_BagStorageWindowGroup>().containerWindow.standardControls.MoveAll();
+            Assert.Contains("tooltip: Wolf's bag (1/3): resourceBone x3", Host.Seen());
+            Assert.True(sack.bag.IsEmpty());
+            Windows.CloseAllOpenModalWindows();
+            Host.World.RemoveEntity(sack.entityId, EnumRemoveEntityReason.Killed);
+            // a locked box stays shut
+            TEFeatureStorage box = Box(wolf.getHeadPosition() + V(0f, 1.5f), true, Bones(5));
+            LookAt(wolf, wolf.getHeadPosition() + V(0f, 1f));
+            Tap(In.Activate);
+            Assert.Contains("sound: Misc/locked", Host.Seen());
+            Assert.False(Windows.IsWindowOpen("looting"));
+            Unbox(box);
+            // a full bag leaves the bones on the ground
+            for (int i = 0; i < WolfBag.Slots; i++) WolfBag.Get().SetSlot(i, Bones(500));
+            EntityItem bones = Drop(Bones(1), wolf.position + V(0f, 1.5f));
+            LookAt(wolf, bones.position);
+            Tap(In.Activate);
+            Assert.NotNull(Host.World.GetEntity(bones.entityId));
+            string[] seen = Host.Seen().ToArray();
+            Assert.Contains("sound: ui_denied", seen);
+            Assert.Contains(seen, l => l.StartsWith("tooltip: The wolf's bag is full (3/3)"));
+            Possession.Exit("test");
+            SaveDir(dir);
+            Remove(wolf, bones);
+        }
+
+        [Fact]
+        public void TheGriffinFliesCarriesAndPerchesWithItsFlightNeck()
+        {
+            EntityAlive griffin = Spawn("necroZombieGriffin", P.position + V(0f, 10f));
+            Transform neck = new GameObject("Neck").transform, head = new GameObject("Head").transform;
+            neck.SetParent(new GameObject("Hips").transform, false);
+            head.SetParent(neck, false);
+            griffin.emodel.headTransform = head;
+            neck.localRotation = Quaternion.Euler(0f, 0f, 40f);
+            Assert.True(Possession.EnterPet(P, griffin));
+            // forward and up
+            Vector3 start = griffin.position;
+            In.Move.Y = 1f;
+            In.Jump.IsPressed = true;
+            Frames(20);
+            In.Move.Y = 0f;
+            In.Jump.IsPressed = false;
+            Assert.True(griffin.position.y > start.y + 1f && griffin.position.z > start.z + 1f);
+            // the map opens on the flyer, not on the player left behind
+            XUiC_MapArea map = new XUiC_MapArea { xui = P.PlayerUI.xui };
+            map.OnOpen();
+            Assert.Equal(griffin.GetPosition(), map.mapMiddlePosition);
+            // E grabs the creature beside and carries it under the claws, E again lets it go
+            EntityAlive rabbit = Spawn("animalRabbit", griffin.position + new Vector3(1f, -1f, 0f));
+            Tap(In.Activate);
+            Assert.True(Logged("несёт animalRabbit (" + rabbit.entityId + ")"));
+            Assert.Equal(griffin.position.x, rabbit.position.x, 2);
+            Assert.True(rabbit.position.y < griffin.position.y);
+            Tap(In.Activate);
+            Assert.True(Logged("animalRabbit отпущен"));
+            // perched on the ground, the neck turns back toward its flight pose
+            BoxCollider ground = new GameObject("ground") { layer = 16 }.AddComponent<BoxCollider>();
+            ground.transform.position = griffin.position - Origin.position - new Vector3(0f, 0.7f, 0f);
+            neck.localRotation = Quaternion.identity;
+            Frames(3);
+            Assert.True(Vector3.Angle(neck.localRotation * Vector3.up, Vector3.up) > 1f);
+            Assert.Contains("полёт снят", Game.Run("necroneck show"));
+            Possession.Exit("test");
+            Assert.Contains("костей нет", Game.Run("necroneck show"));
+            Object.Destroy(ground.gameObject);
+            Remove(griffin, rabbit);
+        }
+    }
+}
