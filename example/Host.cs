@@ -162,13 +162,13 @@ namespace Example
             Player.PlayerUI.xui?.Update(Time.deltaTime);
         }
 
-        // The game's XML data in its own shape: <items>/<blocks>/<entity_classes>/<buffs>/<progression>, directly or
-        // inside <configs><append xpath="/items"> as a mod's Config/ has it.
+        // The game's XML data in its own shape, inside <configs><append xpath="/items"> as a mod's Config/ has it:
+        // items, item modifiers, blocks, entity classes, buffs, windows, atlases, screen effects, spawners, entity groups
+        // and crafting skills.
         public static void LoadData(string _file)
         {
             XElement root = XDocument.Load(_file).Root;
-            IEnumerable<XElement> lists = root.Name == "configs" ? root.Elements("append").Select(a => new XElement(a.Attribute("xpath").Value.Split('/').Last(), a.Elements())) : root.Elements();
-            foreach (XElement list in lists)
+            foreach (XElement list in root.Elements("append"))
             {
                 foreach (XElement e in list.Elements())
                 {
@@ -214,11 +214,6 @@ namespace Example
                             break;
                         case "entitygroup":
                             EntityGroups.list[name] = e.Value.Split(',').Select(c => new SEntityClassAndProb { entityClassId = EntityClass.FromString(c.Trim()), prob = 1f }).ToList();
-                            break;
-                        case "skill":
-                        case "perk":
-                        case "attribute":
-                            Progression.ProgressionClasses[name] = new ProgressionClass(name, int.Parse(e.Attribute("max_level")?.Value ?? "1"));
                             break;
                         case "crafting_skill":
                             Progression.ProgressionClasses[name] = new ProgressionClass(name, int.Parse(e.Attribute("max_level")?.Value ?? "1"), true);
