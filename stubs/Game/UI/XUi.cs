@@ -95,16 +95,10 @@ public static class XUiUtils
         return BindingText(_action);
     }
 
-    // The action's current binding, as PlayerAction.GetBindingString gives it. PlayerAction is written beside this
-    // stand-in (input area), so it is reached by name at run time.
+    // The action's current binding, as PlayerAction.GetBindingString gives it.
     public static string BindingText(PlayerAction _action)
     {
-        if (_action == null)
-        {
-            return string.Empty;
-        }
-        System.Reflection.MethodInfo get = _action.GetType().GetMethod("GetBindingString");
-        return get?.Invoke(_action, new object[] { false, PlayerInputManager.InputStyle.Undefined }) as string ?? string.Empty;
+        return _action?.GetBindingString(false, PlayerInputManager.InputStyle.Undefined) ?? string.Empty;
     }
 }
 
