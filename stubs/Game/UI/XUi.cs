@@ -28,6 +28,18 @@ public partial class XUi
         return group;
     }
 
+    // The window group of that controller type, added under _name the first time it is asked for.
+    public T FindOrAddWindowGroup<T>(string _name) where T : XUiController, new()
+    {
+        T controller = GetChildByType<T>();
+        if (controller == null)
+        {
+            controller = new T();
+            AddWindowGroup(_name, controller);
+        }
+        return controller;
+    }
+
     public T GetChildByType<T>() where T : XUiController
     {
         foreach (XUiWindowGroup group in WindowGroups)

@@ -209,12 +209,7 @@ public partial class XUiC_BagStorageWindowGroup : XUiController
 
     public static void Open(XUi _xui, EntityAlive _entity, Bag _bag, LootContainer _lootContainer, string _title, Action _onChanged = null, Action _onClose = null, Action _onCancel = null, bool _flag = false)
     {
-        XUiC_BagStorageWindowGroup group = _xui.GetChildByType<XUiC_BagStorageWindowGroup>();
-        if (group == null)
-        {
-            group = new XUiC_BagStorageWindowGroup();
-            _xui.AddWindowGroup(WindowName, group);
-        }
+        XUiC_BagStorageWindowGroup group = _xui.FindOrAddWindowGroup<XUiC_BagStorageWindowGroup>(WindowName);
         _xui.playerUI.windowManager.Close(group.windowGroup);
         group.entity = _entity;
         group.bag = _bag;

@@ -91,13 +91,7 @@ public partial class XUiC_MessageBoxWindowGroup : XUiController
     // The message box of this UI, made on first use.
     public static XUiC_MessageBoxWindowGroup Get(XUi _xui)
     {
-        XUiC_MessageBoxWindowGroup box = _xui.GetChildByType<XUiC_MessageBoxWindowGroup>();
-        if (box == null)
-        {
-            box = new XUiC_MessageBoxWindowGroup();
-            _xui.AddWindowGroup(WindowName, box);
-        }
-        return box;
+        return _xui.FindOrAddWindowGroup<XUiC_MessageBoxWindowGroup>(WindowName);
     }
 
     public void Close()

@@ -23,12 +23,7 @@ public partial class XUiC_Timer : XUiController
 
     public static void OpenTimer(XUi _xui, float _duration, TimerEventData _eventData, float _alternateTime = -1f, string _text = "", bool _flag = false)
     {
-        XUiC_Timer timer = _xui.GetChildByType<XUiC_Timer>();
-        if (timer == null)
-        {
-            timer = new XUiC_Timer();
-            _xui.AddWindowGroup(WindowName, timer);
-        }
+        XUiC_Timer timer = _xui.FindOrAddWindowGroup<XUiC_Timer>(WindowName);
         _xui.playerUI.windowManager.Close(timer.windowGroup);
         timer.eventData = _eventData;
         timer.duration = _duration;

@@ -23,12 +23,7 @@ public partial class XUiC_VideoPlayer : XUiController
 
     public static void PlayVideo(XUi _xui, VideoData _videoData, bool _skippable, DelegateOnVideoFinished _onVideoFinished)
     {
-        XUiC_VideoPlayer player = _xui.GetChildByType<XUiC_VideoPlayer>();
-        if (player == null)
-        {
-            player = new XUiC_VideoPlayer();
-            _xui.AddWindowGroup(WindowName, player);
-        }
+        XUiC_VideoPlayer player = _xui.FindOrAddWindowGroup<XUiC_VideoPlayer>(WindowName);
         _xui.playerUI.windowManager.Close(player.windowGroup);
         Played.Add(_videoData?.url);
         player.videoData = _videoData;
