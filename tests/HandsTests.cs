@@ -322,12 +322,14 @@ namespace Tests
             Game.Start();
             EntityPlayerLocal p = Game.Player;
             int held = Hold("bookBanshee");
+            p.inventory.GetItem(8).count = 3;
             var before = Host.World.EntityAlives.ToList();
             Host.Seen();
 
+            // one book of the stack is read
             ItemInventoryData data = p.inventory.holdingItemData;
             data.item.ExecuteAction(0, data, true);
-            Assert.True(p.inventory.GetItem(8).IsEmpty());
+            Assert.Equal(2, p.inventory.GetItem(8).count);
             Assert.Contains("sound: zombiefemalescoutalert", Host.Seen());
             EntityAlive[] horde = Host.World.EntityAlives.Except(before).ToArray();
             Assert.Equal(5, horde.Length);

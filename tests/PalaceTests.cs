@@ -444,9 +444,13 @@ namespace Tests
                 Assert.Contains("\n  Tip pos (0.000, 1.000, 0.000)", said);
                 Assert.Contains("layer 0 mesh tri bounds c(0.500, 0.000, 0.500) size(1.000, 0.000, 1.000) | BoxCollider", said);
 
-                Assert.Contains("necroobj: pyramid - рендереров 1, вершин 3, треуг. 1 -> " + file, Game.Run("necroobj " + prefab + " pyramid"));
-                Assert.Equal(new[] { "o Tip", "v -0.00000 1.00000 0.00000", "v -1.00000 1.00000 0.00000", "v -0.00000 1.00000 1.00000",
-                    "vt 0.00000 0.00000", "vt 1.00000 0.00000", "vt 0.00000 1.00000", "usemtl none", "f 1/1 3/3 2/2" }, File.ReadAllLines(file));
+                // a first mesh without texture coordinates: the next mesh's faces still point at its own vt lines
+                asset.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.forward }, triangles = new[] { 0, 1, 2 } };
+                asset.AddComponent<MeshRenderer>();
+                Assert.Contains("necroobj: pyramid - рендереров 2, вершин 6, треуг. 2 -> " + file, Game.Run("necroobj " + prefab + " pyramid"));
+                Assert.Equal(new[] { "o NecroPyramid(Clone)", "v -0.00000 0.00000 0.00000", "v -1.00000 0.00000 0.00000", "v -0.00000 0.00000 1.00000", "usemtl none", "f 1 3 2",
+                    "o Tip", "v -0.00000 1.00000 0.00000", "v -1.00000 1.00000 0.00000", "v -0.00000 1.00000 1.00000",
+                    "vt 0.00000 0.00000", "vt 1.00000 0.00000", "vt 0.00000 1.00000", "usemtl none", "f 4/1 6/3 5/2" }, File.ReadAllLines(file));
             }
             finally
             {

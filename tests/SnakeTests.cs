@@ -344,8 +344,11 @@ namespace Tests
             Assert.Equal(2.2f, zombie.navigator.speed);
             Assert.True(NecroFleeSnakeTask.Refresh(zombie));
 
+            // far enough: the flight ends and does not start again from where the player was
             zombie.SetPosition(Game.Player.position + Vector3.forward * 45f);
             Frames(1);
+            Assert.False(zombie.aiManager.tasks.Tasks.Single(t => t.action is NecroFleeSnakeTask).isExecuting);
+            Frames(20);
             Assert.False(zombie.aiManager.tasks.Tasks.Single(t => t.action is NecroFleeSnakeTask).isExecuting);
         }
 

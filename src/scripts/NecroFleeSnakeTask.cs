@@ -68,6 +68,8 @@ namespace NecromancerTome
         {
             if (Forget != null)
             {
+                if (FarEnough())
+                    Until = 0;
                 ForgetNow(theEntity, Forget);
                 Forget = null;
             }

@@ -22,7 +22,7 @@ namespace NecromancerTome
 
         public static readonly System.Random Rand = new System.Random();
 
-        public static void Prefix(ItemActionData _actionData)
+        public static void Postfix(ItemActionData _actionData)
         {
             if (_actionData?.invData?.itemValue?.ItemClass?.Name != ItemName)
             {

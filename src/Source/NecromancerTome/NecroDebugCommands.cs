@@ -195,6 +195,7 @@ namespace NecromancerTome
                 var obj = new StringBuilder();
                 CultureInfo invariant = CultureInfo.InvariantCulture;
                 int vertexBase = 1;
+                int uvBase = 1;
                 int triangles = 0;
                 Matrix4x4 toRoot = instance.transform.worldToLocalMatrix;
 
@@ -260,9 +261,10 @@ namespace NecromancerTome
                             int c = indices[k + 1] + vertexBase;
                             if (hasUv)
                             {
-                                obj.Append("f ").Append(a).Append('/').Append(a).Append(' ')
-                                    .Append(b).Append('/').Append(b).Append(' ')
-                                    .Append(c).Append('/').Append(c).Append('\n');
+                                int uv = uvBase - vertexBase;
+                                obj.Append("f ").Append(a).Append('/').Append(a + uv).Append(' ')
+                                    .Append(b).Append('/').Append(b + uv).Append(' ')
+                                    .Append(c).Append('/').Append(c + uv).Append('\n');
                             }
                             else
                             {
@@ -272,6 +274,10 @@ namespace NecromancerTome
                         }
                     }
                     vertexBase += vertices.Length;
+                    if (hasUv)
+                    {
+                        uvBase += vertices.Length;
+                    }
                 }
 
                 string folder = Path.Combine(global::GameIO.GetUserGameDataDir(), "NecroMailbox", "obj");

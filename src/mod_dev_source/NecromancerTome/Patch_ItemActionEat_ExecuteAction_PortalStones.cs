@@ -92,8 +92,8 @@ namespace NecromancerTome
                 "",
                 mb =>
                 {
-                    mb.buttons[0].DefaultConfirm("xuiYes", () => ActivateBlackPortal(player));
-                    mb.buttons[2].DefaultCancel("xuiNo");
+                    mb.Buttons[0].DefaultConfirm("xuiYes", () => ActivateBlackPortal(player));
+                    mb.Buttons[2].DefaultCancel("xuiNo");
                 },
                 false,
                 true,

@@ -145,20 +145,10 @@ public partial class ItemActionEat : ItemAction
         }
     }
 
-    // Takes one off the held stack.
+    // Takes one off the holding entity's held stack.
     public virtual void consume(ItemActionData _actionData)
     {
-        ItemStack s = _actionData?.invData?.itemStack;
-        if (s == null || s.IsEmpty())
-        {
-            return;
-        }
-        s.count--;
-        if (s.count <= 0)
-        {
-            s.itemValue = ItemValue.None.Clone();
-            s.count = 0;
-        }
+        _actionData?.invData?.holdingEntity?.inventory?.DecHoldingItem(1);
     }
 }
 

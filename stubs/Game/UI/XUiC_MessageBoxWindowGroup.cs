@@ -48,6 +48,7 @@ public partial class XUiC_MessageBoxWindowGroup : XUiController
     public int FocusedButton = -1;
     public int EscapeButton = -1;
     public MessageBoxButton[] buttons;
+    public MessageBoxButton[] Buttons => buttons;
 
     public XUiC_MessageBoxWindowGroup()
     {
