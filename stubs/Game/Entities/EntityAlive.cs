@@ -276,16 +276,26 @@ public partial class EntityAlive : Entity
         lookPosition = _pos;
     }
 
+    // The horizontal motion steps toward the given one by _acc at most, along the line between them.
     public void MakeMotionMoveToward(float _motionX, float _motionZ, float _acc, float _speed)
     {
-        float x = MoveTowards(motion.x, _motionX * _speed, _acc);
-        float z = MoveTowards(motion.z, _motionZ * _speed, _acc);
-        motion = new Vector3(x, motion.y, z);
+        Vector2 now = new Vector2(motion.x, motion.z), step = new Vector2(_motionX * _speed, _motionZ * _speed) - now;
+        if (step.magnitude > _acc) step = step.normalized * _acc;
+        motion = new Vector3(now.x + step.x, motion.y, now.y + step.y);
     }
 
-    // Applies the motion to the position and lets it die down.
+    // Walking speed added per update along the move direction.
+    public float moveSpeed = 0.05f;
+
+    // A body that is not moved by its animation walks along the direction (turned by its heading unless absolute);
+    // then the motion is applied to the position and dies down.
     public virtual void MoveEntityHeaded(Vector3 _direction, bool _isDirAbsolute)
     {
+        if (!RootMotion && _direction.sqrMagnitude > 0f)
+        {
+            Vector3 dir = _isDirAbsolute ? _direction : Quaternion.Euler(0f, rotation.y, 0f) * _direction;
+            motion += (dir.magnitude > 1f ? dir.normalized : dir) * moveSpeed;
+        }
         SetPosition(position + motion);
         motion *= 0.5f;
     }
