@@ -163,8 +163,8 @@ namespace Example
         }
 
         // The game's XML data in its own shape, inside <configs><append xpath="/items"> as a mod's Config/ has it:
-        // items, item modifiers, blocks, entity classes, buffs, windows, atlases, screen effects, spawners, entity groups
-        // and crafting skills.
+        // items, item modifiers, blocks, entity classes, vehicles, buffs, windows, atlases, screen effects, spawners, entity
+        // groups and crafting skills.
         public static void LoadData(string _file)
         {
             XElement root = XDocument.Load(_file).Root;
@@ -189,6 +189,9 @@ namespace Example
                             break;
                         case "entity_class":
                             EntityClass.Add(new EntityClass(name, props));
+                            break;
+                        case "vehicle":
+                            Vehicle.partsData[name] = e.Elements("property").Where(p => p.Attribute("class") != null).Select(Properties).ToList();
                             break;
                         case "buff":
                             BuffManager.AddBuffClass(new BuffClass(name));

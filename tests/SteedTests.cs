@@ -12,19 +12,22 @@ namespace Tests
         private static readonly Color Red = new Color(1f, 0f, 0f);
         private const string VanillaPrefab = "@:Entities/Vehicles/VMotorcycle/VMotorcycleP.prefab";
 
-        // A steed as the game spawns it: the entity, its vehicle with tank, engine and headlight, and its item.
+        // A steed as the player placed it from its item, with these blood mods in its slots and paint from before; the
+        // game sets it up on its first frame.
         private static EntityVehicle Steed(params string[] _mods)
         {
             var steed = (EntityVehicle)EntityFactory.CreateEntity(EntityClass.FromString("necroBoneSteed"), Game.Player.position + Vector3.right * 3f, Vector3.zero);
-            steed.vehicle = new Vehicle(steed);
-            steed.vehicle.AddPart(new VPFuelTank { maxFuelLevel = 100f });
-            steed.vehicle.AddPart(new VPEngine());
-            steed.vehicle.AddPart(new VPHeadlight());
-            ItemValue item = ItemClass.GetItem("necroBoneSteedPlaceable");
+            ItemValue item = steed.GetVehicle().itemValue;
             item.modifications = _mods.Select(m => ItemClass.GetItem(m)).ToArray();
             item.CosmeticMods = new[] { ItemClass.GetItem("resourceBone") };
-            steed.vehicle.SetItemValue(item);
+            Host.World.SpawnEntityInWorld(steed);
             return steed;
+        }
+
+        private static void Unplace(EntityVehicle _steed)
+        {
+            Host.World.RemoveEntity(_steed.entityId, EnumRemoveEntityReason.Despawned);
+            Object.Destroy(_steed.gameObject);
         }
 
         private static Shader Rmom(string _name)
@@ -56,7 +59,7 @@ namespace Tests
 
             EntityVehicle steed = Steed("resourceBloodSphere");
             GameObject eyes = Part(steed.transform, "frontFork_LOD0", bundled);
-            steed.PostInit();
+            Host.Frame();
             Vehicle v = steed.GetVehicle();
             var tank = v.FindPart<VPFuelTank>();
             var engine = v.FindPart<VPEngine>();
@@ -104,7 +107,7 @@ namespace Tests
 
             DataLoader.assets.Remove(VanillaPrefab);
             Object.Destroy(vanilla);
-            Object.Destroy(steed.gameObject);
+            Unplace(steed);
         }
 
         [Fact]
@@ -112,7 +115,7 @@ namespace Tests
         {
             Game.Start();
             EntityVehicle steed = Steed();
-            steed.PostInit();
+            Host.Frame();
             Vehicle v = steed.GetVehicle();
             v.itemValue.UseTimes = 2500f;
             XUi xui = Game.Player.PlayerUI.xui;
@@ -144,7 +147,7 @@ namespace Tests
             Assert.True(back.IsEmpty());
             Assert.Equal(480f, v.FindPart<VPFuelTank>().GetFuelLevel());
             xui.AssembleItem.CurrentItem = null;
-            Object.Destroy(steed.gameObject);
+            Unplace(steed);
         }
 
         // 20 frames: past the blood tide driver's half-second buff check.

@@ -11,7 +11,20 @@ public partial class EntityVehicle : EntityAlive
         return vehicle;
     }
 
-    // Links the parts to the vehicle and shows the lights as they are.
+    // Made from its class: the vehicle of the class's name.
+    public override void InitFromClass(EntityClass _class)
+    {
+        base.InitFromClass(_class);
+        vehicle = new Vehicle(_class.entityClassName, this);
+    }
+
+    // Unity starts the entity on its first frame: the game sets the vehicle up.
+    public void Start()
+    {
+        PostInit();
+    }
+
+    // Links the parts to the vehicle, takes its item (slots, health) and shows the lights as they are.
     public virtual void PostInit()
     {
         if (vehicle == null)
@@ -19,6 +32,7 @@ public partial class EntityVehicle : EntityAlive
             return;
         }
         vehicle.entity = this;
+        vehicle.SetItemValue(vehicle.itemValue);
         foreach (VehiclePart p in vehicle.vehicleParts)
         {
             p.vehicle = vehicle;

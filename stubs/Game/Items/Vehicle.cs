@@ -1,8 +1,12 @@
 // Stand-in for 7 Days to Die's Vehicle and its parts (the real game cannot be had here); only what src/ uses.
+using System;
 using System.Collections.Generic;
 
 public partial class Vehicle
 {
+    // Each vehicle's parts by the vehicle's name, as its data (vehicles.xml) lists them; a part's "class" names its VP type.
+    public static readonly Dictionary<string, List<DynamicProperties>> partsData = new Dictionary<string, List<DynamicProperties>>();
+
     public EntityVehicle entity;
     public ItemValue itemValue = new ItemValue();
     public List<VehiclePart> vehicleParts = new List<VehiclePart>();
@@ -12,9 +16,18 @@ public partial class Vehicle
     // Every event fired, in order.
     public readonly List<VehiclePart.Event> firedEvents = new List<VehiclePart.Event>();
 
-    public Vehicle(EntityVehicle _entity)
+    // The vehicle of that name with the parts its data names, and its item, the vehicle's name + "Placeable".
+    public Vehicle(string _vehicleName, EntityVehicle _entity)
     {
         entity = _entity;
+        if (partsData.TryGetValue(_vehicleName, out List<DynamicProperties> parts))
+        {
+            foreach (DynamicProperties p in parts)
+            {
+                AddPart((VehiclePart)Activator.CreateInstance(typeof(VehiclePart).Assembly.GetType("VP" + p.GetString("class"))));
+            }
+        }
+        itemValue = ItemClass.GetItem(_vehicleName + "Placeable");
     }
 
     public T AddPart<T>(T _part) where T : VehiclePart
