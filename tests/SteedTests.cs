@@ -76,13 +76,14 @@ namespace Tests
             Assert.Equal(480f, tank.GetMaxFuelLevel());
             Assert.Equal("resourceBloodSphere", v.GetFuelItem());
 
-            // the rider sits: the engine starts by itself, silent, and burns the sphere away
+            // the rider sits: the engine starts by itself, silent, and burns the sphere away in two minutes
+            int minute = Mathf.RoundToInt(60f / UnityHost.frameStep);
             steed.HasDriver = true;
-            v.Update(1f);
+            Host.Frame();
             Assert.True(engine.isRunning);
-            v.Update(60f);
-            Assert.Equal(60f, tank.GetFuelLevel(), 3);
-            v.Update(60f);
+            Frames(minute);
+            Assert.Equal(60f, tank.GetFuelLevel(), 2);
+            Frames(minute + 30);
             Assert.False(engine.isRunning);
             Assert.True(v.itemValue.GetModification(0).IsEmpty());
             engine.startEngine();

@@ -1,4 +1,6 @@
 // Stand-in for 7 Days to Die's EntityVehicle (the real game cannot be had here); only what src/ uses.
+using UnityEngine;
+
 public partial class EntityVehicle : EntityAlive
 {
     public static float VehicleFuelUsageModifier = 1f;
@@ -22,6 +24,13 @@ public partial class EntityVehicle : EntityAlive
     public void Start()
     {
         PostInit();
+    }
+
+    // Each frame the vehicle's parts run for the frame's time (a running engine burns its fuel).
+    public override void OnUpdateEntity()
+    {
+        base.OnUpdateEntity();
+        vehicle?.Update(Time.deltaTime);
     }
 
     // Links the parts to the vehicle, takes its item (slots, health) and shows the lights as they are.
