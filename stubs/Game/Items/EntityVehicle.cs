@@ -1,4 +1,6 @@
 // Stand-in for 7 Days to Die's EntityVehicle (the real game cannot be had here); only what src/ uses.
+using UnityEngine;
+
 public partial class EntityVehicle : EntityAlive
 {
     public static float VehicleFuelUsageModifier = 1f;
@@ -11,7 +13,27 @@ public partial class EntityVehicle : EntityAlive
         return vehicle;
     }
 
-    // Links the parts to the vehicle and shows the lights as they are.
+    // Made from its class: the vehicle of the class's name.
+    public override void InitFromClass(EntityClass _class)
+    {
+        base.InitFromClass(_class);
+        vehicle = new Vehicle(_class.entityClassName, this);
+    }
+
+    // Unity starts the entity on its first frame: the game sets the vehicle up.
+    public void Start()
+    {
+        PostInit();
+    }
+
+    // Each frame the vehicle's parts run for the frame's time (a running engine burns its fuel).
+    public override void OnUpdateEntity()
+    {
+        base.OnUpdateEntity();
+        vehicle?.Update(Time.deltaTime);
+    }
+
+    // Links the parts to the vehicle, takes its item (slots, health) and shows the lights as they are.
     public virtual void PostInit()
     {
         if (vehicle == null)
@@ -19,6 +41,7 @@ public partial class EntityVehicle : EntityAlive
             return;
         }
         vehicle.entity = this;
+        vehicle.SetItemValue(vehicle.itemValue);
         foreach (VehiclePart p in vehicle.vehicleParts)
         {
             p.vehicle = vehicle;
