@@ -391,7 +391,7 @@ namespace Tests
             // E picks the bones up into the bag, kept in the save game
             Tap(In.Activate);
             Assert.Null(Host.World.GetEntity(bones.entityId));
-            Assert.Contains("tooltip: Wolf's bag (1/3): resourceBone x2", Host.Seen());
+            Assert.Contains("tooltip: Wolf's bag (1/3): Bone x2", Host.Seen());
             WolfBag.Forget();
             Assert.Equal(2, WolfBag.Get().ItemGrid.items[0].count);
             // RMB opens the bag without the player's own backpack
@@ -441,7 +441,7 @@ namespace Tests
             Input.axes.Remove("Mouse ScrollWheel");
             Tap(In.Primary);
             Assert.Null(Host.World.GetEntity(bones.entityId));
-            Assert.Contains("tooltip: Zombie's bag (1/3): resourceBone x4", Host.Seen());
+            Assert.Contains("tooltip: Zombie's bag (1/3): Bone x4", Host.Seen());
             Assert.True(File.Exists(file));
             Assert.Equal(0, boe.emodel.avatarController.attacksStarted);
             // with nothing to pick up, the hand opens the bag; leaving the zombie drops the bag with a marker
@@ -472,7 +472,7 @@ namespace Tests
             Tap(In.Activate);
             Assert.True(Windows.IsWindowOpen("bagStorage") && Windows.IsWindowOpen("backpack"));
             P.PlayerUI.xui.GetChildByType<XUiC_BagStorageWindowGroup>().containerWindow.standardControls.MoveAll();
-            Assert.Contains("tooltip: Wolf's bag (1/3): resourceBone x3", Host.Seen());
+            Assert.Contains("tooltip: Wolf's bag (1/3): Bone x3", Host.Seen());
             Assert.True(sack.bag.IsEmpty());
             Windows.CloseAllOpenModalWindows();
             Host.World.RemoveEntity(sack.entityId, EnumRemoveEntityReason.Killed);

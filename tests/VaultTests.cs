@@ -181,7 +181,7 @@ namespace Tests
             P.HitInfo = new WorldRayHitInfo();
             Refused("No block in sight.");
             AimAtBlock(2f, 10);
-            Refused("ttRepairBeforePickup");
+            Refused("Repair this block before picking it up.");
             AimAtBlock(2f);
             Host.World.TraderAreas.Add(new TraderArea(BlockPos, new Vector3i(1, 1, 1)));
             try
