@@ -142,14 +142,14 @@ namespace Tests
             NecroFollowOwnerTask follow = wolf.aiManager.tasks.GetTask<NecroFollowOwnerTask>();
             Assert.Equal(Player.entityId, follow.OwnerEntityId);
             Assert.Equal(3f, follow.SlotDistance);
-            Assert.Contains("necroPetRecallHint", Tips);
+            Assert.Contains("Press the interact key with the book in hand to recall your pet", Tips);
 
             GiveModel("necroZombieDog");
             Hold("bookSummonZombieDog");
             Use(0);
             Assert.Null(World.GetEntity(wolf.entityId));
             Assert.Empty(Player.GetOwnedEntities(wolf.entityClass));
-            Assert.Contains("necroZombieWolfRecalled", Tips);
+            Assert.Contains("Your wolf is recalled", Tips);
             EntityAlive dog = Pet("necroZombieDog");
             Material eye = dog.GetComponentsInChildren<MeshRenderer>(true).Single().sharedMaterial;
             Assert.Equal(PetEyeGlow.EyeColour * PetEyeGlow.EmissionIntensity, eye.GetColor("_EmissionColor"));
@@ -160,7 +160,7 @@ namespace Tests
             Assert.NotNull(Pet("necroInsectSwarm"));
             Assert.Equal(1, Player.inventory.GetItem(holding).count);
             Use(0);
-            Assert.Contains("necroInsectSwarmAlreadyActive", Tips);
+            Assert.Contains("The swarm is already out", Tips);
             Assert.Equal(1, Player.inventory.GetItem(holding).count);
             Assert.NotNull(Pet("necroInsectSwarm"));
             Assert.NotNull(Pet("necroZombieDog"));
@@ -198,7 +198,7 @@ namespace Tests
             zombie.Kill(DamageResponse.New(new DamageSource(EnumDamageSource.Internal, EnumDamageTypes.Suicide), true));
             Aim(zombie);
             Use(0);
-            Assert.Equal(3, Tips.Count(t => t == "necroPetNoTarget"));
+            Assert.Equal(3, Tips.Count(t => t == "No living target under the crosshair"));
             Assert.Null(dog.GetAttackTarget());
             Assert.Equal(-1, Tracked(dog).OrderTargetId);
         }
@@ -208,10 +208,10 @@ namespace Tests
         {
             Hold("bookSummonZombieWolf");
             Use(1);
-            Assert.Contains("necroPetNothingToPossess", Tips);
+            Assert.Contains("No pet of this book to possess", Tips);
             // a second press within half a second is not taken
             Use(1);
-            Assert.Single(Tips, "necroPetNothingToPossess");
+            Assert.Single(Tips, "No pet of this book to possess");
             Assert.Null(Pet("necroZombieWolf"));
 
             Use(0);
@@ -237,7 +237,7 @@ namespace Tests
             PressInteract();
             Assert.Null(World.GetEntity(wolf.entityId));
             Assert.Null(Tracked(wolf));
-            Assert.Contains("necroZombieWolfRecalled", Tips);
+            Assert.Contains("Your wolf is recalled", Tips);
             (Vector3 pos, ItemStack[] items) sack = GameManager.Instance.droppedLootContainers.Last();
             Assert.Equal("necroSkull", sack.items.Single().itemValue.ItemClass.GetItemName());
             Assert.True(WolfBag.Get().IsEmpty());
@@ -249,9 +249,9 @@ namespace Tests
             Hold("bookSummonZombieBear");
             PressInteract();
             Assert.Null(World.GetEntity(bear.entityId));
-            Assert.Contains("necroZombieBearRecalled", Tips);
+            Assert.Contains("Your bear is recalled", Tips);
             PressInteract();
-            Assert.Contains("necroZombieBearNothingToRecall", Tips);
+            Assert.Contains("No bear to recall", Tips);
         }
 
         [Fact]
@@ -266,7 +266,7 @@ namespace Tests
             Hold("bookSummonInsectSwarm");
             PressInteract();
             Assert.Same(bear, World.GetEntity(bear.entityId));
-            Assert.DoesNotContain(Tips, t => t.StartsWith("necroZombieBear"));
+            Assert.DoesNotContain(Tips, t => t.Contains("bear"));
         }
 
         private static void PressInteract()

@@ -371,7 +371,7 @@ namespace Tests
             Assert.True(Windows.IsWindowOpen("looting") && !Windows.IsWindowOpen("backpack"));
             Host.Seen();
             P.PlayerUI.xui.GetChildByType<XUiC_LootWindow>().GetChildByType<XUiC_ContainerStandardControls>().MoveAll();
-            Assert.Contains("tooltip: xuiInventoryFullForPickup", Host.Seen());
+            Assert.Contains("tooltip: Your inventory is full", Host.Seen());
             Assert.Equal(5, box.ItemGrid.items[0].count);
             Possession.Exit("test");
             Assert.Equal("necroRat_body", skin.sharedMaterials[0].name);

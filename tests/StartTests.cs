@@ -54,6 +54,7 @@ namespace Tests
             // the window's one button quits the game
             GameVersionGuard.ShowIncompatibleWindow(Game.Player.PlayerUI.xui);
             XUiC_MessageBoxWindowGroup box = Game.Player.PlayerUI.xui.GetChildByType<XUiC_MessageBoxWindowGroup>();
+            Assert.Equal(("Unsupported game version", "Quit"), (box.Title, box.buttons[0].Text));
             box.buttons[0].Press();
             Assert.True(Application.quitCalled);
         }

@@ -96,7 +96,7 @@ namespace Tests
             Assert.False(frame.btnRefuel_Background.Enabled);
             string text = "Refuel";
             frame.GetBindingValueInternal(ref text, "refueltext");
-            Assert.Equal(Localization.Get("xuiRefuelNotAllowed"), text);
+            Assert.Equal("Cannot refuel", text);
 
             // the eyes glow with the headlight
             v.FindPart<VPHeadlight>().SetOn(true);
@@ -391,7 +391,7 @@ namespace Tests
             // no knife anywhere: the recipe is refused
             Assert.False(stack.SetRecipe(blood));
             Assert.Null(stack.recipe);
-            Assert.Contains("tooltip: resourceNecromancerBloodNeedsKnife", Host.Seen());
+            Assert.Contains("tooltip: You need a knife to let the necromancer's blood", Host.Seen());
             // a knife in the backpack will do; the blood costs 90% of the health
             ItemValue knife = ItemClass.GetItem("necroWpnBladeNecroKnife");
             p.bag.AddItem(new ItemStack(knife, 1));

@@ -89,7 +89,7 @@ namespace Tests
             Button(tome, "btnNext").Press();
             Button(tome, "btnNext").Press();
             Assert.Equal("3 / 3", Label(tome, "lblPage"));
-            Assert.Equal("necroTomeKnifeP3", Label(tome, "lblText"));
+            Assert.Equal("In the mind palace your spirit walks the halls of memory; the book of memories waits there. The knife's power attack costs health.", Label(tome, "lblText"));
             Assert.False(Button(tome, "btnNext").Enabled);
 
             Button(tome, "btnToc").Press();

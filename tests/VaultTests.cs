@@ -120,7 +120,7 @@ namespace Tests
             Hold(Bracelet);
             NecromancyValue.Level = 4;
             Release(1);
-            Assert.Equal("braceletSpatialVaultTooWeak", GameManager.Tooltips.Last());
+            Assert.Equal("Your necromancy is too weak to open the vault.", GameManager.Tooltips.Last());
             Assert.False(Windows.IsWindowOpen("bagStorage"));
 
             NecromancyValue.Level = 25;
@@ -253,7 +253,7 @@ namespace Tests
             Assert.True(SpatialVaultPersistence.IsLocked(P));
             Hold(Bracelet);
             Release(1);
-            Assert.Equal("braceletSpatialVaultUnreadable", GameManager.Tooltips.Last());
+            Assert.Equal("The vault was saved by another game version and stays sealed.", GameManager.Tooltips.Last());
             Assert.False(Windows.IsWindowOpen("bagStorage"));
             Assert.Equal(saved, Save());
 
@@ -299,7 +299,7 @@ namespace Tests
             Hold("thrownStonePortalBlue");
             Release(0);
             FramesWhile(() => Windows.IsWindowOpen("timer"));
-            Assert.Equal("thrownStonePortalBlueNoBedroll", GameManager.Tooltips.Last());
+            Assert.Equal("You have no bedroll to return to.", GameManager.Tooltips.Last());
             Assert.Equal(at, P.position);
 
             Hold("thrownStonePortalBlack");

@@ -7,7 +7,7 @@ public partial class GameManager : MonoBehaviour
 {
     public static GameManager Instance;
 
-    // What the player was shown: tooltip texts, and the sound of each tooltip that had one.
+    // What the player was shown: tooltip texts (a key shows its text), and the sound of each tooltip that had one.
     public static readonly List<string> Tooltips = new List<string>();
     public static readonly List<string> TooltipSounds = new List<string>();
 
@@ -26,12 +26,12 @@ public partial class GameManager : MonoBehaviour
 
     public static void ShowTooltip(EntityPlayerLocal _player, string _text, bool _showImmediately = false, bool _pinTooltip = false, float _timeout = 0f)
     {
-        Tooltips.Add(_text);
+        Tooltips.Add(Localization.Get(_text));
     }
 
     public static void ShowTooltip(EntityPlayerLocal _player, string _text, string _arg, string _alertSound = null)
     {
-        Tooltips.Add(string.IsNullOrEmpty(_arg) ? _text : _text + " " + _arg);
+        Tooltips.Add(Localization.Get(_text) + (string.IsNullOrEmpty(_arg) ? "" : " " + _arg));
         if (!string.IsNullOrEmpty(_alertSound))
         {
             TooltipSounds.Add(_alertSound);
