@@ -176,7 +176,7 @@ namespace Tests
             EntityPlayerLocal player = Game.Player;
             BlockActivationCommand read = book.GetBlockActivationCommands(Host.World, value, pos, player).Single();
             Assert.Equal(("read", "book"), (read.text, read.icon));
-            Assert.Equal("Read the book of memories", book.GetActivationText(Host.World, value, pos, player));
+            Assert.Equal("Press F to read the book of memories", book.GetActivationText(Host.World, value, pos, player));
             Windows.Close("necroTome");
             Assert.False(book.OnBlockActivated("take", Host.World, pos, value, player));
             Assert.False(Windows.IsWindowOpen("necroTome"));

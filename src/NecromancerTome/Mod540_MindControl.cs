@@ -260,7 +260,7 @@ namespace NecromancerTome
         }
 
         // Клавиша, на которую сейчас назначено действие
-        static string KeyName(PlayerAction action)
+        internal static string KeyName(PlayerAction action)
         {
             if (action == null || action.Bindings.Count == 0) return null;
             string s = action.GetBindingString(false, PlayerInputManager.InputStyle.Undefined);

@@ -40,7 +40,7 @@ namespace NecromancerTome
 
         public override string GetActivationText(WorldBase _world, BlockValue _blockValue, Vector3i _blockPos, EntityAlive _entityFocusing)
         {
-            return Localization.Get("necroMemoryBookPrompt");
+            return String.Format(Localization.Get("necroMemoryBookPrompt"), MindHud.KeyName((_entityFocusing as EntityPlayerLocal)?.playerInput?.PermanentActions?.Activate) ?? "E");
         }
 
         public override bool OnBlockActivated(string _commandName, WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, EntityPlayerLocal _player)
