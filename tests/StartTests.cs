@@ -60,6 +60,22 @@ namespace Tests
         }
 
         [Fact]
+        public void RemainsDecayAfterTheirTime()
+        {
+            Game.Start();
+            Entity remains = EntityFactory.CreateEntity(EntityClass.FromString(RemainsDecay.ClassName), Game.Player.position + Vector3.forward * 3f, Vector3.zero);
+            Host.World.SpawnEntityInWorld(remains);
+            Time.time += 1f;
+            Host.Frame();
+            Time.time += RemainsDecay.DecaySeconds - 2f;
+            Host.Frame();
+            Assert.Same(remains, Host.World.GetEntity(remains.entityId));
+            Time.time += 2f;
+            Host.Frame();
+            Assert.Null(Host.World.GetEntity(remains.entityId));
+        }
+
+        [Fact]
         public void PossessingAZombieCreditsTheChallenge()
         {
             Game.Start();
