@@ -330,14 +330,11 @@ namespace Tests
             Unhold(slot);
         }
 
-        // A chalkboard block placed in the world with its sign tile entity, as the game places it.
+        // A chalkboard block placed in the world; the game gives it its sign tile entity.
         private static TEFeatureSignable Board(string _block, Vector3i _pos)
         {
             Host.World.SetBlock(_pos, Block.GetBlockValue(_block));
-            var te = new TileEntityComposite { worldPos = _pos };
-            TEFeatureSignable sign = te.AddFeature(new TEFeatureSignable());
-            Host.World.AddTileEntity(te);
-            return sign;
+            return ((TileEntityComposite)Host.World.GetTileEntity(_pos)).GetFeature<TEFeatureSignable>();
         }
 
         [Fact]
