@@ -164,7 +164,7 @@ namespace Example
 
         // The game's XML data in its own shape, inside <configs><append xpath="/items"> as a mod's Config/ has it:
         // items, item modifiers, blocks, entity classes, buffs, windows, atlases, screen effects, spawners, entity groups,
-        // crafting skills and localization entries (key, english).
+        // crafting skills, recipes and localization entries (key, english).
         public static void LoadData(string _file)
         {
             XElement root = XDocument.Load(_file).Root;
@@ -217,6 +217,9 @@ namespace Example
                             break;
                         case "crafting_skill":
                             Progression.ProgressionClasses[name] = new ProgressionClass(name, int.Parse(e.Attribute("max_level")?.Value ?? "1"), true);
+                            break;
+                        case "recipe":
+                            CraftingManager.recipes.Add(new Recipe { itemValueType = ItemClass.GetItem(name).type });
                             break;
                         case "entry":
                             Localization.dictionary[e.Attribute("key").Value] = e.Attribute("english").Value;

@@ -382,7 +382,7 @@ namespace Tests
             EntityPlayerLocal p = Game.Player;
             var stack = new XUiC_RecipeStack();
             stack.SetXui(p.PlayerUI.xui, null);
-            var blood = new Recipe { itemValueType = ItemClass.GetItem("resourceNecromancerBlood").type };
+            Recipe blood = CraftingManager.GetRecipe("resourceNecromancerBlood");
             Host.Seen();
 
             // no knife anywhere: the recipe is refused

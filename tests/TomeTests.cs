@@ -107,10 +107,8 @@ namespace Tests
         {
             EntityPlayerLocal player = Game.Player;
             ulong time = Host.World.worldTime;
-            Recipe dog = new Recipe { itemValueType = ItemClass.GetItem("bookSummonZombieDog").type, unlocked = true };
-            Recipe wolf = new Recipe { itemValueType = ItemClass.GetItem("bookSummonZombieWolf").type, unlocked = false };
-            CraftingManager.recipes.Add(dog);
-            CraftingManager.recipes.Add(wolf);
+            Recipe dog = CraftingManager.GetRecipe("bookSummonZombieDog");
+            dog.unlocked = true;
             player.Buffs.SetCustomVar(NecroTomeBook.LetterReadCVar, 1f);
             Host.World.worldTime = 4 * 24000 - 1;
             try
@@ -133,8 +131,7 @@ namespace Tests
             }
             finally
             {
-                CraftingManager.recipes.Remove(dog);
-                CraftingManager.recipes.Remove(wolf);
+                dog.unlocked = false;
                 player.Buffs.CVars.Remove(NecroTomeBook.LetterReadCVar);
                 Host.World.worldTime = time;
             }
