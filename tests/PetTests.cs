@@ -235,6 +235,7 @@ namespace Tests
             EntityAlive wolf = Pet("necroZombieWolf");
             WolfBag.Get().AddItem(new ItemStack(ItemClass.GetItem("necroSkull", false), 1));
             PressInteract();
+            Assert.Equal("swoosh", Audio.Manager.Played.Last());
             Assert.Null(World.GetEntity(wolf.entityId));
             Assert.Null(Tracked(wolf));
             Assert.Contains("Your wolf is recalled", Tips);

@@ -176,6 +176,7 @@ public partial class ItemActionSpawnEntity : ItemAction
     {
         base.ReadFrom(_props);
         entityToSpawn = _props.GetString("Entity");
+        soundWarn = _props.GetString("Sound_warning");
     }
 
     public override ItemActionData CreateModifierData(ItemInventoryData _invData, int _indexInEntityOfAction)
