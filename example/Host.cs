@@ -164,7 +164,7 @@ namespace Example
 
         // The game's XML data in its own shape, inside <configs><append xpath="/items"> as a mod's Config/ has it:
         // items, item modifiers, blocks, entity classes, vehicles, buffs, windows, atlases, screen effects, spawners, entity
-        // groups and crafting skills.
+        // groups, crafting skills, recipes and localization entries (key, english).
         public static void LoadData(string _file)
         {
             XElement root = XDocument.Load(_file).Root;
@@ -220,6 +220,12 @@ namespace Example
                             break;
                         case "crafting_skill":
                             Progression.ProgressionClasses[name] = new ProgressionClass(name, int.Parse(e.Attribute("max_level")?.Value ?? "1"), true);
+                            break;
+                        case "recipe":
+                            CraftingManager.recipes.Add(new Recipe { itemValueType = ItemClass.GetItem(name).type });
+                            break;
+                        case "entry":
+                            Localization.dictionary[e.Attribute("key").Value] = e.Attribute("english").Value;
                             break;
                     }
                 }

@@ -54,8 +54,25 @@ namespace Tests
             // the window's one button quits the game
             GameVersionGuard.ShowIncompatibleWindow(Game.Player.PlayerUI.xui);
             XUiC_MessageBoxWindowGroup box = Game.Player.PlayerUI.xui.GetChildByType<XUiC_MessageBoxWindowGroup>();
+            Assert.Equal(("Unsupported game version", "Quit"), (box.Title, box.buttons[0].Text));
             box.buttons[0].Press();
             Assert.True(Application.quitCalled);
+        }
+
+        [Fact]
+        public void RemainsDecayAfterTheirTime()
+        {
+            Game.Start();
+            Entity remains = EntityFactory.CreateEntity(EntityClass.FromString(RemainsDecay.ClassName), Game.Player.position + Vector3.forward * 3f, Vector3.zero);
+            Host.World.SpawnEntityInWorld(remains);
+            Time.time += 1f;
+            Host.Frame();
+            Time.time += RemainsDecay.DecaySeconds - 2f;
+            Host.Frame();
+            Assert.Same(remains, Host.World.GetEntity(remains.entityId));
+            Time.time += 2f;
+            Host.Frame();
+            Assert.Null(Host.World.GetEntity(remains.entityId));
         }
 
         [Fact]

@@ -100,7 +100,7 @@ namespace Tests
             Assert.False(frame.btnRefuel_Background.Enabled);
             string text = "Refuel";
             frame.GetBindingValueInternal(ref text, "refueltext");
-            Assert.Equal(Localization.Get("xuiRefuelNotAllowed"), text);
+            Assert.Equal("Cannot refuel", text);
 
             // the eyes glow with the headlight
             v.FindPart<VPHeadlight>().SetOn(true);
@@ -334,14 +334,11 @@ namespace Tests
             Unhold(slot);
         }
 
-        // A chalkboard block placed in the world with its sign tile entity, as the game places it.
+        // A chalkboard block placed in the world; the game gives it its sign tile entity.
         private static TEFeatureSignable Board(string _block, Vector3i _pos)
         {
             Host.World.SetBlock(_pos, Block.GetBlockValue(_block));
-            var te = new TileEntityComposite { worldPos = _pos };
-            TEFeatureSignable sign = te.AddFeature(new TEFeatureSignable());
-            Host.World.AddTileEntity(te);
-            return sign;
+            return ((TileEntityComposite)Host.World.GetTileEntity(_pos)).GetFeature<TEFeatureSignable>();
         }
 
         [Fact]
@@ -389,13 +386,13 @@ namespace Tests
             EntityPlayerLocal p = Game.Player;
             var stack = new XUiC_RecipeStack();
             stack.SetXui(p.PlayerUI.xui, null);
-            var blood = new Recipe { itemValueType = ItemClass.GetItem("resourceNecromancerBlood").type };
+            Recipe blood = CraftingManager.GetRecipe("resourceNecromancerBlood");
             Host.Seen();
 
             // no knife anywhere: the recipe is refused
             Assert.False(stack.SetRecipe(blood));
             Assert.Null(stack.recipe);
-            Assert.Contains("tooltip: resourceNecromancerBloodNeedsKnife", Host.Seen());
+            Assert.Contains("tooltip: You need a knife to let the necromancer's blood", Host.Seen());
             // a knife in the backpack will do; the blood costs 90% of the health
             ItemValue knife = ItemClass.GetItem("necroWpnBladeNecroKnife");
             p.bag.AddItem(new ItemStack(knife, 1));

@@ -89,7 +89,7 @@ namespace Tests
             Button(tome, "btnNext").Press();
             Button(tome, "btnNext").Press();
             Assert.Equal("3 / 3", Label(tome, "lblPage"));
-            Assert.Equal("necroTomeKnifeP3", Label(tome, "lblText"));
+            Assert.Equal("In the mind palace your spirit walks the halls of memory; the book of memories waits there. The knife's power attack costs health.", Label(tome, "lblText"));
             Assert.False(Button(tome, "btnNext").Enabled);
 
             Button(tome, "btnToc").Press();
@@ -107,10 +107,8 @@ namespace Tests
         {
             EntityPlayerLocal player = Game.Player;
             ulong time = Host.World.worldTime;
-            Recipe dog = new Recipe { itemValueType = ItemClass.GetItem("bookSummonZombieDog").type, unlocked = true };
-            Recipe wolf = new Recipe { itemValueType = ItemClass.GetItem("bookSummonZombieWolf").type, unlocked = false };
-            CraftingManager.recipes.Add(dog);
-            CraftingManager.recipes.Add(wolf);
+            Recipe dog = CraftingManager.GetRecipe("bookSummonZombieDog");
+            dog.unlocked = true;
             player.Buffs.SetCustomVar(NecroTomeBook.LetterReadCVar, 1f);
             Host.World.worldTime = 4 * 24000 - 1;
             try
@@ -133,8 +131,7 @@ namespace Tests
             }
             finally
             {
-                CraftingManager.recipes.Remove(dog);
-                CraftingManager.recipes.Remove(wolf);
+                dog.unlocked = false;
                 player.Buffs.CVars.Remove(NecroTomeBook.LetterReadCVar);
                 Host.World.worldTime = time;
             }
@@ -176,7 +173,7 @@ namespace Tests
             EntityPlayerLocal player = Game.Player;
             BlockActivationCommand read = book.GetBlockActivationCommands(Host.World, value, pos, player).Single();
             Assert.Equal(("read", "book"), (read.text, read.icon));
-            Assert.Equal("Read the book of memories", book.GetActivationText(Host.World, value, pos, player));
+            Assert.Equal("Press F to read the book of memories", book.GetActivationText(Host.World, value, pos, player));
             Windows.Close("necroTome");
             Assert.False(book.OnBlockActivated("take", Host.World, pos, value, player));
             Assert.False(Windows.IsWindowOpen("necroTome"));
