@@ -19,6 +19,15 @@ namespace Example
         private static readonly List<string> ScreenEffectNames = new List<string>();
         private static readonly List<XElement> Windows = new List<XElement>();
         private static readonly List<XElement> Atlases = new List<XElement>();
+        private const int GroundRadius = 64;
+        // The game's per-frame managers, which work from where the player is.
+        public static readonly PrefabLODManager PrefabLODManager = new PrefabLODManager();
+        public static readonly WorldEnvironment WorldEnvironment = new WorldEnvironment();
+        public static readonly DynamicMeshManager DynamicMeshManager = new DynamicMeshManager();
+        public static readonly ChunkGameObject ChunkGameObject = new ChunkGameObject();
+        public static readonly SpawnManagerBiomes SpawnManagerBiomes = new SpawnManagerBiomes();
+        // The windows of the in-game HUD, open while playing.
+        private static readonly string[] Hud = { "toolbelt", "HUDLeftStatBars", "compass" };
 
         // Starts the game: data, world, player, then the mod from its folder (the folder of this program by default).
         public static void Start(string _modFolder = null)
@@ -42,13 +51,33 @@ namespace Example
             GameManager.Instance = new GameObject("GameManager").AddComponent<GameManager>();
             World = new World();
             GameManager.Instance.World = World;
-            Player = new GameObject("Player").AddComponent<EntityPlayerLocal>();
-            Player.entityClass = EntityClass.FromString("playerMale");
+            // the ground: a field of stone whose top is at the player's feet
+            BlockValue stone = Block.GetBlockValue("terrStone");
+            for (int x = 100 - GroundRadius; x < 100 + GroundRadius; x++)
+            {
+                for (int z = 100 - GroundRadius; z < 100 + GroundRadius; z++)
+                {
+                    World.SetBlock(new Vector3i(x, 59, z), stone);
+                }
+            }
+            Player = (EntityPlayerLocal)EntityFactory.CreateEntity(EntityClass.FromString("playerMale"), new Vector3(100f, 60f, 100f), Vector3.zero);
             Camera camera = new GameObject("Camera").AddComponent<Camera>();
             camera.tag = "MainCamera";
+            camera.gameObject.AddComponent<vp_FPCamera>();
             Player.playerCamera = camera;
             Player.cameraTransform = camera.transform;
             Player.PlayerUI = new LocalPlayerUI(Player, Player.playerInput);
+            NGuiWdwInGameHUD hud = Player.gameObject.AddComponent<NGuiWdwInGameHUD>();
+            hud.playerEntity = Player;
+            hud.CrosshairTexture = new Texture2D(2, 2) { name = "crosshair" };
+            hud.CrosshairSquare = new Texture2D(1, 1) { name = "crosshairSquare" };
+            // the first-person animator: its trigger WeaponFire plays the melee attack
+            SDCSUtils.FPAnimController = new RuntimeAnimatorController
+            {
+                name = "FPAnimController",
+                parameters = new[] { new AnimatorControllerParameter { name = "WeaponFire", type = AnimatorControllerParameterType.Trigger } },
+                states = { new AnimatorState { trigger = "WeaponFire", length = AvatarController.AttackTime, behaviours = { new AnimatorMeleeAttackState() } } }
+            };
             foreach (XElement atlas in Atlases)
             {
                 INGUIAtlas a = new INGUIAtlas { texture = new Texture2D(int.Parse(atlas.Attribute("width").Value), int.Parse(atlas.Attribute("height").Value)) };
@@ -62,18 +91,22 @@ namespace Example
             {
                 Player.ScreenEffectManager.loadedEffects.Add(new ScreenEffects.ScreenEffect { Name = effect, Material = new Material(Shader.Find(effect)) });
             }
-            Player.SetPosition(new Vector3(100f, 60f, 100f));
             World.SpawnEntityInWorld(Player);
+            Player.ChunkObserver = GameManager.Instance.AddChunkObserver(Player.position, true, GamePrefs.GetInt(EnumGamePrefs.OptionsGfxViewDistance), Player.entityId);
 
             LoadMod();
             foreach (XElement window in Windows)
             {
                 Player.PlayerUI.xui.AddWindowGroup(window.Attribute("name").Value, Controller(window));
             }
-            // the game shows its main menu once the mods are loaded
+            // the game shows its main menu once the mods are loaded, then the game's HUD
             Player.PlayerUI.xui.AddWindowGroup("mainMenu", new XUiC_MainMenu());
             Player.PlayerUI.windowManager.Open("mainMenu", true);
             Player.PlayerUI.windowManager.Close("mainMenu");
+            foreach (string window in Hud)
+            {
+                Player.PlayerUI.windowManager.Open(window);
+            }
             foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
                 foreach (Type type in SafeTypes(assembly))
@@ -149,7 +182,8 @@ namespace Example
             return seen;
         }
 
-        // One frame of the game: the mods' update event, the world's entities, MonoBehaviours and OnGUI, open windows.
+        // One frame of the game: the mods' update event, the world's entities and tile entities, the managers,
+        // MonoBehaviours and OnGUI, open windows.
         public static void Frame()
         {
             ModEvents.SUnityUpdateData data = default;
@@ -158,6 +192,15 @@ namespace Example
             {
                 entity.OnUpdateEntity();
             }
+            foreach (TileEntity tileEntity in World.tileEntities.Values.ToArray())
+            {
+                tileEntity.UpdateTick(World);
+            }
+            PrefabLODManager.FrameUpdate();
+            WorldEnvironment.Update();
+            DynamicMeshManager.Update();
+            ChunkGameObject.CheckLODs();
+            SpawnManagerBiomes.SpawnUpdate();
             UnityHost.Frame();
             Player.PlayerUI.xui?.Update(Time.deltaTime);
         }
@@ -286,6 +329,15 @@ namespace Example
             Type type = name == null ? typeof(XUiController)
                 : AppDomain.CurrentDomain.GetAssemblies().SelectMany(SafeTypes).First(t => t.Name == "XUiC_" + name || t.Name == name);
             XUiController controller = (XUiController)Activator.CreateInstance(type);
+            // an attribute named as a setting of the controller sets it (statType="Health")
+            foreach (XAttribute a in _e.Attributes())
+            {
+                FieldInfo field = type.GetField(a.Name.LocalName);
+                if (field != null && field.FieldType.IsEnum)
+                {
+                    field.SetValue(controller, Enum.Parse(field.FieldType, a.Value));
+                }
+            }
             string id = _e.Attribute("name")?.Value;
             switch (_e.Name.LocalName)
             {

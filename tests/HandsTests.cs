@@ -58,12 +58,11 @@ namespace Tests
             return z;
         }
 
-        // The camera at the player's eyes looking ahead (+z); returns where it was.
-        private static Vector3 LookAhead()
+        // The player looks ahead (+z).
+        private static void LookAhead()
         {
-            Vector3 was = Game.Player.cameraTransform.position;
-            Game.Player.cameraTransform.SetPositionAndRotation(Game.Player.position + Vector3.up * 1.6f, Quaternion.identity);
-            return was;
+            Game.Player.SetRotation(Vector3.zero);
+            Host.Frame();
         }
 
         // The first-person arms rig of the player's model: Hips/RightArm/RightForeArm/RightHand; returns the hand.
@@ -132,7 +131,7 @@ namespace Tests
             Game.Start();
             EntityPlayerLocal p = Game.Player;
             int held = Hold("meleeHandPlayer");
-            Vector3 camera = LookAhead();
+            LookAhead();
             Transform bone = Rig();
             EntityZombie zombie = Zombie(6f);
             Frames(2);
@@ -170,7 +169,6 @@ namespace Tests
             Host.Frame();
             Unrig();
             Host.World.RemoveEntity(zombie.entityId, EnumRemoveEntityReason.Killed);
-            p.cameraTransform.position = camera;
             Unhold(held);
         }
 
@@ -180,7 +178,7 @@ namespace Tests
             Game.Start();
             EntityPlayerLocal p = Game.Player;
             int held = Hold("meleeHandPlayer");
-            Vector3 camera = LookAhead();
+            LookAhead();
             ulong time = Host.World.worldTime;
 
             // pif-paf with no zombie in sight: glass breaks, no possession, a plain crosshair
@@ -214,7 +212,6 @@ namespace Tests
             HandHolds.Hold = HandHolds.None;
             Frames(20);
             Host.World.RemoveEntity(zombie.entityId, EnumRemoveEntityReason.Killed);
-            p.cameraTransform.position = camera;
         }
 
         [Fact]

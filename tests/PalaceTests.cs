@@ -64,6 +64,7 @@ namespace Tests
             Frames(3);
             P.emodel.ragdollTime = P.emodel.ragdollDuration;
             P.SetFirstPersonView(true);
+            P.SetRotation(Vector3.zero);
             P.Health = P.GetMaxHealth();
             W.worldTime = _time;
         }
@@ -319,15 +320,6 @@ namespace Tests
             Assert.True(W.GetBlock(cell).isair);
         }
 
-        private static GameObject Box(Vector3 _center, Vector3 _size)
-        {
-            GameObject go = new GameObject("collider") { layer = 16 };
-            BoxCollider box = go.AddComponent<BoxCollider>();
-            box.center = _center;
-            box.size = _size;
-            return go;
-        }
-
         [Fact]
         public void TheSpiritLooksWalksIntoWallsAndReadsTheBook()
         {
@@ -336,9 +328,6 @@ namespace Tests
             Vector2 sensitivity = PlayerMoveController.Instance.mouseLookSensitivity;
             PlayerMoveController.Instance.mouseLookSensitivity = new Vector2(5f, 5f);
             Vector3i o = Slot();
-            // the colliders of the hall's floor and of its entrance wall (z 3)
-            GameObject floor = Box(o.ToVector3() + new Vector3(8.5f, 0.5f, 8.5f), new Vector3(17f, 1f, 17f));
-            GameObject wall = Box(o.ToVector3() + new Vector3(8.5f, 3.5f, 3.5f), new Vector3(17f, 6f, 1f));
             try
             {
                 Walk();
@@ -357,13 +346,13 @@ namespace Tests
                 Assert.True(P.PlayerUI.windowManager.IsWindowOpen("necroTome"));
                 P.PlayerUI.windowManager.Close("necroTome");
 
-                // back to the entrance and forward: the wall stops the spirit
+                // back to the entrance and forward: the chalkboard on the entrance wall (z 3) stops the spirit
                 Input.axes["Mouse X"] = 26.57f / 5f;
                 Host.Frame();
                 Input.axes.Remove("Mouse X");
                 P.playerInput.Move.Y = 1f;
                 Frames(150);
-                Assert.Equal(o.z + 4f + MindControl.Radius, MindControl.FeetPos.z, 1);
+                Assert.Equal(o.z + 5f + MindControl.Radius, MindControl.FeetPos.z, 1);
                 Assert.Equal(o.x + 11.5f, MindControl.FeetPos.x, 1);
             }
             finally
@@ -371,8 +360,6 @@ namespace Tests
                 P.playerInput.Move.Y = 0f;
                 Input.axes.Remove("Mouse X");
                 PlayerMoveController.Instance.mouseLookSensitivity = sensitivity;
-                UnityEngine.Object.Destroy(floor);
-                UnityEngine.Object.Destroy(wall);
                 Leave(time);
             }
         }

@@ -16,7 +16,6 @@ namespace Tests
         private static World World => Host.World;
         private readonly ItemStack[] slots;
         private readonly int holding, tips, drops;
-        private readonly WorldRayHitInfo hitInfo;
         private readonly HashSet<int> entities;
         private readonly List<Object> made = new List<Object>();
         private readonly List<EntityClass> modelled = new List<EntityClass>();
@@ -26,10 +25,10 @@ namespace Tests
             Game.Start();
             slots = (ItemStack[])Player.inventory.slots.Clone();
             holding = Player.inventory.holdingItemIdx;
-            hitInfo = Player.HitInfo;
             tips = GameManager.Tooltips.Count;
             drops = GameManager.Instance.droppedLootContainers.Count;
             entities = new HashSet<int>(World.Entities.dict.Keys);
+            Player.SetRotation(Vector3.zero);
             Time.time += 1f;
         }
 
@@ -52,7 +51,7 @@ namespace Tests
             }
             Player.inventory.slots = slots;
             Player.inventory.SetHoldingItemIdx(holding);
-            Player.HitInfo = hitInfo;
+            Player.SetRotation(Vector3.zero);
             GameManager.Instance.droppedLootContainers.RemoveRange(drops, GameManager.Instance.droppedLootContainers.Count - drops);
             foreach (Waypoint w in Player.Waypoints.Collection.list.Where(w => w.name.Text == WolfBag.WaypointName).ToList())
             {
@@ -95,9 +94,12 @@ namespace Tests
             return (EntityAlive)e;
         }
 
-        private void Aim(Entity _at)
+        // The player looks at the entity's chest (a frame goes by).
+        private static void Aim(EntityAlive _at)
         {
-            Player.HitInfo = new WorldRayHitInfo { bHitValid = true, transform = _at.transform };
+            Vector3 to = _at.getChestPosition() - Player.getHeadPosition();
+            Player.SetRotation(new Vector3(-Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg, 0f));
+            Host.Frame();
         }
 
         // The class's model: an eye renderer with an emissive material and a collider.
@@ -125,9 +127,10 @@ namespace Tests
 
         private static PetFollowPatch.TrackedPet Tracked(Entity _pet) => PetFollowPatch.TrackedPets.FirstOrDefault(t => t.PetEntityId == _pet.entityId);
 
+        // The crosshair the HUD drew in a frame.
         private static float[] Crosshair()
         {
-            Player.guiDrawCrosshair(new NGuiWdwInGameHUD { CrosshairSquare = new Texture2D(1, 1) }, false);
+            Host.Frame();
             return EntityPlayerLocal.drawnCrosshairs.Last();
         }
 
@@ -173,7 +176,7 @@ namespace Tests
             Assert.Equal(1f, Crosshair()[5]);
             Use(0);
             EntityAlive dog = Pet("necroZombieDog");
-            EntityAlive zombie = Spawn("zombieArlene", new Vector3(0f, 0f, 6f));
+            EntityAlive zombie = Spawn("zombieArlene", new Vector3(3f, 0f, 3f));
             Aim(zombie);
             float[] red = Crosshair();
             Assert.Equal(new[] { 1f, 0.15f, 0.1f }, red.Skip(4));
@@ -188,13 +191,14 @@ namespace Tests
             Hold("bookSummonZombieDog");
             Use(0);
             EntityAlive dog = Pet("necroZombieDog");
-            // nothing aimed at, the pet itself, a dead zombie: no order, the white crosshair
-            Player.HitInfo = null;
+            // nothing aimed at (the sky), the pet itself, a dead zombie: no order, the white crosshair
+            Player.SetRotation(new Vector3(-60f, 0f, 0f));
+            Host.Frame();
             Use(0);
             Aim(dog);
             Assert.Equal(1f, Crosshair()[5]);
             Use(0);
-            EntityAlive zombie = Spawn("zombieArlene", new Vector3(0f, 0f, 6f));
+            EntityAlive zombie = Spawn("zombieArlene", new Vector3(3f, 0f, 3f));
             zombie.Kill(DamageResponse.New(new DamageSource(EnumDamageSource.Internal, EnumDamageTypes.Suicide), true));
             Aim(zombie);
             Use(0);
@@ -261,9 +265,13 @@ namespace Tests
             Hold("bookSummonZombieBear");
             Use(0);
             EntityAlive bear = Pet("necroZombieBear");
-            Player.moveController.strTextLabelPointingTo = "door";
+            bear.SetPosition(Player.position + new Vector3(3f, 0f, 0f));
+            // a bed in front: the key takes the bed
+            Vector3i at = World.worldToBlockPos(Player.getHeadPosition()) + new Vector3i(0, 0, 2);
+            World.SetBlockRPC(at, Block.GetBlockValue("bedMadeNoFrame"));
             PressInteract();
-            Player.moveController.strTextLabelPointingTo = null;
+            Assert.True(World.GetBlock(at).isair);
+            Assert.Equal(1, Player.bag.DecItem(ItemClass.GetItem("bedMadeNoFrame"), 1));
             Hold("bookSummonInsectSwarm");
             PressInteract();
             Assert.Same(bear, World.GetEntity(bear.entityId));
@@ -272,8 +280,9 @@ namespace Tests
 
         private static void PressInteract()
         {
+            Host.Frame();
             Player.playerInput.Activate.WasPressed = true;
-            Player.moveController.Update();
+            Host.Frame();
             Player.playerInput.Activate.WasPressed = false;
         }
 
@@ -357,8 +366,7 @@ namespace Tests
         [Fact]
         public void TrackedPetsFollowGuardHoldOrdersStayHomeAndIgnoreTheOwnersCollider()
         {
-            BoxCollider body = Player.gameObject.AddComponent<BoxCollider>();
-            made.Add(body);
+            BoxCollider body = Player.GetComponent<BoxCollider>();
             GiveModel("necroZombieBear");
             Hold("bookSummonZombieBear");
             Use(0);

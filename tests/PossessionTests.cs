@@ -33,7 +33,7 @@ namespace Tests
             return e;
         }
 
-        // Also takes back pets (the nearest player owns them from their creation) and the camera.
+        // Also takes back pets (the nearest player owns them from their creation).
         private static void Remove(params Entity[] _es)
         {
             foreach (Entity e in _es)
@@ -42,15 +42,18 @@ namespace Tests
                 P.RemoveOwnedEntity(e.entityId);
                 PetFollowPatch.Unregister(e.entityId);
             }
-            P.cameraTransform.SetPositionAndRotation(P.getHeadPosition() - Origin.position, Quaternion.identity);
         }
 
-        // The camera at the eyes of _from, looking at _at.
-        private static void LookAt(EntityAlive _from, Vector3 _at)
+        // The mouse turns the view by _yaw degrees (right) in one frame.
+        private static void Turn(float _yaw)
         {
-            Vector3 eye = _from.getHeadPosition() - Origin.position;
-            P.cameraTransform.SetPositionAndRotation(eye, Quaternion.LookRotation(_at - Origin.position - eye));
+            Input.axes["Mouse X"] = _yaw / P.moveController.mouseLookSensitivity.x;
+            Host.Frame();
+            Input.axes.Remove("Mouse X");
         }
+
+        // In front of the body's eyes, _ahead metres along its heading, a metre above its feet: what it looks at.
+        private static Vector3 Ahead(EntityAlive _body, float _ahead) => _body.position + new Vector3(0f, 1f, _ahead);
 
         private static void Frames(int _n)
         {
@@ -164,21 +167,19 @@ namespace Tests
             EntityAlive z = Spawn("zombieBoe", P.position + V(0f, 5f));
             z.RootMotion = true;
             z.crouchType = 1;
-            vp_FPCamera fp = new GameObject("fpCamera").AddComponent<vp_FPCamera>();
             Assert.True(Possession.Enter(P, z));
-            // the mouse turns the body right, the keys walk it; the own body stands, the body's AI rests
-            P.moveController.mouseLookSensitivity = Vector2.one;
-            Input.axes["Mouse X"] = 90f;
+            // the mouse turns the body 30 degrees right, the keys walk it that way; the own body stands, the body's AI rests
+            Vector3 start = z.position;
+            Turn(30f);
             In.Move.Y = 1f;
-            Host.Frame();
-            Input.axes.Remove("Mouse X");
-            Frames(5);
-            P.moveController.Update();
+            Frames(6);
             In.Move.Y = 0f;
             Assert.False(P.moveController.isMoving);
-            Assert.True(z.position.x > P.position.x + 0.1f);
+            Vector3 walked = z.position - start;
+            Assert.True(walked.magnitude > 0.1f);
+            Assert.Equal(30f, Mathf.Atan2(walked.x, walked.z) * Mathf.Rad2Deg, 0);
             Assert.Null(z.GetAttackTarget());
-            Assert.True((fp.transform.position + Origin.position - z.getHeadPosition()).magnitude < 0.01f);
+            Assert.True((P.cameraTransform.position + Origin.position - z.getHeadPosition()).magnitude < 0.01f);
             // crouch, then up a ladder
             In.Crouch.IsPressed = true;
             Frames(6);
@@ -200,11 +201,8 @@ namespace Tests
             Frames(2);
             Assert.Equal(60f, P.playerCamera.fieldOfView);
             // the mod draws the crosshair itself
-            P.guiDrawCrosshair(new NGuiWdwInGameHUD { CrosshairTexture = new Texture2D(2, 2) { name = "crosshair" } }, false);
             Assert.Contains("crosshair", GUI.DrawnTextures);
             Possession.Exit("test");
-            P.moveController.mouseLookSensitivity = Vector2.zero;
-            Object.Destroy(fp.gameObject);
             Remove(z);
         }
 
@@ -270,21 +268,22 @@ namespace Tests
             EntityAlive chuck = Spawn("zombieChuck", P.position + V(0f, 3f));
             EntityAlive mutant = Spawn("zombieMutated", chuck.position);
             EntityAlive target = Spawn("zombieArlene", chuck.position + V(10f, 0f));
-            // the bodies face +z, the player looks at the target on their right
-            LookAt(chuck, chuck.getHeadPosition() + V(1f, 0f));
+            // the bodies face +z, the player turns to the target on their right; the vomit flies at it
             Assert.True(Possession.Enter(P, chuck));
+            Turn(90f);
             Tap(In.Secondary);
-            ItemActionData throwing = chuck.inventory.holdingItemData.actionData[1];
-            ((ItemActionVomit)throwing.invData.item.Actions[1]).GetActionEffectsValues(throwing, out Vector3 _, out Vector3 direction);
-            Assert.True(Vector3.Angle(direction, target.getChestPosition() - chuck.getHeadPosition()) < 1f);
+            ProjectileMoveScript vomit = Object.FindObjectsOfType<ProjectileMoveScript>(false).Last();
+            Assert.True(Vector3.Angle(vomit.flyDirection, target.getChestPosition() - chuck.getHeadPosition()) < 1f);
             Possession.Exit("test");
+            // the mutant's spit flies where the player looks
             Assert.True(Possession.Enter(P, mutant));
-            ProjectileMoveScript spit = new GameObject("spit").AddComponent<ProjectileMoveScript>();
-            spit.itemActionProjectile = new ItemActionProjectile();
-            spit.speed = 20f;
-            spit.Fire(mutant.getHeadPosition(), mutant.GetForwardVector(), mutant);
+            Turn(90f);
+            Tap(In.Secondary);
+            ProjectileMoveScript spit = Object.FindObjectsOfType<ProjectileMoveScript>(false).Last();
+            Assert.NotSame(vomit, spit);
             Assert.True(spit.velocity.x > 5f && Mathf.Abs(spit.velocity.z) < 1f);
             Possession.Exit("test");
+            Object.Destroy(vomit.gameObject);
             Object.Destroy(spit.gameObject);
             Remove(chuck, mutant, target);
         }
@@ -297,14 +296,13 @@ namespace Tests
             Assert.True(Possession.Enter(P, boe));
             Assert.Contains("сдвиг (0.00, -1.00, 0.10)", Game.Run("necroarms pos 0 -1 0.1"));
             Assert.NotNull(P.cameraTransform.Find("necroZombieArmsFP"));
+            Assert.Contains("контроллер FPAnimController", Game.Run("necroarms anim"));
             // the arms' swing lands the body's blow at its impact time, until the blow is over
             Tap(In.Primary);
-            new AnimatorMeleeAttackState().OnStateEnter(new GameObject("swing").AddComponent<Animator>(), 0);
             Assert.False(boe.IsAttackImpact());
-            Frames(12);
+            Frames(10);
             Assert.True(boe.IsAttackImpact());
-            ItemActionData blow = boe.inventory.holdingItemData.actionData[0];
-            blow.invData.item.Actions[0].OnHoldingUpdate(blow);
+            Frames(5);
             Assert.False(boe.IsAttackImpact());
             Possession.Exit("test");
             Assert.Null(P.cameraTransform.Find("necroZombieArmsFP"));
@@ -318,8 +316,7 @@ namespace Tests
             EntityAlive bear = Spawn("necroZombieBear", P.position + V(0f, 10f));
             EntityAlive near = Spawn("zombieArlene", bear.position + V(2f, 0f));
             EntityAlive far = Spawn("zombieArlene", bear.position + V(20f, 0f));
-            TEFeatureStorage box = Box(bear.getHeadPosition() + V(0f, 1.5f), false);
-            LookAt(bear, bear.getHeadPosition() + V(0f, 1f));
+            TEFeatureStorage box = Box(bear.getHeadPosition() + new Vector3(0f, 0.5f, 1.5f), false);
             Assert.True(Possession.EnterPet(P, bear));
             Host.Seen();
             // E: the roar calls the zombies around onto the bear, and only those may take it for a target
@@ -361,12 +358,12 @@ namespace Tests
             rat.m_characterController = new CharacterControllerAbstract();
             rat.SetScale(0.4f);
             Assert.Equal(0.12f, rat.m_characterController.GetRadius(), 3);
-            TEFeatureStorage box = Box(rat.getHeadPosition() + V(0f, 1.5f), false, Bones(5));
-            LookAt(rat, rat.getHeadPosition() + V(0f, 1f));
+            TEFeatureStorage box = Box(rat.getHeadPosition() + new Vector3(0f, 0.5f, 1.5f), false, Bones(5));
             Assert.True(Possession.EnterPet(P, rat));
             Assert.Same(art.assets["necroRatMesh"], skin.sharedMesh);
             Assert.Equal("necroRat_body_ghost", skin.sharedMaterials[0].name);
             // E: the box opens for looking only, without the backpack
+            Host.Frame();
             Tap(In.Activate);
             Assert.True(Windows.IsWindowOpen("looting") && !Windows.IsWindowOpen("backpack"));
             Host.Seen();
@@ -384,8 +381,7 @@ namespace Tests
         {
             string dir = SaveDir(), file = Path.Combine(dir, "NecromancerTome_wolfbag.bin");
             EntityAlive wolf = Spawn("necroZombieWolf", P.position + V(0f, 10f));
-            EntityItem bones = Drop(Bones(2), wolf.position + V(0f, 1.5f));
-            LookAt(wolf, bones.position);
+            EntityItem bones = Drop(Bones(2), Ahead(wolf, 1.5f));
             Assert.True(Possession.EnterPet(P, wolf));
             Host.Seen();
             // E picks the bones up into the bag, kept in the save game
@@ -398,7 +394,12 @@ namespace Tests
             Tap(In.Secondary);
             Assert.True(Windows.IsWindowOpen("bagStorage") && !Windows.IsWindowOpen("backpack"));
             Windows.Close("bagStorage");
-            // E at the own body unloads into the backpack
+            // the keys walk the wolf; E at the own body unloads into the backpack
+            Vector3 start = wolf.position;
+            In.Move.Y = 1f;
+            Frames(5);
+            In.Move.Y = 0f;
+            Assert.True(wolf.position.z > start.z + 0.3f);
             ItemStack[] backpack = P.bag.GetSlots();
             P.bag.SetSlots(ItemStack.CreateArray(8));
             wolf.SetPosition(P.position + V(1f, 0f));
@@ -407,15 +408,12 @@ namespace Tests
             Assert.False(File.Exists(file));
             P.bag.SetSlots(backpack);
             // filled again, left and recalled with its book: the bag falls as a sack with a map marker
-            bones = Drop(Bones(1), wolf.position + V(0f, 1.5f));
-            LookAt(wolf, bones.position);
+            bones = Drop(Bones(1), Ahead(wolf, 1.5f));
             Tap(In.Activate);
             Possession.Exit("test");
             ItemStack held = P.inventory.GetItem(0);
             P.inventory.SetItem(0, new ItemStack(ItemClass.GetItem("bookSummonZombieWolf"), 1));
-            In.Activate.WasPressed = true;
-            P.moveController.Update();
-            In.Activate.WasPressed = false;
+            Tap(In.Activate);
             P.inventory.SetItem(0, held);
             Assert.Null(Host.World.GetEntity(wolf.entityId));
             Assert.Equal(1, GameManager.Instance.droppedLootContainers.Last().items[0].count);
@@ -432,8 +430,7 @@ namespace Tests
         {
             string dir = SaveDir(), file = Path.Combine(dir, "NecromancerTome_zombiebag.bin");
             EntityAlive boe = Spawn("zombieBoe", P.position + V(0f, 10f));
-            EntityItem bones = Drop(Bones(4), boe.position + V(0f, 1.5f));
-            LookAt(boe, bones.position);
+            EntityItem bones = Drop(Bones(4), Ahead(boe, 1.5f));
             Assert.True(Possession.Enter(P, boe));
             Host.Seen();
             Input.axes["Mouse ScrollWheel"] = 1f;
@@ -461,12 +458,12 @@ namespace Tests
         {
             string dir = SaveDir();
             EntityAlive wolf = Spawn("necroZombieWolf", P.position + V(0f, 10f));
-            EntityLootContainer sack = (EntityLootContainer)EntityFactory.CreateEntity(EntityClass.FromString("DroppedLootContainer"), wolf.position + V(0f, 1.5f), Vector3.zero);
+            EntityLootContainer sack = (EntityLootContainer)EntityFactory.CreateEntity(EntityClass.FromString("DroppedLootContainer"), Ahead(wolf, 1.5f), Vector3.zero);
             sack.bag = new Bag(new Vector2i(2, 1), XUiC_ItemStack.StackLocationTypes.Equipment);
             sack.bag.SetSlot(0, Bones(3));
             Host.World.SpawnEntityInWorld(sack);
-            LookAt(wolf, sack.position);
             Assert.True(Possession.EnterPet(P, wolf));
+            Host.Frame();
             Host.Seen();
             // E opens the sack beside the backpack; take all moves it into the wolf's bag
             Tap(In.Activate);
@@ -477,16 +474,14 @@ namespace Tests
             Windows.CloseAllOpenModalWindows();
             Host.World.RemoveEntity(sack.entityId, EnumRemoveEntityReason.Killed);
             // a locked box stays shut
-            TEFeatureStorage box = Box(wolf.getHeadPosition() + V(0f, 1.5f), true, Bones(5));
-            LookAt(wolf, wolf.getHeadPosition() + V(0f, 1f));
+            TEFeatureStorage box = Box(wolf.getHeadPosition() + new Vector3(0f, 0.5f, 1.5f), true, Bones(5));
             Tap(In.Activate);
             Assert.Contains("sound: Misc/locked", Host.Seen());
             Assert.False(Windows.IsWindowOpen("looting"));
             Unbox(box);
             // a full bag leaves the bones on the ground
             for (int i = 0; i < WolfBag.Slots; i++) WolfBag.Get().SetSlot(i, Bones(500));
-            EntityItem bones = Drop(Bones(1), wolf.position + V(0f, 1.5f));
-            LookAt(wolf, bones.position);
+            EntityItem bones = Drop(Bones(1), Ahead(wolf, 1.5f));
             Tap(In.Activate);
             Assert.NotNull(Host.World.GetEntity(bones.entityId));
             string[] seen = Host.Seen().ToArray();
@@ -516,9 +511,9 @@ namespace Tests
             In.Jump.IsPressed = false;
             Assert.True(griffin.position.y > start.y + 1f && griffin.position.z > start.z + 1f);
             // the map opens on the flyer, not on the player left behind
-            XUiC_MapArea map = new XUiC_MapArea { xui = P.PlayerUI.xui };
-            map.OnOpen();
-            Assert.Equal(griffin.GetPosition(), map.mapMiddlePosition);
+            Windows.Open("map");
+            Assert.Equal(griffin.GetPosition(), P.PlayerUI.xui.GetChildByType<XUiC_MapArea>().mapMiddlePosition);
+            Windows.Close("map");
             // E grabs the creature beside and carries it under the claws, E again lets it go
             EntityAlive rabbit = Spawn("animalRabbit", griffin.position + new Vector3(1f, -1f, 0f));
             Tap(In.Activate);
@@ -527,16 +522,17 @@ namespace Tests
             Assert.True(rabbit.position.y < griffin.position.y);
             Tap(In.Activate);
             Assert.True(Logged("animalRabbit отпущен"));
-            // perched on the ground, the neck turns back toward its flight pose
-            BoxCollider ground = new GameObject("ground") { layer = 16 }.AddComponent<BoxCollider>();
-            ground.transform.position = griffin.position - Origin.position - new Vector3(0f, 0.7f, 0f);
+            // down on the ground, the neck turns back toward its flight pose
+            In.Crouch.IsPressed = true;
+            Frames(20);
+            In.Crouch.IsPressed = false;
+            Assert.Equal(P.position.y, griffin.position.y, 2);
             neck.localRotation = Quaternion.identity;
             Frames(3);
             Assert.True(Vector3.Angle(neck.localRotation * Vector3.up, Vector3.up) > 1f);
             Assert.Contains("полёт снят", Game.Run("necroneck show"));
             Possession.Exit("test");
             Assert.Contains("костей нет", Game.Run("necroneck show"));
-            Object.Destroy(ground.gameObject);
             Remove(griffin, rabbit);
         }
     }

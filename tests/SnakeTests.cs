@@ -39,6 +39,7 @@ namespace Tests
             Frames(2);
             Game.Player.emodel.ragdollTime = Game.Player.emodel.ragdollDuration;
             Game.Player.SetFirstPersonView(true);
+            Game.Player.SetRotation(Vector3.zero);
             Game.Player.Health = _health;
         }
 

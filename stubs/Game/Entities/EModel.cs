@@ -89,11 +89,16 @@ public partial class AvatarController : MonoBehaviour
     public Utils.EnumHitDirection stunHitDirection;
     public float stunDuration;
 
+    // How long an attack animation plays.
+    public const float AttackTime = 0.5f;
+    public float attackStartTime;
+
     public virtual void StartAnimationAttack()
     {
         attacksStarted++;
         attackPlaying = true;
         attackImpact = false;
+        attackStartTime = Time.time;
     }
 
     public virtual bool IsAnimationAttackPlaying() => attackPlaying;
@@ -109,8 +114,10 @@ public partial class AvatarController : MonoBehaviour
         if (entity != null) entity.SetStun(stun);
     }
 
+    // After the frame: the attack that has played ends.
     public virtual void LateUpdate()
     {
+        if (attackPlaying && Time.time >= attackStartTime + AttackTime) attackPlaying = false;
     }
 }
 
@@ -133,6 +140,7 @@ public partial class AvatarAnimalController : AvatarController
     // The animator takes the body's movement after the frame.
     public override void LateUpdate()
     {
+        base.LateUpdate();
         lateUpdates++;
         if (entity == null) return;
         animForward = entity.speedForward;
@@ -162,28 +170,28 @@ public partial class CharacterControllerAbstract
 }
 
 // The melee attack state of an animator: the hit is cast RaycastTime into the swing.
-public partial class AnimatorMeleeAttackState
+public partial class AnimatorMeleeAttackState : StateMachineBehaviour
 {
     public float RaycastTime = 0.3f;
     public float elapsed;
     public bool active;
     public bool impactDone;
 
-    public virtual void OnStateEnter(Animator animator, int layerIndex)
+    public override void OnStateEnter(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
     {
         active = true;
         impactDone = false;
         elapsed = 0f;
     }
 
-    public virtual void OnStateUpdate(Animator animator, int layerIndex)
+    public override void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
     {
         if (!active) return;
-        elapsed += 0.05f;
+        elapsed += Time.deltaTime;
         if (!impactDone && elapsed >= RaycastTime) impactDone = true;
     }
 
-    public virtual void OnStateExit(Animator animator, int layerIndex)
+    public override void OnStateExit(Animator animator, AnimatorStateInfo stateInfo, int layerIndex)
     {
         active = false;
     }
@@ -255,13 +263,15 @@ public static partial class SDCSUtils
     public static string[] basePartsFP = { "head", "hands", "body" };
     private static readonly Dictionary<GameObject, AssetRefs> owners = new Dictionary<GameObject, AssetRefs>();
 
-    // Makes the rig under the parent when there is none yet and catalogs its bones.
+    // Makes the rig under the parent, with its animator running the controller, when there is none yet and catalogs
+    // its bones.
     public static void setupRig(ref GameObject _rigObj, ref TransformCatalog _boneCatalog, GameObject _rigPrefab, Transform _parent, RuntimeAnimatorController _animController)
     {
         if (_rigObj == null)
         {
             _rigObj = new GameObject(tmpArchetype != null ? tmpArchetype.Name + "_rigFP" : "rigFP");
             if (_parent != null) _rigObj.transform.SetParent(_parent, false);
+            _rigObj.AddComponent<Animator>().runtimeAnimatorController = _animController;
         }
         _boneCatalog = _boneCatalog ?? new TransformCatalog();
         _boneCatalog["Origin"] = _rigObj.transform;

@@ -21,6 +21,15 @@ public partial class Entity : MonoBehaviour
 
     public virtual string LocalizedEntityName => EntityClass?.entityClassName ?? GetType().Name;
 
+    // The entity's body collider, which casts hit: a box on its feet, as tall as a living body stands.
+    public virtual void Awake()
+    {
+        float height = this is EntityAlive alive ? alive.physicsHeight : 0.5f;
+        BoxCollider body = gameObject.AddComponent<BoxCollider>();
+        body.size = new Vector3(0.6f, height, 0.6f);
+        body.center = new Vector3(0f, height * 0.5f, 0f);
+    }
+
     public virtual Vector3 GetPosition() => position;
 
     public virtual void SetPosition(Vector3 _pos, bool _bUpdatePhysics = true)

@@ -78,6 +78,13 @@ public partial class EntityAlive : Entity
         if (emodel.avatarController != null) emodel.avatarController.entity = this;
     }
 
+    // The avatar is a component of the entity's object, animated with every frame.
+    public override void Awake()
+    {
+        base.Awake();
+        if (emodel.avatarController != null) gameObject.AttachComponent(emodel.avatarController);
+    }
+
     protected virtual EModelBase CreateEModel() => new EModelBase();
 
     protected virtual AvatarController CreateAvatarController()
@@ -288,7 +295,7 @@ public partial class EntityAlive : Entity
     public float moveSpeed = 0.05f;
 
     // A body that is not moved by its animation walks along the direction (turned by its heading unless absolute);
-    // then the motion is applied to the position and dies down.
+    // then the motion is applied to the position, standing on a solid block it would enter, and dies down.
     public virtual void MoveEntityHeaded(Vector3 _direction, bool _isDirAbsolute)
     {
         if (!RootMotion && _direction.sqrMagnitude > 0f)
@@ -296,7 +303,17 @@ public partial class EntityAlive : Entity
             Vector3 dir = _isDirAbsolute ? _direction : Quaternion.Euler(0f, rotation.y, 0f) * _direction;
             motion += (dir.magnitude > 1f ? dir.normalized : dir) * moveSpeed;
         }
-        SetPosition(position + motion);
+        if (motion.sqrMagnitude > 0f)
+        {
+            Vector3 next = position + motion;
+            Block below = world?.GetBlock(World.worldToBlockPos(next)).Block;
+            if (below != null && below.IsCollideMovement)
+            {
+                next.y = Mathf.FloorToInt(next.y) + 1f;
+                motion.y = 0f;
+            }
+            SetPosition(next);
+        }
         motion *= 0.5f;
     }
 
@@ -359,6 +376,7 @@ public partial class EntityAlive : Entity
         if (IsDead()) return;
         Buffs.Update(0.05f);
         Stats.Tick(0.05f);
+        inventory.OnUpdate();
         if (hasAI && !isEntityRemote)
         {
             CheckDespawn();

@@ -60,9 +60,12 @@ public partial class EntityPlayerLocal : EntityPlayer
     public int crosshairsDrawn;
     public Color crosshairColor;
 
-    public EntityPlayerLocal()
+    // The local player's object carries its move controller.
+    public override void Awake()
     {
-        moveController = new PlayerMoveController { entityPlayerLocal = this };
+        base.Awake();
+        moveController = gameObject.AddComponent<PlayerMoveController>();
+        moveController.entityPlayerLocal = this;
     }
 
     protected override EModelBase CreateEModel() => new EModelSDCS { IsFPV = true };
@@ -102,16 +105,34 @@ public partial class EntityPlayerLocal : EntityPlayer
         crosshairColor = crosshairColors[index >= 0 && index < crosshairColors.Count ? index : 0];
     }
 
-    // Camera placement for the frame.
+    // Camera placement for the frame: at the eyes, looking along the player's view.
     public virtual void SelfCameraFrameUpdate()
     {
         selfCameraFrameUpdates++;
+        cameraTransform?.SetPositionAndRotation(getHeadPosition() - Origin.position, Quaternion.Euler(rotation.x, rotation.y, 0f));
     }
 
+    // How far the player's view finds what it looks at.
+    public const float LookReach = 100f;
+
+    // After the camera is placed: what the player looks at along the camera's view, the nearest collider or solid block.
     public virtual void LateUpdate()
     {
         lateUpdates++;
         SelfCameraFrameUpdate();
+        HitInfo = HitInfo ?? new WorldRayHitInfo();
+        HitInfo.Clear();
+        if (cameraTransform == null || !Physics.Raycast(GetLookRay(), out RaycastHit hit, LookReach))
+        {
+            return;
+        }
+        Vector3 point = hit.point + Origin.position;
+        Entity entity = hit.transform.GetComponent<Entity>();
+        HitInfo.bHitValid = true;
+        HitInfo.tag = entity != null ? "E_BP_Body" : "B_Mesh";
+        HitInfo.transform = entity != null ? hit.transform : null;
+        Vector3i blockPos = World.worldToBlockPos(entity != null ? point : point - hit.normal * 0.01f);
+        HitInfo.hit = new HitInfoDetails { pos = point, blockPos = blockPos, blockValue = world?.GetBlock(blockPos) ?? BlockValue.Air, distanceSq = hit.distance * hit.distance };
     }
 }
 

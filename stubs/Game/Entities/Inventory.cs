@@ -55,6 +55,16 @@ public partial class Inventory
         holdingItemData = new ItemInventoryData(value.ItemClass, GetItem(_idx), entity, _idx);
     }
 
+    // Each update the held item's actions run their holding update.
+    public void OnUpdate()
+    {
+        ItemInventoryData data = holdingItemData;
+        for (int i = 0; data?.item?.Actions != null && i < data.item.Actions.Length && i < data.actionData.Count; i++)
+        {
+            data.item.Actions[i]?.OnHoldingUpdate(data.actionData[i]);
+        }
+    }
+
     public bool IsHoldingItemActionRunning() => holdingItemActionRunning;
 
     public Transform GetHoldingItemTransform() => holdingItemTransform;

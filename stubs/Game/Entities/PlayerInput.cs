@@ -8,11 +8,10 @@ public partial class PlayerMoveController : MonoBehaviour
     public static PlayerMoveController Instance;
 
     public EntityPlayerLocal entityPlayerLocal;
-    public Vector2 mouseLookSensitivity;
+    public Vector2 mouseLookSensitivity = new Vector2(5f, 5f);
     public int invertMouse = 1;
     public string strTextLabelPointingTo;
     public bool isMoving;
-    public int interactions;
 
     // The local player's controller is the one in use.
     public PlayerMoveController()
@@ -26,18 +25,54 @@ public partial class PlayerMoveController : MonoBehaviour
         if (entityPlayerLocal != null) entityPlayerLocal.moveDirection = default(Vector3);
     }
 
-    // Per-frame input: movement and the interact key.
+    // How near what the player looks at must be to be used with the interact key.
+    public const float InteractReach = 4f;
+
+    // Per-frame input: movement, the prompt of what the player looks at, and the interact key.
     public virtual void Update()
     {
         PlayerActionsLocal input = entityPlayerLocal?.playerInput;
         if (input == null) return;
         isMoving = input.Move.X != 0f || input.Move.Y != 0f;
+        strTextLabelPointingTo = string.Empty;
+        WorldRayHitInfo hit = entityPlayerLocal.HitInfo;
+        if (hit != null && hit.bHitValid && hit.hit.distanceSq <= InteractReach * InteractReach)
+        {
+            Entity entity = hit.transform != null ? hit.transform.GetComponent<Entity>() : null;
+            Block block = hit.hit.blockValue.Block;
+            if (entity is EntityContainerAbs)
+            {
+                strTextLabelPointingTo = entity.LocalizedEntityName;
+            }
+            else if (entity == null && block != null && block.HasBlockActivationCommands(entityPlayerLocal.world, hit.hit.blockValue, hit.hit.blockPos, entityPlayerLocal))
+            {
+                strTextLabelPointingTo = block.GetActivationText(entityPlayerLocal.world, hit.hit.blockValue, hit.hit.blockPos, entityPlayerLocal) ?? block.GetLocalizedBlockName();
+            }
+        }
         HandleInteraction(input.Activate.WasPressed || input.PermanentActions.Activate.WasPressed);
     }
 
+    // The interact key uses what the player looks at: a container opens (its lock granted), a block runs its first
+    // enabled command.
     public virtual void HandleInteraction(bool _activate)
     {
-        if (_activate) interactions++;
+        if (!_activate || string.IsNullOrEmpty(strTextLabelPointingTo)) return;
+        WorldRayHitInfo hit = entityPlayerLocal.HitInfo;
+        Entity entity = hit.transform != null ? hit.transform.GetComponent<Entity>() : null;
+        if (entity != null)
+        {
+            entity.OnLockResponseLocal(true);
+            return;
+        }
+        BlockValue bv = hit.hit.blockValue;
+        foreach (BlockActivationCommand command in bv.Block.GetBlockActivationCommands(entityPlayerLocal.world, bv, hit.hit.blockPos, entityPlayerLocal))
+        {
+            if (command.enabled)
+            {
+                bv.Block.OnBlockActivated(command.text, entityPlayerLocal.world, hit.hit.blockPos, bv, entityPlayerLocal);
+                return;
+            }
+        }
     }
 }
 
@@ -47,9 +82,15 @@ public partial class vp_FPCamera : MonoBehaviour
     public int inputUpdates;
     public int thirdPersonUpdates;
 
+    // Mouse look: the player's view turns by the mouse, times the move controller's sensitivity.
     public virtual void UpdateInput()
     {
         inputUpdates++;
+        EntityPlayerLocal player = PlayerMoveController.Instance?.entityPlayerLocal;
+        if (player == null) return;
+        Vector2 sensitivity = PlayerMoveController.Instance.mouseLookSensitivity;
+        float pitch = Mathf.Clamp(player.rotation.x - Input.GetAxis("Mouse Y") * sensitivity.y, -89f, 89f);
+        player.SetRotation(new Vector3(pitch, player.rotation.y + Input.GetAxis("Mouse X") * sensitivity.x, 0f));
     }
 
     public virtual void Update3rdPerson()

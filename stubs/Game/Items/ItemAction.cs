@@ -92,6 +92,7 @@ public partial class ItemActionMelee : ItemActionAttack
     public partial class InventoryDataMelee : ItemActionData
     {
         public bool bAttackStarted;
+        public float attackStartTime;
 
         public InventoryDataMelee(ItemInventoryData _invData, int _indexInEntityOfAction) : base(_invData, _indexInEntityOfAction)
         {
@@ -103,12 +104,13 @@ public partial class ItemActionMelee : ItemActionAttack
         return new InventoryDataMelee(_invData, _indexInEntityOfAction);
     }
 
-    // A press starts the swing; the next holding update lands it.
+    // A press starts the swing; it is over with the first holding update after the attack's time.
     public override void ExecuteAction(ItemActionData _actionData, bool _bReleased)
     {
         if (!_bReleased && _actionData is InventoryDataMelee d)
         {
             d.bAttackStarted = true;
+            d.attackStartTime = Time.time;
         }
     }
 
@@ -119,7 +121,7 @@ public partial class ItemActionMelee : ItemActionAttack
 
     public override void OnHoldingUpdate(ItemActionData _actionData)
     {
-        if (_actionData is InventoryDataMelee d && d.bAttackStarted)
+        if (_actionData is InventoryDataMelee d && d.bAttackStarted && Time.time >= d.attackStartTime + AvatarController.AttackTime)
         {
             d.bAttackStarted = false;
         }
@@ -230,6 +232,29 @@ public partial class ItemActionSpawnEntity : ItemAction
 
 public partial class ItemActionVomit : ItemActionAttack
 {
+    // The shot's speed, from the action's "Velocity".
+    public float velocity;
+
+    public override void ReadFrom(DynamicProperties _props)
+    {
+        base.ReadFrom(_props);
+        float.TryParse(_props.GetString("Velocity"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out velocity);
+    }
+
+    // The release launches the projectile where the action's effects aim.
+    public override void ExecuteAction(ItemActionData _actionData, bool _bReleased)
+    {
+        if (!_bReleased || GetActionEffectsValues(_actionData, out Vector3 start, out Vector3 direction) == 0)
+        {
+            return;
+        }
+        ProjectileMoveScript shot = new GameObject("projectile").AddComponent<ProjectileMoveScript>();
+        shot.itemActionProjectile = new ItemActionProjectile();
+        shot.speed = velocity;
+        shot.transform.position = start - Origin.position;
+        shot.Fire(start, direction, _actionData.invData.holdingEntity);
+    }
+
     // One projectile, from the holder's head along its forward vector.
     public virtual int GetActionEffectsValues(ItemActionData _actionData, out Vector3 _startPos, out Vector3 _direction)
     {

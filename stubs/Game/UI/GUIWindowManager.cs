@@ -105,9 +105,16 @@ public partial class GUIWindowManager
     }
 }
 
-public partial class NGuiWdwInGameHUD
+// The in-game HUD: every frame (OnGUI) its player draws the crosshair on it.
+public partial class NGuiWdwInGameHUD : MonoBehaviour
 {
     public bool showCrosshair = true;
     public Texture CrosshairTexture;
     public Texture CrosshairSquare;
+    public EntityPlayerLocal playerEntity;
+
+    public void OnGUI()
+    {
+        playerEntity?.guiDrawCrosshair(this, playerEntity.PlayerUI.windowManager.IsModalWindowOpen());
+    }
 }

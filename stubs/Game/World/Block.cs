@@ -5,7 +5,7 @@ using System.Collections.Generic;
 public partial class Block
 {
     // Block.list[type]; entry 0 is air. Blocks are added with AddBlock (the game's block loading).
-    public static Block[] list = { new Block { blockName = "air", blockMaterial = new MaterialBlock { CanDestroy = false } } };
+    public static Block[] list = { new Block { blockName = "air", blockMaterial = new MaterialBlock { CanDestroy = false }, IsCollideMovement = false } };
     public static readonly Dictionary<string, Block> nameToBlock = new Dictionary<string, Block>();
     public static readonly Dictionary<string, Block> nameToBlockCaseInsensitive = new Dictionary<string, Block>(StringComparer.OrdinalIgnoreCase);
 
@@ -14,7 +14,8 @@ public partial class Block
     public DynamicProperties Properties = new DynamicProperties();
     public BlockShape shape = new BlockShape();
     public MaterialBlock blockMaterial = new MaterialBlock();
-    public bool IsCollideMovement;
+    // A block of the game's data is solid: it stops movement (air does not).
+    public bool IsCollideMovement = true;
     public bool CanPickup;
     public bool IsTerrainDecoration;
     public int MaxDamage = 100;

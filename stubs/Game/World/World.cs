@@ -61,6 +61,8 @@ public partial class World : WorldBase
     {
         aiDirector = new AIDirector(this);
         ChunkCache = new ChunkCluster(this);
+        // the chunks' colliders: every block that collides with movement
+        Physics.solidBlockAt = _p => GetBlock(worldToBlockPos(_p + Origin.position)).Block?.IsCollideMovement == true;
     }
 
     // ---- positions
@@ -271,6 +273,9 @@ public partial class World : WorldBase
         }
         Players.Remove(_entityId);
         entity.MarkToUnload();
+        // its map markers and its object go with it
+        NavObjectManager.Instance.NavObjectList.RemoveAll(n => n.TrackedTransform == entity.transform || n.OwnerEntity == entity);
+        UnityEngine.Object.Destroy(entity.gameObject);
         return entity;
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for Unity's Animator and its controller types (the real Unity cannot be had here); only what src/ uses.
-// Nothing animates here: parameters keep their values, no clip plays and no transition runs.
+// Nothing is posed here: parameters keep their values and no clip plays; a trigger only enters the controller's state
+// that waits for it, whose behaviours are told as Unity tells them, once a frame (UnityHost).
 using System.Collections.Generic;
 using System.Text;
 
@@ -38,9 +39,18 @@ namespace UnityEngine
         public float normalizedTime;
     }
 
+    // A state that a trigger enters from anywhere; it plays for its length, then the animator leaves it.
+    public class AnimatorState
+    {
+        public string trigger;
+        public float length;
+        public List<StateMachineBehaviour> behaviours = new List<StateMachineBehaviour>();
+    }
+
     public class RuntimeAnimatorController : Object
     {
         public AnimationClip[] animationClips = new AnimationClip[0];
+        public List<AnimatorState> states = new List<AnimatorState>();
 
         // What the controller asset declares (its parameters and layer names).
         public AnimatorControllerParameter[] parameters = new AnimatorControllerParameter[0];
@@ -54,6 +64,35 @@ namespace UnityEngine
 
         public Dictionary<int, float> values = new Dictionary<int, float>();
         public Dictionary<int, float> layerWeights = new Dictionary<int, float>();
+        private AnimatorState current;
+        private float stateTime;
+
+        // One frame: the state played goes on or ends; else a set trigger enters the state that waits for it.
+        public void Step(float deltaTime)
+        {
+            if (current != null)
+            {
+                stateTime += deltaTime;
+                bool playing = stateTime < current.length;
+                foreach (StateMachineBehaviour b in current.behaviours)
+                {
+                    if (playing) b.OnStateUpdate(this, default(AnimatorStateInfo), 0);
+                    else b.OnStateExit(this, default(AnimatorStateInfo), 0);
+                }
+                if (playing) return;
+                current = null;
+            }
+            foreach (AnimatorState state in runtimeAnimatorController != null ? runtimeAnimatorController.states : new List<AnimatorState>())
+            {
+                if (values.Remove(StringToHash(state.trigger), out float set) && set != 0f)
+                {
+                    current = state;
+                    stateTime = 0f;
+                    foreach (StateMachineBehaviour b in state.behaviours) b.OnStateEnter(this, default(AnimatorStateInfo), 0);
+                    return;
+                }
+            }
+        }
 
         public override void OnCloned()
         {
@@ -109,7 +148,7 @@ namespace UnityEngine
         public bool GetBool(string name) => Get(StringToHash(name)) != 0f;
         public bool GetBool(int id) => Get(id) != 0f;
 
-        // A trigger stays set: no transition consumes it here.
+        // A trigger stays set until a state that waits for it is entered.
         public void SetTrigger(string name) => values[StringToHash(name)] = 1f;
 
         // Parameters back to their defaults.

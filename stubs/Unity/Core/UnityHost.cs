@@ -31,7 +31,8 @@ namespace UnityEngine
             if (mb.enabled && !mb.wasDestroyed) SendMessage(mb, "OnEnable");
         }
 
-        // One frame: time moves on, then Start, Update, coroutines, LateUpdate and OnGUI (Repaint) of live behaviours.
+        // One frame: time moves on, then Start and Update of live behaviours, the animators, coroutines, LateUpdate and
+        // OnGUI (Repaint).
         public static void Frame()
         {
             Time.frameCount++;
@@ -52,6 +53,10 @@ namespace UnityEngine
                 }
             }
             foreach (MonoBehaviour mb in Live()) SendMessage(mb, "Update");
+            foreach (Animator animator in Object.FindObjectsOfType<Animator>(false))
+            {
+                if (animator.enabled) animator.Step(frameStep);
+            }
             RunCoroutines();
             foreach (MonoBehaviour mb in Live()) SendMessage(mb, "LateUpdate");
             Event.current = new Event { type = EventType.Repaint };

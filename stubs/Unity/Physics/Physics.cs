@@ -1,6 +1,9 @@
 // Stand-in for Unity's physics queries (the real Unity cannot be had here); only what src/ uses.
-// Casts hit only what was placed: enabled BoxColliders on active objects (their world-space boxes).
+// Casts hit what was placed: enabled BoxColliders on active objects (their world-space boxes), and the game's chunk
+// colliders: each solid block of the world is a unit box on the terrain layer.
+using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -48,6 +51,40 @@ namespace UnityEngine
             if (ignore) ignoredCollisions.Add((collider1, collider2));
         }
 
+        public const int ChunkLayer = 16;
+
+        // Set by the game's world: whether the block at a point (Unity space) is solid.
+        public static Func<Vector3, bool> solidBlockAt;
+        private static Collider chunkCollider;
+
+        private static Collider ChunkCollider => chunkCollider ?? (chunkCollider = new GameObject("Chunk") { layer = ChunkLayer }.AddComponent<Collider>());
+
+        // The solid blocks whose cells touch the box from min to max.
+        private static IEnumerable<(Collider, Bounds)> Blocks(Vector3 min, Vector3 max, int layerMask)
+        {
+            if (solidBlockAt == null || (layerMask & (1 << ChunkLayer)) == 0) yield break;
+            for (int x = Mathf.FloorToInt(min.x); x <= Mathf.FloorToInt(max.x); x++)
+            for (int y = Mathf.FloorToInt(min.y); y <= Mathf.FloorToInt(max.y); y++)
+            for (int z = Mathf.FloorToInt(min.z); z <= Mathf.FloorToInt(max.z); z++)
+            {
+                Vector3 c = new Vector3(x + 0.5f, y + 0.5f, z + 0.5f);
+                if (solidBlockAt(c)) yield return (ChunkCollider, new Bounds(c, Vector3.one));
+            }
+        }
+
+        // The solid blocks the ray passes through, nearest first (cells sampled every 5 cm).
+        private static IEnumerable<(Collider, Bounds)> Blocks(Vector3 origin, Vector3 dir, float maxDistance, int layerMask)
+        {
+            Vector3 last = new Vector3(float.NaN, 0f, 0f);
+            for (float t = 0f; t <= Math.Min(maxDistance, 512f); t += 0.05f)
+            {
+                Vector3 p = origin + dir * t, cell = new Vector3(Mathf.FloorToInt(p.x), Mathf.FloorToInt(p.y), Mathf.FloorToInt(p.z));
+                if (cell == last) continue;
+                last = cell;
+                foreach ((Collider, Bounds) block in Blocks(cell, cell, layerMask)) yield return block;
+            }
+        }
+
         private static IEnumerable<(Collider, Bounds)> Placed(int layerMask, QueryTriggerInteraction q)
         {
             foreach (BoxCollider c in Resources.FindObjectsOfTypeAll<BoxCollider>())
@@ -73,6 +110,14 @@ namespace UnityEngine
                     hitInfo = new RaycastHit { point = origin + dir * t, normal = normal, distance = t, collider = c };
                 }
             }
+            foreach ((Collider c, Bounds b) in Blocks(origin, dir, any ? hitInfo.distance : maxDistance, layerMask))
+            {
+                if (RayBox(origin, dir, b, out float t, out Vector3 normal) && t <= maxDistance && (!any || t < hitInfo.distance))
+                {
+                    hitInfo = new RaycastHit { point = origin + dir * t, normal = normal, distance = t, collider = c };
+                    return true;
+                }
+            }
             return any;
         }
 
@@ -88,7 +133,8 @@ namespace UnityEngine
 
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            foreach ((Collider c, Bounds b) in Placed(layerMask, queryTriggerInteraction))
+            Vector3 r = new Vector3(radius, radius, radius);
+            foreach ((Collider c, Bounds b) in Placed(layerMask, queryTriggerInteraction).Concat(Blocks(position - r, position + r, layerMask)))
             {
                 if ((b.ClosestPoint(position) - position).sqrMagnitude <= radius * radius) return true;
             }
@@ -98,9 +144,10 @@ namespace UnityEngine
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             List<Collider> found = new List<Collider>();
-            foreach ((Collider c, Bounds b) in Placed(layerMask, queryTriggerInteraction))
+            Vector3 r = new Vector3(radius, radius, radius);
+            foreach ((Collider c, Bounds b) in Placed(layerMask, queryTriggerInteraction).Concat(Blocks(Vector3.Min(point0, point1) - r, Vector3.Max(point0, point1) + r, layerMask)))
             {
-                if (SegmentTouches(point0, point1, radius, b)) found.Add(c);
+                if (!found.Contains(c) && SegmentTouches(point0, point1, radius, b)) found.Add(c);
             }
             return found.ToArray();
         }
@@ -126,7 +173,9 @@ namespace UnityEngine
         private static bool RayBox(Vector3 o, Vector3 d, Bounds b, out float t, out Vector3 normal)
         {
             Vector3 lo = b.min, hi = b.max;
+            // a ray that starts inside a box does not hit it, as in Unity
             float tmin = 0f, tmax = float.PositiveInfinity;
+            bool entered = false;
             normal = Vector3.zero;
             t = 0f;
             for (int axis = 0; axis < 3; axis++)
@@ -142,6 +191,7 @@ namespace UnityEngine
                 if (t1 > t2) { float s = t1; t1 = t2; t2 = s; sign = 1f; }
                 if (t1 > tmin)
                 {
+                    entered = true;
                     tmin = t1;
                     normal = Vector3.zero;
                     normal[axis] = sign;
@@ -150,7 +200,7 @@ namespace UnityEngine
                 if (tmin > tmax) return false;
             }
             t = tmin;
-            return true;
+            return entered;
         }
     }
 }
