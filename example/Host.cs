@@ -48,6 +48,9 @@ namespace Example
                 }
             }
 
+            // the game's folders: the save game's and the user's data
+            Directory.CreateDirectory(GameIO.GetSaveGameDir());
+            Directory.CreateDirectory(GameIO.GetUserGameDataDir());
             GameManager.Instance = new GameObject("GameManager").AddComponent<GameManager>();
             World = new World();
             GameManager.Instance.World = World;
@@ -95,6 +98,11 @@ namespace Example
             Player.ChunkObserver = GameManager.Instance.AddChunkObserver(Player.position, true, GamePrefs.GetInt(EnumGamePrefs.OptionsGfxViewDistance), Player.entityId);
 
             LoadMod();
+            // the player as the save game left it
+            if (File.Exists(GameManager.Instance.LocalPlayerDataFile))
+            {
+                LoadPlayer(File.ReadAllBytes(GameManager.Instance.LocalPlayerDataFile));
+            }
             foreach (XElement window in Windows)
             {
                 Player.PlayerUI.xui.AddWindowGroup(window.Attribute("name").Value, Controller(window));
@@ -138,6 +146,19 @@ namespace Example
             }
             Debug.Log("Mods: loading " + info.Element("Name")?.Attribute("value")?.Value + " " + mod.VersionString);
             ((IModApi)Activator.CreateInstance(api)).InitMod(mod);
+        }
+
+        // The game loading the player's file: the version, the body, then the data goes onto the player.
+        public static void LoadPlayer(byte[] _bytes)
+        {
+            PlayerDataFile file = new PlayerDataFile();
+            using (MemoryStream ms = new MemoryStream(_bytes))
+            using (PooledBinaryReader br = MemoryPools.poolBinaryReader.AllocSync())
+            {
+                br.SetBaseStream(ms);
+                file.Read(br, br.ReadUInt32());
+            }
+            file.ToPlayer(Player);
         }
 
         private static IEnumerable<Type> SafeTypes(Assembly _assembly)

@@ -1,4 +1,5 @@
-// The example: starts the game's part with the mod, then serves as the game's console (one command per line).
+// The example: starts the game's part with the mod, then serves as the game's console (one command per line); the
+// player is saved on quitting.
 using System;
 using System.Collections.Generic;
 
@@ -18,6 +19,8 @@ namespace Example
                 Host.Run(line);
                 Print();
             }
+            // the game saves the player when it quits
+            GameManager.Instance.SaveLocalPlayerData();
         }
 
         // The console and the log print themselves; the rest of what the player saw or heard is printed here.

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Example;
 using Xunit;
@@ -19,6 +20,10 @@ namespace Tests
             {
                 if (!_started)
                 {
+                    // a save game and user folder of the run's own
+                    string folder = Path.Combine(Path.GetTempPath(), "necro-tests-" + Path.GetRandomFileName());
+                    GameIO.saveGameDir = Path.Combine(folder, "Save");
+                    GameIO.userGameDataDir = Path.Combine(folder, "User");
                     Host.Start();
                     Host.Frame();
                     _started = true;

@@ -25,30 +25,43 @@ namespace Tests
             Assert.True(ModEvents.UnityUpdate.handlers.Count >= 5);
         }
 
+        // The example program with its mod in a folder of its own.
+        private static string ExampleFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "necro-example-" + Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(System.AppContext.BaseDirectory).Where(f => !Path.GetFileName(f).StartsWith("Tests")))
+            {
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            }
+            return folder;
+        }
+
+        // Runs the example in the folder with the console lines typed; what it printed.
+        private static string RunExample(string _folder, params string[] _lines)
+        {
+            var start = new ProcessStartInfo("dotnet", "Example.dll") { WorkingDirectory = _folder, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (Process example = Process.Start(start))
+            {
+                foreach (string line in _lines) example.StandardInput.WriteLine(line);
+                example.StandardInput.Close();
+                string output = example.StandardOutput.ReadToEnd();
+                example.WaitForExit();
+                return output;
+            }
+        }
+
         [Fact]
         public void AnUnsupportedGameKeepsOnlyTheSafetyPatchesAndOffersToQuit()
         {
             Game.Start();
-            string folder = Path.Combine(Path.GetTempPath(), "necro-guard-" + Path.GetRandomFileName());
-            Directory.CreateDirectory(folder);
-            string here = System.AppContext.BaseDirectory;
-            foreach (string file in Directory.GetFiles(here).Where(f => !Path.GetFileName(f).StartsWith("Tests")))
-            {
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            }
+            string folder = ExampleFolder();
             File.WriteAllText(Path.Combine(folder, "FORCE_VERSION_GUARD"), "");
-            var start = new ProcessStartInfo("dotnet", "Example.dll") { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true };
-            using (Process example = Process.Start(start))
-            {
-                example.StandardInput.WriteLine("necroneck show");
-                example.StandardInput.Close();
-                string output = example.StandardOutput.ReadToEnd();
-                example.WaitForExit();
-                Assert.Contains("unsupported game version - safety patch Patch_PlayerDataFile_Write_SpatialVault applied", output);
-                Assert.DoesNotContain("has 2 prefix", output);
-                Assert.Contains("quit window shown", output);
-                Assert.Contains("window: open messageBox", output);
-            }
+            string output = RunExample(folder, "necroneck show");
+            Assert.Contains("unsupported game version - safety patch Patch_PlayerDataFile_Write_SpatialVault applied", output);
+            Assert.DoesNotContain("has 2 prefix", output);
+            Assert.Contains("quit window shown", output);
+            Assert.Contains("window: open messageBox", output);
             Directory.Delete(folder, true);
 
             // the window's one button quits the game
@@ -57,6 +70,37 @@ namespace Tests
             Assert.Equal(("Unsupported game version", "Quit"), (box.Title, box.buttons[0].Text));
             box.buttons[0].Press();
             Assert.True(Application.quitCalled);
+        }
+
+        [Fact]
+        public void TwoRunsInOneFolderKeepWhatTheGameSaves()
+        {
+            Game.Start();
+            string folder = ExampleFolder();
+            // the player's file as an earlier game saved it: 200 kills (level 10) and a block in the vault
+            EntityPlayerLocal p = Game.Player;
+            var cvars = new System.Collections.Generic.Dictionary<string, float>(p.Buffs.CVars);
+            Bag vault = new Bag(new Vector2i(1, 1), XUiC_ItemStack.StackLocationTypes.Equipment);
+            vault.AddItem(new ItemStack(ItemClass.GetItem("cobblestoneShapes"), 1));
+            Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults[p.entityId] = vault;
+            foreach (var cvar in new[] { ("necroZombieKillsCVar", 200f), ("necroNecromancyLevelCVar", 10f), ("necroNecromancyProgressCVar", 0f) }) p.SetCVar(cvar.Item1, cvar.Item2);
+            GameManager.Instance.SaveLocalPlayerData();
+            byte[] saved = GameManager.Instance.lastSavedPlayerBytes;
+            Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults.Remove(p.entityId);
+            p.Buffs.CVars.Clear();
+            foreach (var cvar in cvars) p.Buffs.CVars[cvar.Key] = cvar.Value;
+            string game = Path.Combine(folder, "Saves", "World", "Game"), file = Path.Combine(game, "Player", "Local_LocalPlayer.ttp");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, saved);
+
+            // the first run opens a palace door; the second finds the palace where it was, the door open, and both
+            // read the player's file at start and wrote it back at the end
+            Assert.Contains("дверь 1: открыта", RunExample(folder, "necropalace door 1 open"));
+            Assert.Contains("чертоги: (1984, 3, 1984)", RunExample(folder, "necropalace where"));
+            Assert.Equal("Local_LocalPlayer 1984 3 1984", File.ReadAllText(Path.Combine(game, "NecromancerTome_palaces.txt")).Trim());
+            Assert.Equal("Local_LocalPlayer 1", File.ReadAllText(Path.Combine(game, "NecromancerTome_palaceDoors.txt")).Trim());
+            Assert.Equal(saved, File.ReadAllBytes(file));
+            Directory.Delete(folder, true);
         }
 
         [Fact]

@@ -99,18 +99,7 @@ namespace Tests
             return GameManager.Instance.lastSavedPlayerBytes;
         }
 
-        // The game loading the player's file: the version, the body, then the data goes onto the player.
-        private static void Load(byte[] _bytes)
-        {
-            PlayerDataFile file = new PlayerDataFile();
-            using (MemoryStream ms = new MemoryStream(_bytes))
-            using (PooledBinaryReader br = MemoryPools.poolBinaryReader.AllocSync())
-            {
-                br.SetBaseStream(ms);
-                file.Read(br, br.ReadUInt32());
-            }
-            file.ToPlayer(P);
-        }
+        private static void Load(byte[] _bytes) => Host.LoadPlayer(_bytes);
 
         [Fact]
         public void TheBraceletsSecondaryOpensTheVaultSizedByNecromancy() => Restoring(() =>
@@ -227,6 +216,8 @@ namespace Tests
         {
             NecromancyValue.Level = 10;
             P.Buffs.CVars["necroZombieKillsCVar"] = 200f;
+            P.Buffs.CVars["necroNecromancyLevelCVar"] = 10f;
+            P.Buffs.CVars["necroNecromancyProgressCVar"] = 0f;
             Bag vault = new Bag(new Vector2i(1, 1), XUiC_ItemStack.StackLocationTypes.Equipment);
             vault.AddItem(new ItemStack(ItemClass.GetItem("cobblestoneShapes"), 1));
             Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults[P.entityId] = vault;

@@ -2,10 +2,11 @@
 using System.Collections.Generic;
 using System.IO;
 
+// The save game and the user's data live beside the program.
 public static class GameIO
 {
-    public static string saveGameDir = Path.Combine(Path.GetTempPath(), "7DaysToDie-StandIn", "Saves", "World", "Game");
-    public static string userGameDataDir = Path.Combine(Path.GetTempPath(), "7DaysToDie-StandIn", "UserData");
+    public static string saveGameDir = Path.Combine(System.AppContext.BaseDirectory, "Saves", "World", "Game");
+    public static string userGameDataDir = Path.Combine(System.AppContext.BaseDirectory, "UserData");
 
     public static string GetSaveGameDir() => saveGameDir;
 

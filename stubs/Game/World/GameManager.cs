@@ -46,7 +46,10 @@ public partial class GameManager : MonoBehaviour
 
     public PersistentPlayerData GetPersistentLocalPlayer() => persistentLocalPlayer;
 
-    // Writes the primary player's data as the game's save does.
+    // The local player's file in the save game folder.
+    public string LocalPlayerDataFile => Path.Combine(GameIO.GetSaveGameDir(), "Player", persistentLocalPlayer.PrimaryId.CombinedString + ".ttp");
+
+    // Writes the primary player's data as the game's save does, into the player's file.
     public void SaveLocalPlayerData()
     {
         EntityPlayerLocal player = World?.GetPrimaryPlayer();
@@ -67,6 +70,8 @@ public partial class GameManager : MonoBehaviour
             lastSavedPlayerData = file;
             lastSavedPlayerBytes = ms.ToArray();
         }
+        Directory.CreateDirectory(Path.GetDirectoryName(LocalPlayerDataFile));
+        File.WriteAllBytes(LocalPlayerDataFile, lastSavedPlayerBytes);
     }
 
     public ChunkManager.ChunkObserver AddChunkObserver(Vector3 _initialPosition, bool _bBuildVisualMeshAround, int _viewDim, int _entityIdThatAdded)

@@ -65,7 +65,8 @@ public static class MemoryPools
     public static readonly MemoryPooledObject<PooledBinaryReader> poolBinaryReader = new MemoryPooledObject<PooledBinaryReader>();
 }
 
-// The player's saved data: id, position and rotation, copied from and to the player and written to and read from a stream.
+// The player's saved data: id, position, rotation and cvars, copied from and to the player and written to and read
+// from a stream.
 public partial class PlayerDataFile
 {
     public const uint CurrentVersion = 1;
@@ -73,6 +74,7 @@ public partial class PlayerDataFile
     public int id = -1;
     public UnityEngine.Vector3 ecd_pos;
     public UnityEngine.Vector3 ecd_rot;
+    public System.Collections.Generic.Dictionary<string, float> cvars = new System.Collections.Generic.Dictionary<string, float>();
     public bool bLoaded;
 
     public void FromPlayer(EntityPlayer _player)
@@ -80,12 +82,17 @@ public partial class PlayerDataFile
         id = _player.entityId;
         ecd_pos = _player.position;
         ecd_rot = _player.rotation;
+        cvars = new System.Collections.Generic.Dictionary<string, float>(_player.Buffs.CVars);
     }
 
     public void ToPlayer(EntityPlayer _player)
     {
         _player.SetPosition(ecd_pos);
         _player.SetRotation(ecd_rot);
+        foreach (var cvar in cvars)
+        {
+            _player.SetCVar(cvar.Key, cvar.Value);
+        }
     }
 
     public void Write(PooledBinaryWriter _bw)
@@ -94,6 +101,12 @@ public partial class PlayerDataFile
         _bw.Write(id);
         WriteVector(_bw, ecd_pos);
         WriteVector(_bw, ecd_rot);
+        _bw.Write(cvars.Count);
+        foreach (var cvar in cvars)
+        {
+            _bw.Write(cvar.Key);
+            _bw.Write(cvar.Value);
+        }
     }
 
     // The caller has read the version that precedes the body (as written by Write).
@@ -102,6 +115,11 @@ public partial class PlayerDataFile
         id = _br.ReadInt32();
         ecd_pos = ReadVector(_br);
         ecd_rot = ReadVector(_br);
+        cvars.Clear();
+        for (int n = _br.ReadInt32(); n > 0; n--)
+        {
+            cvars[_br.ReadString()] = _br.ReadSingle();
+        }
         bLoaded = true;
     }
 
