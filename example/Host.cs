@@ -227,8 +227,8 @@ namespace Example
         }
 
         // The game's XML data in its own shape, inside <configs><append xpath="/items"> as a mod's Config/ has it:
-        // items, item modifiers, blocks, entity classes, vehicles, buffs, windows, atlases, screen effects, spawners, entity
-        // groups, crafting skills, recipes and localization entries (key, english).
+        // items, item modifiers, blocks, entity classes, vehicles, buffs, windows, atlases, screen effects, particle effects,
+        // spawners, entity groups, crafting skills, recipes and localization entries (key, english).
         public static void LoadData(string _file)
         {
             XElement root = XDocument.Load(_file).Root;
@@ -268,6 +268,10 @@ namespace Example
                             break;
                         case "screen_effect":
                             ScreenEffectNames.Add(name);
+                            break;
+                        case "particle_effect":
+                            // the effect's prefab is art that is not here: a blank object of its name
+                            ParticleEffect.loadedTs[ParticleEffect.ToId(name)] = new GameObject(ParticleEffect.prefix + name).transform;
                             break;
                         case "spawner":
                             GameStageDefinition spawner = new GameStageDefinition(name);

@@ -461,17 +461,19 @@ namespace Tests
             Game.Start();
             Vector3i at = World.worldToBlockPos(P.position) + new Vector3i(3, 0, 0);
             BlockValue ward = Block.GetBlockValue("necroPyramidWard");
-            GameObject model = Pyramid();
-            MeshRenderer glow = model.GetComponentInChildren<MeshRenderer>(true);
-            W.blockEntities[at] = new BlockEntityData { bHasTransform = true, transform = model.transform, pos = at };
+            // the ward's model, art that is not here
+            string asset = ward.Block.Properties.GetString("Model");
+            DataLoader.assets[asset] = Pyramid();
             EntityAlive near = Zombie(P.position + new Vector3(5f, 0f, 0f)), far = Zombie(P.position + new Vector3(40f, 0f, 0f)), late = null;
             string Enabled() => string.Join(",", ward.Block.GetBlockActivationCommands(W, ward, at, P).Where(c => c.enabled).Select(c => c.text));
             try
             {
                 W.SetBlockRPC(at, ward);
                 TileEntityComposite te = (TileEntityComposite)W.GetTileEntity(at);
+                Transform model = W.blockEntities[at].transform;
+                MeshRenderer glow = model.GetComponentInChildren<MeshRenderer>(true);
                 Assert.Equal(new Color(2.2f, 2.2f, 2.2f, 1f), Emission(glow));
-                te.UpdateTick(W);
+                Host.Frame();
                 Assert.True(near.Buffs.HasBuff("buffNecroDeviatorCharm") && near.Buffs.HasBuff(TEFeaturePyramidWard.BurnBuffName));
                 Assert.False(far.Buffs.HasBuff("buffNecroDeviatorCharm"));
 
@@ -482,7 +484,7 @@ namespace Tests
                 Assert.Equal("effect_on,zone_hide", Enabled());
                 Assert.Equal(new Color(0.25f, 0.25f, 0.25f, 1f), Emission(glow));
                 late = Zombie(P.position + new Vector3(0f, 0f, 5f));
-                te.UpdateTick(W);
+                Host.Frame();
                 Assert.False(late.Buffs.HasBuff("buffNecroDeviatorCharm"));
 
                 // the world's save keeps both switches
@@ -502,7 +504,8 @@ namespace Tests
             finally
             {
                 W.SetBlockRPC(at, BlockValue.Air);
-                UnityEngine.Object.Destroy(model);
+                UnityEngine.Object.Destroy((GameObject)DataLoader.assets[asset]);
+                DataLoader.assets.Remove(asset);
                 foreach (EntityAlive zombie in new[] { near, far, late }.Where(z => z != null))
                 {
                     W.RemoveEntity(zombie.entityId, EnumRemoveEntityReason.Killed);

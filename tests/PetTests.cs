@@ -29,6 +29,7 @@ namespace Tests
             drops = GameManager.Instance.droppedLootContainers.Count;
             entities = new HashSet<int>(World.Entities.dict.Keys);
             Player.SetRotation(Vector3.zero);
+            Player.PlayerUI.windowManager.CloseAllOpenModalWindows();
             Time.time += 1f;
         }
 
@@ -130,6 +131,7 @@ namespace Tests
         // The crosshair the HUD drew in a frame.
         private static float[] Crosshair()
         {
+            EntityPlayerLocal.drawnCrosshairs.Clear();
             Host.Frame();
             return EntityPlayerLocal.drawnCrosshairs.Last();
         }

@@ -246,12 +246,12 @@ namespace Tests
             Press(input.Activate);
             Assert.True((snake.position - stuck).magnitude >= 0.5f);
             // under a window the snake takes no input
-            Game.Player.PlayerUI.windowManager.Open("snakeTestWindow", true);
+            Game.Player.PlayerUI.windowManager.Open("backpack", true);
             stuck = snake.position;
             input.Move.Y = 1f;
             Frames(5);
             input.Move.Y = 0f;
-            Game.Player.PlayerUI.windowManager.Close("snakeTestWindow");
+            Game.Player.PlayerUI.windowManager.Close("backpack");
             Assert.Equal(stuck, snake.position);
 
             // the camera sits behind the snake's head, for the player's camera and the first-person one

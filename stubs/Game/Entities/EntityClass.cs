@@ -70,12 +70,12 @@ public static partial class EntityFactory
     public static int nextEntityId = 171;
 
     // Makes the entity of the class: the type its "Class" property names (EntityZombie, EntityVulture,
-    // EntityAnimal...), else EntityZombie for zombie* classes and EntityAlive for the rest.
+    // EntityAnimal...).
     public static Entity CreateEntity(int _et, Vector3 _transformPos, Vector3 _rotation)
     {
         EntityClass ec = EntityClass.list[_et];
         if (ec == null) return null;
-        Type type = EntityTypeFor(ec);
+        Type type = typeof(Entity).Assembly.GetType(ec.GetString("Class"));
         Entity e = (Entity)new GameObject(ec.entityClassName).AddComponent(type);
         e.entityId = nextEntityId++;
         e.entityClass = _et;
@@ -83,20 +83,6 @@ public static partial class EntityFactory
         e.SetPosition(_transformPos);
         e.SetRotation(_rotation);
         return e;
-    }
-
-    public static Type EntityTypeFor(EntityClass _class)
-    {
-        string typeName = _class.GetString("Class");
-        if (typeName != null)
-        {
-            Type t = typeof(Entity).Assembly.GetType(typeName);
-            if (t != null && typeof(Entity).IsAssignableFrom(t) && !t.IsAbstract) return t;
-        }
-        string name = _class.entityClassName ?? "";
-        if (name.StartsWith("zombie", StringComparison.OrdinalIgnoreCase)) return typeof(EntityZombie);
-        if (name.StartsWith("animal", StringComparison.OrdinalIgnoreCase)) return typeof(EntityAnimal);
-        return typeof(EntityAlive);
     }
 }
 

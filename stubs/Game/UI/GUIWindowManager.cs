@@ -34,15 +34,8 @@ public partial class GUIWindowManager
         windows[_w.Id] = _w;
     }
 
-    public GUIWindow GetWindow(string _windowName)
-    {
-        if (!windows.TryGetValue(_windowName, out GUIWindow w))
-        {
-            w = new GUIWindow(_windowName);
-            windows[_windowName] = w;
-        }
-        return w;
-    }
+    // Only a window that was added; null for any other name.
+    public GUIWindow GetWindow(string _windowName) => windows.TryGetValue(_windowName, out GUIWindow w) ? w : null;
 
     public void Open(string _windowName, bool _bModal = false)
     {

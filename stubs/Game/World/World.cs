@@ -99,7 +99,8 @@ public partial class World : WorldBase
 
     public long GetTextureFullArray(int _x, int _y, int _z) => textures.TryGetValue(new Vector3i(_x, _y, _z), out long tex) ? tex : 0L;
 
-    // Sets the block; a block of another type drops the tile entity that was there and is told it was added.
+    // Sets the block; a block of another type drops the tile entity and the model that were there, gets its own model
+    // (the asset its "Model" names, when loaded) and is told it was added.
     public void SetBlock(Vector3i _pos, BlockValue _blockValue)
     {
         BlockValue old = GetBlock(_pos);
@@ -108,16 +109,27 @@ public partial class World : WorldBase
             tileEntities.Remove(_pos);
             te.OnRemove(this);
         }
+        if (old.type != _blockValue.type && blockEntities.TryGetValue(_pos, out BlockEntityData model))
+        {
+            blockEntities.Remove(_pos);
+            if (model.transform != null) UnityEngine.Object.Destroy(model.transform.gameObject);
+        }
         if (_blockValue.isair)
         {
             blocks.Remove(_pos);
-            blockEntities.Remove(_pos);
         }
         else
         {
             blocks[_pos] = _blockValue;
             if (old.type != _blockValue.type && !_blockValue.ischild)
             {
+                GameObject asset = DataLoader.LoadAsset<GameObject>(_blockValue.Block?.Properties.GetString("Model"));
+                if (asset != null)
+                {
+                    Transform t = UnityEngine.Object.Instantiate(asset).transform;
+                    t.position = blockToTransformPos(_pos) - Origin.position;
+                    blockEntities[_pos] = new BlockEntityData { bHasTransform = true, transform = t, blockValue = _blockValue, pos = _pos };
+                }
                 _blockValue.Block?.OnBlockAdded(this, GetChunkFromWorldPos(_pos), _pos, _blockValue);
             }
         }
