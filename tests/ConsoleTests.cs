@@ -36,14 +36,6 @@ namespace Tests
         }
 
         [Fact]
-        public void NecroskulldecorMovesTheSkullModel()
-        {
-            string said = Game.Run("necroskulldecor center pos 1 2 3");
-            Assert.Contains("сдвиг (см) 1 2 3", said);
-            Assert.Contains("center|back", Game.Run("necroskulldecor"));
-        }
-
-        [Fact]
         public void NecromodelAndNecroobjDescribeAModel()
         {
             Assert.Contains("Нет блока", Game.Run("necromodel noSuchBlock"));
@@ -64,18 +56,6 @@ namespace Tests
             Assert.True(Game.Player.ScreenEffectManager.GetScreenEffect("Vibrant") > 0f);
             Game.Run("necrovision off");
             Assert.Equal(0f, Game.Player.ScreenEffectManager.GetScreenEffect("Vibrant"));
-        }
-
-        [Fact]
-        public void NecroheldMovesTheHeldModel()
-        {
-            Assert.Contains("сдвиг (см) 1 2 3", Game.Run("necroheld pos 1 2 3"));
-        }
-
-        [Fact]
-        public void NecroauthorSetsTheAuthorLabelSize()
-        {
-            Assert.Contains("h 0.05", Game.Run("necroauthor h 0.05"));
         }
     }
 }

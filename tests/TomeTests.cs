@@ -167,9 +167,9 @@ namespace Tests
         [Fact]
         public void TheMemoryBookOpensTheTomeAndBearsItsAuthor()
         {
-            Block book = new BlockNecroMemoryBook();
             Vector3i pos = new Vector3i(90, 60, 90);
             BlockValue value = Block.GetBlockValue("necroMemoryBook");
+            Block book = value.Block;
             EntityPlayerLocal player = Game.Player;
             BlockActivationCommand read = book.GetBlockActivationCommands(Host.World, value, pos, player).Single();
             Assert.Equal(("read", "book"), (read.text, read.icon));
