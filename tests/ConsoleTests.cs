@@ -22,10 +22,12 @@ namespace Tests
         [Fact]
         public void NecrodreamSetsTheDreamEffectStrength()
         {
+            float hot = NecromancerTome.MindControl.Hot;
             Assert.Contains("hot 0.5", Game.Run("necrodream hot 0.5"));
             Assert.Equal(0.5f, NecromancerTome.MindControl.Hot);
             // a value that is not a number changes nothing
             Assert.Contains("hot 0.5", Game.Run("necrodream hot much"));
+            NecromancerTome.MindControl.Hot = hot;
         }
 
         [Fact]
@@ -33,6 +35,7 @@ namespace Tests
         {
             Game.Run("necrotome");
             Assert.True(Game.Player.PlayerUI.windowManager.IsWindowOpen("necroTome"));
+            Game.Player.PlayerUI.windowManager.Close("necroTome");
         }
 
         [Fact]
@@ -56,6 +59,7 @@ namespace Tests
             Assert.True(Game.Player.ScreenEffectManager.GetScreenEffect("Vibrant") > 0f);
             Game.Run("necrovision off");
             Assert.Equal(0f, Game.Player.ScreenEffectManager.GetScreenEffect("Vibrant"));
+            Game.Run("necrovision reset");
         }
     }
 }
