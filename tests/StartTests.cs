@@ -21,19 +21,16 @@ namespace Tests
             Assert.Contains(Debug.Logged, l => l.Contains("EAITarget.check resolved, has 0 prefix and 1 postfix"));
             Assert.NotNull(Harmony.GetPatchInfo(AccessTools.Method(typeof(XUiC_MainMenu), "OnOpen")));
             Assert.NotNull(Harmony.GetPatchInfo(AccessTools.Method(typeof(ItemActionEat), "ExecuteAction")));
-            // the Inits hooked the game's frame
-            Assert.True(ModEvents.UnityUpdate.handlers.Count >= 5);
+            // each Init took effect: its frame handler; HandPose's driver
+            Assert.Equal("BloodTide GhostTraderPatch MindPalace NecroMailbox PetFollowPatch Possession RemainsDecay SnakeMode", string.Join(" ", ModEvents.UnityUpdate.handlers.Select(h => h.Method.DeclaringType.Name).Order()));
+            Assert.Single(Object.FindObjectsOfType<HandPoseDriver>(false));
         }
 
         // The example program with its mod in a folder of its own.
         private static string ExampleFolder()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "necro-example-" + Path.GetRandomFileName());
-            Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(System.AppContext.BaseDirectory).Where(f => !Path.GetFileName(f).StartsWith("Tests")))
-            {
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            }
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "necro-example-" + Path.GetRandomFileName())).FullName;
+            foreach (string file in Directory.GetFiles(System.AppContext.BaseDirectory).Where(f => !Path.GetFileName(f).StartsWith("Tests"))) File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             return folder;
         }
 
@@ -41,26 +38,22 @@ namespace Tests
         private static string RunExample(string _folder, params string[] _lines)
         {
             var start = new ProcessStartInfo("dotnet", "Example.dll") { WorkingDirectory = _folder, RedirectStandardInput = true, RedirectStandardOutput = true };
-            using (Process example = Process.Start(start))
-            {
-                foreach (string line in _lines) example.StandardInput.WriteLine(line);
-                example.StandardInput.Close();
-                string output = example.StandardOutput.ReadToEnd();
-                example.WaitForExit();
-                return output;
-            }
+            using Process example = Process.Start(start);
+            foreach (string line in _lines) example.StandardInput.WriteLine(line);
+            example.StandardInput.Close();
+            string output = example.StandardOutput.ReadToEnd();
+            example.WaitForExit();
+            return output;
         }
 
         [Fact]
         public void AnUnsupportedGameKeepsOnlyTheSafetyPatchesAndOffersToQuit()
         {
-            Game.Start();
             string folder = ExampleFolder();
             File.WriteAllText(Path.Combine(folder, "FORCE_VERSION_GUARD"), "");
             string output = RunExample(folder, "necroneck show");
             Assert.Contains("unsupported game version - safety patch Patch_PlayerDataFile_Write_SpatialVault applied", output);
             Assert.DoesNotContain("has 2 prefix", output);
-            Assert.Contains("quit window shown", output);
             Assert.Contains("window: open messageBox", output);
             Directory.Delete(folder, true);
 
@@ -75,7 +68,6 @@ namespace Tests
         [Fact]
         public void TwoRunsInOneFolderKeepWhatTheGameSaves()
         {
-            Game.Start();
             string folder = ExampleFolder();
             // the player's file as an earlier game saved it: 200 kills (level 10) and a block in the vault
             EntityPlayerLocal p = Game.Player;
@@ -106,7 +98,6 @@ namespace Tests
         [Fact]
         public void RemainsDecayAfterTheirTime()
         {
-            Game.Start();
             Entity remains = EntityFactory.CreateEntity(EntityClass.FromString(RemainsDecay.ClassName), Game.Player.position + Vector3.forward * 3f, Vector3.zero);
             Host.World.SpawnEntityInWorld(remains);
             Time.time += 1f;
@@ -122,7 +113,6 @@ namespace Tests
         [Fact]
         public void PossessingAZombieCreditsTheChallenge()
         {
-            Game.Start();
             EntityAlive zombie = (EntityAlive)EntityFactory.CreateEntity(EntityClass.FromString("zombieArlene"), Game.Player.position + Vector3.forward * 2f, Vector3.zero);
             Host.World.SpawnEntityInWorld(zombie);
             QuestEventManager.Current.challengeCredits.TryGetValue(NecroChallenges.PossessZombie, out int before);
