@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using Example;
@@ -27,26 +26,6 @@ namespace Tests
 
         private static string[] Contents(XUiController _tome) =>
             Enumerable.Range(1, 20).Select(i => Button(_tome, "btnCh" + i)).Where(b => b.ViewComponent.IsVisible).Select(b => b.Text).ToArray();
-
-        // Runs _body with the user game data folder (NecroMailbox's parent) in a folder of its own.
-        private static void InOwnDataDir(Action<string> _body)
-        {
-            string old = GameIO.userGameDataDir;
-            string dir = Path.Combine(Path.GetTempPath(), "necro-tome-" + Path.GetRandomFileName());
-            GameIO.userGameDataDir = dir;
-            try
-            {
-                _body(dir);
-            }
-            finally
-            {
-                GameIO.userGameDataDir = old;
-                if (Directory.Exists(dir))
-                {
-                    Directory.Delete(dir, true);
-                }
-            }
-        }
 
         [Fact]
         public void TheTomeOpensOnItsContentsAndTurnsAChaptersPages()
@@ -210,35 +189,32 @@ namespace Tests
         [Fact]
         public void NecroshotSavesTheScreenIntoTheMailbox()
         {
-            InOwnDataDir(dir =>
-            {
-                string said = Game.Run("necroshot tome");
-                string shot = Path.Combine(dir, "NecroMailbox", "shots", "tome.png");
-                Assert.True(File.Exists(shot));
-                Assert.Contains("снимок: " + shot, said);
-            });
+            string said = Game.Run("necroshot tome");
+            string shot = Path.Combine(GameIO.GetUserGameDataDir(), "NecroMailbox", "shots", "tome.png");
+            Assert.True(File.Exists(shot));
+            Assert.Contains("снимок: " + shot, said);
+            File.Delete(shot);
         }
 
         [Fact]
         public void TheMailboxRunsTheCommandsOfCmdTxt()
         {
+            Game.Start();
             float hot = MindControl.Hot;
-            InOwnDataDir(dir =>
+            string cmd = Path.Combine(GameIO.GetUserGameDataDir(), "NecroMailbox", "cmd.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(cmd));
+            File.WriteAllLines(cmd, new[] { "necronothing", "", "necrodream hot 0.25" });
+            int console = SdtdConsole.Lines.Count;
+            for (int i = 0; i < 60 && File.ReadAllText(cmd).Length > 0; i++)
             {
-                string cmd = Path.Combine(NecroMailbox.Dir, "cmd.txt");
-                Directory.CreateDirectory(NecroMailbox.Dir);
-                File.WriteAllLines(cmd, new[] { "necronothing", "", "necrodream hot 0.25" });
-                int console = SdtdConsole.Lines.Count;
-                for (int i = 0; i < 60 && File.ReadAllText(cmd).Length > 0; i++)
-                {
-                    Host.Frame();
-                }
-                // a wrong line does not stop the next one; each runs once
-                Assert.Equal("", File.ReadAllText(cmd));
-                Assert.Contains(SdtdConsole.Lines.Skip(console), l => l.Contains("unknown command"));
-                Assert.Equal(0.25f, MindControl.Hot);
-            });
+                Host.Frame();
+            }
+            // a wrong line does not stop the next one; each runs once
+            Assert.Equal("", File.ReadAllText(cmd));
+            Assert.Contains(SdtdConsole.Lines.Skip(console), l => l.Contains("unknown command"));
+            Assert.Equal(0.25f, MindControl.Hot);
             MindControl.Hot = hot;
+            File.Delete(cmd);
         }
     }
 }
