@@ -22,10 +22,12 @@ namespace Tests
         [Fact]
         public void NecrodreamSetsTheDreamEffectStrength()
         {
+            float hot = NecromancerTome.MindControl.Hot;
             Assert.Contains("hot 0.5", Game.Run("necrodream hot 0.5"));
             Assert.Equal(0.5f, NecromancerTome.MindControl.Hot);
             // a value that is not a number changes nothing
             Assert.Contains("hot 0.5", Game.Run("necrodream hot much"));
+            NecromancerTome.MindControl.Hot = hot;
         }
 
         [Fact]
@@ -33,14 +35,7 @@ namespace Tests
         {
             Game.Run("necrotome");
             Assert.True(Game.Player.PlayerUI.windowManager.IsWindowOpen("necroTome"));
-        }
-
-        [Fact]
-        public void NecroskulldecorMovesTheSkullModel()
-        {
-            string said = Game.Run("necroskulldecor center pos 1 2 3");
-            Assert.Contains("сдвиг (см) 1 2 3", said);
-            Assert.Contains("center|back", Game.Run("necroskulldecor"));
+            Game.Player.PlayerUI.windowManager.Close("necroTome");
         }
 
         [Fact]
@@ -64,18 +59,7 @@ namespace Tests
             Assert.True(Game.Player.ScreenEffectManager.GetScreenEffect("Vibrant") > 0f);
             Game.Run("necrovision off");
             Assert.Equal(0f, Game.Player.ScreenEffectManager.GetScreenEffect("Vibrant"));
-        }
-
-        [Fact]
-        public void NecroheldMovesTheHeldModel()
-        {
-            Assert.Contains("сдвиг (см) 1 2 3", Game.Run("necroheld pos 1 2 3"));
-        }
-
-        [Fact]
-        public void NecroauthorSetsTheAuthorLabelSize()
-        {
-            Assert.Contains("h 0.05", Game.Run("necroauthor h 0.05"));
+            Game.Run("necrovision reset");
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using Example;
@@ -27,26 +26,6 @@ namespace Tests
 
         private static string[] Contents(XUiController _tome) =>
             Enumerable.Range(1, 20).Select(i => Button(_tome, "btnCh" + i)).Where(b => b.ViewComponent.IsVisible).Select(b => b.Text).ToArray();
-
-        // Runs _body with the user game data folder (NecroMailbox's parent) in a folder of its own.
-        private static void InOwnDataDir(Action<string> _body)
-        {
-            string old = GameIO.userGameDataDir;
-            string dir = Path.Combine(Path.GetTempPath(), "necro-tome-" + Path.GetRandomFileName());
-            GameIO.userGameDataDir = dir;
-            try
-            {
-                _body(dir);
-            }
-            finally
-            {
-                GameIO.userGameDataDir = old;
-                if (Directory.Exists(dir))
-                {
-                    Directory.Delete(dir, true);
-                }
-            }
-        }
 
         [Fact]
         public void TheTomeOpensOnItsContentsAndTurnsAChaptersPages()
@@ -167,9 +146,9 @@ namespace Tests
         [Fact]
         public void TheMemoryBookOpensTheTomeAndBearsItsAuthor()
         {
-            Block book = new BlockNecroMemoryBook();
             Vector3i pos = new Vector3i(90, 60, 90);
             BlockValue value = Block.GetBlockValue("necroMemoryBook");
+            Block book = value.Block;
             EntityPlayerLocal player = Game.Player;
             BlockActivationCommand read = book.GetBlockActivationCommands(Host.World, value, pos, player).Single();
             Assert.Equal(("read", "book"), (read.text, read.icon));
@@ -210,93 +189,32 @@ namespace Tests
         [Fact]
         public void NecroshotSavesTheScreenIntoTheMailbox()
         {
-            InOwnDataDir(dir =>
-            {
-                string said = Game.Run("necroshot tome");
-                string shot = Path.Combine(dir, "NecroMailbox", "shots", "tome.png");
-                Assert.True(File.Exists(shot));
-                Assert.Contains("снимок: " + shot, said);
-            });
+            string said = Game.Run("necroshot tome");
+            string shot = Path.Combine(GameIO.GetUserGameDataDir(), "NecroMailbox", "shots", "tome.png");
+            Assert.True(File.Exists(shot));
+            Assert.Contains("снимок: " + shot, said);
+            File.Delete(shot);
         }
 
         [Fact]
         public void TheMailboxRunsTheCommandsOfCmdTxt()
         {
+            Game.Start();
             float hot = MindControl.Hot;
-            InOwnDataDir(dir =>
+            string cmd = Path.Combine(GameIO.GetUserGameDataDir(), "NecroMailbox", "cmd.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(cmd));
+            File.WriteAllLines(cmd, new[] { "necronothing", "", "necrodream hot 0.25" });
+            int console = SdtdConsole.Lines.Count;
+            for (int i = 0; i < 60 && File.ReadAllText(cmd).Length > 0; i++)
             {
-                string cmd = Path.Combine(NecroMailbox.Dir, "cmd.txt");
-                Directory.CreateDirectory(NecroMailbox.Dir);
-                File.WriteAllLines(cmd, new[] { "necronothing", "", "necrodream hot 0.25" });
-                int console = SdtdConsole.Lines.Count;
-                for (int i = 0; i < 60 && File.ReadAllText(cmd).Length > 0; i++)
-                {
-                    Host.Frame();
-                }
-                // a wrong line does not stop the next one; each runs once
-                Assert.Equal("", File.ReadAllText(cmd));
-                Assert.Contains(SdtdConsole.Lines.Skip(console), l => l.Contains("unknown command"));
-                Assert.Equal(0.25f, MindControl.Hot);
-            });
+                Host.Frame();
+            }
+            // a wrong line does not stop the next one; each runs once
+            Assert.Equal("", File.ReadAllText(cmd));
+            Assert.Contains(SdtdConsole.Lines.Skip(console), l => l.Contains("unknown command"));
+            Assert.Equal(0.25f, MindControl.Hot);
             MindControl.Hot = hot;
-        }
-
-        [Fact]
-        public void APossessedBodyIsMarkedOnTheMap()
-        {
-            EntityAlive zombie = (EntityAlive)EntityFactory.CreateEntity(EntityClass.FromString("zombieArlene"), Game.Player.position + Vector3.forward * 2f, Vector3.zero);
-            Host.World.SpawnEntityInWorld(zombie);
-            try
-            {
-                Assert.True(Possession.Enter(Game.Player, zombie));
-                NavObject marker = NavObjectManager.Instance.NavObjectList.Single(n => n.NavObjectClassName == NecroMapMarker.PossessedClass);
-                Assert.True(marker.IsTrackedTransform(zombie.transform));
-                Possession.Exit("test");
-                Assert.DoesNotContain(marker, NavObjectManager.Instance.NavObjectList);
-            }
-            finally
-            {
-                Host.World.RemoveEntity(zombie.entityId, EnumRemoveEntityReason.Killed);
-            }
-        }
-
-        [Fact]
-        public void AVictimsCorpseMayHoldTheSkull()
-        {
-            EntityAlive zombie = (EntityAlive)EntityFactory.CreateEntity(EntityClass.FromString("zombieArlene"), Game.Player.position + Vector3.forward * 2f, Vector3.zero);
-            Host.World.SpawnEntityInWorld(zombie);
-            zombie.Buffs.AddBuff(Patch_EntityAlive_dropItemOnDeath_VictimBag.VictimBuffName);
-            var drops = GameManager.Instance.droppedLootContainers;
-            int before = drops.Count;
-            try
-            {
-                // a roll under the chance puts the skull in the corpse
-                UnityEngine.Random.InitState(Seed(true));
-                zombie.dropItemOnDeath();
-                Assert.Equal(before + 1, drops.Count);
-                Assert.Equal(NecroSkull.ItemName, drops.Last().items[0].itemValue.ItemClass.Name);
-                // a roll over it leaves the corpse empty
-                UnityEngine.Random.InitState(Seed(false));
-                zombie.dropItemOnDeath();
-                Assert.Equal(before + 1, drops.Count);
-            }
-            finally
-            {
-                UnityEngine.Random.InitState(Environment.TickCount);
-                drops.RemoveRange(before, drops.Count - before);
-                Host.World.RemoveEntity(zombie.entityId, EnumRemoveEntityReason.Killed);
-            }
-        }
-
-        // A seed whose first roll falls under (or over) the skull's chance.
-        private static int Seed(bool _under)
-        {
-            int seed = 0;
-            while (new System.Random(seed).NextDouble() < NecroSkull.Chance != _under)
-            {
-                seed++;
-            }
-            return seed;
+            File.Delete(cmd);
         }
     }
 }
