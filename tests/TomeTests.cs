@@ -160,12 +160,14 @@ namespace Tests
             Assert.True(Windows.IsWindowOpen("necroTome"));
             Windows.Close("necroTome");
 
+            // placed, the book's model (art that is not here) bears the player's name
             float height = BlockNecroMemoryBook.AuthorHeight, width = BlockNecroMemoryBook.AuthorMaxWidth;
-            GameObject model = new GameObject("necroMemoryBook");
+            string asset = book.Properties.GetString("Model");
+            DataLoader.assets[asset] = new GameObject("necroMemoryBook");
             try
             {
-                book.OnBlockEntityTransformAfterActivated(Host.World, pos, value, new BlockEntityData { transform = model.transform });
-                Transform author = model.transform.Find("NecroAuthor");
+                Host.World.SetBlockRPC(pos, value);
+                Transform author = Host.World.blockEntities[pos].transform.Find("NecroAuthor");
                 Assert.Equal(player.PlayerDisplayName, author.GetComponent<TextMesh>().text);
                 // the text is not built yet: the fit waits
                 Host.Frame();
@@ -182,7 +184,9 @@ namespace Tests
             {
                 BlockNecroMemoryBook.AuthorHeight = height;
                 BlockNecroMemoryBook.AuthorMaxWidth = width;
-                UnityEngine.Object.Destroy(model);
+                Host.World.SetBlockRPC(pos, BlockValue.Air);
+                UnityEngine.Object.Destroy((GameObject)DataLoader.assets[asset]);
+                DataLoader.assets.Remove(asset);
             }
         }
 

@@ -100,7 +100,7 @@ public partial class World : WorldBase
     public long GetTextureFullArray(int _x, int _y, int _z) => textures.TryGetValue(new Vector3i(_x, _y, _z), out long tex) ? tex : 0L;
 
     // Sets the block; a block of another type drops the tile entity and the model that were there, gets its own model
-    // (the asset its "Model" names, when loaded) and is told it was added.
+    // (the asset its "Model" names, when loaded; the block is told when the model is there) and is told it was added.
     public void SetBlock(Vector3i _pos, BlockValue _blockValue)
     {
         BlockValue old = GetBlock(_pos);
@@ -129,6 +129,7 @@ public partial class World : WorldBase
                     Transform t = UnityEngine.Object.Instantiate(asset).transform;
                     t.position = blockToTransformPos(_pos) - Origin.position;
                     blockEntities[_pos] = new BlockEntityData { bHasTransform = true, transform = t, blockValue = _blockValue, pos = _pos };
+                    _blockValue.Block.OnBlockEntityTransformAfterActivated(this, _pos, _blockValue, blockEntities[_pos]);
                 }
                 _blockValue.Block?.OnBlockAdded(this, GetChunkFromWorldPos(_pos), _pos, _blockValue);
             }
