@@ -19,9 +19,10 @@ namespace Tests
         private static EntityPlayerLocal P => Game.Player;
         private static GUIWindowManager Windows => P.PlayerUI.windowManager;
         private static ProgressionValue NecromancyValue => P.Progression.GetProgressionValue(Necromancy);
+        private static Dictionary<int, Bag> Vaults => Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults;
 
         // Runs the test with the player's state put back afterwards: held slot, cvars, necromancy level,
-        // vault caches, position, windows, world block at BlockPos, crosshair hit.
+        // vault caches, position, where the player looks, windows, world block at BlockPos.
         private static void Restoring(Action _test)
         {
             Game.Start();
@@ -29,10 +30,10 @@ namespace Tests
             ItemStack slot9 = P.inventory.GetItem(9);
             var cvars = new Dictionary<string, float>(P.Buffs.CVars);
             int level = NecromancyValue.Level;
-            var vaults = new Dictionary<int, Bag>(Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults);
+            var vaults = new Dictionary<int, Bag>(Vaults);
             Bag lastLoaded = SpatialVaultPersistence.LastLoadedVault;
             Vector3 pos = P.position;
-            WorldRayHitInfo hit = P.HitInfo;
+            Vector3 look = P.rotation;
             try
             {
                 _test();
@@ -46,13 +47,13 @@ namespace Tests
                 P.Buffs.CVars.Clear();
                 foreach (var kv in cvars) P.Buffs.CVars[kv.Key] = kv.Value;
                 NecromancyValue.Level = level;
-                Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults.Clear();
-                foreach (var kv in vaults) Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults[kv.Key] = kv.Value;
+                Vaults.Clear();
+                foreach (var kv in vaults) Vaults[kv.Key] = kv.Value;
                 SpatialVaultPersistence.LastLoadedVault = lastLoaded;
                 SpatialVaultPersistence.UnreadableByEntity.Remove(P.entityId);
                 P.PersistentPlayerData.HasBedrollPos = false;
                 P.SetPosition(pos);
-                P.HitInfo = hit;
+                P.SetRotation(look);
                 Host.World.SetBlockRPC(BlockPos, BlockValue.Air);
                 P.ScreenEffectManager.SetScreenEffect("Greyscale", 0f);
             }
@@ -77,11 +78,14 @@ namespace Tests
         // The player lets go of the held item's primary (0) or secondary (1) action.
         private static void Release(int _action) => P.inventory.holdingItem.ExecuteAction(_action, P.inventory.holdingItemData, true);
 
-        // A cobblestone block under the crosshair, _distance blocks away.
-        private static void AimAtBlock(float _distance, int _damage = 0)
+        // A cobblestone block at BlockPos, the player looking at its near face's middle (a frame goes by); returns how far that is.
+        private static float AimAtBlock(int _damage = 0)
         {
             Host.World.SetBlockRPC(BlockPos, new BlockValue(Block.GetBlockByName("cobblestoneShapes").blockID) { damage = _damage });
-            P.HitInfo = new WorldRayHitInfo { bHitValid = true, hit = new HitInfoDetails { blockPos = BlockPos, distanceSq = _distance * _distance } };
+            Vector3 to = new Vector3(BlockPos.x, BlockPos.y + 0.5f, BlockPos.z + 0.5f) - P.getHeadPosition();
+            P.SetRotation(new Vector3(-Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg, 0f));
+            Host.Frame();
+            return to.magnitude;
         }
 
         private static void FramesWhile(Func<bool> _running, int _max = 2000)
@@ -104,7 +108,7 @@ namespace Tests
         [Fact]
         public void TheBraceletsSecondaryOpensTheVaultSizedByNecromancy() => Restoring(() =>
         {
-            Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults.Remove(P.entityId);
+            Vaults.Remove(P.entityId);
             SpatialVaultPersistence.LastLoadedVault = null;
             Hold(Bracelet);
             NecromancyValue.Level = 4;
@@ -128,25 +132,26 @@ namespace Tests
         [Fact]
         public void TheBraceletsPrimaryTakesTheBlockIntoTheVaultForBloodSphereCharge() => Restoring(() =>
         {
-            Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults.Remove(P.entityId);
+            Vaults.Remove(P.entityId);
             SpatialVaultPersistence.LastLoadedVault = null;
             NecromancyValue.Level = 10;
             ItemValue fresh = Sphere(0f);
             ItemValue bracelet = Hold(Bracelet, fresh, Sphere(20f));
-            AimAtBlock(3.5f);
+            // ten seconds and one more for each whole block of distance (3.2 m: 13 s)
+            float channel = 10f + (int)AimAtBlock();
             Release(0);
             Assert.True(Windows.IsWindowOpen("timer"));
             Assert.Equal("Drawing the block into the vault...", P.PlayerUI.xui.GetChildByType<XUiC_Timer>().text);
-            Assert.Equal(13f, P.PlayerUI.xui.GetChildByType<XUiC_Timer>().duration);
+            Assert.Equal(channel, P.PlayerUI.xui.GetChildByType<XUiC_Timer>().duration);
             Assert.Equal(1f, P.ScreenEffectManager.GetScreenEffect("Greyscale"));
 
             FramesWhile(() => Windows.IsWindowOpen("timer"));
             Assert.True(Host.World.GetBlock(BlockPos).isair);
-            Bag vault = Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults[P.entityId];
+            Bag vault = Vaults[P.entityId];
             Assert.Equal("cobblestoneShapes", vault.GetSlots()[0].itemValue.ItemClass.Name);
             Assert.Equal(0f, P.ScreenEffectManager.GetScreenEffect("Greyscale"));
             // every second of the channel wears each sphere; the one that ran out breaks off the bracelet
-            Assert.Equal(13f, fresh.UseTimes);
+            Assert.Equal(channel, fresh.UseTimes);
             Assert.True(bracelet.GetModification(1).IsEmpty());
             Assert.Equal("itembreak", Audio.Manager.Played.Last());
         });
@@ -155,7 +160,7 @@ namespace Tests
         public void ThePickupRefusesWhatItCannotTake() => Restoring(() =>
         {
             NecromancyValue.Level = 10;
-            Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults[P.entityId] = new Bag(new Vector2i(1, 1), XUiC_ItemStack.StackLocationTypes.Equipment);
+            Vaults[P.entityId] = new Bag(new Vector2i(1, 1), XUiC_ItemStack.StackLocationTypes.Equipment);
             void Refused(string _said)
             {
                 Release(0);
@@ -164,14 +169,16 @@ namespace Tests
                 Assert.False(Windows.IsWindowOpen("timer"));
             }
             Hold(Bracelet);
-            AimAtBlock(2f);
+            AimAtBlock();
             Refused("The bracelet needs a blood sphere.");
             Hold(Bracelet, Sphere(0f));
-            P.HitInfo = new WorldRayHitInfo();
+            // the player looks up at the sky
+            P.SetRotation(new Vector3(-60f, 0f, 0f));
+            Host.Frame();
             Refused("No block in sight.");
-            AimAtBlock(2f, 10);
+            AimAtBlock(10);
             Refused("Repair this block before picking it up.");
-            AimAtBlock(2f);
+            AimAtBlock();
             Host.World.TraderAreas.Add(new TraderArea(BlockPos, new Vector3i(1, 1, 1)));
             try
             {
@@ -181,7 +188,7 @@ namespace Tests
             {
                 Host.World.TraderAreas.Clear();
             }
-            Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults[P.entityId].AddItem(new ItemStack(ItemClass.GetItem("cobblestoneShapes"), 1));
+            Vaults[P.entityId].AddItem(new ItemStack(ItemClass.GetItem("cobblestoneShapes"), 1));
             Refused("The vault is full.");
             Assert.False(Host.World.GetBlock(BlockPos).isair);
         });
@@ -190,9 +197,9 @@ namespace Tests
         public void APowerAttackCancelsThePickupAndOpensTheVault() => Restoring(() =>
         {
             NecromancyValue.Level = 10;
-            Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults[P.entityId] = new Bag(new Vector2i(1, 1), XUiC_ItemStack.StackLocationTypes.Equipment);
+            Vaults[P.entityId] = new Bag(new Vector2i(1, 1), XUiC_ItemStack.StackLocationTypes.Equipment);
             Hold(Bracelet, Sphere(0f));
-            AimAtBlock(2f);
+            AimAtBlock();
             Release(0);
             Assert.True(Windows.IsWindowOpen("timer"));
 
@@ -220,13 +227,13 @@ namespace Tests
             P.Buffs.CVars["necroNecromancyProgressCVar"] = 0f;
             Bag vault = new Bag(new Vector2i(1, 1), XUiC_ItemStack.StackLocationTypes.Equipment);
             vault.AddItem(new ItemStack(ItemClass.GetItem("cobblestoneShapes"), 1));
-            Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults[P.entityId] = vault;
+            Vaults[P.entityId] = vault;
             byte[] saved = Save();
 
-            Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults.Clear();
+            Vaults.Clear();
             SpatialVaultPersistence.LastLoadedVault = null;
             Load(saved);
-            Bag loaded = Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults[P.entityId];
+            Bag loaded = Vaults[P.entityId];
             Assert.NotSame(vault, loaded);
             Assert.Equal("cobblestoneShapes", loaded.GetSlots()[0].itemValue.ItemClass.Name);
 
@@ -251,7 +258,7 @@ namespace Tests
             // read again without the file, the vault is back
             Load(saved);
             Assert.False(SpatialVaultPersistence.IsLocked(P));
-            Assert.Equal(1, Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults[P.entityId].GetUsedSlotCount());
+            Assert.Equal(1, Vaults[P.entityId].GetUsedSlotCount());
         });
 
         [Fact]
