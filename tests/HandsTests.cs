@@ -142,8 +142,7 @@ namespace Tests
             Assert.Equal(new[] { "Open hand", "Deny", "Pif-paf" }, wheel.Entries.Select(e => e.SelectionText));
             Host.Frame();
             Assert.Equal(Quaternion.Euler(45f, 0f, 0f), bone.localRotation);
-            // a zombie in sight turns the crosshair red
-            p.guiDrawCrosshair(null, false);
+            // a zombie in sight turns the crosshair the HUD drew red
             Assert.Equal(new Color(1f, 0.15f, 0.1f), p.crosshairColor);
             // the jab: the zombie forgets the player and runs
             Host.Seen();
@@ -184,7 +183,6 @@ namespace Tests
             // pif-paf with no zombie in sight: glass breaks, no possession, a plain crosshair
             Wheel(HandHolds.PifPaf);
             Frames(20);
-            p.guiDrawCrosshair(null, false);
             Assert.Equal(EntityPlayerLocal.crosshairColors[0], p.crosshairColor);
             Host.Seen();
             Press();
@@ -205,7 +203,7 @@ namespace Tests
             Assert.Null(zombie.aiManager.tasks.GetTask<NecroFleeSnakeTask>());
             // with something else in hand the gesture is off
             Unhold(held);
-            p.guiDrawCrosshair(null, false);
+            Host.Frame();
             Assert.Equal(EntityPlayerLocal.crosshairColors[0], p.crosshairColor);
 
             Host.World.worldTime = time;
