@@ -79,7 +79,7 @@ namespace Tests
         private static void Use(int _action)
         {
             ItemInventoryData data = Player.inventory.holdingItemData;
-            data.item.Actions[_action].ExecuteAction(data.actionData[_action], false);
+            data.item.ExecuteAction(_action, data, false);
         }
 
         private static EntityAlive Pet(string _class)
