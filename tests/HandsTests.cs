@@ -271,10 +271,10 @@ namespace Tests
 
             // a box is a container block: its own commands and "take"
             BlockValue box = Block.GetBlockValue("cntCardboardBox");
-            var container = new BlockCompositeTileEntity { blockName = "cntCardboardBox" };
             Host.World.SetBlock(at, box);
-            Assert.Equal(new[] { "take" }, Commands(container, box));
-            Assert.True(container.OnBlockActivated("take", Host.World, at, box, p));
+            Assert.Equal(new[] { "Search", "take" }, Commands(box.Block, box));
+            Assert.True(box.Block.OnBlockActivated("take", Host.World, at, box, p));
+            Assert.True(Host.World.GetBlock(at).isair);
             Assert.Equal(1, p.bag.DecItem(ItemClass.GetItem("cntCardboardBox"), 1));
 
             // another block has no "take", and another command on a bed is the bed's own
