@@ -57,13 +57,11 @@ namespace Tests
             return Slot();
         }
 
-        // Back in the body, on one's feet, at the time of before.
+        // Back in the body (the mod stands it up), looking ahead, at the time of before.
         private static void Leave(ulong _time)
         {
             MindPalace.Exit(P);
             Frames(3);
-            P.emodel.ragdollTime = P.emodel.ragdollDuration;
-            P.SetFirstPersonView(true);
             P.SetRotation(Vector3.zero);
             P.Health = P.GetMaxHealth();
             W.worldTime = _time;
@@ -88,7 +86,6 @@ namespace Tests
         {
             Game.Start();
             ulong time = W.worldTime;
-            P.ChunkObserver = GameManager.Instance.AddChunkObserver(P.position, true, 10, P.entityId);
             W.worldTime = Night;
             QuestEventManager.Current.challengeCredits.TryGetValue(NecroChallenges.MindPalace, out int credits);
             try
@@ -110,7 +107,6 @@ namespace Tests
             finally
             {
                 Leave(time);
-                P.ChunkObserver = null;
             }
         }
 
@@ -144,8 +140,7 @@ namespace Tests
         {
             Game.Start();
             ulong time = W.worldTime;
-            P.ChunkObserver = GameManager.Instance.AddChunkObserver(P.position, true, 10, P.entityId);
-            int observers = GameManager.Instance.chunkObservers.Count;
+            int observers = GameManager.Instance.chunkObservers.Count, view = P.ChunkObserver.viewDim;
             try
             {
                 Walk();
@@ -153,7 +148,7 @@ namespace Tests
                 Press(P.playerInput.Reload);
                 Assert.False(MindPalace.Active || MindControl.Controlling);
                 Assert.Equal(observers, GameManager.Instance.chunkObservers.Count);
-                Assert.Equal(10, P.ChunkObserver.viewDim);
+                Assert.Equal(view, P.ChunkObserver.viewDim);
                 Assert.Equal(0f, P.ScreenEffectManager.GetScreenEffect("Hot"));
                 Host.Frame();
                 Assert.False(P.emodel.IsRagdollActive);
@@ -162,7 +157,6 @@ namespace Tests
             finally
             {
                 Leave(time);
-                P.ChunkObserver = null;
             }
         }
 
@@ -325,8 +319,7 @@ namespace Tests
         {
             Game.Start();
             ulong time = W.worldTime;
-            Vector2 sensitivity = PlayerMoveController.Instance.mouseLookSensitivity;
-            PlayerMoveController.Instance.mouseLookSensitivity = new Vector2(5f, 5f);
+            float sensitivity = PlayerMoveController.Instance.mouseLookSensitivity.x;
             Vector3i o = Slot();
             try
             {
@@ -336,7 +329,7 @@ namespace Tests
                 Assert.False(MindControl.HasFocus);
 
                 // turn from the entrance (yaw 180) towards the book at (12, 2, 9), read it
-                Input.axes["Mouse X"] = -26.57f / 5f;
+                Input.axes["Mouse X"] = -26.57f / sensitivity;
                 Host.Frame();
                 Input.axes.Remove("Mouse X");
                 Host.Frame();
@@ -347,7 +340,7 @@ namespace Tests
                 P.PlayerUI.windowManager.Close("necroTome");
 
                 // back to the entrance and forward: the chalkboard on the entrance wall (z 3) stops the spirit
-                Input.axes["Mouse X"] = 26.57f / 5f;
+                Input.axes["Mouse X"] = 26.57f / sensitivity;
                 Host.Frame();
                 Input.axes.Remove("Mouse X");
                 P.playerInput.Move.Y = 1f;
@@ -359,7 +352,6 @@ namespace Tests
             {
                 P.playerInput.Move.Y = 0f;
                 Input.axes.Remove("Mouse X");
-                PlayerMoveController.Instance.mouseLookSensitivity = sensitivity;
                 Leave(time);
             }
         }
@@ -368,14 +360,10 @@ namespace Tests
         public void AMarkedZombieDiesInABlackBurstAndAnUnmarkedOneDoesNot()
         {
             Game.Start();
-            Transform camera = P.cameraTransform;
-            Vector3 eye = camera.position;
-            Quaternion look = camera.rotation;
-            int confetti = ParticleEffect.ToId("confetti");
-            GameObject vanilla = new GameObject("p_confetti");
-            ParticleEffect.loadedTs[confetti] = vanilla.transform;
-            camera.SetPositionAndRotation(P.position + Vector3.up * 1.6f, Quaternion.identity);
-            EntityAlive marked = Zombie(P.position + new Vector3(0f, 0f, 5f)), plain = Zombie(P.position + new Vector3(20f, 0f, 0f));
+            Vector3 look = P.rotation;
+            P.SetRotation(new Vector3(0f, 90f, 0f)); // looking east
+            Host.Frame();
+            EntityAlive marked = Zombie(P.position + new Vector3(5f, 0f, 0f)), plain = Zombie(P.position + new Vector3(0f, 0f, 20f));
             try
             {
                 Assert.Contains("necroburst: zombieArlene (" + marked.entityId + ")", Game.Run("necroburst"));
@@ -391,10 +379,7 @@ namespace Tests
             }
             finally
             {
-                camera.SetPositionAndRotation(eye, look);
-                ParticleEffect.loadedTs.Remove(confetti);
-                ParticleEffect.loadedTs.Remove(NecroBurst.ParticleId);
-                UnityEngine.Object.Destroy(vanilla);
+                P.SetRotation(look);
                 W.RemoveEntity(marked.entityId, EnumRemoveEntityReason.Killed);
                 W.RemoveEntity(plain.entityId, EnumRemoveEntityReason.Killed);
             }
