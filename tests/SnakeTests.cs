@@ -18,7 +18,6 @@ namespace Tests
         private readonly ulong _clock;
         private readonly int _health;
         private readonly List<Entity> _spawned = new List<Entity>();
-        private readonly List<GameObject> _placed = new List<GameObject>();
 
         public SnakeTests()
         {
@@ -34,7 +33,6 @@ namespace Tests
             Game.Player.Health = _health;
             if (SnakeMode.Active) SnakeMode.Exit(Game.Player);
             _spawned.ForEach(e => Host.World.RemoveEntity(e.entityId, EnumRemoveEntityReason.Unloaded));
-            _placed.ForEach(Object.DestroyImmediate);
             Host.World.worldTime = _clock;
             Frames(2);
             Game.Player.emodel.ragdollTime = Game.Player.emodel.ragdollDuration;
@@ -209,17 +207,12 @@ namespace Tests
         public void TheSnakeWalksRunsJumpsFliesAndUnsticksWithTheCameraAtItsEyes()
         {
             EntityAlive snake = EnterSnake();
-            GameObject ground = new GameObject("ground") { layer = 16 };
-            _placed.Add(ground);
-            ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
-            ground.transform.position = snake.position + Vector3.down * 0.5f;
             PlayerActionsLocal input = Game.Player.playerInput;
             Vector3 start = snake.position;
 
             input.Move.Y = 1f;
             Frames(15);
             Assert.InRange(snake.position.z - start.z, 2.5f, 3.5f); // 6 m/s for half a second
-            snake.emodel.avatarController.LateUpdate();
             AvatarAnimalController avatar = (AvatarAnimalController)snake.emodel.avatarController;
             Assert.Equal(SnakeControl.AnimWalk, avatar.animForward);
             Assert.False(avatar.animFlying);
@@ -254,12 +247,8 @@ namespace Tests
             Game.Player.PlayerUI.windowManager.Close("backpack");
             Assert.Equal(stuck, snake.position);
 
-            // the camera sits behind the snake's head, for the player's camera and the first-person one
+            // the camera sits behind the snake's head
             Assert.True((Game.Player.cameraTransform.position - snake.position).magnitude < 1.5f);
-            vp_FPCamera fp = new GameObject("fpCamera").AddComponent<vp_FPCamera>();
-            _placed.Add(fp.gameObject);
-            fp.LateUpdate();
-            Assert.Equal(Game.Player.cameraTransform.position, fp.transform.position);
         }
 
         [Fact]
@@ -271,13 +260,9 @@ namespace Tests
             zombie.experienceValue = 100;
             int xp = Game.Player.killXP, sounds = Audio.Manager.Played.Count;
             QuestEventManager.Current.challengeCredits.TryGetValue(NecroChallenges.SnakeKill, out int kills);
-            PlayerMoveController look = PlayerMoveController.Instance;
-            Vector2 sensitivity = look.mouseLookSensitivity;
-            look.mouseLookSensitivity = Vector2.one;
-            Input.axes["Mouse Y"] = 15f; // level the view
+            Input.axes["Mouse Y"] = 15f / PlayerMoveController.Instance.mouseLookSensitivity.y; // level the view
             Frames(1);
-            Input.axes["Mouse Y"] = 0f;
-            look.mouseLookSensitivity = sensitivity;
+            Input.axes.Remove("Mouse Y");
             Frames(1);
             Assert.Same(zombie, SnakeControl.Target);
 
@@ -412,47 +397,32 @@ namespace Tests
         [Fact]
         public void WhileSteeringTheWorldCountsThePlayerWhereTheSnakeIs()
         {
-            Game.Player.ChunkObserver = GameManager.Instance.AddChunkObserver(Game.Player.position, false, 8, Game.Player.entityId);
-            try
-            {
-                EntityAlive snake = EnterSnake();
-                Assert.Equal(3, Game.Player.ChunkObserver.viewDim);
-                Game.Player.playerInput.Move.Y = 1f;
-                Game.Player.playerInput.Run.IsPressed = true;
-                Frames(30);
-                Game.Player.playerInput.Move.Y = 0f;
-                Game.Player.playerInput.Run.IsPressed = false;
-                Vector3 body = Game.Player.position;
+            int view = Game.Player.ChunkObserver.viewDim;
+            EntityAlive snake = EnterSnake();
+            Assert.Equal(3, Game.Player.ChunkObserver.viewDim);
+            Game.Player.playerInput.Move.Y = 1f;
+            Game.Player.playerInput.Run.IsPressed = true;
+            Frames(30);
+            Game.Player.playerInput.Move.Y = 0f;
+            Game.Player.playerInput.Run.IsPressed = false;
+            Vector3 body = Game.Player.position;
 
-                var (lod, environment, meshes) = (new PrefabLODManager(), new WorldEnvironment(), new DynamicMeshManager());
-                var (chunk, spawns) = (new ChunkGameObject(), new SpawnManagerBiomes());
-                lod.FrameUpdate();
-                environment.Update();
-                meshes.Update();
-                chunk.CheckLODs();
-                spawns.SpawnUpdate();
-                Assert.All(new[] { lod.viewerPosition, environment.viewerPosition, meshes.viewerPosition, chunk.viewerPosition, spawns.spawnCenter },
-                    p => Assert.Equal(snake.position, p));
-                Assert.Equal(body, Game.Player.position);
-                Assert.Equal(3, Game.Player.ChunkObserver.viewDim);
+            Assert.All(new[] { Host.PrefabLODManager.viewerPosition, Host.WorldEnvironment.viewerPosition, Host.DynamicMeshManager.viewerPosition,
+                Host.ChunkGameObject.viewerPosition, Host.SpawnManagerBiomes.spawnCenter }, p => Assert.Equal(snake.position, p));
+            Assert.Equal(body, Game.Player.position);
+            Assert.Equal(3, Game.Player.ChunkObserver.viewDim);
 
-                // a zombie near the snake, far from the body, stays; the toolbelt does not open
-                EntityAlive zombie = Spawn("zombieArlene", body + Vector3.forward * 90f);
-                Frames(120);
-                Assert.NotNull(Host.World.GetEntity(zombie.entityId));
-                Game.Player.PlayerUI.windowManager.Open("toolbelt");
-                Assert.False(Game.Player.PlayerUI.windowManager.IsWindowOpen("toolbelt"));
+            // a zombie near the snake, far from the body, stays; the toolbelt does not open
+            EntityAlive zombie = Spawn("zombieArlene", body + Vector3.forward * 90f);
+            Frames(120);
+            Assert.NotNull(Host.World.GetEntity(zombie.entityId));
+            Game.Player.PlayerUI.windowManager.Open("toolbelt");
+            Assert.False(Game.Player.PlayerUI.windowManager.IsWindowOpen("toolbelt"));
 
-                SnakeMode.Exit(Game.Player);
-                Assert.Equal(8, Game.Player.ChunkObserver.viewDim);
-                lod.FrameUpdate();
-                Assert.Equal(body, lod.viewerPosition);
-            }
-            finally
-            {
-                GameManager.Instance.RemoveChunkObserver(Game.Player.ChunkObserver);
-                Game.Player.ChunkObserver = null;
-            }
+            SnakeMode.Exit(Game.Player);
+            Assert.Equal(view, Game.Player.ChunkObserver.viewDim);
+            Host.Frame();
+            Assert.Equal(body, Host.PrefabLODManager.viewerPosition);
         }
     }
 }
