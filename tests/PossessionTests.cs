@@ -14,7 +14,6 @@ namespace Tests
         private static EntityPlayerLocal P => Game.Player;
         private static PlayerActionsLocal In => Game.Player.playerInput;
         private static GUIWindowManager Windows => Game.Player.PlayerUI.windowManager;
-        private static readonly string Saves = GameIO.saveGameDir;
 
         // No window left open by other tests (the body takes no input then), nor a possession left by a failed test.
         public PossessionTests()
@@ -107,21 +106,16 @@ namespace Tests
         private static void Unbox(TEFeatureStorage _box)
         {
             Host.World.SetBlock(_box.ToWorldPos(), BlockValue.Air);
-            Host.World.tileEntities.Remove(_box.ToWorldPos());
         }
 
-        // A save game folder of the test's own, for the bags' files; with the folder given, the usual one comes back.
-        private static string SaveDir(string _done = null)
+        // The bags' file of that name in the save game, none there and none cached; again at the end, none left.
+        private static string NoBag(string _file)
         {
             WolfBag.Forget();
             ZombieBag.Forget();
-            if (_done != null)
-            {
-                Directory.Delete(_done, true);
-                return GameIO.saveGameDir = Saves;
-            }
-            GameIO.saveGameDir = Path.Combine(Path.GetTempPath(), "necro-possess-" + Path.GetRandomFileName());
-            return Directory.CreateDirectory(GameIO.saveGameDir).FullName;
+            string file = Path.Combine(GameIO.GetSaveGameDir(), "NecromancerTome_" + _file + ".bin");
+            File.Delete(file);
+            return file;
         }
 
         [Fact]
@@ -379,7 +373,7 @@ namespace Tests
         [Fact]
         public void TheWolfBagPicksUpOpensUnloadsAtTheBodyAndFallsOnRecall()
         {
-            string dir = SaveDir(), file = Path.Combine(dir, "NecromancerTome_wolfbag.bin");
+            string file = NoBag("wolfbag");
             EntityAlive wolf = Spawn("necroZombieWolf", P.position + V(0f, 10f));
             EntityItem bones = Drop(Bones(2), Ahead(wolf, 1.5f));
             Assert.True(Possession.EnterPet(P, wolf));
@@ -421,14 +415,14 @@ namespace Tests
             // the sack picked up takes its marker away
             EntityFactory.CreateEntity(EntityClass.FromString("DroppedLootContainer"), marker.pos.ToVector3(), Vector3.zero).GetComponent<EntityLootContainer>().removeBackpack();
             Assert.DoesNotContain(marker, P.Waypoints.Collection.list);
-            SaveDir(dir);
+            NoBag("wolfbag");
             Remove(bones);
         }
 
         [Fact]
         public void TheZombieBagFillsFromTheSecondBeltSlotAndFallsWhenTheZombieIsLeft()
         {
-            string dir = SaveDir(), file = Path.Combine(dir, "NecromancerTome_zombiebag.bin");
+            string file = NoBag("zombiebag");
             EntityAlive boe = Spawn("zombieBoe", P.position + V(0f, 10f));
             EntityItem bones = Drop(Bones(4), Ahead(boe, 1.5f));
             Assert.True(Possession.Enter(P, boe));
@@ -449,14 +443,14 @@ namespace Tests
             Assert.False(Windows.IsWindowOpen("bagStorage") || File.Exists(file));
             Assert.Equal(sacks + 1, GameManager.Instance.droppedLootContainers.Count);
             P.Waypoints.Collection.Remove(P.Waypoints.Collection.list.Single(w => w.name.Text == ZombieBag.WaypointName));
-            SaveDir(dir);
+            NoBag("zombiebag");
             Remove(boe);
         }
 
         [Fact]
         public void TheWolfTakesFromASackButNotFromALockedBoxNorIntoAFullBag()
         {
-            string dir = SaveDir();
+            NoBag("wolfbag");
             EntityAlive wolf = Spawn("necroZombieWolf", P.position + V(0f, 10f));
             EntityLootContainer sack = (EntityLootContainer)EntityFactory.CreateEntity(EntityClass.FromString("DroppedLootContainer"), Ahead(wolf, 1.5f), Vector3.zero);
             sack.bag = new Bag(new Vector2i(2, 1), XUiC_ItemStack.StackLocationTypes.Equipment);
@@ -488,7 +482,7 @@ namespace Tests
             Assert.Contains("sound: ui_denied", seen);
             Assert.Contains(seen, l => l.StartsWith("tooltip: The wolf's bag is full (3/3)"));
             Possession.Exit("test");
-            SaveDir(dir);
+            NoBag("wolfbag");
             Remove(wolf, bones);
         }
 
