@@ -24,12 +24,6 @@ namespace Tests
             return steed;
         }
 
-        private static void Unplace(EntityVehicle _steed)
-        {
-            Host.World.RemoveEntity(_steed.entityId, EnumRemoveEntityReason.Despawned);
-            Object.Destroy(_steed.gameObject);
-        }
-
         private static Shader Rmom(string _name)
         {
             var s = new Shader { name = _name };
@@ -108,7 +102,7 @@ namespace Tests
 
             DataLoader.assets.Remove(VanillaPrefab);
             Object.Destroy(vanilla);
-            Unplace(steed);
+            Host.World.RemoveEntity(steed.entityId, EnumRemoveEntityReason.Despawned);
         }
 
         [Fact]
@@ -148,10 +142,10 @@ namespace Tests
             Assert.True(back.IsEmpty());
             Assert.Equal(480f, v.FindPart<VPFuelTank>().GetFuelLevel());
             xui.AssembleItem.CurrentItem = null;
-            Unplace(steed);
+            Host.World.RemoveEntity(steed.entityId, EnumRemoveEntityReason.Despawned);
         }
 
-        // 20 frames: past the blood tide driver's half-second buff check.
+        // 20 frames, a second: past the blood tide driver's half-second buff check.
         private static void Frames(int _n = 20)
         {
             for (int i = 0; i < _n; i++) Host.Frame();
@@ -205,14 +199,13 @@ namespace Tests
             EffectManager.entityModifiers[(p.entityId, PassiveEffects.HealthOverTimePercent)] = 1f;
             int health = p.Health;
             p.Health = 50;
-            p.Stats.Tick(1f);
-            Assert.Equal(52, p.Health);
+            Frames();
+            Assert.Equal(52f, p.Stats.Health.Value, 3);
 
             // the tide ebbs: all back
             Host.World.worldTime = time;
             Frames();
-            p.Stats.Tick(1f);
-            Assert.Equal(53, p.Health);
+            Assert.Equal(53f, p.Stats.Health.Value, 3);
             EffectManager.entityModifiers.Remove((p.entityId, PassiveEffects.HealthOverTimePercent));
             p.Health = health;
             Assert.False(p.Buffs.HasBuff("buffNecroBloodTide"));
