@@ -373,6 +373,7 @@ namespace Example
                 case "button": controller.ViewComponent = new XUiV_Button(id); break;
                 default: controller.ViewComponent = new XUiView(id); break;
             }
+            controller.ViewComponent.UiTransform = new GameObject(id ?? _e.Name.LocalName).transform;
             foreach (XElement child in _e.Elements())
             {
                 controller.AddChild(Controller(child));

@@ -9,7 +9,6 @@ namespace Tests
 {
     public class SteedTests
     {
-        private static readonly Color Red = new Color(1f, 0f, 0f);
         private const string VanillaPrefab = "@:Entities/Vehicles/VMotorcycle/VMotorcycleP.prefab";
 
         // A steed as the player placed it from its item, with these blood mods in its slots and paint from before; the
@@ -179,9 +178,9 @@ namespace Tests
             // the knife's data in another hand slot
             var other = new ItemInventoryData(knife, null, p, 7) { physicalItemValue = ItemClass.GetItem(knife.Name) };
             p.Hand.slotDatas.Add(other);
-            var bar = new XUiC_HUDStatBar { statType = HUDStatTypes.Health };
-            var sprite = new XUiV_Sprite("BarContent") { Color = Red, UiTransform = new GameObject("BarContent").transform };
-            bar.AddChild(new XUiController { ViewComponent = sprite });
+            // the HUD's health bar
+            var sprite = (XUiV_Sprite)p.PlayerUI.xui.GetChildByType<XUiC_HUDStatBar>().GetChildById("BarContent").ViewComponent;
+            Color bar = sprite.Color;
 
             Host.World.worldTime = BloodMoonNight;
             Frames();
@@ -193,7 +192,6 @@ namespace Tests
             AudioSource heart = Resources.FindObjectsOfTypeAll<AudioSource>().Single(a => a.name == "NecroBloodTideHeart");
             Assert.True(heart.isPlaying);
             // the health bar beats purple with the heart
-            bar.Update(0f);
             Assert.True(sprite.Color.b > 0f);
             // regeneration doubled: 1 a second becomes 2
             EffectManager.entityModifiers[(p.entityId, PassiveEffects.HealthOverTimePercent)] = 1f;
@@ -212,8 +210,7 @@ namespace Tests
             Assert.Equal(13, knife.HoldType.Value);
             Assert.DoesNotContain("Tide", knife.MeshFile);
             Assert.False(heart.isPlaying);
-            bar.Update(0f);
-            Assert.Equal(Red, sprite.Color);
+            Assert.Equal(bar, sprite.Color);
             p.Hand.slotDatas.Remove(other);
             Unhold(held);
         }

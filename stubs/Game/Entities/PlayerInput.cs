@@ -98,10 +98,13 @@ public partial class vp_FPCamera : MonoBehaviour
         thirdPersonUpdates++;
     }
 
+    // After the mouse turned the view, the camera follows the player's eyes.
     public virtual void LateUpdate()
     {
         UpdateInput();
         Update3rdPerson();
+        EntityPlayerLocal player = PlayerMoveController.Instance?.entityPlayerLocal;
+        if (player != null) transform.SetPositionAndRotation(player.getHeadPosition() - Origin.position, Quaternion.Euler(player.rotation.x, player.rotation.y, 0f));
     }
 }
 
