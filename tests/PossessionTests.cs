@@ -127,7 +127,7 @@ namespace Tests
             Assert.Contains("sound: lockpick_success", Host.Seen());
             Assert.Same(zombie, Possession.Zombie);
             Assert.False(P.bFirstPersonView);
-            Assert.Contains(NavObjectManager.Instance.NavObjectList, n => n.NavObjectClassName == NecroMapMarker.PossessedClass);
+            Assert.Contains(NavObjectManager.Instance.NavObjectList, n => n.NavObjectClassName == NecroMapMarker.PossessedClass && n.IsTrackedTransform(zombie.transform));
             Tap(In.Reload);
             Assert.False(Possession.Active || !P.bFirstPersonView);
             Assert.DoesNotContain(NavObjectManager.Instance.NavObjectList, n => n.NavObjectClassName == NecroMapMarker.PossessedClass);
