@@ -14,7 +14,6 @@ public partial class DamageSource
 
     public virtual int getEntityId() => ownerEntityId;
 
-    public EnumDamageTypes GetDamageType() => damageType;
 }
 
 public partial class DamageSourceEntity : DamageSource
@@ -32,7 +31,6 @@ public partial class DamageResponse
     public int Strength;
     public bool Fatal;
     public bool Critical;
-    public EnumBodyPartHit HitBodyPart;
 
     public static DamageResponse New(DamageSource _source, bool _fatal)
     {

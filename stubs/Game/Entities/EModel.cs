@@ -20,7 +20,6 @@ public partial class EModelBase : MonoBehaviour
     public float ragdollTime;
     public float ragdollDuration;
     public RagdollMode ragdollMode;
-    public int modelsCreated;
 
     public bool IsRagdollActive => ragdollDuration > 0f && ragdollTime < ragdollDuration;
 
@@ -34,7 +33,6 @@ public partial class EModelBase : MonoBehaviour
     // copy of that prefab (a registered asset) under the model, or a bare renderer of that name when none is registered.
     public virtual void createModel(Vector3 _position, EntityClass _entityClass)
     {
-        modelsCreated++;
         modelTransform = entity?.transform;
         meshTransform = modelTransform;
         string mesh = _entityClass?.GetString("Mesh");
@@ -132,7 +130,6 @@ public partial class AvatarZombieController : AvatarMultiBodyController
 
 public partial class AvatarAnimalController : AvatarController
 {
-    public int lateUpdates;
     public float animForward;
     public float animStrafe;
     public bool animFlying;
@@ -141,7 +138,6 @@ public partial class AvatarAnimalController : AvatarController
     public override void LateUpdate()
     {
         base.LateUpdate();
-        lateUpdates++;
         if (entity == null) return;
         animForward = entity.speedForward;
         animStrafe = entity.speedStrafe;

@@ -55,7 +55,6 @@ public partial class EntityAlive : Entity
     public int ticksNoPlayerAdjacent;
     public bool isDead;
     public int bagsDropped;
-    public int sleeperWakeUps;
     public List<string> navObjects = new List<string>();
     public List<OwnedEntityData> ownedEntities = new List<OwnedEntityData>();
 
@@ -248,7 +247,6 @@ public partial class EntityAlive : Entity
     {
         if (!IsSleeping) return;
         IsSleeping = false;
-        sleeperWakeUps++;
     }
 
     // Body positions

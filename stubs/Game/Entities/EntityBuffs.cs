@@ -50,7 +50,6 @@ public partial class EntityBuffs
         CVars[_name] = _value;
     }
 
-    public bool HasCustomVar(string _name) => CVars.ContainsKey(_name);
 
     // Buff time runs; a buff with a duration ends when it is over.
     public void Update(float _deltaTime)

@@ -43,7 +43,6 @@ public partial class EntityClass
 
     public static string GetEntityClassName(int _entityClass) => list[_entityClass]?.entityClassName;
 
-    public static EntityClass GetEntityClass(int _entityClass) => list[_entityClass];
 
     public static void Add(EntityClass _class) => list[FromString(_class.entityClassName)] = _class;
 

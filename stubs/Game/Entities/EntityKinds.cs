@@ -18,12 +18,9 @@ public partial class EntityAnimal : EntityAlive
 
 public partial class EntityVulture : EntityEnemyAnimal
 {
-    public int flightTicks;
-
     // Flying creatures think and fly on their own.
     public override void updateTasks()
     {
-        flightTicks++;
         base.updateTasks();
     }
 }
@@ -46,8 +43,6 @@ public partial class EntityItem : Entity
 public partial class EntityContainerAbs : Entity
 {
     public Bag bag;
-    public int bagModifiedCount;
-    public bool backpackRemoved;
 
     public EntityContainerAbs()
     {
@@ -56,13 +51,11 @@ public partial class EntityContainerAbs : Entity
 
     public virtual void OnBagModified()
     {
-        bagModifiedCount++;
     }
 
     // The container goes away when emptied or picked up.
     public virtual void removeBackpack()
     {
-        backpackRemoved = true;
         MarkToUnload();
     }
 }

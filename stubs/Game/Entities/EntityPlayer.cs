@@ -55,9 +55,6 @@ public partial class EntityPlayerLocal : EntityPlayer
     public bool bFirstPersonView = true;
     public bool holdingItemLayerShown = true;
     public Vector2 crosshairPosition2D;
-    public int lateUpdates;
-    public int selfCameraFrameUpdates;
-    public int crosshairsDrawn;
     public Color crosshairColor;
 
     // The local player's object carries its move controller.
@@ -100,7 +97,6 @@ public partial class EntityPlayerLocal : EntityPlayer
     public virtual void guiDrawCrosshair(NGuiWdwInGameHUD _guiInGame, bool bModalWindowOpen)
     {
         if (bModalWindowOpen || IsDead()) return;
-        crosshairsDrawn++;
         int index = GamePrefs.GetInt(EnumGamePrefs.OptionsUiCrosshairColor);
         crosshairColor = crosshairColors[index >= 0 && index < crosshairColors.Count ? index : 0];
     }
@@ -108,7 +104,6 @@ public partial class EntityPlayerLocal : EntityPlayer
     // Camera placement for the frame: at the eyes, looking along the player's view.
     public virtual void SelfCameraFrameUpdate()
     {
-        selfCameraFrameUpdates++;
         cameraTransform?.SetPositionAndRotation(getHeadPosition() - Origin.position, Quaternion.Euler(rotation.x, rotation.y, 0f));
     }
 
@@ -118,7 +113,6 @@ public partial class EntityPlayerLocal : EntityPlayer
     // After the camera is placed: what the player looks at along the camera's view, the nearest collider or solid block.
     public virtual void LateUpdate()
     {
-        lateUpdates++;
         SelfCameraFrameUpdate();
         HitInfo = HitInfo ?? new WorldRayHitInfo();
         HitInfo.Clear();

@@ -11,7 +11,6 @@ public partial class Inventory
     public ItemInventoryData holdingItemData;
     public Transform holdingItemTransform;
     public bool holdingItemActionRunning;
-    public int toolbeltChangedCount;
     private ItemStackGrid grid;
 
     public Inventory(EntityAlive _entity)
@@ -134,8 +133,8 @@ public partial class Inventory
         return removed;
     }
 
+    // The toolbelt's windows would show the change; nothing is drawn here.
     public void CallOnToolbeltChangedInternal()
     {
-        toolbeltChangedCount++;
     }
 }

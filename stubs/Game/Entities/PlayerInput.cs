@@ -79,13 +79,10 @@ public partial class PlayerMoveController : MonoBehaviour
 // The first-person camera: mouse look and the third-person view.
 public partial class vp_FPCamera : MonoBehaviour
 {
-    public int inputUpdates;
-    public int thirdPersonUpdates;
 
     // Mouse look: the player's view turns by the mouse, times the move controller's sensitivity.
     public virtual void UpdateInput()
     {
-        inputUpdates++;
         EntityPlayerLocal player = PlayerMoveController.Instance?.entityPlayerLocal;
         if (player == null) return;
         Vector2 sensitivity = PlayerMoveController.Instance.mouseLookSensitivity;
@@ -95,7 +92,6 @@ public partial class vp_FPCamera : MonoBehaviour
 
     public virtual void Update3rdPerson()
     {
-        thirdPersonUpdates++;
     }
 
     // After the mouse turned the view, the camera follows the player's eyes.
@@ -116,7 +112,6 @@ namespace InControl
         public string Name;
         public bool WasPressed;
         public bool IsPressed;
-        public bool WasReleased;
         public List<string> Bindings = new List<string>();
 
         public PlayerAction() { }

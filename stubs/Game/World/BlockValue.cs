@@ -5,7 +5,6 @@ public struct BlockValue
 
     public int type;
     public byte rotation;
-    public byte meta;
     public int damage;
     // Offset from a multi-block child cell to its parent cell (zero for a parent or a single block).
     public Vector3i parent;

@@ -41,13 +41,9 @@ public partial class DynamicMeshManager
 public partial class SpawnManagerBiomes
 {
     public Vector3 spawnCenter;
-    public int spawnUpdates;
 
     public virtual void SpawnUpdate()
     {
-        if (PlayerViewpoint.Read(ref spawnCenter))
-        {
-            spawnUpdates++;
-        }
+        PlayerViewpoint.Read(ref spawnCenter);
     }
 }

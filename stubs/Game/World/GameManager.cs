@@ -12,7 +12,6 @@ public partial class GameManager : MonoBehaviour
     public static readonly List<string> TooltipSounds = new List<string>();
 
     public World World;
-    public bool IsDedicatedServer;
     public bool gamePaused;
     public bool isEditMode;
     public PersistentPlayerData persistentLocalPlayer = new PersistentPlayerData();

@@ -72,7 +72,6 @@ public class VersionInformation
 
     public string LongStringNoBuild => "V " + Major + "." + Minor / 10;
 
-    public string LongString => LongStringNoBuild + " (b" + Build + ")";
 }
 
 public static class Constants

@@ -51,9 +51,7 @@ public static class Utils
 
     public static float FastMin(float _a, float _b) => _a < _b ? _a : _b;
 
-    public static float FastMax(float _a, float _b) => _a > _b ? _a : _b;
 
-    public static float FastClamp(float _v, float _min, float _max) => _v < _min ? _min : _v > _max ? _max : _v;
 
     public static float FastMoveTowards(float _current, float _target, float _maxDelta)
     {

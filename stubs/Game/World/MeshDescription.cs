@@ -4,10 +4,9 @@ public partial class MeshDescription
     public static MeshDescription[] meshes;
 
     public TextureAtlas textureAtlas;
-    public int textureArraysLoaded;
 
-    // Textures are not loaded here; the reload is counted.
-    public virtual void ReloadTextureArrays() => textureArraysLoaded++;
+    // Textures are not loaded here.
+    public virtual void ReloadTextureArrays() {}
 }
 
 public class TextureAtlas

@@ -36,7 +36,6 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        public float normalizedTime;
     }
 
     // A state that a trigger enters from anywhere; it plays for its length, then the animator leaves it.

@@ -41,12 +41,6 @@ namespace UnityEngine
 
         public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
 
-        public void SetTriangles(int[] triangles, int submesh)
-        {
-            while (m_SubMeshes.Count <= submesh) m_SubMeshes.Add(new int[0]);
-            m_SubMeshes[submesh] = (int[])triangles.Clone();
-        }
-
         public void RecalculateBounds()
         {
             if (m_Vertices.Length == 0)

@@ -24,13 +24,10 @@ namespace UnityEngine
         public Color color = Color.white;
     }
 
+    // No level of detail is set up here: a group has none.
     public class LODGroup : Component
     {
-        private LOD[] m_LODs = new LOD[0];
-
-        public LOD[] GetLODs() => (LOD[])m_LODs.Clone();
-
-        public void SetLODs(LOD[] lods) => m_LODs = (LOD[])lods.Clone();
+        public LOD[] GetLODs() => new LOD[0];
     }
 
     public struct LOD
