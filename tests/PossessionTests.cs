@@ -123,9 +123,12 @@ namespace Tests
         {
             EntityAlive zombie = Spawn("zombieArlene", P.position + V(0f, 4f));
             Host.Seen();
+            QuestEventManager.Current.challengeCredits.TryGetValue(NecroChallenges.PossessZombie, out int credits);
             PifPaf();
             Assert.Contains("sound: lockpick_success", Host.Seen());
             Assert.Same(zombie, Possession.Zombie);
+            // the challenge is credited
+            Assert.Equal(credits + 1, QuestEventManager.Current.challengeCredits[NecroChallenges.PossessZombie]);
             Assert.False(P.bFirstPersonView);
             Assert.Contains(NavObjectManager.Instance.NavObjectList, n => n.NavObjectClassName == NecroMapMarker.PossessedClass && n.IsTrackedTransform(zombie.transform));
             Tap(In.Reload);

@@ -109,17 +109,5 @@ namespace Tests
             Host.Frame();
             Assert.Null(Host.World.GetEntity(remains.entityId));
         }
-
-        [Fact]
-        public void PossessingAZombieCreditsTheChallenge()
-        {
-            EntityAlive zombie = (EntityAlive)EntityFactory.CreateEntity(EntityClass.FromString("zombieArlene"), Game.Player.position + Vector3.forward * 2f, Vector3.zero);
-            Host.World.SpawnEntityInWorld(zombie);
-            QuestEventManager.Current.challengeCredits.TryGetValue(NecroChallenges.PossessZombie, out int before);
-            Assert.True(Possession.Enter(Game.Player, zombie));
-            Assert.Equal(before + 1, QuestEventManager.Current.challengeCredits[NecroChallenges.PossessZombie]);
-            Possession.Exit("test");
-            Host.World.RemoveEntity(zombie.entityId, EnumRemoveEntityReason.Killed);
-        }
     }
 }
