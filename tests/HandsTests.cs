@@ -108,12 +108,14 @@ namespace Tests
             Game.Run("necropose off");
             Unrig();
 
-            // necroheld moves the held item's model from its own seat and puts it back
+            // necroheld moves the held item's model (the knife's art, not here) from its own seat and puts it back
             var model = new GameObject("heldItem");
-            var mesh = new GameObject("mesh").transform;
-            mesh.SetParent(model.transform, false);
-            mesh.localPosition = new Vector3(0.1f, 0f, 0f);
-            Game.Player.inventory.holdingItemTransform = model.transform;
+            new GameObject("mesh").transform.SetParent(model.transform, false);
+            model.transform.GetChild(0).localPosition = new Vector3(0.1f, 0f, 0f);
+            string art = ItemClass.GetItemClass("necroWpnBladeNecroKnife").MeshFile;
+            DataLoader.assets[art] = model;
+            int held = Hold("necroWpnBladeNecroKnife");
+            Transform mesh = Game.Player.inventory.holdingItemTransform.Find("mesh");
             Game.Run("necroheld pos 1 2 3");
             Assert.True((new Vector3(0.11f, 0.02f, 0.03f) - mesh.localPosition).magnitude < 1e-5f);
             Assert.Contains("масштаб 2", Game.Run("necroheld scale 2"));
@@ -121,7 +123,8 @@ namespace Tests
             Assert.Contains("rot x y z", Game.Run("necroheld scale -1"));
             Assert.Contains("посадка сброшена", Game.Run("necroheld off"));
             Assert.True((new Vector3(0.1f, 0f, 0f) - mesh.localPosition).magnitude < 1e-5f);
-            Game.Player.inventory.holdingItemTransform = null;
+            Unhold(held);
+            DataLoader.assets.Remove(art);
             Object.Destroy(model);
         }
 

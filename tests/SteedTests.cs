@@ -305,12 +305,12 @@ namespace Tests
             var glass = new Material(Shader.Find("Custom/Glass"));
             model.AddComponent<MeshRenderer>().sharedMaterials = new[] { blade, glass };
             DataLoader.assets[knife.MeshFile] = model;
-            GameObject held = knife.CloneModel(ItemClass.GetItem(knife.Name)).Instance;
+            // taken in hand, its model is fixed
+            Unhold(Hold(knife.Name));
             Assert.Same(Shader.Find("Standard"), blade.shader);
             Assert.Equal(2450, blade.renderQueue);
             Assert.Same(Shader.Find("Custom/Glass"), glass.shader);
             DataLoader.assets.Remove(knife.MeshFile);
-            Object.Destroy(held);
             Object.Destroy(model);
 
             // a portal stone's channel fades the world to grey; cancelled, the colour comes back

@@ -41,10 +41,12 @@ public partial class Inventory
         CallOnToolbeltChangedInternal();
     }
 
-    // Takes the slot in hand; its item data is made afresh.
+    // Takes the slot in hand; its item data is made afresh and its model cloned into the hand (the old one goes).
     public virtual void SetHoldingItemIdx(int _idx)
     {
         holdingItemIdx = _idx;
+        if (holdingItemTransform != null) Object.Destroy(holdingItemTransform.gameObject);
+        holdingItemTransform = null;
         ItemValue value = holdingItemItemValue;
         if (value == null)
         {
@@ -52,6 +54,8 @@ public partial class Inventory
             return;
         }
         holdingItemData = new ItemInventoryData(value.ItemClass, GetItem(_idx), entity, _idx);
+        holdingItemTransform = value.ItemClass?.CloneModel(value).Instance.transform;
+        holdingItemTransform?.SetParent(entity.transform, false);
     }
 
     // Each update the held item's actions run their holding update.
