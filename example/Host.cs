@@ -19,6 +19,8 @@ namespace Example
         private static readonly List<string> ScreenEffectNames = new List<string>();
         private static readonly List<XElement> Windows = new List<XElement>();
         private static readonly List<XElement> Atlases = new List<XElement>();
+        // Where the player starts, in the middle of the ground.
+        private static readonly Vector3i SpawnAt = new Vector3i(100, 60, 100);
         private const int GroundRadius = 64;
         // The game's per-frame managers, which work from where the player is.
         public static readonly PrefabLODManager PrefabLODManager = new PrefabLODManager();
@@ -56,14 +58,14 @@ namespace Example
             GameManager.Instance.World = World;
             // the ground: a field of stone whose top is at the player's feet
             BlockValue stone = Block.GetBlockValue("terrStone");
-            for (int x = 100 - GroundRadius; x < 100 + GroundRadius; x++)
+            for (int x = SpawnAt.x - GroundRadius; x < SpawnAt.x + GroundRadius; x++)
             {
-                for (int z = 100 - GroundRadius; z < 100 + GroundRadius; z++)
+                for (int z = SpawnAt.z - GroundRadius; z < SpawnAt.z + GroundRadius; z++)
                 {
-                    World.SetBlock(new Vector3i(x, 59, z), stone);
+                    World.SetBlock(new Vector3i(x, SpawnAt.y - 1, z), stone);
                 }
             }
-            Player = (EntityPlayerLocal)EntityFactory.CreateEntity(EntityClass.FromString("playerMale"), new Vector3(100f, 60f, 100f), Vector3.zero);
+            Player = (EntityPlayerLocal)EntityFactory.CreateEntity(EntityClass.FromString("playerMale"), SpawnAt.ToVector3(), Vector3.zero);
             Camera camera = new GameObject("Camera").AddComponent<Camera>();
             camera.tag = "MainCamera";
             camera.gameObject.AddComponent<vp_FPCamera>();
