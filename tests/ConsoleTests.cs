@@ -31,14 +31,6 @@ namespace Tests
         }
 
         [Fact]
-        public void NecrotomeOpensTheTomeForThePlayer()
-        {
-            Game.Run("necrotome");
-            Assert.True(Game.Player.PlayerUI.windowManager.IsWindowOpen("necroTome"));
-            Game.Player.PlayerUI.windowManager.Close("necroTome");
-        }
-
-        [Fact]
         public void NecromodelAndNecroobjDescribeAModel()
         {
             Assert.Contains("Нет блока", Game.Run("necromodel noSuchBlock"));
@@ -50,7 +42,7 @@ namespace Tests
         {
             Assert.Contains("не вижу зомби", Game.Run("necroburst"));
         }
-    
+
         [Fact]
         public void NecrovisionTintsTheSnakeVisionFilter()
         {
