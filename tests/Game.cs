@@ -38,6 +38,16 @@ namespace Tests
             return string.Join("\n", Host.Run(_line));
         }
 
+        // The player turns to look at the point (a frame goes by); returns how far it is from the eyes.
+        public static float LookAt(UnityEngine.Vector3 _point)
+        {
+            UnityEngine.Vector3 to = _point - Player.getHeadPosition();
+            Player.SetRotation(new UnityEngine.Vector3(-UnityEngine.Mathf.Atan2(to.y, new UnityEngine.Vector2(to.x, to.z).magnitude) * UnityEngine.Mathf.Rad2Deg,
+                UnityEngine.Mathf.Atan2(to.x, to.z) * UnityEngine.Mathf.Rad2Deg, 0f));
+            Host.Frame();
+            return to.magnitude;
+        }
+
         public static EntityPlayerLocal Player
         {
             get

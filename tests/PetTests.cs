@@ -96,12 +96,7 @@ namespace Tests
         }
 
         // The player looks at the entity's chest (a frame goes by).
-        private static void Aim(EntityAlive _at)
-        {
-            Vector3 to = _at.getChestPosition() - Player.getHeadPosition();
-            Player.SetRotation(new Vector3(-Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg, 0f));
-            Host.Frame();
-        }
+        private static void Aim(EntityAlive _at) => Game.LookAt(_at.getChestPosition());
 
         // The class's model: an eye renderer with an emissive material and a collider.
         private void GiveModel(string _class)

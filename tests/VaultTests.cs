@@ -82,10 +82,7 @@ namespace Tests
         private static float AimAtBlock(int _damage = 0)
         {
             Host.World.SetBlockRPC(BlockPos, new BlockValue(Block.GetBlockByName("cobblestoneShapes").blockID) { damage = _damage });
-            Vector3 to = new Vector3(BlockPos.x, BlockPos.y + 0.5f, BlockPos.z + 0.5f) - P.getHeadPosition();
-            P.SetRotation(new Vector3(-Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg, 0f));
-            Host.Frame();
-            return to.magnitude;
+            return Game.LookAt(new Vector3(BlockPos.x, BlockPos.y + 0.5f, BlockPos.z + 0.5f));
         }
 
         private static void FramesWhile(Func<bool> _running, int _max = 2000)
