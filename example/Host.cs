@@ -100,19 +100,19 @@ namespace Example
             Player.ChunkObserver = GameManager.Instance.AddChunkObserver(Player.position, true, GamePrefs.GetInt(EnumGamePrefs.OptionsGfxViewDistance), Player.entityId);
 
             LoadMod();
+            foreach (XElement window in Windows)
+            {
+                Player.PlayerUI.xui.AddWindowGroup(window.Attribute("name").Value, Controller(window));
+            }
+            // the game shows its main menu once the mods are loaded, then loads the save game, then shows the game's HUD
+            Player.PlayerUI.xui.AddWindowGroup("mainMenu", new XUiC_MainMenu());
+            Player.PlayerUI.windowManager.Open("mainMenu", true);
+            Player.PlayerUI.windowManager.Close("mainMenu");
             // the player as the save game left it
             if (File.Exists(GameManager.Instance.LocalPlayerDataFile))
             {
                 LoadPlayer(File.ReadAllBytes(GameManager.Instance.LocalPlayerDataFile));
             }
-            foreach (XElement window in Windows)
-            {
-                Player.PlayerUI.xui.AddWindowGroup(window.Attribute("name").Value, Controller(window));
-            }
-            // the game shows its main menu once the mods are loaded, then the game's HUD
-            Player.PlayerUI.xui.AddWindowGroup("mainMenu", new XUiC_MainMenu());
-            Player.PlayerUI.windowManager.Open("mainMenu", true);
-            Player.PlayerUI.windowManager.Close("mainMenu");
             foreach (string window in Hud)
             {
                 Player.PlayerUI.windowManager.Open(window);

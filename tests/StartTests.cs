@@ -85,10 +85,18 @@ namespace Tests
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllBytes(file, saved);
 
-            // the first run opens a palace door; the second finds the palace where it was, the door open, and both
-            // read the player's file at start and wrote it back at the end
-            Assert.Contains("дверь 1: открыта", RunExample(folder, "necropalace door 1 open"));
-            Assert.Contains("чертоги: (1984, 3, 1984)", RunExample(folder, "necropalace where"));
+            // the first run (with FORCE_VAULT_UNREAD) opens a palace door and keeps the vault sealed, its bytes unchanged;
+            // the second finds the palace where it was, the door open, and the vault back; both read the player's file at
+            // start and wrote it back at the end
+            File.WriteAllText(Path.Combine(folder, "FORCE_VAULT_UNREAD"), "");
+            string first = RunExample(folder, "necropalace door 1 open");
+            Assert.Contains("дверь 1: открыта", first);
+            Assert.Contains("it stays locked and is saved unchanged", first);
+            Assert.Equal(saved, File.ReadAllBytes(file));
+            File.Delete(Path.Combine(folder, "FORCE_VAULT_UNREAD"));
+            string second = RunExample(folder, "necropalace where");
+            Assert.Contains("чертоги: (1984, 3, 1984)", second);
+            Assert.Contains("1 slots, 1 used [0]=cobblestoneShapesx1", second);
             Assert.Equal("Local_LocalPlayer 1984 3 1984", File.ReadAllText(Path.Combine(game, "NecromancerTome_palaces.txt")).Trim());
             Assert.Equal("Local_LocalPlayer 1", File.ReadAllText(Path.Combine(game, "NecromancerTome_palaceDoors.txt")).Trim());
             Assert.Equal(saved, File.ReadAllBytes(file));
