@@ -22,6 +22,9 @@ namespace Example
         // Where the player starts, in the middle of the ground.
         private static readonly Vector3i SpawnAt = new Vector3i(100, 60, 100);
         private const int GroundRadius = 64;
+        // The world as generated (the ground); the save keeps the blocks that differ from it.
+        private static Dictionary<Vector3i, BlockValue> Ground;
+        private static string WorldFile => Path.Combine(GameIO.GetSaveGameDir(), "blocks.dat");
         // The game's per-frame managers, which work from where the player is.
         public static readonly PrefabLODManager PrefabLODManager = new PrefabLODManager();
         public static readonly WorldEnvironment WorldEnvironment = new WorldEnvironment();
@@ -65,6 +68,7 @@ namespace Example
                     World.SetBlock(new Vector3i(x, SpawnAt.y - 1, z), stone);
                 }
             }
+            Ground = new Dictionary<Vector3i, BlockValue>(World.blocks);
             Player = (EntityPlayerLocal)EntityFactory.CreateEntity(EntityClass.FromString("playerMale"), SpawnAt.ToVector3(), Vector3.zero);
             Camera camera = new GameObject("Camera").AddComponent<Camera>();
             camera.tag = "MainCamera";
@@ -108,6 +112,7 @@ namespace Example
             Player.PlayerUI.xui.AddWindowGroup("mainMenu", new XUiC_MainMenu());
             Player.PlayerUI.windowManager.Open("mainMenu", true);
             Player.PlayerUI.windowManager.Close("mainMenu");
+            LoadWorld();
             // the player as the save game left it
             if (File.Exists(GameManager.Instance.LocalPlayerDataFile))
             {
@@ -148,6 +153,81 @@ namespace Example
             }
             Debug.Log("Mods: loading " + info.Element("Name")?.Attribute("value")?.Value + " " + mod.VersionString);
             ((IModApi)Activator.CreateInstance(api)).InitMod(mod);
+        }
+
+        // The game saving the world: each block that differs from the ground (air where one was taken), by name, with
+        // its tile entity's data.
+        public static void SaveWorld()
+        {
+            List<Vector3i> changed = World.blocks.Keys.Union(Ground.Keys).Where(p => !World.GetBlock(p).Equals(Ground.GetValueOrDefault(p))).ToList();
+            using (MemoryStream ms = new MemoryStream())
+            {
+                using (PooledBinaryWriter bw = MemoryPools.poolBinaryWriter.AllocSync())
+                {
+                    bw.SetBaseStream(ms);
+                    bw.Write(changed.Count);
+                    foreach (Vector3i pos in changed)
+                    {
+                        BlockValue bv = World.GetBlock(pos);
+                        foreach (int v in new[] { pos.x, pos.y, pos.z, bv.parent.x, bv.parent.y, bv.parent.z, bv.damage })
+                        {
+                            bw.Write(v);
+                        }
+                        bw.Write(bv.isair ? "" : bv.Block.GetBlockName());
+                        bw.Write(bv.rotation);
+                        byte[] te = new byte[0];
+                        if (World.GetTileEntity(pos) is TileEntityComposite composite)
+                        {
+                            using (MemoryStream tms = new MemoryStream())
+                            using (PooledBinaryWriter tbw = MemoryPools.poolBinaryWriter.AllocSync())
+                            {
+                                tbw.SetBaseStream(tms);
+                                composite.Write(tbw, StreamModeWrite.Persistency);
+                                tbw.Flush();
+                                te = tms.ToArray();
+                            }
+                        }
+                        bw.Write(te.Length);
+                        bw.Write(te);
+                    }
+                }
+                File.WriteAllBytes(WorldFile, ms.ToArray());
+            }
+        }
+
+        // The game loading the save game's world: the saved blocks back in place, each tile entity reading its data.
+        public static void LoadWorld()
+        {
+            if (!File.Exists(WorldFile))
+            {
+                return;
+            }
+            using (MemoryStream ms = new MemoryStream(File.ReadAllBytes(WorldFile)))
+            using (PooledBinaryReader br = MemoryPools.poolBinaryReader.AllocSync())
+            {
+                br.SetBaseStream(ms);
+                for (int n = br.ReadInt32(); n > 0; n--)
+                {
+                    Vector3i pos = new Vector3i(br.ReadInt32(), br.ReadInt32(), br.ReadInt32());
+                    Vector3i parent = new Vector3i(br.ReadInt32(), br.ReadInt32(), br.ReadInt32());
+                    int damage = br.ReadInt32();
+                    string name = br.ReadString();
+                    BlockValue bv = name.Length > 0 ? Block.GetBlockValue(name) : BlockValue.Air;
+                    bv.parent = parent;
+                    bv.damage = damage;
+                    bv.rotation = br.ReadByte();
+                    World.SetBlock(pos, bv);
+                    byte[] te = br.ReadBytes(br.ReadInt32());
+                    if (te.Length > 0 && World.GetTileEntity(pos) is TileEntityComposite composite)
+                    {
+                        using (PooledBinaryReader tbr = MemoryPools.poolBinaryReader.AllocSync())
+                        {
+                            tbr.SetBaseStream(new MemoryStream(te));
+                            composite.Read(tbr, StreamModeRead.Persistency);
+                        }
+                    }
+                }
+            }
         }
 
         // The game loading the player's file: the version, the body, then the data goes onto the player.

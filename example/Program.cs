@@ -1,5 +1,5 @@
 // The example: starts the game's part with the mod, then serves as the game's console (one command per line); the
-// player is saved on quitting.
+// player and the world are saved on quitting.
 using System;
 using System.Collections.Generic;
 
@@ -19,8 +19,9 @@ namespace Example
                 Host.Run(line);
                 Print();
             }
-            // the game saves the player when it quits
+            // the game saves the player and the world when it quits
             GameManager.Instance.SaveLocalPlayerData();
+            Host.SaveWorld();
         }
 
         // The console and the log print themselves; the rest of what the player saw or heard is printed here.

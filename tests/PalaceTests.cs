@@ -472,19 +472,18 @@ namespace Tests
                 Host.Frame();
                 Assert.False(late.Buffs.HasBuff("buffNecroDeviatorCharm"));
 
-                // the world's save keeps both switches
-                MemoryStream stream = new MemoryStream();
-                PooledBinaryWriter bw = MemoryPools.poolBinaryWriter.AllocSync();
-                bw.SetBaseStream(stream);
-                te.Write(bw, StreamModeWrite.Persistency);
+                // the world saved on quitting, the next game's world without it, then loaded: both switches, ring and dim glow
+                Host.SaveWorld();
                 W.SetBlockRPC(at, BlockValue.Air);
-                W.SetBlockRPC(at, ward);
-                PooledBinaryReader br = MemoryPools.poolBinaryReader.AllocSync();
-                br.SetBaseStream(new MemoryStream(stream.ToArray()));
-                TileEntityComposite loaded = (TileEntityComposite)W.GetTileEntity(at);
-                loaded.Read(br, StreamModeRead.Persistency);
-                Assert.False(loaded.GetFeature<TEFeaturePyramidWard>().EffectOn);
-                Assert.True(loaded.GetFeature<TEFeaturePyramidWard>().ZoneShown);
+                Host.LoadWorld();
+                Host.Frame();
+                Assert.NotSame(te, W.GetTileEntity(at));
+                Assert.Equal("effect_on,zone_hide", Enabled());
+                model = W.blockEntities[at].transform;
+                Assert.Equal(96, model.GetComponentInChildren<LineRenderer>(true).positionCount);
+                Assert.Equal(new Color(0.25f, 0.25f, 0.25f, 1f), Emission(model.GetComponentInChildren<MeshRenderer>(true)));
+                Assert.True(ward.Block.OnBlockActivated("zone_hide", W, at, ward, P));
+                Assert.Null(model.GetComponentInChildren<LineRenderer>(true));
             }
             finally
             {
