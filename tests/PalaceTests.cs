@@ -213,10 +213,10 @@ namespace Tests
             EntityAlive zombie = Zombie(o.ToVector3() + new Vector3(8.5f, 1f, 8.5f));
             try
             {
+                // gravel with air under it
+                W.SetBlockRPC(wall - Vector3i.up, BlockValue.Air);
                 W.SetBlockRPC(wall, gravel);
                 W.SetBlockRPC(away, gravel);
-                W.AddFallingBlock(wall);
-                W.AddFallingBlock(away);
                 Assert.Equal(gravel.type, W.GetBlock(wall).type);
                 Assert.True(W.GetBlock(away).isair);
                 Assert.True(W.IsWithinTraderArea(o + new Vector3i(5, 2, 5)));
@@ -230,6 +230,7 @@ namespace Tests
             }
             finally
             {
+                W.SetBlockRPC(wall - Vector3i.up, stone);
                 W.SetBlockRPC(wall, stone);
                 P.SetPosition(at);
                 W.RemoveEntity(zombie.entityId, EnumRemoveEntityReason.Killed);

@@ -101,6 +101,7 @@ public partial class World : WorldBase
 
     // Sets the block; a block of another type drops the tile entity and the model that were there, gets its own model
     // (the asset its "Model" names, when loaded; the block is told when the model is there) and is told it was added.
+    // A block whose data gives it no support of its own (StabilitySupport false, as gravel) falls when air is under it.
     public void SetBlock(Vector3i _pos, BlockValue _blockValue)
     {
         BlockValue old = GetBlock(_pos);
@@ -133,6 +134,12 @@ public partial class World : WorldBase
                 }
                 _blockValue.Block?.OnBlockAdded(this, GetChunkFromWorldPos(_pos), _pos, _blockValue);
             }
+        }
+        // the block set, or the one above what became air
+        Vector3i at = _blockValue.isair ? _pos + Vector3i.up : _pos;
+        if (GetBlock(at).Block?.Properties.GetString("StabilitySupport") == "false" && GetBlock(at - Vector3i.up).isair)
+        {
+            AddFallingBlock(at);
         }
     }
 
