@@ -38,10 +38,11 @@ public partial class Entity : MonoBehaviour
         transform.position = _pos;
     }
 
+    // The body (and its collider) turns with the heading only; the pitch is where the entity looks.
     public virtual void SetRotation(Vector3 _rot)
     {
         rotation = _rot;
-        transform.eulerAngles = _rot;
+        transform.eulerAngles = new Vector3(0f, _rot.y, 0f);
     }
 
     public virtual Vector3 GetForwardVector() => Quaternion.Euler(0f, rotation.y, 0f) * Vector3.forward;

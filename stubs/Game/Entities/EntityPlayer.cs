@@ -57,10 +57,14 @@ public partial class EntityPlayerLocal : EntityPlayer
     public Vector2 crosshairPosition2D;
     public Color crosshairColor;
 
+    // The layer of the local player's own body, which is not part of what the player looks at.
+    public const int LocalPlayerLayer = 20;
+
     // The local player's object carries its move controller.
     public override void Awake()
     {
         base.Awake();
+        gameObject.layer = LocalPlayerLayer;
         moveController = gameObject.AddComponent<PlayerMoveController>();
         moveController.entityPlayerLocal = this;
     }
@@ -116,7 +120,7 @@ public partial class EntityPlayerLocal : EntityPlayer
         SelfCameraFrameUpdate();
         HitInfo = HitInfo ?? new WorldRayHitInfo();
         HitInfo.Clear();
-        if (cameraTransform == null || !Physics.Raycast(GetLookRay(), out RaycastHit hit, LookReach))
+        if (cameraTransform == null || !Physics.Raycast(GetLookRay(), out RaycastHit hit, LookReach, Physics.DefaultRaycastLayers & ~(1 << LocalPlayerLayer)))
         {
             return;
         }
