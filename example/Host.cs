@@ -19,6 +19,7 @@ namespace Example
         private static readonly List<string> ScreenEffectNames = new List<string>();
         private static readonly List<XElement> Windows = new List<XElement>();
         private static readonly List<XElement> Atlases = new List<XElement>();
+        private static readonly Dictionary<string, MaterialBlock> Materials = new Dictionary<string, MaterialBlock>();
         // Where the player starts, in the middle of the ground.
         private static readonly Vector3i SpawnAt = new Vector3i(100, 60, 100);
         private const int GroundRadius = 64;
@@ -251,7 +252,11 @@ namespace Example
                             block.blockName = name;
                             block.Properties = props;
                             block.shape.isTerrain = props.GetString("Shape") == "Terrain";
+                            block.blockMaterial = Materials.TryGetValue(props.GetString("Material"), out MaterialBlock material) ? material : block.blockMaterial;
                             Block.AddBlock(block);
+                            break;
+                        case "material":
+                            Materials[e.Attribute("id").Value] = new MaterialBlock { CanDestroy = props.GetString("CanDestroy") != "false" };
                             break;
                         case "entity_class":
                             EntityClass.Add(new EntityClass(name, props));

@@ -173,6 +173,20 @@ namespace Tests
             P.SetRotation(new Vector3(-60f, 0f, 0f));
             Host.Frame();
             Refused("No block in sight.");
+            // looking down 60 degrees: the ground before the feet, not the player's body; bedrock there cannot be destroyed
+            Vector3i ground = World.worldToBlockPos(P.position + new Vector3(0f, -0.5f, 0.9f));
+            BlockValue stone = Host.World.GetBlock(ground);
+            Host.World.SetBlockRPC(ground, Block.GetBlockValue("terrBedrock"));
+            P.SetRotation(new Vector3(60f, 0f, 0f));
+            Host.Frame();
+            try
+            {
+                Refused("This block cannot be moved.");
+            }
+            finally
+            {
+                Host.World.SetBlockRPC(ground, stone);
+            }
             AimAtBlock(10);
             Refused("Repair this block before picking it up.");
             AimAtBlock();
