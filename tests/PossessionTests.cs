@@ -359,8 +359,9 @@ namespace Tests
             Assert.True(Possession.EnterPet(P, rat));
             Assert.Same(art.assets["necroRatMesh"], skin.sharedMesh);
             Assert.Equal("necroRat_body_ghost", skin.sharedMaterials[0].name);
-            // E: the box opens for looking only, without the backpack
+            // E: the box opens for looking only, without the backpack; its name is in the prompt
             Host.Frame();
+            Assert.EndsWith(" Wood Frame", XUiC_InteractionPrompt.Text);
             Tap(In.Activate);
             Assert.True(Windows.IsWindowOpen("looting") && !Windows.IsWindowOpen("backpack"));
             Host.Seen();
