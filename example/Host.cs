@@ -206,7 +206,7 @@ namespace Example
         }
 
         // One frame of the game: the mods' update event, the world's entities and tile entities, the managers,
-        // MonoBehaviours and OnGUI, open windows.
+        // MonoBehaviours and OnGUI, open windows, the HUD.
         public static void Frame()
         {
             ModEvents.SUnityUpdateData data = default;
@@ -226,6 +226,14 @@ namespace Example
             SpawnManagerBiomes.SpawnUpdate();
             UnityHost.Frame();
             Player.PlayerUI.xui?.Update(Time.deltaTime);
+            // the HUD opens its windows again that were closed, while no modal window is open
+            if (!Player.PlayerUI.windowManager.IsModalWindowOpen())
+            {
+                foreach (string window in Hud)
+                {
+                    Player.PlayerUI.windowManager.Open(window);
+                }
+            }
         }
 
         // The game's XML data in its own shape, inside <configs><append xpath="/items"> as a mod's Config/ has it:

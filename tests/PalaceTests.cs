@@ -153,6 +153,7 @@ namespace Tests
                 Host.Frame();
                 Assert.False(P.emodel.IsRagdollActive);
                 Assert.True(P.bFirstPersonView);
+                Assert.True(P.PlayerUI.windowManager.IsWindowOpen("toolbelt"));
             }
             finally
             {

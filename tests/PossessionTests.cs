@@ -412,6 +412,7 @@ namespace Tests
             P.inventory.SetItem(0, new ItemStack(ItemClass.GetItem("bookSummonZombieWolf"), 1));
             Tap(In.Activate);
             P.inventory.SetItem(0, held);
+            Assert.True(Windows.IsWindowOpen("toolbelt"));
             Assert.Null(Host.World.GetEntity(wolf.entityId));
             Assert.Equal(1, GameManager.Instance.droppedLootContainers.Last().items[0].count);
             Waypoint marker = P.Waypoints.Collection.list.Single(w => w.name.Text == WolfBag.WaypointName);

@@ -416,13 +416,13 @@ namespace Tests
             EntityAlive zombie = Spawn("zombieArlene", body + Vector3.forward * 90f);
             Frames(120);
             Assert.NotNull(Host.World.GetEntity(zombie.entityId));
-            Game.Player.PlayerUI.windowManager.Open("toolbelt");
             Assert.False(Game.Player.PlayerUI.windowManager.IsWindowOpen("toolbelt"));
 
             SnakeMode.Exit(Game.Player);
             Assert.Equal(view, Game.Player.ChunkObserver.viewDim);
             Host.Frame();
             Assert.Equal(body, Host.PrefabLODManager.viewerPosition);
+            Assert.True(Game.Player.PlayerUI.windowManager.IsWindowOpen("toolbelt"));
         }
     }
 }
