@@ -273,6 +273,16 @@ namespace Tests
             PressInteract();
             Assert.Same(bear, World.GetEntity(bear.entityId));
             Assert.DoesNotContain(Tips, t => t.Contains("bear"));
+            // a door in front: the key opens it and leaves the rat out
+            Hold("bookSummonRatSpirit");
+            Use(0);
+            EntityAlive rat = Pet("necroRatSpirit");
+            rat.SetPosition(bear.position);
+            World.SetBlockRPC(at, Block.GetBlockValue("exteriorHouseDoorWhite"));
+            PressInteract();
+            Assert.True(((TileEntityComposite)World.GetTileEntity(at)).GetFeature<TEFeatureDoor>().IsOpen());
+            Assert.Same(rat, World.GetEntity(rat.entityId));
+            World.SetBlockRPC(at, BlockValue.Air);
         }
 
         private static void PressInteract()

@@ -356,6 +356,25 @@ public partial class TEFeatureDoor : TEFeatureAbs
 
     public bool IsOpen() => isOpen;
 
+    // The door's one command opens it when shut and shuts it when open; the prompt says which.
+    public override void InitBlockActivationCommands(Action<BlockActivationCommand, TileEntityComposite.EBlockCommandOrder, TileEntityFeatureData> _addCallback)
+    {
+        _addCallback(new BlockActivationCommand("door", "door", true), TileEntityComposite.EBlockCommandOrder.First, FeatureData);
+    }
+
+    public override bool OnBlockActivated(ReadOnlySpan<char> _commandName, WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, EntityPlayerLocal _player)
+    {
+        if (!MemoryExtensions.SequenceEqual(_commandName, "door".AsSpan()))
+        {
+            return false;
+        }
+        SetOpen(!isOpen);
+        return true;
+    }
+
+    public override string GetActivationText(WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, EntityAlive _entityFocusing, string _activateHotkeyMarkup, string _focusedTileEntityName) =>
+        _activateHotkeyMarkup + (isOpen ? " Close " : " Open ") + _focusedTileEntityName;
+
     public void SetOpen(bool _open, bool _playSound = true)
     {
         isOpen = _open;
