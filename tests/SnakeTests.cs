@@ -141,9 +141,14 @@ namespace Tests
             MindPalace.Active = true;
             SnakeMode.Enter(Game.Player);
             MindPalace.Active = false;
-            Game.Player.AttachedToEntity = Game.Player;
+            // E on the bone steed seats the player; riding, the spirit stays; E again gets off
+            EntityAlive steed = Spawn("necroBoneSteed", Game.Player.position + Vector3.right * 3f);
+            Game.LookAt(steed.getChestPosition());
+            Press(Game.Player.playerInput.Activate);
+            Assert.Same(steed, Game.Player.AttachedToEntity);
             SnakeMode.Enter(Game.Player);
-            Game.Player.AttachedToEntity = null;
+            Press(Game.Player.playerInput.Activate);
+            Assert.Null(Game.Player.AttachedToEntity);
             Game.Player.Health = 0;
             SnakeMode.Enter(Game.Player);
             Game.Player.Health = 100;

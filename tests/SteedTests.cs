@@ -69,9 +69,10 @@ namespace Tests
             Assert.Equal(480f, tank.GetMaxFuelLevel());
             Assert.Equal("resourceBloodSphere", v.GetFuelItem());
 
-            // the rider sits: the engine starts by itself, silent, and burns the sphere away in two minutes
+            // E seats the rider: the engine starts by itself, silent, and burns the sphere away in two minutes
             int minute = Mathf.RoundToInt(60f / UnityHost.frameStep);
-            steed.HasDriver = true;
+            Game.LookAt(steed.getChestPosition());
+            Interact();
             Host.Frame();
             Assert.True(engine.isRunning);
             Frames(minute);
@@ -99,6 +100,9 @@ namespace Tests
             v.FindPart<VPHeadlight>().SetOn(true);
             Assert.Equal(Color.white, eyes.GetComponent<MeshRenderer>().m_PropertyBlock.colors["_EmissionColor"]);
 
+            Interact();
+            Assert.Null(Game.Player.AttachedToEntity);
+            Game.Player.SetRotation(Vector3.zero);
             DataLoader.assets.Remove(VanillaPrefab);
             Object.Destroy(vanilla);
             Host.World.RemoveEntity(steed.entityId, EnumRemoveEntityReason.Despawned);
@@ -142,6 +146,14 @@ namespace Tests
             Assert.Equal(480f, v.FindPart<VPFuelTank>().GetFuelLevel());
             xui.AssembleItem.CurrentItem = null;
             Host.World.RemoveEntity(steed.entityId, EnumRemoveEntityReason.Despawned);
+        }
+
+        // The player presses the interact key (E) for a frame.
+        private static void Interact()
+        {
+            Game.Player.playerInput.Activate.WasPressed = true;
+            Host.Frame();
+            Game.Player.playerInput.Activate.WasPressed = false;
         }
 
         // 20 frames, a second: past the blood tide driver's half-second buff check.

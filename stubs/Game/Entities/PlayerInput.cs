@@ -40,7 +40,7 @@ public partial class PlayerMoveController : MonoBehaviour
         {
             Entity entity = hit.transform != null ? hit.transform.GetComponent<Entity>() : null;
             Block block = hit.hit.blockValue.Block;
-            if (entity is EntityContainerAbs)
+            if (entity is EntityContainerAbs || entity is EntityVehicle)
             {
                 strTextLabelPointingTo = entity.LocalizedEntityName;
             }
@@ -52,13 +52,25 @@ public partial class PlayerMoveController : MonoBehaviour
         HandleInteraction(input.Activate.WasPressed || input.PermanentActions.Activate.WasPressed);
     }
 
-    // The interact key uses what the player looks at: a container opens (its lock granted), a block runs its first
-    // enabled command.
+    // The interact key uses what the player looks at: a vehicle seats the player (the key again gets off), a container
+    // opens (its lock granted), a block runs its first enabled command.
     public virtual void HandleInteraction(bool _activate)
     {
+        if (_activate && entityPlayerLocal.AttachedToEntity is EntityVehicle ridden)
+        {
+            ridden.HasDriver = false;
+            entityPlayerLocal.AttachedToEntity = entityPlayerLocal.PlayerUI.xui.Vehicle.CurrentVehicle = null;
+            return;
+        }
         if (!_activate || string.IsNullOrEmpty(strTextLabelPointingTo)) return;
         WorldRayHitInfo hit = entityPlayerLocal.HitInfo;
         Entity entity = hit.transform != null ? hit.transform.GetComponent<Entity>() : null;
+        if (entity is EntityVehicle vehicle)
+        {
+            vehicle.HasDriver = true;
+            entityPlayerLocal.AttachedToEntity = entityPlayerLocal.PlayerUI.xui.Vehicle.CurrentVehicle = vehicle;
+            return;
+        }
         if (entity != null)
         {
             entity.OnLockResponseLocal(true);
