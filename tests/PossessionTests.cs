@@ -469,6 +469,10 @@ namespace Tests
             P.PlayerUI.xui.GetChildByType<XUiC_BagStorageWindowGroup>().containerWindow.standardControls.MoveAll();
             Assert.Contains("tooltip: Wolf's bag (1/3): Bone x3", Host.Seen());
             Assert.True(sack.bag.IsEmpty());
+            // Move All in the backpack window puts the wolf's bag back into the sack
+            P.PlayerUI.xui.GetChildByType<XUiC_BackpackWindow>().GetChildByType<XUiC_ContainerStandardControls>().MoveAll();
+            Assert.Equal(3, sack.bag.GetItemCount(ItemClass.GetItem("resourceBone")));
+            Assert.True(WolfBag.Get().IsEmpty());
             Windows.CloseAllOpenModalWindows();
             Host.World.RemoveEntity(sack.entityId, EnumRemoveEntityReason.Killed);
             // a locked box stays shut

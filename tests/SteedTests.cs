@@ -89,8 +89,9 @@ namespace Tests
             Game.Player.bag.AddItem(new ItemStack(sphere, 3));
             Assert.False(steed.AddFuelFromInventory(Game.Player));
             Assert.Equal(3, Game.Player.bag.DecItem(sphere, 10));
-            var frame = new XUiC_VehicleFrameWindow { Vehicle = steed, btnRefuel_Background = new XUiV_Button("btnRefuel") };
-            frame.Update(0f);
+            Game.Player.PlayerUI.windowManager.Open("vehicle", true);
+            Host.Frame();
+            var frame = Game.Player.PlayerUI.xui.GetChildByType<XUiC_VehicleFrameWindow>();
             Assert.False(frame.btnRefuel_Background.Enabled);
             string text = "Refuel";
             frame.GetBindingValueInternal(ref text, "refueltext");
@@ -100,6 +101,7 @@ namespace Tests
             v.FindPart<VPHeadlight>().SetOn(true);
             Assert.Equal(Color.white, eyes.GetComponent<MeshRenderer>().m_PropertyBlock.colors["_EmissionColor"]);
 
+            Game.Player.PlayerUI.windowManager.Close("vehicle");
             Interact();
             Assert.Null(Game.Player.AttachedToEntity);
             Game.Player.SetRotation(Vector3.zero);

@@ -129,6 +129,20 @@ public partial class XUiC_VehicleFrameWindow : XUiController
     public EntityVehicle Vehicle;
     public XUiV_Button btnRefuel_Background;
 
+    // The refuel button is the window's child btnRefuel.
+    public override void Init()
+    {
+        base.Init();
+        btnRefuel_Background = GetChildById("btnRefuel")?.ViewComponent as XUiV_Button;
+    }
+
+    // The window opens on the vehicle the player uses.
+    public override void OnOpen()
+    {
+        Vehicle = xui.Vehicle.CurrentVehicle;
+        base.OnOpen();
+    }
+
     public override void Update(float _dt)
     {
         base.Update(_dt);
