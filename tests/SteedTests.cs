@@ -69,9 +69,10 @@ namespace Tests
             Assert.Equal(480f, tank.GetMaxFuelLevel());
             Assert.Equal("resourceBloodSphere", v.GetFuelItem());
 
-            // the rider sits: the engine starts by itself, silent, and burns the sphere away in two minutes
+            // E seats the rider: the engine starts by itself, silent, and burns the sphere away in two minutes
             int minute = Mathf.RoundToInt(60f / UnityHost.frameStep);
-            steed.HasDriver = true;
+            Game.LookAt(steed.getChestPosition());
+            Interact();
             Host.Frame();
             Assert.True(engine.isRunning);
             Frames(minute);
@@ -88,8 +89,9 @@ namespace Tests
             Game.Player.bag.AddItem(new ItemStack(sphere, 3));
             Assert.False(steed.AddFuelFromInventory(Game.Player));
             Assert.Equal(3, Game.Player.bag.DecItem(sphere, 10));
-            var frame = new XUiC_VehicleFrameWindow { Vehicle = steed, btnRefuel_Background = new XUiV_Button("btnRefuel") };
-            frame.Update(0f);
+            Game.Player.PlayerUI.windowManager.Open("vehicle", true);
+            Host.Frame();
+            var frame = Game.Player.PlayerUI.xui.GetChildByType<XUiC_VehicleFrameWindow>();
             Assert.False(frame.btnRefuel_Background.Enabled);
             string text = "Refuel";
             frame.GetBindingValueInternal(ref text, "refueltext");
@@ -99,6 +101,10 @@ namespace Tests
             v.FindPart<VPHeadlight>().SetOn(true);
             Assert.Equal(Color.white, eyes.GetComponent<MeshRenderer>().m_PropertyBlock.colors["_EmissionColor"]);
 
+            Game.Player.PlayerUI.windowManager.Close("vehicle");
+            Interact();
+            Assert.Null(Game.Player.AttachedToEntity);
+            Game.Player.SetRotation(Vector3.zero);
             DataLoader.assets.Remove(VanillaPrefab);
             Object.Destroy(vanilla);
             Host.World.RemoveEntity(steed.entityId, EnumRemoveEntityReason.Despawned);
@@ -142,6 +148,14 @@ namespace Tests
             Assert.Equal(480f, v.FindPart<VPFuelTank>().GetFuelLevel());
             xui.AssembleItem.CurrentItem = null;
             Host.World.RemoveEntity(steed.entityId, EnumRemoveEntityReason.Despawned);
+        }
+
+        // The player presses the interact key (E) for a frame.
+        private static void Interact()
+        {
+            Game.Player.playerInput.Activate.WasPressed = true;
+            Host.Frame();
+            Game.Player.playerInput.Activate.WasPressed = false;
         }
 
         // 20 frames, a second: past the blood tide driver's half-second buff check.
