@@ -167,6 +167,23 @@ namespace Tests
         }
 
         [Fact]
+        public void APetThatDiedOrLeftTheWorldIsOffTheOwnersListAndTheBookSummonsANewOne()
+        {
+            Hold("bookSummonZombieDog");
+            Use(0);
+            EntityAlive dog = Pet("necroZombieDog");
+            dog.Kill(DamageResponse.New(new DamageSource(EnumDamageSource.Internal, EnumDamageTypes.Suicide), true));
+            Use(0);
+            EntityAlive second = Pet("necroZombieDog");
+            Assert.NotSame(dog, second);
+            // left far behind, it despawns
+            second.SetPosition(Player.position + new Vector3(200f, 0f, 0f));
+            for (int i = 0; i < 150 && World.GetEntity(second.entityId) != null; i++) Host.Frame();
+            Use(0);
+            Assert.NotNull(Pet("necroZombieDog"));
+        }
+
+        [Fact]
         public void TheBookOrdersThePetOntoWhatTheRedCrosshairIsOn()
         {
             Hold("bookSummonZombieDog");

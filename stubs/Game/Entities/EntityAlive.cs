@@ -173,6 +173,8 @@ public partial class EntityAlive : Entity
     {
         attackTarget = null;
         revengeTarget = null;
+        // a dead creature is off its owner's list
+        if (world != null) foreach (EntityPlayer player in world.Players.list) player.RemoveOwnedEntity(entityId);
         if (!isEntityRemote) dropItemOnDeath();
     }
 

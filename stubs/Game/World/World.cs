@@ -285,6 +285,11 @@ public partial class World : WorldBase
             EntityAlives.Remove(alive);
         }
         Players.Remove(_entityId);
+        // a creature that leaves the world is off its owner's list
+        foreach (EntityPlayer player in Players.list)
+        {
+            player.RemoveOwnedEntity(_entityId);
+        }
         entity.MarkToUnload();
         // its map markers and its object go with it
         NavObjectManager.Instance.NavObjectList.RemoveAll(n => n.TrackedTransform == entity.transform || n.OwnerEntity == entity);
