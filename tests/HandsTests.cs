@@ -153,9 +153,10 @@ namespace Tests
             Assert.Contains("sound: snakeattack", Host.Seen());
             Assert.Null(zombie.GetAttackTarget());
             Assert.Contains(Debug.Logged, l => l.Contains("зомби " + zombie.entityId + " отрицание - бежит"));
-            // its path leads away from the player
-            Frames(40);
-            Assert.True(zombie.navigator.getPath().Target.z > zombie.position.z + 10f);
+            // it runs away from the player
+            float z = zombie.position.z;
+            Frames(60);
+            Assert.True(zombie.position.z > z + 4f);
 
             // pif-paf at it: the player's spirit takes the zombie
             Wheel(HandHolds.PifPaf);

@@ -392,6 +392,8 @@ namespace Tests
             bear.SetPosition(Player.position + new Vector3(10f, 0f, 0f));
             Tick();
             Assert.Equal(3f, (bear.navigator.getPath().Target - Player.position).magnitude, 2);
+            for (int i = 0; i < 80; i++) Host.Frame();
+            Assert.Equal(3f, (bear.position - Player.position).magnitude, 0);
 
             // guard: what hurt the owner
             EntityAlive biter = Spawn("zombieArlene", new Vector3(0f, 0f, 5f));

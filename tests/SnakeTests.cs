@@ -302,7 +302,7 @@ namespace Tests
             Assert.Contains(SnakeControl.SenseNavObject, zombie.navObjects);
             NecroFleeSnakeTask flee = zombie.aiManager.tasks.GetTask<NecroFleeSnakeTask>();
             Assert.NotNull(flee);
-            Assert.True(zombie.navigator.path.Target.z > zombie.position.z + 15f); // away from the snake
+            Assert.True(zombie.navigator.path.Target.z > snake.position.z + 25f); // away from the snake
             Assert.Equal(NecroFleeSnakeTask.FleeSpeed, zombie.navigator.speed);
 
             zombie.SetPosition(snake.position + Vector3.forward * 70f);
@@ -326,7 +326,7 @@ namespace Tests
             Assert.Null(zombie.GetAttackTarget());
             Assert.Same(other, zombie.GetRevengeTarget());
             Frames(31);
-            Assert.True(zombie.navigator.path.Target.z > zombie.position.z + 15f); // away from the player
+            Assert.True(zombie.navigator.path.Target.z > Game.Player.position.z + 20f); // away from the player
             Assert.Equal(2.2f, zombie.navigator.speed);
             Assert.True(NecroFleeSnakeTask.Refresh(zombie));
 

@@ -253,6 +253,7 @@ public partial class EAIApproachAndAttackTarget : EAIBase
     public override void Reset()
     {
         entityTarget = null;
+        theEntity.moveHelper.Stop();
     }
 }
 
@@ -328,6 +329,20 @@ public partial class PathNavigate
     }
 
     public void clearPath() => path = null;
+
+    // The level way to the path's next point from _pos; a point within reach is passed, and past the last one the
+    // path is over.
+    public Vector3 NextStep(Vector3 _pos)
+    {
+        while (path != null)
+        {
+            Vector3 to = path.points[path.currentIndex] - _pos;
+            to.y = 0f;
+            if (to.sqrMagnitude > 0.25f) return to.normalized;
+            if (++path.currentIndex >= path.points.Count) path = null;
+        }
+        return Vector3.zero;
+    }
 }
 
 public partial class EntityMoveHelper

@@ -341,6 +341,8 @@ public partial class EntityAlive : Entity
     public virtual void updateTasks()
     {
         aiManager?.Update();
+        // the body walks the path it was given, at its speed
+        motion += navigator.NextStep(position) * (moveSpeed * navigator.speed);
     }
 
     // Despawns a wild creature (enemy or animal) that no player has been near for a while.
