@@ -329,6 +329,7 @@ namespace Example
             foreach (XElement p in _e.Elements("property").Where(p => p.Attribute("name") != null))
             {
                 props.SetValue(p.Attribute("name").Value, p.Attribute("value")?.Value ?? "");
+                if (p.Attribute("data") != null) props.Data[p.Attribute("name").Value] = p.Attribute("data").Value;
             }
             // a composite block's <property class="CompositeFeatures"><property class="TEFeatureDoor"/>... as one list
             foreach (XElement p in _e.Elements("property").Where(p => p.Attribute("class")?.Value == "CompositeFeatures"))

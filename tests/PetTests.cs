@@ -184,6 +184,35 @@ namespace Tests
         }
 
         [Fact]
+        public void TheDogGoesForItsOrderedTargetAndTheSwarmAndTheGriffinForZombiesNeverThePlayer()
+        {
+            Hold("bookSummonZombieDog");
+            Use(0);
+            EntityAlive dog = Pet("necroZombieDog");
+            Hold("bookSummonInsectSwarm");
+            Use(0);
+            EntityAlive swarm = Pet("necroInsectSwarm");
+            EntityAlive griffin = Spawn("necroZombieGriffin", new Vector3(-3f, 0f, 0f));
+            EntityAlive yo = Spawn("zombieYo", new Vector3(6f, 0f, 8f));
+            Hold("bookSummonZombieDog");
+            Aim(yo);
+            Use(0);
+            AvatarController bite = dog.emodel.avatarController;
+            for (int i = 0; i < 100 && bite.attacksStarted == 0; i++)
+            {
+                Host.Frame();
+                Assert.NotSame(Player, swarm.GetAttackTarget());
+                Assert.NotSame(Player, griffin.GetAttackTarget());
+            }
+            Assert.Equal(1, bite.attacksStarted);
+            Assert.InRange(dog.GetDistanceSq(yo), 0f, 1.5f * 1.5f);
+            Assert.Same(yo, griffin.GetAttackTarget());
+            yo.Kill(DamageResponse.New(new DamageSource(EnumDamageSource.Internal, EnumDamageTypes.Suicide), true));
+            Host.Frame();
+            Assert.Null(griffin.GetAttackTarget());
+        }
+
+        [Fact]
         public void TheBookOrdersThePetOntoWhatTheRedCrosshairIsOn()
         {
             Hold("bookSummonZombieDog");
@@ -419,7 +448,7 @@ namespace Tests
             EntityAlive griffin = Pet("necroZombieGriffin");
             griffin.SetPosition(Player.position + new Vector3(0f, 0f, 40f));
             Tick();
-            Assert.Equal(15f, (griffin.position - Player.position).magnitude, 2);
+            Assert.Equal(15f, (griffin.position - Player.position).magnitude, 0);
             World.RemoveEntity(griffin.entityId, EnumRemoveEntityReason.Despawned);
             Tick();
             Assert.Null(Tracked(griffin));

@@ -26,6 +26,24 @@ public abstract partial class EAIBase
 
     public virtual void Reset() { }
 
+    // The task's data line (data="class=EntityZombie,0"), its parameters by name.
+    public virtual void SetData(Dictionary<string, string> _data) { }
+
+    // The entity types a data list names, each followed by _numbers values.
+    protected static List<(Type type, float[] values)> TypesFromData(Dictionary<string, string> _data, int _numbers)
+    {
+        List<(Type, float[])> found = new List<(Type, float[])>();
+        if (!_data.TryGetValue("class", out string list)) return found;
+        string[] parts = list.Split(',');
+        for (int i = 0; i + _numbers < parts.Length; i += _numbers + 1)
+        {
+            float[] values = new float[_numbers];
+            for (int n = 0; n < _numbers; n++) values[n] = float.Parse(parts[i + 1 + n], System.Globalization.CultureInfo.InvariantCulture);
+            found.Add((typeof(EAIBase).Assembly.GetType(parts[i].Trim()), values));
+        }
+        return found;
+    }
+
     // Entities of the world near the task's entity, nearest first.
     protected List<EntityAlive> EntitiesAround(float _range)
     {
@@ -128,19 +146,30 @@ public partial class EAIManager
     {
         for (int i = 1; i <= 20; i++)
         {
-            AddFromClass(tasks, _class.GetString("AITask-" + i), i);
-            AddFromClass(targetTasks, _class.GetString("AITarget-" + i), i);
+            AddFromClass(tasks, _class, "AITask-" + i, i);
+            AddFromClass(targetTasks, _class, "AITarget-" + i, i);
         }
     }
 
-    private void AddFromClass(EAITaskList _list, string _line, int _priority)
+    private void AddFromClass(EAITaskList _list, EntityClass _class, string _key, int _priority)
     {
-        if (string.IsNullOrEmpty(_line)) return;
-        string name = _line.Split(' ', '|')[0];
+        string line = _class.GetString(_key);
+        if (string.IsNullOrEmpty(line)) return;
+        string name = line.Split(' ', '|')[0];
         Type t = typeof(EAIBase).Assembly.GetType("EAI" + name);
         if (t == null || !typeof(EAIBase).IsAssignableFrom(t) || t.IsAbstract) return;
         EAIBase task = (EAIBase)Activator.CreateInstance(t);
         task.Init(entity);
+        if (_class.Properties.Data.TryGetValue(_key, out string data))
+        {
+            Dictionary<string, string> parameters = new Dictionary<string, string>();
+            foreach (string p in data.Split(';'))
+            {
+                string[] kv = p.Split('=');
+                if (kv.Length == 2) parameters[kv[0].Trim()] = kv[1].Trim();
+            }
+            task.SetData(parameters);
+        }
         _list.AddTask(_priority, task);
     }
 
@@ -150,6 +179,8 @@ public partial class EAIManager
 
     public void Update()
     {
+        // a dead target is dropped
+        if (entity.GetAttackTarget() != null && entity.GetAttackTarget().IsDead()) entity.SetAttackTarget(null, 0);
         targetTasks.OnUpdateTasks();
         tasks.OnUpdateTasks();
     }
@@ -183,9 +214,18 @@ public partial class EAISetNearestEntityAsTarget : EAITarget
     public int playerTargetClassIndex;
     public EntityAlive targetEntity;
 
+    // class=Type,hearDistMax,seeDistMax,...
+    public override void SetData(Dictionary<string, string> _data)
+    {
+        targetClasses.Clear();
+        foreach ((Type type, float[] v) in TypesFromData(_data, 2)) targetClasses.Add(new TargetClass { type = type, hearDistMax = v[0], seeDistMax = v[1] });
+    }
+
     public override bool CanExecute()
     {
         targetEntity = null;
+        // it looks for a target while it has none alive
+        if (theEntity.GetAttackTarget() != null && !theEntity.GetAttackTarget().IsDead()) return false;
         foreach (EntityAlive e in EntitiesAround(50f))
         {
             foreach (TargetClass tc in targetClasses)
@@ -222,6 +262,15 @@ public partial class EAIApproachAndAttackTarget : EAIBase
         new TargetClass { type = typeof(EntityPlayer), chaseTimeMax = 30f }
     };
     public EntityAlive entityTarget;
+    // How near it swings at its target.
+    public float attackReach = 1.5f;
+
+    // class=Type,chaseTimeMax,...
+    public override void SetData(Dictionary<string, string> _data)
+    {
+        targetClasses.Clear();
+        foreach ((Type type, float[] v) in TypesFromData(_data, 1)) targetClasses.Add(new TargetClass { type = type, chaseTimeMax = v[0] });
+    }
 
     // It walks the entity: a task that also moves it with a higher priority keeps it from running.
     public override void Init(EntityAlive _theEntity)
@@ -247,7 +296,13 @@ public partial class EAIApproachAndAttackTarget : EAIBase
 
     public override void Update()
     {
-        if (entityTarget != null) theEntity.FindPath(entityTarget.position, 1f, true, this);
+        if (entityTarget == null) return;
+        theEntity.FindPath(entityTarget.position, 1f, true, this);
+        // within reach it turns to the target and swings
+        Vector3 to = entityTarget.position - theEntity.position;
+        if (to.sqrMagnitude > attackReach * attackReach) return;
+        theEntity.SetRotation(new Vector3(0f, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg, 0f));
+        if (theEntity.Attack(false)) theEntity.Attack(true);
     }
 
     public override void Reset()

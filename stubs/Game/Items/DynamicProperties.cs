@@ -5,6 +5,8 @@ using System.Globalization;
 public partial class DynamicProperties
 {
     public readonly Dictionary<string, string> Values = new Dictionary<string, string>();
+    // A property's data="..." beside its value, by the property's name.
+    public readonly Dictionary<string, string> Data = new Dictionary<string, string>();
 
     public bool Contains(string _name)
     {
