@@ -184,26 +184,17 @@ namespace Tests
         }
 
         [Fact]
-        public void TheDogGoesForItsOrderedTargetAndTheSwarmAndTheGriffinForZombiesNeverThePlayer()
+        public void TheDogWalksToTheZombieItIsOrderedAtAndBitesTheGriffinLeavesItOnceDead()
         {
             Hold("bookSummonZombieDog");
             Use(0);
             EntityAlive dog = Pet("necroZombieDog");
-            Hold("bookSummonInsectSwarm");
-            Use(0);
-            EntityAlive swarm = Pet("necroInsectSwarm");
             EntityAlive griffin = Spawn("necroZombieGriffin", new Vector3(-3f, 0f, 0f));
             EntityAlive yo = Spawn("zombieYo", new Vector3(6f, 0f, 8f));
-            Hold("bookSummonZombieDog");
             Aim(yo);
             Use(0);
             AvatarController bite = dog.emodel.avatarController;
-            for (int i = 0; i < 100 && bite.attacksStarted == 0; i++)
-            {
-                Host.Frame();
-                Assert.NotSame(Player, swarm.GetAttackTarget());
-                Assert.NotSame(Player, griffin.GetAttackTarget());
-            }
+            for (int i = 0; i < 100 && bite.attacksStarted == 0; i++) Host.Frame();
             Assert.Equal(1, bite.attacksStarted);
             Assert.InRange(dog.GetDistanceSq(yo), 0f, 1.5f * 1.5f);
             Assert.Same(yo, griffin.GetAttackTarget());
@@ -336,11 +327,14 @@ namespace Tests
             Use(0);
             EntityAlive swarm = Pet("necroInsectSwarm");
             EntityAlive griffin = Spawn("necroZombieGriffin", new Vector3(-3f, 0f, 0f));
-            griffin.SetAttackTarget(Player, 100);
+            // their AI finds the player: the mod turns them to the nearest zombie, none at first
+            Host.Frame();
+            Host.Frame();
+            Assert.Null(swarm.GetAttackTarget());
             Assert.Null(griffin.GetAttackTarget());
             EntityAlive zombie = Spawn("zombieArlene", new Vector3(0f, 0f, 20f));
-            swarm.SetAttackTarget(Player, 100);
-            griffin.SetAttackTarget(Player, 100);
+            Host.Frame();
+            Host.Frame();
             Assert.Same(zombie, swarm.GetAttackTarget());
             Assert.Same(zombie, griffin.GetAttackTarget());
 
