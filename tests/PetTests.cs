@@ -167,6 +167,43 @@ namespace Tests
         }
 
         [Fact]
+        public void APetThatDiedOrLeftTheWorldIsOffTheOwnersListAndTheBookSummonsANewOne()
+        {
+            Hold("bookSummonZombieDog");
+            Use(0);
+            EntityAlive dog = Pet("necroZombieDog");
+            dog.Kill(DamageResponse.New(new DamageSource(EnumDamageSource.Internal, EnumDamageTypes.Suicide), true));
+            Use(0);
+            EntityAlive second = Pet("necroZombieDog");
+            Assert.NotSame(dog, second);
+            // left far behind, it despawns
+            second.SetPosition(Player.position + new Vector3(200f, 0f, 0f));
+            for (int i = 0; i < 150 && World.GetEntity(second.entityId) != null; i++) Host.Frame();
+            Use(0);
+            Assert.NotNull(Pet("necroZombieDog"));
+        }
+
+        [Fact]
+        public void TheDogWalksToTheZombieItIsOrderedAtAndBitesTheGriffinLeavesItOnceDead()
+        {
+            Hold("bookSummonZombieDog");
+            Use(0);
+            EntityAlive dog = Pet("necroZombieDog");
+            EntityAlive griffin = Spawn("necroZombieGriffin", new Vector3(-3f, 0f, 0f));
+            EntityAlive yo = Spawn("zombieYo", new Vector3(6f, 0f, 8f));
+            Aim(yo);
+            Use(0);
+            AvatarController bite = dog.emodel.avatarController;
+            for (int i = 0; i < 100 && bite.attacksStarted == 0; i++) Host.Frame();
+            Assert.Equal(1, bite.attacksStarted);
+            Assert.InRange(dog.GetDistanceSq(yo), 0f, 1.5f * 1.5f);
+            Assert.Same(yo, griffin.GetAttackTarget());
+            yo.Kill(DamageResponse.New(new DamageSource(EnumDamageSource.Internal, EnumDamageTypes.Suicide), true));
+            Host.Frame();
+            Assert.Null(griffin.GetAttackTarget());
+        }
+
+        [Fact]
         public void TheBookOrdersThePetOntoWhatTheRedCrosshairIsOn()
         {
             Hold("bookSummonZombieDog");
@@ -300,11 +337,14 @@ namespace Tests
             Use(0);
             EntityAlive swarm = Pet("necroInsectSwarm");
             EntityAlive griffin = Spawn("necroZombieGriffin", new Vector3(-3f, 0f, 0f));
-            griffin.SetAttackTarget(Player, 100);
+            // their AI finds the player: the mod turns them to the nearest zombie, none at first
+            Host.Frame();
+            Host.Frame();
+            Assert.Null(swarm.GetAttackTarget());
             Assert.Null(griffin.GetAttackTarget());
             EntityAlive zombie = Spawn("zombieArlene", new Vector3(0f, 0f, 20f));
-            swarm.SetAttackTarget(Player, 100);
-            griffin.SetAttackTarget(Player, 100);
+            Host.Frame();
+            Host.Frame();
             Assert.Same(zombie, swarm.GetAttackTarget());
             Assert.Same(zombie, griffin.GetAttackTarget());
 
@@ -385,6 +425,8 @@ namespace Tests
             bear.SetPosition(Player.position + new Vector3(10f, 0f, 0f));
             Tick();
             Assert.Equal(3f, (bear.navigator.getPath().Target - Player.position).magnitude, 2);
+            for (int i = 0; i < 80; i++) Host.Frame();
+            Assert.Equal(3f, (bear.position - Player.position).magnitude, 0);
 
             // guard: what hurt the owner
             EntityAlive biter = Spawn("zombieArlene", new Vector3(0f, 0f, 5f));
@@ -410,7 +452,7 @@ namespace Tests
             EntityAlive griffin = Pet("necroZombieGriffin");
             griffin.SetPosition(Player.position + new Vector3(0f, 0f, 40f));
             Tick();
-            Assert.Equal(15f, (griffin.position - Player.position).magnitude, 2);
+            Assert.Equal(15f, (griffin.position - Player.position).magnitude, 0);
             World.RemoveEntity(griffin.entityId, EnumRemoveEntityReason.Despawned);
             Tick();
             Assert.Null(Tracked(griffin));

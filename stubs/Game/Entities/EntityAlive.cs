@@ -173,6 +173,8 @@ public partial class EntityAlive : Entity
     {
         attackTarget = null;
         revengeTarget = null;
+        // a dead creature is off its owner's list
+        if (world != null) foreach (EntityPlayer player in world.Players.list) player.RemoveOwnedEntity(entityId);
         if (!isEntityRemote) dropItemOnDeath();
     }
 
@@ -339,6 +341,8 @@ public partial class EntityAlive : Entity
     public virtual void updateTasks()
     {
         aiManager?.Update();
+        // the body walks the path it was given, at its speed
+        motion += navigator.NextStep(position) * (moveSpeed * navigator.speed);
     }
 
     // Despawns a wild creature (enemy or animal) that no player has been near for a while.
