@@ -254,6 +254,10 @@ namespace Tests
             Assert.Contains("Your bear is recalled", Tips);
             PressInteract();
             Assert.Contains("No bear to recall", Tips);
+            // a book handed back takes a slot of its own beside the held one: books stack one to a slot
+            Patch_ItemActionSpawnEntity_Spawn_PetLimit.GiveBackSummonItem(Player, "bookSummonZombieBear");
+            Assert.Equal(1, Player.inventory.GetItem(holding).count);
+            Assert.Equal(2, Player.inventory.GetItemCount(ItemClass.GetItem("bookSummonZombieBear")));
         }
 
         [Fact]

@@ -72,32 +72,28 @@ public partial class Inventory
 
     public Transform GetHoldingItemTransform() => holdingItemTransform;
 
-    // Stacks onto the same item first, then into the first empty slot.
+    // Tops up stacks of the same item to the item's stack size, then fills empty slots; what does not fit stays in
+    // the stack given.
     public bool AddItem(ItemStack _itemStack, out int _slot)
     {
         _slot = -1;
         if (_itemStack == null || _itemStack.IsEmpty()) return false;
-        int type = _itemStack.itemValue.type;
-        for (int i = 0; i < slots.Length; i++)
+        int type = _itemStack.itemValue.type, max = _itemStack.MaxStack();
+        for (int pass = 0; pass < 2; pass++)
         {
-            if (slots[i] != null && !slots[i].IsEmpty() && slots[i].itemValue.type == type)
+            for (int i = 0; i < slots.Length && _itemStack.count > 0; i++)
             {
-                slots[i].count += _itemStack.count;
+                bool empty = slots[i] == null || slots[i].IsEmpty();
+                if (pass == 0 ? empty || slots[i].itemValue.type != type || slots[i].count >= max : !empty) continue;
+                int put = System.Math.Min(max - (empty ? 0 : slots[i].count), _itemStack.count);
+                if (empty) SetItem(i, new ItemStack(_itemStack.itemValue.Clone(), put));
+                else slots[i].count += put;
+                _itemStack.count -= put;
                 _slot = i;
-                CallOnToolbeltChangedInternal();
-                return true;
             }
         }
-        for (int i = 0; i < slots.Length; i++)
-        {
-            if (slots[i] == null || slots[i].IsEmpty())
-            {
-                SetItem(i, _itemStack.Clone());
-                _slot = i;
-                return true;
-            }
-        }
-        return false;
+        CallOnToolbeltChangedInternal();
+        return _itemStack.count == 0;
     }
 
     public void DecHoldingItem(int _count)
