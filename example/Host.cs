@@ -298,6 +298,11 @@ namespace Example
                             Localization.dictionary[e.Attribute("key").Value] = e.Attribute("english").Value;
                             break;
                     }
+                    List<PassiveEffect> effects = Effects(e);
+                    if (effects.Count > 0)
+                    {
+                        EffectManager.passiveEffects[name] = effects;
+                    }
                 }
             }
         }
@@ -321,6 +326,17 @@ namespace Example
         {
             XElement effect = _item.Descendants("passive_effect").FirstOrDefault(p => p.Attribute("name")?.Value == "DegradationMax");
             return effect != null ? (int)float.Parse(effect.Attribute("value").Value, System.Globalization.CultureInfo.InvariantCulture) : 0;
+        }
+
+        // The passive effects an item, mod, buff or progression carries (those the game's effects name).
+        private static List<PassiveEffect> Effects(XElement _e)
+        {
+            return _e.Descendants("passive_effect").Where(p => Enum.IsDefined(typeof(PassiveEffects), p.Attribute("name").Value)).Select(p => new PassiveEffect
+            {
+                type = Enum.Parse<PassiveEffects>(p.Attribute("name").Value),
+                operation = p.Attribute("operation").Value,
+                value = float.Parse(p.Attribute("value").Value, System.Globalization.CultureInfo.InvariantCulture)
+            }).ToList();
         }
 
         private static DynamicProperties Properties(XElement _e)

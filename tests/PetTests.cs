@@ -315,9 +315,8 @@ namespace Tests
         [Fact]
         public void AVictimRollsItsBagAndLeavesItsShareInTheCorpseUnlessTheWorldHasNoLoot()
         {
-            EntityAlive victim = Spawn("zombieArlene", new Vector3(0f, 0f, 4f));
+            EntityAlive victim = Spawn("zombieJoe", new Vector3(0f, 0f, 4f));
             victim.Buffs.AddBuff(Patch_EntityAlive_dropItemOnDeath_VictimBag.VictimBuffName);
-            victim.lootDropProb = 1f;
             // the skull's 2 % roll comes up
             UnityEngine.Random.InitState(Enumerable.Range(0, 1000).First(s => new System.Random(s).NextDouble() < NecroSkull.Chance));
             victim.DamageEntity(new DamageSourceEntity(EnumDamageSource.External, EnumDamageTypes.Piercing, Player.entityId), 100000, false, 1f);
@@ -327,9 +326,8 @@ namespace Tests
             Assert.Equal(victim.position + Vector3.up * 0.5f, share.pos);
             Assert.Equal("necroSkull", share.items.Single().itemValue.ItemClass.GetItemName());
 
-            EntityAlive other = Spawn("zombieArlene", new Vector3(0f, 0f, 5f));
+            EntityAlive other = Spawn("zombieJoe", new Vector3(0f, 0f, 5f));
             other.Buffs.AddBuff(Patch_EntityAlive_dropItemOnDeath_VictimBag.VictimBuffName);
-            other.lootDropProb = 1f;
             LootContainer.NoLoot = true;
             try
             {

@@ -193,19 +193,21 @@ namespace Tests
             Assert.True(heart.isPlaying);
             // the health bar beats purple with the heart
             Assert.True(sprite.Color.b > 0f);
-            // regeneration doubled: 1 a second becomes 2
-            EffectManager.entityModifiers[(p.entityId, PassiveEffects.HealthOverTimePercent)] = 1f;
+            // health and stamina come back twice as fast: 1 a second becomes 2
             int health = p.Health;
             p.Health = 50;
+            p.Stats.Stamina.Value = 50f;
             Frames();
             Assert.Equal(52f, p.Stats.Health.Value, 3);
+            Assert.Equal(52f, p.Stats.Stamina.Value, 3);
 
             // the tide ebbs: all back
             Host.World.worldTime = time;
             Frames();
             Assert.Equal(53f, p.Stats.Health.Value, 3);
-            EffectManager.entityModifiers.Remove((p.entityId, PassiveEffects.HealthOverTimePercent));
+            Assert.Equal(53f, p.Stats.Stamina.Value, 3);
             p.Health = health;
+            p.Stats.Stamina.Value = p.Stats.Stamina.Max;
             Assert.False(p.Buffs.HasBuff("buffNecroBloodTide"));
             Assert.Equal(13, knife.HoldType.Value);
             Assert.DoesNotContain("Tide", knife.MeshFile);

@@ -93,7 +93,7 @@ public partial class EntityAlive : Entity
         return new AvatarController();
     }
 
-    // Reads what the entity class gives (names, sounds, tags, AI, loot chance).
+    // Reads what the entity class gives (names, sounds, tags, AI, loot chance, the buffs it starts with).
     public virtual void InitFromClass(EntityClass _class)
     {
         if (_class == null) return;
@@ -114,6 +114,7 @@ public partial class EntityAlive : Entity
         string hand = _class.GetString("HandItem");
         if (!string.IsNullOrEmpty(hand)) inventory.SetItem(0, new ItemStack(ItemClass.GetItem(hand), 1));
         aiManager?.CopyPropertiesFromEntityClass(_class);
+        foreach (string buff in (_class.GetString("Buffs") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)) Buffs.AddBuff(buff.Trim());
         emodel?.Init(this);
     }
 

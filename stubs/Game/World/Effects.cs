@@ -2,21 +2,58 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-// Passive effects: the value passed in plus what is added for the entity and effect.
+// Passive effects, worked out from the data that carries them, starting from the value passed in: the item's and its
+// mods' effects, the entity's buffs' and those of its progressions it has a level in. base_set sets the value,
+// base_add adds to it, perc_add adds a share of it.
 public static class EffectManager
 {
-    public static readonly Dictionary<(int entityId, PassiveEffects effect), float> entityModifiers = new Dictionary<(int, PassiveEffects), float>();
+    // The <passive_effect>s of each item, mod, buff and progression, by its name.
+    public static readonly Dictionary<string, List<PassiveEffect>> passiveEffects = new Dictionary<string, List<PassiveEffect>>();
 
     public static float GetValue(PassiveEffects _passiveEffect, ItemValue _originalItemValue = null, float _originalValue = 0f, EntityAlive _entity = null,
         Recipe _recipe = null, FastTags<TagGroup.Global> _tags = default(FastTags<TagGroup.Global>), bool _calcEquipment = true,
         bool _useMods = true, bool _useMutations = true, bool _useProgression = true, bool _useBuff = true)
     {
-        if (_entity != null && entityModifiers.TryGetValue((_entity.entityId, _passiveEffect), out float add))
+        float value = _originalValue, perc = 0f;
+        void Apply(string _carrier)
         {
-            return _originalValue + add;
+            if (_carrier == null || !passiveEffects.TryGetValue(_carrier, out List<PassiveEffect> effects)) return;
+            foreach (PassiveEffect e in effects)
+            {
+                if (e.type != _passiveEffect) continue;
+                if (e.operation == "base_set") value = e.value;
+                else if (e.operation == "base_add") value += e.value;
+                else if (e.operation == "perc_add") perc += e.value;
+            }
         }
-        return _originalValue;
+        if (_originalItemValue != null && !_originalItemValue.IsEmpty())
+        {
+            Apply(_originalItemValue.ItemClass?.Name);
+            for (int i = 0; _useMods && i < _originalItemValue.ModificationCount; i++)
+            {
+                Apply(_originalItemValue.modifications[i]?.ItemClass?.Name);
+            }
+        }
+        for (int i = 0; _useBuff && _entity != null && i < _entity.Buffs.ActiveBuffs.Count; i++)
+        {
+            Apply(_entity.Buffs.ActiveBuffs[i].BuffName);
+        }
+        if (_useProgression && _entity != null)
+        {
+            foreach (ProgressionValue p in _entity.Progression.values.Values)
+            {
+                if (p.Level > 0) Apply(p.Name);
+            }
+        }
+        return value * (1f + perc);
     }
+}
+
+public class PassiveEffect
+{
+    public PassiveEffects type;
+    public string operation;
+    public float value;
 }
 
 
