@@ -255,9 +255,7 @@ namespace Tests
         public void TheDashKillsAZombieWithoutLootOrXpInABlackBurst()
         {
             EntityAlive snake = EnterSnake();
-            EntityAlive zombie = Spawn("zombieArlene", snake.position + Vector3.forward * 5f);
-            zombie.lootDropProb = 1f;
-            zombie.experienceValue = 100;
+            EntityAlive zombie = Spawn("zombieJoe", snake.position + Vector3.forward * 5f);
             int xp = Game.Player.killXP, sounds = Audio.Manager.Played.Count;
             QuestEventManager.Current.challengeCredits.TryGetValue(NecroChallenges.SnakeKill, out int kills);
             Input.axes["Mouse Y"] = 15f / PlayerMoveController.Instance.mouseLookSensitivity.y; // level the view

@@ -343,8 +343,21 @@ namespace Tests
         {
             NecromancyValue.Level = 0;
             P.SetCVar("necroZombieKillsCVar", 39f);
-            int notes = P.PlayerUI.xui.CollectedItemList.CraftingSkillNotifications.Count;
-            KillByPlayer(Spawn("zombieArlene"));
+            int notes = P.PlayerUI.xui.CollectedItemList.CraftingSkillNotifications.Count, xp = P.killXP;
+            // the player knifes a zombie: four swings of 25 kill it, it drops its bag and gives its experience
+            EntityAlive joe = Spawn("zombieJoe");
+            P.inventory.SetItem(9, new ItemStack(ItemClass.GetItem("necroWpnBladeNecroKnife"), 1));
+            P.inventory.SetHoldingItemIdx(9);
+            for (int swing = 0; swing < 4; swing++)
+            {
+                Game.LookAt(joe.getChestPosition());
+                P.inventory.holdingItem.ExecuteAction(0, P.inventory.holdingItemData, false);
+                for (int i = 0; i < 18; i++) Host.Frame();
+            }
+            Assert.True(joe.IsDead());
+            Assert.Equal(1, joe.bagsDropped);
+            Assert.Equal(xp + 100, P.killXP);
+            Host.World.RemoveEntity(joe.entityId, EnumRemoveEntityReason.Killed);
             Assert.Equal(40f, P.GetCVar("necroZombieKillsCVar"));
             Assert.Equal(2, NecromancyValue.Level);
             Assert.Equal(2f, P.GetCVar("necroNecromancyLevelCVar"));

@@ -35,7 +35,8 @@ public enum PassiveEffects
     HealthOverTimePercent,
     LootDropProb,
     StaminaChangeOT,
-    HealthChangeOT
+    HealthChangeOT,
+    EntityDamage
 }
 
 public partial class TagGroup

@@ -62,7 +62,17 @@ public partial class ItemActionAttack : ItemAction
         public float blockDamageGiven;
     }
 
-    // Records on _attackDetails what the hit did: the entity the ray hit and the damage it got, or the block damage.
+    // How far the attack reaches, from the action's "Range".
+    public float Range;
+
+    public override void ReadFrom(DynamicProperties _props)
+    {
+        base.ReadFrom(_props);
+        float.TryParse(_props.GetString("Range"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out Range);
+    }
+
+    // The entity the ray hit takes the damage from the attacker; _attackDetails records what the hit did: the entity
+    // and the damage it got, or the block damage.
     public static void Hit(WorldRayHitInfo hitInfo, int _attackerEntityId, float _blockDamage, float _entityDamage, ItemActionAttack.AttackHitInfo _attackDetails, ItemValue damagingItemValue = null, bool _isGrazingHit = false)
     {
         if (hitInfo == null || _attackDetails == null)
@@ -74,6 +84,7 @@ public partial class ItemActionAttack : ItemAction
         {
             _attackDetails.hitEntity = target;
             _attackDetails.entityDamageGiven += _entityDamage;
+            (target as EntityAlive)?.DamageEntity(new DamageSourceEntity(EnumDamageSource.External, EnumDamageTypes.Slashing, _attackerEntityId), (int)_entityDamage, _attackDetails.isCriticalHit, 1f);
         }
         else
         {
@@ -119,11 +130,19 @@ public partial class ItemActionMelee : ItemActionAttack
         return _actionData is InventoryDataMelee d && d.bAttackStarted;
     }
 
+    // The swing lands as it ends: the local player's weapon hits what the player looks at within its range, with the
+    // weapon's damage.
     public override void OnHoldingUpdate(ItemActionData _actionData)
     {
         if (_actionData is InventoryDataMelee d && d.bAttackStarted && Time.time >= d.attackStartTime + AvatarController.AttackTime)
         {
             d.bAttackStarted = false;
+            WorldRayHitInfo hit = (d.invData.holdingEntity as EntityPlayerLocal)?.HitInfo;
+            if (hit != null && hit.bHitValid && hit.hit.distanceSq <= Range * Range)
+            {
+                ItemValue weapon = d.invData.itemValue;
+                Hit(hit, d.invData.holdingEntity.entityId, 0f, EffectManager.GetValue(PassiveEffects.EntityDamage, weapon, 0f, d.invData.holdingEntity), new AttackHitInfo(), weapon);
+            }
         }
     }
 }
