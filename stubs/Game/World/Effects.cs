@@ -49,6 +49,7 @@ public static class EffectManager
     }
 }
 
+// One <passive_effect> of the data: the effect, how it works on the value (its operation) and by how much.
 public class PassiveEffect
 {
     public PassiveEffects type;
