@@ -372,27 +372,30 @@ namespace Tests
         [Fact]
         public void NecromancerBloodNeedsAKnifeAndCostsNineTenthsOfTheHealth()
         {
-            Game.Start();
             EntityPlayerLocal p = Game.Player;
-            var stack = new XUiC_RecipeStack();
-            stack.SetXui(p.PlayerUI.xui, null);
+            p.PlayerUI.windowManager.Open("crafting");
+            var recipes = p.PlayerUI.xui.GetChildByType<XUiC_RecipeList>();
             Recipe blood = CraftingManager.GetRecipe("resourceNecromancerBlood");
+            ItemValue drop = ItemClass.GetItem(blood.GetName());
+            int health = p.Health;
+            p.Health = 70;
             Host.Seen();
 
             // no knife anywhere: the recipe is refused
-            Assert.False(stack.SetRecipe(blood));
-            Assert.Null(stack.recipe);
+            recipes.Pick(blood);
+            Host.Frame();
             Assert.Contains("tooltip: You need a knife to let the necromancer's blood", Host.Seen());
+            Assert.Equal((70, 0), (p.Health, p.bag.GetItemCount(drop)));
             // a knife in the backpack will do; the blood costs 90% of the health
             ItemValue knife = ItemClass.GetItem("necroWpnBladeNecroKnife");
             p.bag.AddItem(new ItemStack(knife, 1));
-            Assert.True(stack.SetRecipe(blood));
-            int health = p.Health;
-            p.Health = 80;
-            Assert.True(stack.outputStack());
-            Assert.Equal(8, p.Health);
+            recipes.Pick(blood);
+            Host.Frame();
+            Assert.Equal((7, 1), (p.Health, p.bag.GetItemCount(drop)));
             p.Health = health;
             p.bag.DecItem(knife, 1);
+            p.bag.DecItem(drop, 1);
+            p.PlayerUI.windowManager.Close("crafting");
         }
     }
 }

@@ -107,6 +107,23 @@ public partial class XUiC_CollectedItemList : XUiController
     }
 }
 
+// The crafting window's list: the recipe the player picks goes to a free stack of the window to be crafted.
+public partial class XUiC_RecipeList : XUiController
+{
+    public void Pick(Recipe _recipe)
+    {
+        foreach (XUiController c in windowGroup.Controller.Children)
+        {
+            if (c is XUiC_RecipeStack stack && stack.recipe == null)
+            {
+                stack.SetRecipe(_recipe);
+                return;
+            }
+        }
+    }
+}
+
+// A stack of the crafting queue: its recipe is crafted on the window's next update and handed over.
 public partial class XUiC_RecipeStack : XUiController
 {
     public Recipe recipe;
@@ -117,10 +134,25 @@ public partial class XUiC_RecipeStack : XUiController
         return true;
     }
 
-    // The crafted stack goes out when there is a recipe.
+    public override void Update(float _dt)
+    {
+        base.Update(_dt);
+        if (recipe != null && outputStack())
+        {
+            recipe = null;
+        }
+    }
+
+    // The crafted stack goes to the player's backpack, or the toolbelt when the backpack is full.
     public virtual bool outputStack()
     {
-        return recipe != null;
+        EntityPlayerLocal player = xui?.playerUI?.entityPlayer;
+        if (recipe == null || player == null)
+        {
+            return false;
+        }
+        ItemStack stack = new ItemStack(new ItemValue(recipe.itemValueType), recipe.count);
+        return player.bag.AddItem(stack) || player.inventory.AddItem(stack, out _);
     }
 }
 
