@@ -261,6 +261,7 @@ namespace Example
                             break;
                         case "buff":
                             BuffManager.AddBuffClass(new BuffClass(name));
+                            BuffManager.GetBuff(name).TriggeredEffects.AddRange(TriggeredEffects(e));
                             break;
                         case "window":
                             Windows.Add(e);
@@ -314,6 +315,26 @@ namespace Example
                 actions[int.Parse(a.Attribute("class").Value.Substring(6))] = action;
             }
             return actions;
+        }
+
+        // <triggered_effect trigger="onSelfBuffStart" action="AttachParticleEffectToEntity" particle="p"/> makes a
+        // MinEventActionAttachParticleEffectToEntity that runs on that trigger, its attributes its settings.
+        private static List<MinEventActionBase> TriggeredEffects(XElement _e)
+        {
+            List<MinEventActionBase> effects = new List<MinEventActionBase>();
+            foreach (XElement t in _e.Descendants("triggered_effect"))
+            {
+                MinEventActionBase effect = (MinEventActionBase)Activator.CreateInstance(typeof(MinEventActionBase).Assembly.GetType("MinEventAction" + t.Attribute("action").Value));
+                effect.EventType = Enum.Parse<MinEventTypes>(t.Attribute("trigger").Value);
+                DynamicProperties props = new DynamicProperties();
+                foreach (XAttribute a in t.Attributes())
+                {
+                    props.SetValue(a.Name.LocalName, a.Value);
+                }
+                effect.ReadFrom(props);
+                effects.Add(effect);
+            }
+            return effects;
         }
 
         // An item's wear limit: its passive_effect DegradationMax (0 when it has none).

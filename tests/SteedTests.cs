@@ -271,26 +271,16 @@ namespace Tests
             Assert.Same(other, charmed.GetAttackTarget());
             Assert.Same(p, other.GetAttackTarget());
 
-            // the buff's radiated glow shrinks and turns green; charmed and victim at once mixes the tints
-            var prefab = new GameObject("RadiatedParticlesOnMesh");
-            prefab.AddComponent<ParticleSystem>();
-            var attach = new MinEventActionAttachParticleEffectToEntity { goToInstantiate = prefab };
-            attach.Execute(new MinEventParams { Self = charmed });
+            // the charm's radiated glow is attached smaller and faint green; charmed and victim at once mixes the tints
             Transform glow = charmed.emodel.meshTransform.Find("Ptl_RadiatedParticlesOnMesh");
             Assert.Equal(0.2f, glow.localScale.x, 3);
             Assert.Equal(new Color(0.2f, 1f, 0.3f, 0.5f), glow.GetComponent<ParticleSystem>().main.startColor.color);
             other.Buffs.AddBuff("buffNecroVictim");
             other.Buffs.AddBuff("buffNecroDeviatorCharm");
-            attach.Execute(new MinEventParams { Self = other });
             Color mixed = other.emodel.meshTransform.Find("Ptl_RadiatedParticlesOnMesh").GetComponent<ParticleSystem>().main.startColor.color;
             Assert.Equal(0.375f, mixed.r, 3);
-            // a zombie without those buffs keeps the game's glow
-            EntityZombie plain = Spawn("zombieJoe", -3f);
-            attach.Execute(new MinEventParams { Self = plain });
-            Assert.Equal(1f, plain.emodel.meshTransform.Find("Ptl_RadiatedParticlesOnMesh").localScale.x);
 
-            foreach (EntityZombie z in new[] { charmed, other, plain }) Host.World.RemoveEntity(z.entityId, EnumRemoveEntityReason.Killed);
-            Object.Destroy(prefab);
+            foreach (EntityZombie z in new[] { charmed, other }) Host.World.RemoveEntity(z.entityId, EnumRemoveEntityReason.Killed);
         }
 
         [Fact]

@@ -267,12 +267,17 @@ namespace Tests
             Release(0);
             Assert.Equal("swoosh", Audio.Manager.Played.Last());
             Assert.True(P.Buffs.HasBuff("buffNecroPortalChannel"));
+            // the channel's glow: the radiated particles, wide and teal
+            Transform Glow() => P.emodel.meshTransform.Find("Ptl_RadiatedParticlesOnMesh");
+            Assert.Equal(0.9f, Glow().localScale.x, 3);
+            Assert.Equal(0.85f, Glow().GetComponent<ParticleSystem>().main.startColor.color.g, 3);
             Assert.Equal(1f, P.ScreenEffectManager.GetScreenEffect("Greyscale"));
             Assert.Equal("Opening the way home...", P.PlayerUI.xui.GetChildByType<XUiC_Timer>().text);
             FramesWhile(() => Windows.IsWindowOpen("timer"));
             Assert.Equal(new Vector3(10.5f, 51f, 20.5f), P.position);
             Assert.Equal("spawnInStinger", Audio.Manager.Played.Last());
             Assert.False(P.Buffs.HasBuff("buffNecroPortalChannel"));
+            Assert.Null(Glow());
             Assert.Equal(0f, P.ScreenEffectManager.GetScreenEffect("Greyscale"));
 
             Hold("thrownStonePortalBlack");

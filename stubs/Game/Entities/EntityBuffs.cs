@@ -31,12 +31,16 @@ public partial class EntityBuffs
             return BuffStatus.Added;
         }
         ActiveBuffs.Add(new BuffValue(buffClass, _instigatorId, duration));
+        MinEventActionBase.Fire(buffClass.TriggeredEffects, MinEventTypes.onSelfBuffStart, parent);
         return BuffStatus.Added;
     }
 
     public void RemoveBuff(string _name, int _instigatorId = -1, bool _netSync = true)
     {
-        ActiveBuffs.RemoveAll(b => b.BuffName == _name);
+        BuffValue b = GetBuff(_name);
+        if (b == null) return;
+        ActiveBuffs.Remove(b);
+        MinEventActionBase.Fire(b.BuffClass.TriggeredEffects, MinEventTypes.onSelfBuffRemove, parent);
     }
 
     public bool HasBuff(string _name) => GetBuff(_name) != null;
@@ -58,7 +62,7 @@ public partial class EntityBuffs
         {
             BuffValue b = ActiveBuffs[i];
             b.DurationInSeconds += _deltaTime;
-            if (b.MaxDuration > 0f && b.DurationInSeconds >= b.MaxDuration) ActiveBuffs.RemoveAt(i);
+            if (b.MaxDuration > 0f && b.DurationInSeconds >= b.MaxDuration) RemoveBuff(b.BuffName);
         }
     }
 }
@@ -85,6 +89,8 @@ public partial class BuffClass
     public string Name;
     // Seconds; 0 lasts until removed.
     public float DurationMax;
+    // Its data's triggered effects: run when the buff starts and when it goes.
+    public readonly List<MinEventActionBase> TriggeredEffects = new List<MinEventActionBase>();
 
     public BuffClass(string _name, float _durationMax = 0f)
     {

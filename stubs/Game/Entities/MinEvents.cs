@@ -1,4 +1,4 @@
-// Stand-in for 7 Days to Die's effect system bits (MinEventParams, MinEventAction*, PassiveEffects, FastTags, TagGroup) (the real game cannot be had here); only what src/ uses.
+// Stand-in for 7 Days to Die's effect system bits (MinEventParams, MinEventTypes, MinEventAction*, PassiveEffects, FastTags, TagGroup) (the real game cannot be had here); only what src/ uses.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -9,14 +9,52 @@ public partial class MinEventParams
     public EntityAlive Other;
 }
 
-public partial class MinEventActionAttachParticleEffectToEntity
+public enum MinEventTypes { onSelfBuffStart, onSelfBuffRemove }
+
+// A triggered effect of a buff's data: its action runs when its trigger fires.
+public partial class MinEventActionBase
+{
+    public MinEventTypes EventType;
+
+    // The action's settings: the other attributes of its triggered_effect.
+    public virtual void ReadFrom(DynamicProperties _props)
+    {
+    }
+
+    public virtual void Execute(MinEventParams _params)
+    {
+    }
+
+    // Runs the effects of that trigger for the entity.
+    public static void Fire(List<MinEventActionBase> _effects, MinEventTypes _type, EntityAlive _self)
+    {
+        foreach (MinEventActionBase effect in _effects)
+        {
+            if (effect.EventType == _type) effect.Execute(new MinEventParams { Self = _self });
+        }
+    }
+}
+
+public partial class MinEventActionAttachParticleEffectToEntity : MinEventActionBase
 {
     public GameObject goToInstantiate;
     // Entities the particle effect was attached to.
     public List<EntityAlive> attachedTo = new List<EntityAlive>();
 
+    // The particle prefab its name gives: the loaded asset, or a blank placeholder of that name with a particle system.
+    public override void ReadFrom(DynamicProperties _props)
+    {
+        string particle = _props.GetString("particle");
+        goToInstantiate = DataLoader.LoadAsset<GameObject>(particle);
+        if (goToInstantiate == null)
+        {
+            goToInstantiate = new GameObject(particle);
+            goToInstantiate.AddComponent<ParticleSystem>();
+        }
+    }
+
     // The particle is attached once to the entity's mesh, as "Ptl_" and its name.
-    public virtual void Execute(MinEventParams _params)
+    public override void Execute(MinEventParams _params)
     {
         if (_params?.Self == null || goToInstantiate == null) return;
         attachedTo.Add(_params.Self);
@@ -26,6 +64,24 @@ public partial class MinEventActionAttachParticleEffectToEntity
         {
             UnityEngine.Object.Instantiate(goToInstantiate, parent).name = name;
         }
+    }
+}
+
+// Takes the attached particle of that name off the entity's mesh.
+public partial class MinEventActionRemoveParticleEffectFromEntity : MinEventActionBase
+{
+    public string particle;
+
+    public override void ReadFrom(DynamicProperties _props)
+    {
+        particle = _props.GetString("particle");
+    }
+
+    public override void Execute(MinEventParams _params)
+    {
+        Transform parent = _params?.Self?.emodel?.meshTransform ?? _params?.Self?.transform;
+        Transform attached = parent?.Find("Ptl_" + particle);
+        if (attached != null) UnityEngine.Object.Destroy(attached.gameObject);
     }
 }
 
