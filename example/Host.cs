@@ -236,6 +236,9 @@ namespace Example
             XElement root = XDocument.Load(_file).Root;
             foreach (XElement list in root.Elements("append"))
             {
+                // an append into one of the game's items (xpath="/items/item[@name='noteDuke01']"): its triggered effects
+                string into = System.Text.RegularExpressions.Regex.Match(list.Attribute("xpath")?.Value ?? "", @"^/items/item\[@name='(.+)'\]$").Groups[1].Value;
+                ItemClass.GetItemClass(into)?.TriggeredEffects.AddRange(TriggeredEffects(list));
                 foreach (XElement e in list.Elements())
                 {
                     string name = e.Attribute("name")?.Value;

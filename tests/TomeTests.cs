@@ -88,40 +88,40 @@ namespace Tests
             ulong time = Host.World.worldTime;
             Recipe dog = CraftingManager.GetRecipe("bookSummonZombieDog");
             dog.unlocked = true;
-            player.Buffs.SetCustomVar(NecroTomeBook.LetterReadCVar, 1f);
             Host.World.worldTime = 4 * 24000 - 1;
             try
             {
-                // the letter is read, the dog's book learnt, the wolf's not; day 4 is too early for the tide
+                // the dog's book learnt, the wolf's not; day 4 is too early for the tide
                 XUiC_NecroTome tome = OpenTome();
-                Assert.Equal(new[] { "The Duke's Letter", "The Necromancer", "The Knife", "Possession", "The Rat", "The Dog" }, Contents(tome));
+                Assert.Equal(new[] { "The Necromancer", "The Knife", "Possession", "The Rat", "The Dog" }, Contents(tome));
                 Host.World.worldTime = 4 * 24000;
                 tome = OpenTome();
                 Assert.Equal("The Blood Tide", Contents(tome).Last());
-
-                // the letter plays its flashback beside the text
-                Button(tome, "btnCh1").Press();
-                XUiV_Video video = View<XUiV_Video>(tome, "vidPage");
-                Assert.Equal(Patch_XUiC_MessageBoxWindowGroup_ShowOkCancel_NoteFlashback.NoteFlashbackVideoPath, video.VideoUri);
-                Assert.True(video.IsVisible);
-                Assert.Equal(590, View<XUiV_Label>(tome, "lblText").Size.x);
-                Windows.Close("necroTome");
-                Assert.Equal("", video.VideoUri);
             }
             finally
             {
                 dog.unlocked = false;
-                player.Buffs.CVars.Remove(NecroTomeBook.LetterReadCVar);
                 Host.World.worldTime = time;
             }
         }
 
+        // The player reads the note in hand.
+        private static void Read(string _note)
+        {
+            Inventory inv = Game.Player.inventory;
+            int held = inv.holdingItemIdx;
+            inv.SetItem(9, new ItemStack(ItemClass.GetItem(_note), 1));
+            inv.SetHoldingItemIdx(9);
+            inv.holdingItem.ExecuteAction(0, inv.holdingItemData, true);
+            inv.SetItem(9, null);
+            inv.SetHoldingItemIdx(held);
+        }
+
         [Fact]
-        public void TheDukesNoteWaitsForItsFlashback()
+        public void TheDukesNoteWaitsForItsFlashbackAndOpensTheLetterChapter()
         {
             XUi xui = Game.Player.PlayerUI.xui;
-            bool read = false;
-            XUiC_MessageBoxWindowGroup.ShowOkCancel(xui, Localization.Get("noteDuke01"), "Dear friend", "", () => read = true, null, false, true, false);
+            Read("noteDuke01");
             Assert.Equal(Patch_XUiC_MessageBoxWindowGroup_ShowOkCancel_NoteFlashback.NoteFlashbackVideoPath, XUiC_VideoPlayer.Played.Last());
             Assert.True(GameManager.Instance.IsPaused());
             Assert.False(Windows.IsWindowOpen(XUiC_MessageBoxWindowGroup.WindowName));
@@ -130,17 +130,29 @@ namespace Tests
             Assert.False(GameManager.Instance.IsPaused());
             XUiC_MessageBoxWindowGroup box = XUiC_MessageBoxWindowGroup.Get(xui);
             Assert.True(Windows.IsWindowOpen(XUiC_MessageBoxWindowGroup.WindowName));
-            Assert.Equal("Dear friend", box.Text);
+            Assert.Equal(("Note from the Duke", Localization.Get("noteDuke01Desc")), (box.Title, box.Text));
             box.buttons[0].Press();
-            Assert.True(read);
-
-            // any other message box opens at once
-            int played = XUiC_VideoPlayer.Played.Count;
-            XUiC_MessageBoxWindowGroup.ShowOkCancel(xui, "Other", "text", "", null, null, false, true, false);
-            Assert.Equal(played, XUiC_VideoPlayer.Played.Count);
-            Assert.Equal("Other", box.Title);
-            box.buttons[2].Press();
             Assert.False(Windows.IsWindowOpen(XUiC_MessageBoxWindowGroup.WindowName));
+
+            // the letter is read: its chapter comes first and plays the flashback beside the text
+            XUiC_NecroTome tome = OpenTome();
+            Assert.Equal("The Duke's Letter", Contents(tome)[0]);
+            Button(tome, "btnCh1").Press();
+            XUiV_Video video = View<XUiV_Video>(tome, "vidPage");
+            Assert.Equal(Patch_XUiC_MessageBoxWindowGroup_ShowOkCancel_NoteFlashback.NoteFlashbackVideoPath, video.VideoUri);
+            Assert.True(video.IsVisible);
+            Assert.Equal(590, View<XUiV_Label>(tome, "lblText").Size.x);
+            Windows.Close("necroTome");
+            Assert.Equal("", video.VideoUri);
+
+            // another note's box opens at once
+            int played = XUiC_VideoPlayer.Played.Count;
+            Read("noteSurvivor01");
+            Assert.Equal(played, XUiC_VideoPlayer.Played.Count);
+            Assert.Equal("noteSurvivor01", box.Title);
+            box.buttons[0].Press();
+            Assert.False(Windows.IsWindowOpen(XUiC_MessageBoxWindowGroup.WindowName));
+            Game.Player.Buffs.CVars.Remove(NecroTomeBook.LetterReadCVar);
         }
 
         [Fact]

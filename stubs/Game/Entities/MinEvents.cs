@@ -9,9 +9,9 @@ public partial class MinEventParams
     public EntityAlive Other;
 }
 
-public enum MinEventTypes { onSelfBuffStart, onSelfBuffRemove }
+public enum MinEventTypes { onSelfBuffStart, onSelfBuffRemove, onSelfPrimaryActionEnd }
 
-// A triggered effect of a buff's data: its action runs when its trigger fires.
+// A triggered effect of a buff's or an item's data: its action runs when its trigger fires.
 public partial class MinEventActionBase
 {
     public MinEventTypes EventType;
@@ -32,6 +32,28 @@ public partial class MinEventActionBase
         {
             if (effect.EventType == _type) effect.Execute(new MinEventParams { Self = _self });
         }
+    }
+}
+
+// ModifyCVar: operation "set" or "add" of value to the entity's cvar.
+public partial class MinEventActionModifyCVar : MinEventActionBase
+{
+    public string cvarName;
+    public string operation;
+    public float value;
+
+    public override void ReadFrom(DynamicProperties _props)
+    {
+        cvarName = _props.GetString("cvar");
+        operation = _props.GetString("operation");
+        value = _props.GetFloat("value");
+    }
+
+    public override void Execute(MinEventParams _params)
+    {
+        EntityBuffs buffs = _params?.Self?.Buffs;
+        if (buffs == null) return;
+        buffs.SetCustomVar(cvarName, operation == "add" ? buffs.GetCustomVar(cvarName) + value : value);
     }
 }
 

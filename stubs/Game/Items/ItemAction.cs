@@ -154,6 +154,18 @@ public partial class ItemActionEat : ItemAction
     }
 }
 
+// Reading a note: on release a message box shows the item's name and its description (the name's key and "Desc").
+public partial class ItemActionReadNote : ItemAction
+{
+    public override void ExecuteAction(ItemActionData _actionData, bool _bReleased)
+    {
+        if (_bReleased && _actionData?.invData?.holdingEntity is EntityPlayerLocal player)
+        {
+            XUiC_MessageBoxWindowGroup.ShowOkCancel(player.PlayerUI.xui, item.GetLocalizedItemName(), Localization.Get(item.Name + "Desc"), "", null, null, false, true, false);
+        }
+    }
+}
+
 public partial class ItemActionSpawnEntity : ItemAction
 {
     public partial class ItemActionDataSpawnEntity : ItemActionData

@@ -17,6 +17,8 @@ public partial class ItemClass : XMLData.Item.ItemData
     public DataItem<int> MaxUseTimes = new DataItem<int>(0);
     public string MeshFile;
     public string DisplayType;
+    // Its data's triggered effects: run for the holder when it lets go of the item's primary action.
+    public readonly List<MinEventActionBase> TriggeredEffects = new List<MinEventActionBase>();
 
     public ItemClass()
     {
@@ -106,6 +108,10 @@ public partial class ItemClass : XMLData.Item.ItemData
             return;
         }
         Actions[_actionIdx].ExecuteAction(_data.actionData[_actionIdx], _bReleased);
+        if (_bReleased && _actionIdx == 0)
+        {
+            MinEventActionBase.Fire(TriggeredEffects, MinEventTypes.onSelfPrimaryActionEnd, _data.holdingEntity);
+        }
     }
 
     // A copy of the model its MeshFile names, if that asset was registered; else a bare GameObject named after the item.
