@@ -287,26 +287,16 @@ namespace Tests
             Assert.Same(other, charmed.GetAttackTarget());
             Assert.Same(p, other.GetAttackTarget());
 
-            // the buff's radiated glow shrinks and turns green; charmed and victim at once mixes the tints
-            var prefab = new GameObject("RadiatedParticlesOnMesh");
-            prefab.AddComponent<ParticleSystem>();
-            var attach = new MinEventActionAttachParticleEffectToEntity { goToInstantiate = prefab };
-            attach.Execute(new MinEventParams { Self = charmed });
+            // the charm's radiated glow is attached smaller and faint green; charmed and victim at once mixes the tints
             Transform glow = charmed.emodel.meshTransform.Find("Ptl_RadiatedParticlesOnMesh");
             Assert.Equal(0.2f, glow.localScale.x, 3);
             Assert.Equal(new Color(0.2f, 1f, 0.3f, 0.5f), glow.GetComponent<ParticleSystem>().main.startColor.color);
             other.Buffs.AddBuff("buffNecroVictim");
             other.Buffs.AddBuff("buffNecroDeviatorCharm");
-            attach.Execute(new MinEventParams { Self = other });
             Color mixed = other.emodel.meshTransform.Find("Ptl_RadiatedParticlesOnMesh").GetComponent<ParticleSystem>().main.startColor.color;
             Assert.Equal(0.375f, mixed.r, 3);
-            // a zombie without those buffs keeps the game's glow
-            EntityZombie plain = Spawn("zombieJoe", -3f);
-            attach.Execute(new MinEventParams { Self = plain });
-            Assert.Equal(1f, plain.emodel.meshTransform.Find("Ptl_RadiatedParticlesOnMesh").localScale.x);
 
-            foreach (EntityZombie z in new[] { charmed, other, plain }) Host.World.RemoveEntity(z.entityId, EnumRemoveEntityReason.Killed);
-            Object.Destroy(prefab);
+            foreach (EntityZombie z in new[] { charmed, other }) Host.World.RemoveEntity(z.entityId, EnumRemoveEntityReason.Killed);
         }
 
         [Fact]
@@ -388,27 +378,30 @@ namespace Tests
         [Fact]
         public void NecromancerBloodNeedsAKnifeAndCostsNineTenthsOfTheHealth()
         {
-            Game.Start();
             EntityPlayerLocal p = Game.Player;
-            var stack = new XUiC_RecipeStack();
-            stack.SetXui(p.PlayerUI.xui, null);
+            p.PlayerUI.windowManager.Open("crafting");
+            var recipes = p.PlayerUI.xui.GetChildByType<XUiC_RecipeList>();
             Recipe blood = CraftingManager.GetRecipe("resourceNecromancerBlood");
+            ItemValue drop = ItemClass.GetItem(blood.GetName());
+            int health = p.Health;
+            p.Health = 70;
             Host.Seen();
 
             // no knife anywhere: the recipe is refused
-            Assert.False(stack.SetRecipe(blood));
-            Assert.Null(stack.recipe);
+            recipes.Pick(blood);
+            Host.Frame();
             Assert.Contains("tooltip: You need a knife to let the necromancer's blood", Host.Seen());
+            Assert.Equal((70, 0), (p.Health, p.bag.GetItemCount(drop)));
             // a knife in the backpack will do; the blood costs 90% of the health
             ItemValue knife = ItemClass.GetItem("necroWpnBladeNecroKnife");
             p.bag.AddItem(new ItemStack(knife, 1));
-            Assert.True(stack.SetRecipe(blood));
-            int health = p.Health;
-            p.Health = 80;
-            Assert.True(stack.outputStack());
-            Assert.Equal(8, p.Health);
+            recipes.Pick(blood);
+            Host.Frame();
+            Assert.Equal((7, 1), (p.Health, p.bag.GetItemCount(drop)));
             p.Health = health;
             p.bag.DecItem(knife, 1);
+            p.bag.DecItem(drop, 1);
+            p.PlayerUI.windowManager.Close("crafting");
         }
     }
 }
