@@ -294,17 +294,23 @@ namespace Tests
             Assert.Contains("сдвиг (0.00, -1.00, 0.10)", Game.Run("necroarms pos 0 -1 0.1"));
             Assert.NotNull(P.cameraTransform.Find("necroZombieArmsFP"));
             Assert.Contains("контроллер FPAnimController", Game.Run("necroarms anim"));
-            // the arms' swing lands the body's blow at its impact time, until the blow is over
+            // left mid-swing: the next body's blow lands only with its own swing, at its impact time, until it is over
             Tap(In.Primary);
-            Assert.False(boe.IsAttackImpact());
+            Possession.Exit("test");
+            EntityAlive yo = Spawn("zombieYo", P.position + V(0f, 3f));
+            Assert.True(Possession.Enter(P, yo));
             Frames(10);
-            Assert.True(boe.IsAttackImpact());
+            Assert.False(yo.IsAttackImpact());
+            Tap(In.Primary);
+            Assert.False(yo.IsAttackImpact());
+            Frames(10);
+            Assert.True(yo.IsAttackImpact());
             Frames(5);
-            Assert.False(boe.IsAttackImpact());
+            Assert.False(yo.IsAttackImpact());
             Possession.Exit("test");
             Assert.Null(P.cameraTransform.Find("necroZombieArmsFP"));
             FpArms.Offset = new Vector3(0f, -1.7f, 0.02f);
-            Remove(boe);
+            Remove(boe, yo);
         }
 
         [Fact]

@@ -337,6 +337,7 @@ namespace NecromancerTome
             SDCSUtils.UnloadViz(_rig);
             _rig = null;
             _bones = null;
+            _impactAt = 0f; _inAttack = false;
             Debug.Log("[NecromancerTome] FpArms: руки убраны");
         }
     }
