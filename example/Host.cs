@@ -69,6 +69,8 @@ namespace Example
             Camera camera = new GameObject("Camera").AddComponent<Camera>();
             camera.tag = "MainCamera";
             camera.gameObject.AddComponent<vp_FPCamera>();
+            // the camera's child that the first-person view hangs on
+            new GameObject("UFPSRoot").transform.SetParent(camera.transform, false);
             Player.playerCamera = camera;
             Player.cameraTransform = camera.transform;
             Player.PlayerUI = new LocalPlayerUI(Player, Player.playerInput);
@@ -76,11 +78,17 @@ namespace Example
             hud.playerEntity = Player;
             hud.CrosshairTexture = new Texture2D(2, 2) { name = "crosshair" };
             hud.CrosshairSquare = new Texture2D(1, 1) { name = "crosshairSquare" };
-            // the first-person animator: its trigger WeaponFire plays the melee attack
+            // the first-person animator: its trigger WeaponFire plays the melee attack; the view's state parameters
             SDCSUtils.FPAnimController = new RuntimeAnimatorController
             {
                 name = "FPAnimController",
-                parameters = new[] { new AnimatorControllerParameter { name = "WeaponFire", type = AnimatorControllerParameterType.Trigger } },
+                parameters = new[]
+                {
+                    new AnimatorControllerParameter { name = "WeaponFire", type = AnimatorControllerParameterType.Trigger },
+                    new AnimatorControllerParameter { name = "IsAlive", type = AnimatorControllerParameterType.Bool },
+                    new AnimatorControllerParameter { name = "IsFPV", type = AnimatorControllerParameterType.Bool },
+                    new AnimatorControllerParameter { name = "WeaponHoldType", type = AnimatorControllerParameterType.Int }
+                },
                 states = { new AnimatorState { trigger = "WeaponFire", length = AvatarController.AttackTime, behaviours = { new AnimatorMeleeAttackState() } } }
             };
             foreach (XElement atlas in Atlases)

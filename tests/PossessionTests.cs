@@ -293,7 +293,10 @@ namespace Tests
             Assert.True(Possession.Enter(P, boe));
             Assert.Contains("сдвиг (0.00, -1.00, 0.10)", Game.Run("necroarms pos 0 -1 0.1"));
             Assert.NotNull(P.cameraTransform.Find("necroZombieArmsFP"));
-            Assert.Contains("контроллер FPAnimController", Game.Run("necroarms anim"));
+            Assert.Contains("IsFPV = True", Game.Run("necroarms anim"));
+            Assert.Contains("IsAlive = 1", Game.Run("necroarms set IsAlive 1"));
+            Assert.Contains("родитель UFPSRoot", Game.Run("necroarms parent ufps"));
+            Game.Run("necroarms parent cam");
             // left mid-swing: the next body's blow lands only with its own swing, at its impact time, until it is over
             Tap(In.Primary);
             Possession.Exit("test");
