@@ -163,7 +163,6 @@ namespace Tests
         {
             EntityAlive z = Spawn("zombieBoe", P.position + V(0f, 5f));
             z.RootMotion = true;
-            z.crouchType = 1;
             Assert.True(Possession.Enter(P, z));
             // the mouse turns the body 30 degrees right, the keys walk it that way; the own body stands, the body's AI rests
             Vector3 start = z.position;
@@ -182,10 +181,13 @@ namespace Tests
             Frames(6);
             In.Crouch.IsPressed = false;
             Assert.Equal(8, z.walkType);
-            z.isInElevator = In.Jump.IsPressed = true;
+            Vector3i ladder = z.GetBlockPosition();
+            Host.World.SetBlock(ladder, Block.GetBlockValue("ladderWood"));
+            In.Jump.IsPressed = true;
             float y = z.position.y;
-            Frames(3);
-            z.isInElevator = In.Jump.IsPressed = false;
+            Frames(4);
+            In.Jump.IsPressed = false;
+            Host.World.SetBlock(ladder, BlockValue.Air);
             Assert.True(z.position.y > y + 0.2f);
             // two blows in a row; the right button zooms while held
             Tap(In.Primary);

@@ -111,6 +111,7 @@ public partial class EntityAlive : Entity
         }
         if (int.TryParse(_class.GetString("ExperienceGain"), out int xp)) experienceValue = xp;
         if (float.TryParse(_class.GetString("LootDropProb"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float prob)) lootDropProb = prob;
+        int.TryParse(_class.GetString("CrouchType"), out crouchType);
         string hand = _class.GetString("HandItem");
         if (!string.IsNullOrEmpty(hand)) inventory.SetItem(0, new ItemStack(ItemClass.GetItem(hand), 1));
         aiManager?.CopyPropertiesFromEntityClass(_class);
@@ -380,6 +381,7 @@ public partial class EntityAlive : Entity
             CheckDespawn();
             updateTasks();
         }
+        isInElevator = world?.GetBlock(GetBlockPosition()).Block is BlockLadder;
         MoveEntityHeaded(moveDirection, false);
         CrouchHeightFixedUpdate();
     }

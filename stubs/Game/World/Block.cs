@@ -145,6 +145,15 @@ public partial class BlockActivationCommand
 
 public partial class BlockSleepingBag : Block {}
 
+// A ladder: a body in it is on the ladder (EntityAlive.isInElevator) and climbs; it stops no movement.
+public partial class BlockLadder : Block
+{
+    public BlockLadder()
+    {
+        IsCollideMovement = false;
+    }
+}
+
 public partial class BlockCollector : Block
 {
     public class OutputType
