@@ -18,7 +18,6 @@ namespace Tests
         private readonly int holding, tips, drops;
         private readonly HashSet<int> entities;
         private readonly List<Object> made = new List<Object>();
-        private readonly List<EntityClass> modelled = new List<EntityClass>();
 
         public PetTests()
         {
@@ -33,7 +32,7 @@ namespace Tests
             Time.time += 1f;
         }
 
-        // Leaves possession, removes the pets and creatures the test made, puts back the hands, the aim and the models.
+        // Leaves possession, removes the pets and creatures the test made, puts back the hands and the aim.
         public void Dispose()
         {
             if (Possession.Active) Possession.Exit("test");
@@ -58,11 +57,6 @@ namespace Tests
             {
                 Player.Waypoints.Collection.Remove(w);
                 NavObjectManager.Instance.UnRegisterNavObject(w.navObject);
-            }
-            foreach (EntityClass c in modelled)
-            {
-                DataLoader.assets.Remove(c.GetString("Mesh"));
-                c.Properties.Values.Remove("Mesh");
             }
             Physics.ignoredCollisions.RemoveAll(p => made.Contains(p.Item1));
             foreach (Object o in made) Object.Destroy(o);
@@ -98,23 +92,6 @@ namespace Tests
         // The player looks at the entity's chest (a frame goes by).
         private static void Aim(EntityAlive _at) => Game.LookAt(_at.getChestPosition());
 
-        // The class's model: an eye renderer with an emissive material and a collider.
-        private void GiveModel(string _class)
-        {
-            GameObject model = new GameObject(_class + "Model");
-            model.AddComponent<BoxCollider>();
-            GameObject eyes = new GameObject("Eyes");
-            eyes.transform.parent = model.transform;
-            Material material = new Material(Shader.Find("Standard"));
-            material.SetColor("_EmissionColor", Color.black);
-            eyes.AddComponent<MeshRenderer>().sharedMaterials = new[] { material };
-            DataLoader.assets["@:" + _class] = model;
-            EntityClass ec = EntityClass.list[EntityClass.GetId(_class)];
-            ec.Properties.SetValue("Mesh", "@:" + _class);
-            modelled.Add(ec);
-            made.Add(model);
-        }
-
         private static void Tick()
         {
             Time.time += 1f;
@@ -144,7 +121,6 @@ namespace Tests
             Assert.Equal(3f, follow.SlotDistance);
             Assert.Contains("Press the interact key with the book in hand to recall your pet", Tips);
 
-            GiveModel("necroZombieDog");
             Hold("bookSummonZombieDog");
             Use(0);
             Assert.Null(World.GetEntity(wolf.entityId));
@@ -364,7 +340,6 @@ namespace Tests
         public void TrackedPetsFollowGuardHoldOrdersStayHomeAndIgnoreTheOwnersCollider()
         {
             BoxCollider body = Player.GetComponent<BoxCollider>();
-            GiveModel("necroZombieBear");
             Hold("bookSummonZombieBear");
             Use(0);
             EntityAlive bear = Pet("necroZombieBear");

@@ -504,10 +504,8 @@ namespace Tests
         public void TheGriffinFliesCarriesAndPerchesWithItsFlightNeck()
         {
             EntityAlive griffin = Spawn("necroZombieGriffin", P.position + V(0f, 10f));
-            Transform neck = new GameObject("Neck").transform, head = new GameObject("Head").transform;
-            neck.SetParent(new GameObject("Hips").transform, false);
-            head.SetParent(neck, false);
-            griffin.emodel.headTransform = head;
+            // the neck as the flight animation poses it (nothing animates here)
+            Transform neck = griffin.emodel.GetHeadTransform().parent;
             neck.localRotation = Quaternion.Euler(0f, 0f, 40f);
             Assert.True(Possession.EnterPet(P, griffin));
             // forward and up
@@ -526,6 +524,7 @@ namespace Tests
             EntityAlive rabbit = Spawn("animalRabbit", griffin.position + new Vector3(1f, -1f, 0f));
             Tap(In.Activate);
             Assert.True(Logged("несёт animalRabbit (" + rabbit.entityId + ")"));
+            Assert.Contains(Debug.Logged, l => l.Contains("лапы necroZombieGriffin: LeftFoot, RightFoot;"));
             Assert.Equal(griffin.position.x, rabbit.position.x, 2);
             Assert.True(rabbit.position.y < griffin.position.y);
             Tap(In.Activate);
@@ -538,7 +537,9 @@ namespace Tests
             neck.localRotation = Quaternion.identity;
             Frames(3);
             Assert.True(Vector3.Angle(neck.localRotation * Vector3.up, Vector3.up) > 1f);
-            Assert.Contains("полёт снят", Game.Run("necroneck show"));
+            string show = Game.Run("necroneck show");
+            Assert.Contains("полёт снят", show);
+            Assert.Contains("\n  Neck сейчас", show);
             Possession.Exit("test");
             Assert.Contains("костей нет", Game.Run("necroneck show"));
             Remove(griffin, rabbit);

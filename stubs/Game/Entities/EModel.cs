@@ -30,7 +30,9 @@ public partial class EModelBase : MonoBehaviour
     }
 
     // The model and its mesh are the entity's own transform here; nothing is drawn. A class that names its Mesh gets a
-    // copy of that prefab (a registered asset) under the model, or a bare renderer of that name when none is registered.
+    // copy of that prefab (a registered asset) under the model, or a blank creature of that name when none is registered:
+    // a renderer skinned over the bones hips, neck, head and feet, with the eyes' renderer and material on the head.
+    // The model's bone "Head" is the head.
     public virtual void createModel(Vector3 _position, EntityClass _entityClass)
     {
         modelTransform = entity?.transform;
@@ -49,8 +51,24 @@ public partial class EModelBase : MonoBehaviour
         {
             GameObject go = new GameObject(mesh);
             go.transform.SetParent(modelTransform, false);
-            go.AddComponent<SkinnedMeshRenderer>();
+            Transform hips = Bone("Hips", go.transform, new Vector3(0f, 0.3f, 0f));
+            Transform neck = Bone("Neck", hips, new Vector3(0f, 0.1f, 0.3f));
+            Transform head = Bone("Head", neck, new Vector3(0f, 0.1f, 0.1f));
+            Material eyes = new Material(Shader.Find("Standard")) { name = mesh + "Eyes" };
+            eyes.SetColor("_Color", Color.white);
+            eyes.SetColor("_EmissionColor", Color.black);
+            Bone("Eyes", head, new Vector3(0f, 0f, 0.1f)).gameObject.AddComponent<MeshRenderer>().sharedMaterial = eyes;
+            go.AddComponent<SkinnedMeshRenderer>().bones = new[] { hips, neck, head, Bone("LeftFoot", hips, new Vector3(-0.15f, -0.3f, 0f)), Bone("RightFoot", hips, new Vector3(0.15f, -0.3f, 0f)) };
         }
+        headTransform = modelTransform.FindInChildren("Head");
+    }
+
+    private static Transform Bone(string _name, Transform _parent, Vector3 _localPosition)
+    {
+        Transform bone = new GameObject(_name).transform;
+        bone.SetParent(_parent, false);
+        bone.localPosition = _localPosition;
+        return bone;
     }
 
     public Transform GetModelTransform() => modelTransform ?? entity?.transform;
