@@ -163,7 +163,6 @@ namespace Tests
         {
             EntityAlive z = Spawn("zombieBoe", P.position + V(0f, 5f));
             z.RootMotion = true;
-            z.crouchType = 1;
             Assert.True(Possession.Enter(P, z));
             // the mouse turns the body 30 degrees right, the keys walk it that way; the own body stands, the body's AI rests
             Vector3 start = z.position;
@@ -182,10 +181,13 @@ namespace Tests
             Frames(6);
             In.Crouch.IsPressed = false;
             Assert.Equal(8, z.walkType);
-            z.isInElevator = In.Jump.IsPressed = true;
+            Vector3i ladder = z.GetBlockPosition();
+            Host.World.SetBlock(ladder, Block.GetBlockValue("ladderWood"));
+            In.Jump.IsPressed = true;
             float y = z.position.y;
-            Frames(3);
-            z.isInElevator = In.Jump.IsPressed = false;
+            Frames(4);
+            In.Jump.IsPressed = false;
+            Host.World.SetBlock(ladder, BlockValue.Air);
             Assert.True(z.position.y > y + 0.2f);
             // two blows in a row; the right button zooms while held
             Tap(In.Primary);
@@ -293,18 +295,27 @@ namespace Tests
             Assert.True(Possession.Enter(P, boe));
             Assert.Contains("сдвиг (0.00, -1.00, 0.10)", Game.Run("necroarms pos 0 -1 0.1"));
             Assert.NotNull(P.cameraTransform.Find("necroZombieArmsFP"));
-            Assert.Contains("контроллер FPAnimController", Game.Run("necroarms anim"));
-            // the arms' swing lands the body's blow at its impact time, until the blow is over
+            Assert.Contains("IsFPV = True", Game.Run("necroarms anim"));
+            Assert.Contains("IsAlive = 1", Game.Run("necroarms set IsAlive 1"));
+            Assert.Contains("родитель UFPSRoot", Game.Run("necroarms parent ufps"));
+            Game.Run("necroarms parent cam");
+            // left mid-swing: the next body's blow lands only with its own swing, at its impact time, until it is over
             Tap(In.Primary);
-            Assert.False(boe.IsAttackImpact());
+            Possession.Exit("test");
+            EntityAlive yo = Spawn("zombieYo", P.position + V(0f, 3f));
+            Assert.True(Possession.Enter(P, yo));
             Frames(10);
-            Assert.True(boe.IsAttackImpact());
+            Assert.False(yo.IsAttackImpact());
+            Tap(In.Primary);
+            Assert.False(yo.IsAttackImpact());
+            Frames(10);
+            Assert.True(yo.IsAttackImpact());
             Frames(5);
-            Assert.False(boe.IsAttackImpact());
+            Assert.False(yo.IsAttackImpact());
             Possession.Exit("test");
             Assert.Null(P.cameraTransform.Find("necroZombieArmsFP"));
             FpArms.Offset = new Vector3(0f, -1.7f, 0.02f);
-            Remove(boe);
+            Remove(boe, yo);
         }
 
         [Fact]
@@ -499,10 +510,8 @@ namespace Tests
         public void TheGriffinFliesCarriesAndPerchesWithItsFlightNeck()
         {
             EntityAlive griffin = Spawn("necroZombieGriffin", P.position + V(0f, 10f));
-            Transform neck = new GameObject("Neck").transform, head = new GameObject("Head").transform;
-            neck.SetParent(new GameObject("Hips").transform, false);
-            head.SetParent(neck, false);
-            griffin.emodel.headTransform = head;
+            // the neck as the flight animation poses it (nothing animates here)
+            Transform neck = griffin.emodel.GetHeadTransform().parent;
             neck.localRotation = Quaternion.Euler(0f, 0f, 40f);
             Assert.True(Possession.EnterPet(P, griffin));
             // forward and up
@@ -521,6 +530,7 @@ namespace Tests
             EntityAlive rabbit = Spawn("animalRabbit", griffin.position + new Vector3(1f, -1f, 0f));
             Tap(In.Activate);
             Assert.True(Logged("несёт animalRabbit (" + rabbit.entityId + ")"));
+            Assert.Contains(Debug.Logged, l => l.Contains("лапы necroZombieGriffin: LeftFoot, RightFoot;"));
             Assert.Equal(griffin.position.x, rabbit.position.x, 2);
             Assert.True(rabbit.position.y < griffin.position.y);
             Tap(In.Activate);
@@ -533,7 +543,9 @@ namespace Tests
             neck.localRotation = Quaternion.identity;
             Frames(3);
             Assert.True(Vector3.Angle(neck.localRotation * Vector3.up, Vector3.up) > 1f);
-            Assert.Contains("полёт снят", Game.Run("necroneck show"));
+            string show = Game.Run("necroneck show");
+            Assert.Contains("полёт снят", show);
+            Assert.Contains("\n  Neck сейчас", show);
             Possession.Exit("test");
             Assert.Contains("костей нет", Game.Run("necroneck show"));
             Remove(griffin, rabbit);
