@@ -100,6 +100,9 @@ namespace Example
             Player.ChunkObserver = GameManager.Instance.AddChunkObserver(Player.position, true, GamePrefs.GetInt(EnumGamePrefs.OptionsGfxViewDistance), Player.entityId);
 
             LoadMod();
+            // the game loads its block meshes and their textures (no texture art here: the opaque blocks' atlas is empty)
+            MeshDescription.meshes = new[] { new MeshDescription { textureAtlas = new TextureAtlasBlocks { uvMapping = new UVRectTiling[0] } } };
+            MeshDescription.meshes[0].ReloadTextureArrays();
             // the player as the save game left it
             if (File.Exists(GameManager.Instance.LocalPlayerDataFile))
             {

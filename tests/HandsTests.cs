@@ -294,6 +294,8 @@ namespace Tests
         public void TheBlockAtlasIsReportedAfterTheTexturesReloadAtMostFourTimes()
         {
             Game.Start();
+            // the game loaded its block textures when it started: the first report
+            Assert.Contains(Debug.Logged, l => l.Contains("BlockAtlasProbe #1: opaque block atlas") && l.Contains("uvMapping entries: 0") && l.Contains("paint table: not built yet"));
             MeshDescription[] meshes = MeshDescription.meshes;
             BlockTextureData[] paints = BlockTextureData.list;
             var opaque = new MeshDescription { textureAtlas = new TextureAtlasBlocks { uvMapping = new UVRectTiling[3], diffuseTexture = new Texture2DArray(512, 512, 4, TextureFormat.RGBA32, true) } };
