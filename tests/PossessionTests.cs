@@ -95,12 +95,16 @@ namespace Tests
             return item;
         }
 
+        // A storage chest placed in the world with the items, locked by someone else or not.
         private static TEFeatureStorage Box(Vector3 _at, bool _locked, params ItemStack[] _items)
         {
-            TileEntityComposite box = new TileEntityComposite { worldPos = World.worldToBlockPos(_at) };
-            Host.World.SetBlock(box.worldPos, Block.GetBlockValue("woodFrameBlock"));
-            Host.World.AddTileEntity(box);
-            return box.AddFeature(new TEFeatureStorage { ItemGrid = new ItemStackGrid(_items), lockFeature = new TEFeatureLockable { locked = _locked } });
+            Vector3i at = World.worldToBlockPos(_at);
+            Host.World.SetBlock(at, Block.GetBlockValue("cntStorageChest"));
+            TileEntityComposite box = (TileEntityComposite)Host.World.GetTileEntity(at);
+            box.GetFeature<TEFeatureLockable>().locked = _locked;
+            TEFeatureStorage storage = box.GetFeature<TEFeatureStorage>();
+            storage.ItemGrid = new ItemStackGrid(_items);
+            return storage;
         }
 
         private static void Unbox(TEFeatureStorage _box)
