@@ -417,11 +417,20 @@ namespace Tests
             Tap(In.Activate);
             P.inventory.SetItem(0, held);
             Assert.Null(Host.World.GetEntity(wolf.entityId));
-            Assert.Equal(1, GameManager.Instance.droppedLootContainers.Last().items[0].count);
             Waypoint marker = P.Waypoints.Collection.list.Single(w => w.name.Text == WolfBag.WaypointName);
-            // the sack picked up takes its marker away
-            EntityFactory.CreateEntity(EntityClass.FromString("DroppedLootContainer"), marker.pos.ToVector3(), Vector3.zero).GetComponent<EntityLootContainer>().removeBackpack();
+            // the sack lies in the world; a wolf that empties it takes its marker away
+            EntityLootContainer sack = Host.World.Entities.list.OfType<EntityLootContainer>().Single();
+            Assert.Equal(1, sack.bag.GetItemCount(ItemClass.GetItem("resourceBone")));
+            wolf = Spawn("necroZombieWolf", sack.position - new Vector3(0f, 0.5f, 1.5f));
+            Assert.True(Possession.EnterPet(P, wolf));
+            Host.Frame();
+            Tap(In.Activate);
+            P.PlayerUI.xui.GetChildByType<XUiC_BagStorageWindowGroup>().containerWindow.standardControls.MoveAll();
+            Windows.Close("bagStorage");
+            Assert.Null(Host.World.GetEntity(sack.entityId));
             Assert.DoesNotContain(marker, P.Waypoints.Collection.list);
+            Possession.Exit("test");
+            Remove(wolf);
             NoBag("wolfbag");
             Remove(bones);
         }
@@ -445,10 +454,11 @@ namespace Tests
             // with nothing to pick up, the hand opens the bag; leaving the zombie drops the bag with a marker
             Tap(In.Primary);
             Assert.True(Windows.IsWindowOpen("bagStorage"));
-            int sacks = GameManager.Instance.droppedLootContainers.Count;
             Possession.Exit("test");
             Assert.False(Windows.IsWindowOpen("bagStorage") || File.Exists(file));
-            Assert.Equal(sacks + 1, GameManager.Instance.droppedLootContainers.Count);
+            EntityLootContainer sack = Host.World.Entities.list.OfType<EntityLootContainer>().Single();
+            Assert.Equal(4, sack.bag.GetItemCount(ItemClass.GetItem("resourceBone")));
+            Remove(sack);
             P.Waypoints.Collection.Remove(P.Waypoints.Collection.list.Single(w => w.name.Text == ZombieBag.WaypointName));
             NoBag("zombiebag");
             Remove(boe);

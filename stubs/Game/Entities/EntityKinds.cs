@@ -57,6 +57,7 @@ public partial class EntityContainerAbs : Entity
     public virtual void removeBackpack()
     {
         MarkToUnload();
+        world?.RemoveEntity(entityId, EnumRemoveEntityReason.Despawned);
     }
 }
 

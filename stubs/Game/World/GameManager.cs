@@ -95,7 +95,7 @@ public partial class GameManager : MonoBehaviour
 
     public void RemoveBlockParticleEffect(Vector3i _blockPos) => blockParticleEffects.Remove(_blockPos);
 
-    // The dropped container is recorded with its items (the bag entity itself belongs to the game's entity loading).
+    // The dropped container, the entity of that class, lies in the world with the items in its bag; it is recorded too.
     public void DropContentInLootContainerServer(int _droppedByID, string _containerEntity, Vector3 _pos, ItemStack[] _items, bool _skipIfEmpty = false, Vector3? _lootContainerSize = null)
     {
         if (_skipIfEmpty && TileEntityCollector.AllEmpty(_items))
@@ -103,6 +103,11 @@ public partial class GameManager : MonoBehaviour
             return;
         }
         droppedLootContainers.Add((_pos, _items));
+        if (EntityFactory.CreateEntity(EntityClass.FromString(_containerEntity), _pos, Vector3.zero) is EntityContainerAbs sack)
+        {
+            sack.bag.SetSlots((ItemStack[])_items.Clone());
+            World.SpawnEntityInWorld(sack);
+        }
     }
 
     // After a container was closed: a block with the property DestroyOnClose whose storage is empty is destroyed.
