@@ -169,16 +169,14 @@ namespace Tests
                 Host.World.SetBlockRPC(pos, value);
                 Transform author = Host.World.blockEntities[pos].transform.Find("NecroAuthor");
                 Assert.Equal(player.PlayerDisplayName, author.GetComponent<TextMesh>().text);
-                // the text is not built yet: the fit waits
+                // once its text is built, scaled to the spine's height, or to its width when the name is long
+                Bounds text = author.GetComponent<MeshRenderer>().localBounds;
                 Host.Frame();
-                Assert.Equal(Vector3.one, author.localScale);
-                // built: scaled to the spine's height, or to its width when the name is long
-                author.GetComponent<MeshRenderer>().localBounds = new Bounds(Vector3.zero, new Vector3(0.6f, 0.1f, 0f));
+                Assert.Equal(0.03f, text.size.y * author.localScale.y, 4);
                 Assert.Contains("h 0.02", Game.Run("necroauthor h 0.02"));
-                Assert.Equal(0.2f, author.localScale.y, 4);
-                author.GetComponent<MeshRenderer>().localBounds = new Bounds(Vector3.zero, new Vector3(3f, 0.1f, 0f));
-                Game.Run("necroauthor w 0.3");
-                Assert.Equal(0.1f, author.localScale.y, 4);
+                Assert.Equal(0.02f, text.size.y * author.localScale.y, 4);
+                Game.Run("necroauthor w 0.03");
+                Assert.Equal(0.03f, text.size.x * author.localScale.x, 4);
             }
             finally
             {

@@ -107,8 +107,11 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
+        // The mesh of its filter, or of the text it draws.
         public override Bounds MeshBounds()
         {
+            TextMesh text = GetComponent<TextMesh>();
+            if (text != null) return text.TextBounds();
             MeshFilter filter = GetComponent<MeshFilter>();
             return filter != null && filter.sharedMesh != null ? filter.sharedMesh.bounds : new Bounds();
         }

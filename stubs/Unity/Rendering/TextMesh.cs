@@ -22,6 +22,19 @@ namespace UnityEngine
         public TextAnchor anchor = TextAnchor.UpperLeft;
         public TextAlignment alignment = TextAlignment.Left;
         public Color color = Color.white;
+
+        // The box of the text's mesh: a line is a tenth of the font size high (times the character size), a character
+        // half as wide; it lies on its anchor.
+        public Bounds TextBounds()
+        {
+            if (string.IsNullOrEmpty(text)) return new Bounds();
+            string[] lines = text.Split('\n');
+            float h = fontSize * characterSize * 0.1f, w = 0f;
+            foreach (string line in lines) w = Mathf.Max(w, line.Length * h * 0.5f);
+            Vector3 size = new Vector3(w, lines.Length * h, 0f);
+            int a = (int)anchor;
+            return new Bounds(new Vector3((1 - a % 3) * size.x * 0.5f, (a / 3 - 1) * size.y * 0.5f, 0f), size);
+        }
     }
 
     // No level of detail is set up here: a group has none.
