@@ -336,29 +336,41 @@ namespace Tests
         {
             Game.Start();
             EntityPlayerLocal p = Game.Player;
-            var main = new Vector3i(90, 60, 90);
-            var own = new Vector3i(91, 60, 90);
-            TEFeatureSignable board = Board("necroChalkboard", main);
-            TEFeatureSignable mine = Board("necroChalkboardPlayer", own);
-            string[] Edit(TEFeatureSignable _s) => _s.Parent.GetBlockActivationCommands(Host.World, _s.ToWorldPos(), _s.Parent.blockValue, p).Where(c => c.enabled).Select(c => c.text).ToArray();
-            string Prompt(TEFeatureSignable _s) => _s.Parent.GetActivationText(Host.World, _s.ToWorldPos(), _s.Parent.blockValue, p, "[E]");
-
-            // the text's material takes the font's atlas, and again when the font rebuilds it
+            Vector3i main = World.worldToBlockPos(p.getHeadPosition()) + new Vector3i(0, 0, 2), own = main + new Vector3i(2, 0, 0);
+            // the boards' model, art that is not here: a text in a font
             var font = new Font { material = new Material(Shader.Find("GUI/Text Shader")) };
             font.material.mainTexture = new Texture2D(8, 8);
             var model = new GameObject("necroChalkboard");
             model.AddComponent<TextMesh>().font = font;
-            Material ink = model.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("GUI/Text Shader"));
-            board.SetBlockEntityData(new BlockEntityData { bHasTransform = true, transform = model.transform });
+            model.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("GUI/Text Shader"));
+            string asset = Block.GetBlockByName("necroChalkboard").Properties.GetString("Model");
+            DataLoader.assets[asset] = model;
+            TEFeatureSignable board = Board("necroChalkboard", main);
+            TEFeatureSignable mine = Board("necroChalkboardPlayer", own);
+            string[] Edit(TEFeatureSignable _s) => _s.Parent.GetBlockActivationCommands(Host.World, _s.ToWorldPos(), _s.Parent.blockValue, p).Where(c => c.enabled).Select(c => c.text).ToArray();
+            string Prompt(Vector3i _at)
+            {
+                Game.LookAt(_at.ToVector3() + Vector3.one * 0.5f);
+                Host.Frame();
+                return p.moveController.strTextLabelPointingTo;
+            }
+
+            // written on, the board shows the text on its model, its material with the font's atlas, again when the font rebuilds it
+            mine.SetText("Hi");
+            TextMesh text = Host.World.blockEntities[own].transform.GetComponent<TextMesh>();
+            Material ink = text.GetComponent<MeshRenderer>().sharedMaterial;
+            Assert.Equal("Hi", text.text);
             Assert.Same(font.material.mainTexture, ink.mainTexture);
             font.material.mainTexture = new Texture2D(16, 16);
             Font.OnTextureRebuilt(font);
             Assert.Same(font.material.mainTexture, ink.mainTexture);
 
-            // the main board is locked: no edit, no prompt; the player's board is not
+            // the main board is locked: no edit, and no prompt where the player looks at it; the player's board is not
             Assert.DoesNotContain("edit", Edit(board));
-            Assert.Null(Prompt(board));
+            Assert.Equal("", Prompt(main));
             Assert.Contains("edit", Edit(mine));
+            Assert.Equal("[E] Your Chalkboard", Prompt(own));
+            p.SetRotation(Vector3.zero);
             // with the creative menu one may write on it
             GameStats.Set(EnumGameStats.IsCreativeMenuEnabled, true);
             Assert.Contains("edit", Edit(board));
@@ -366,6 +378,7 @@ namespace Tests
 
             Host.World.SetBlock(main, BlockValue.Air);
             Host.World.SetBlock(own, BlockValue.Air);
+            DataLoader.assets.Remove(asset);
             Object.Destroy(model);
         }
 

@@ -46,7 +46,7 @@ public partial class PlayerMoveController : MonoBehaviour
             }
             else if (entity == null && block != null && block.HasBlockActivationCommands(entityPlayerLocal.world, hit.hit.blockValue, hit.hit.blockPos, entityPlayerLocal))
             {
-                strTextLabelPointingTo = block.GetActivationText(entityPlayerLocal.world, hit.hit.blockValue, hit.hit.blockPos, entityPlayerLocal) ?? block.GetLocalizedBlockName();
+                strTextLabelPointingTo = block.GetActivationText(entityPlayerLocal.world, hit.hit.blockValue, hit.hit.blockPos, entityPlayerLocal) ?? string.Empty;
             }
         }
         HandleInteraction(input.Activate.WasPressed || input.PermanentActions.Activate.WasPressed);

@@ -338,9 +338,21 @@ public partial class TEFeatureSignable : TEFeatureAbs
     {
         signText.Text = _text;
         SetModified();
+        ShowText();
     }
 
-    public void SetBlockEntityData(BlockEntityData _blockEntityData) => blockEntityData = _blockEntityData;
+    public void SetBlockEntityData(BlockEntityData _blockEntityData)
+    {
+        blockEntityData = _blockEntityData;
+        ShowText();
+    }
+
+    // The text meshes of the sign's model show its text.
+    private void ShowText()
+    {
+        if (blockEntityData?.transform == null) return;
+        foreach (UnityEngine.TextMesh tm in blockEntityData.transform.GetComponentsInChildren<UnityEngine.TextMesh>()) tm.text = signText.Text ?? "";
+    }
 
     public override void InitBlockActivationCommands(Action<BlockActivationCommand, TileEntityComposite.EBlockCommandOrder, TileEntityFeatureData> _addCallback)
     {

@@ -132,6 +132,8 @@ public partial class World : WorldBase
                     _blockValue.Block.OnBlockEntityTransformAfterActivated(this, _pos, _blockValue, blockEntities[_pos]);
                 }
                 _blockValue.Block?.OnBlockAdded(this, GetChunkFromWorldPos(_pos), _pos, _blockValue);
+                // a sign's tile entity gets the model that shows its text
+                if (blockEntities.TryGetValue(_pos, out BlockEntityData shown)) (GetTileEntity(_pos) as TileEntityComposite)?.GetFeature<TEFeatureSignable>()?.SetBlockEntityData(shown);
             }
         }
     }
