@@ -483,7 +483,7 @@ namespace Tests
             Assert.Contains("tooltip: Wolf's bag (1/3): Bone x3", Host.Seen());
             Assert.True(sack.bag.IsEmpty());
             Windows.CloseAllOpenModalWindows();
-            Host.World.RemoveEntity(sack.entityId, EnumRemoveEntityReason.Killed);
+            Assert.Null(Host.World.GetEntity(sack.entityId));
             // a locked box stays shut
             TEFeatureStorage box = Box(wolf.getHeadPosition() + new Vector3(0f, 0.5f, 1.5f), true, Bones(5));
             Tap(In.Activate);
