@@ -95,12 +95,16 @@ namespace Tests
             return item;
         }
 
+        // A storage chest placed in the world with the items, locked by someone else or not.
         private static TEFeatureStorage Box(Vector3 _at, bool _locked, params ItemStack[] _items)
         {
-            TileEntityComposite box = new TileEntityComposite { worldPos = World.worldToBlockPos(_at) };
-            Host.World.SetBlock(box.worldPos, Block.GetBlockValue("woodFrameBlock"));
-            Host.World.AddTileEntity(box);
-            return box.AddFeature(new TEFeatureStorage { ItemGrid = new ItemStackGrid(_items), lockFeature = new TEFeatureLockable { locked = _locked } });
+            Vector3i at = World.worldToBlockPos(_at);
+            Host.World.SetBlock(at, Block.GetBlockValue("cntStorageChest"));
+            TileEntityComposite box = (TileEntityComposite)Host.World.GetTileEntity(at);
+            box.GetFeature<TEFeatureLockable>().locked = _locked;
+            TEFeatureStorage storage = box.GetFeature<TEFeatureStorage>();
+            storage.ItemGrid = new ItemStackGrid(_items);
+            return storage;
         }
 
         private static void Unbox(TEFeatureStorage _box)
@@ -372,7 +376,8 @@ namespace Tests
             Assert.Equal("necroRat_body_ghost", skin.sharedMaterials[0].name);
             // E: the box opens for looking only, without the backpack; its name is in the prompt
             Host.Frame();
-            Assert.EndsWith(" Wood Frame", XUiC_InteractionPrompt.Text);
+            Host.Frame();
+            Assert.EndsWith(" Storage Chest", XUiC_InteractionPrompt.Text);
             Tap(In.Activate);
             Assert.True(Windows.IsWindowOpen("looting") && !Windows.IsWindowOpen("backpack"));
             Host.Seen();
@@ -426,11 +431,20 @@ namespace Tests
             P.inventory.SetItem(0, held);
             Assert.True(Windows.IsWindowOpen("toolbelt"));
             Assert.Null(Host.World.GetEntity(wolf.entityId));
-            Assert.Equal(1, GameManager.Instance.droppedLootContainers.Last().items[0].count);
             Waypoint marker = P.Waypoints.Collection.list.Single(w => w.name.Text == WolfBag.WaypointName);
-            // the sack picked up takes its marker away
-            EntityFactory.CreateEntity(EntityClass.FromString("DroppedLootContainer"), marker.pos.ToVector3(), Vector3.zero).GetComponent<EntityLootContainer>().removeBackpack();
+            // the sack lies in the world; a wolf that empties it takes its marker away
+            EntityLootContainer sack = Host.World.Entities.list.OfType<EntityLootContainer>().Single();
+            Assert.Equal(1, sack.bag.GetItemCount(ItemClass.GetItem("resourceBone")));
+            wolf = Spawn("necroZombieWolf", sack.position - new Vector3(0f, 0.5f, 1.5f));
+            Assert.True(Possession.EnterPet(P, wolf));
+            Host.Frame();
+            Tap(In.Activate);
+            P.PlayerUI.xui.GetChildByType<XUiC_BagStorageWindowGroup>().containerWindow.standardControls.MoveAll();
+            Windows.Close("bagStorage");
+            Assert.Null(Host.World.GetEntity(sack.entityId));
             Assert.DoesNotContain(marker, P.Waypoints.Collection.list);
+            Possession.Exit("test");
+            Remove(wolf);
             NoBag("wolfbag");
             Remove(bones);
         }
@@ -454,10 +468,11 @@ namespace Tests
             // with nothing to pick up, the hand opens the bag; leaving the zombie drops the bag with a marker
             Tap(In.Primary);
             Assert.True(Windows.IsWindowOpen("bagStorage"));
-            int sacks = GameManager.Instance.droppedLootContainers.Count;
             Possession.Exit("test");
             Assert.False(Windows.IsWindowOpen("bagStorage") || File.Exists(file));
-            Assert.Equal(sacks + 1, GameManager.Instance.droppedLootContainers.Count);
+            EntityLootContainer sack = Host.World.Entities.list.OfType<EntityLootContainer>().Single();
+            Assert.Equal(4, sack.bag.GetItemCount(ItemClass.GetItem("resourceBone")));
+            Remove(sack);
             P.Waypoints.Collection.Remove(P.Waypoints.Collection.list.Single(w => w.name.Text == ZombieBag.WaypointName));
             NoBag("zombiebag");
             Remove(boe);
@@ -485,8 +500,10 @@ namespace Tests
             P.PlayerUI.xui.GetChildByType<XUiC_BackpackWindow>().GetChildByType<XUiC_ContainerStandardControls>().MoveAll();
             Assert.Equal(3, sack.bag.GetItemCount(ItemClass.GetItem("resourceBone")));
             Assert.True(WolfBag.Get().IsEmpty());
+            // taken again, the emptied sack goes away when its window closes
+            P.PlayerUI.xui.GetChildByType<XUiC_BagStorageWindowGroup>().containerWindow.standardControls.MoveAll();
             Windows.CloseAllOpenModalWindows();
-            Host.World.RemoveEntity(sack.entityId, EnumRemoveEntityReason.Killed);
+            Assert.Null(Host.World.GetEntity(sack.entityId));
             // a locked box stays shut
             TEFeatureStorage box = Box(wolf.getHeadPosition() + new Vector3(0f, 0.5f, 1.5f), true, Bones(5));
             Tap(In.Activate);

@@ -281,6 +281,9 @@ public partial class TEFeatureStorage : TEFeatureAbs, ILockTarget
     public override string GetActivationText(WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, EntityAlive _entityFocusing, string _activateHotkeyMarkup, string _focusedTileEntityName) =>
         _activateHotkeyMarkup + " " + _focusedTileEntityName;
 
+    // Placed, the storage takes the lock its block has beside it.
+    public override void OnAdded(Vector3i _blockPos, BlockValue _blockValue) => lockFeature = Parent.GetFeature<TEFeatureLockable>();
+
     // Answer of LockManager to a lock request: on success the container is open for the local player, in the loot window.
     public void OnLockResponseLocal(bool _success)
     {
@@ -335,9 +338,21 @@ public partial class TEFeatureSignable : TEFeatureAbs
     {
         signText.Text = _text;
         SetModified();
+        ShowText();
     }
 
-    public void SetBlockEntityData(BlockEntityData _blockEntityData) => blockEntityData = _blockEntityData;
+    public void SetBlockEntityData(BlockEntityData _blockEntityData)
+    {
+        blockEntityData = _blockEntityData;
+        ShowText();
+    }
+
+    // The text meshes of the sign's model show its text.
+    private void ShowText()
+    {
+        if (blockEntityData?.transform == null) return;
+        foreach (UnityEngine.TextMesh tm in blockEntityData.transform.GetComponentsInChildren<UnityEngine.TextMesh>()) tm.text = signText.Text ?? "";
+    }
 
     public override void InitBlockActivationCommands(Action<BlockActivationCommand, TileEntityComposite.EBlockCommandOrder, TileEntityFeatureData> _addCallback)
     {
