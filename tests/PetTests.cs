@@ -280,13 +280,12 @@ namespace Tests
             Use(0);
             EntityAlive bear = Pet("necroZombieBear");
             bear.SetPosition(Player.position + new Vector3(3f, 0f, 0f));
-            // a box in front: the key opens the box
+            // a bed in front: the key takes the bed
             Vector3i at = World.worldToBlockPos(Player.getHeadPosition()) + new Vector3i(0, 0, 2);
-            World.SetBlockRPC(at, Block.GetBlockValue("cntCardboardBox"));
+            World.SetBlockRPC(at, Block.GetBlockValue("bedMadeNoFrame"));
             PressInteract();
-            Assert.True(Player.PlayerUI.windowManager.IsWindowOpen("looting"));
-            Player.PlayerUI.windowManager.CloseAllOpenModalWindows();
-            World.SetBlockRPC(at, BlockValue.Air);
+            Assert.True(World.GetBlock(at).isair);
+            Assert.Equal(1, Player.bag.DecItem(ItemClass.GetItem("bedMadeNoFrame"), 1));
             Hold("bookSummonInsectSwarm");
             PressInteract();
             Assert.Same(bear, World.GetEntity(bear.entityId));

@@ -92,7 +92,8 @@ public partial class Block
         return _blockValue.damage;
     }
 
-    public virtual string GetActivationText(WorldBase _world, BlockValue _blockValue, Vector3i _blockPos, EntityAlive _entityFocusing) => null;
+    // A plain block offers its commands under its name.
+    public virtual string GetActivationText(WorldBase _world, BlockValue _blockValue, Vector3i _blockPos, EntityAlive _entityFocusing) => GetLocalizedBlockName();
 
     public virtual bool HasBlockActivationCommands(WorldBase _world, BlockValue _blockValue, Vector3i _blockPos, EntityAlive _entityFocusing) => false;
 
