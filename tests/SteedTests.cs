@@ -343,14 +343,6 @@ namespace Tests
             Game.Start();
             EntityPlayerLocal p = Game.Player;
             Vector3i main = World.worldToBlockPos(p.getHeadPosition()) + new Vector3i(0, 0, 2), own = main + new Vector3i(2, 0, 0);
-            // the boards' model, art that is not here: a text in a font
-            var font = new Font { material = new Material(Shader.Find("GUI/Text Shader")) };
-            font.material.mainTexture = new Texture2D(8, 8);
-            var model = new GameObject("necroChalkboard");
-            model.AddComponent<TextMesh>().font = font;
-            model.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("GUI/Text Shader"));
-            string asset = Block.GetBlockByName("necroChalkboard").Properties.GetString("Model");
-            DataLoader.assets[asset] = model;
             TEFeatureSignable board = Board("necroChalkboard", main);
             TEFeatureSignable mine = Board("necroChalkboardPlayer", own);
             string[] Edit(TEFeatureSignable _s) => _s.Parent.GetBlockActivationCommands(Host.World, _s.ToWorldPos(), _s.Parent.blockValue, p).Where(c => c.enabled).Select(c => c.text).ToArray();
@@ -365,6 +357,7 @@ namespace Tests
             mine.SetText("Hi");
             TextMesh text = Host.World.blockEntities[own].transform.GetComponent<TextMesh>();
             Material ink = text.GetComponent<MeshRenderer>().sharedMaterial;
+            Font font = text.font;
             Assert.Equal("Hi", text.text);
             Assert.Same(font.material.mainTexture, ink.mainTexture);
             font.material.mainTexture = new Texture2D(16, 16);
@@ -384,8 +377,6 @@ namespace Tests
 
             Host.World.SetBlock(main, BlockValue.Air);
             Host.World.SetBlock(own, BlockValue.Air);
-            DataLoader.assets.Remove(asset);
-            Object.Destroy(model);
         }
 
         [Fact]

@@ -172,10 +172,8 @@ namespace Tests
             Assert.True(Windows.IsWindowOpen("necroTome"));
             Windows.Close("necroTome");
 
-            // placed, the book's model (art that is not here) bears the player's name
+            // placed, the book's model bears the player's name
             float height = BlockNecroMemoryBook.AuthorHeight, width = BlockNecroMemoryBook.AuthorMaxWidth;
-            string asset = book.Properties.GetString("Model");
-            DataLoader.assets[asset] = new GameObject("necroMemoryBook");
             try
             {
                 Host.World.SetBlockRPC(pos, value);
@@ -195,8 +193,6 @@ namespace Tests
                 BlockNecroMemoryBook.AuthorHeight = height;
                 BlockNecroMemoryBook.AuthorMaxWidth = width;
                 Host.World.SetBlockRPC(pos, BlockValue.Air);
-                UnityEngine.Object.Destroy((GameObject)DataLoader.assets[asset]);
-                DataLoader.assets.Remove(asset);
             }
         }
 

@@ -100,7 +100,8 @@ public partial class World : WorldBase
     public long GetTextureFullArray(int _x, int _y, int _z) => textures.TryGetValue(new Vector3i(_x, _y, _z), out long tex) ? tex : 0L;
 
     // Sets the block; a block of another type drops the tile entity and the model that were there, gets its own model
-    // (the asset its "Model" names, when loaded; the block is told when the model is there) and is told it was added.
+    // (the asset its "Model" names, or a blank one when its art is not here; the block is told when the model is there)
+    // and is told it was added.
     // A block whose data gives it no support of its own (StabilitySupport false, as gravel) falls when air is under it.
     public void SetBlock(Vector3i _pos, BlockValue _blockValue)
     {
@@ -125,9 +126,9 @@ public partial class World : WorldBase
             if (old.type != _blockValue.type && !_blockValue.ischild)
             {
                 GameObject asset = DataLoader.LoadAsset<GameObject>(_blockValue.Block?.Properties.GetString("Model"));
-                if (asset != null)
+                Transform t = asset != null ? UnityEngine.Object.Instantiate(asset).transform : BlankModel(_blockValue.Block);
+                if (t != null)
                 {
-                    Transform t = UnityEngine.Object.Instantiate(asset).transform;
                     t.position = blockToTransformPos(_pos) - Origin.position;
                     blockEntities[_pos] = new BlockEntityData { bHasTransform = true, transform = t, blockValue = _blockValue, pos = _pos };
                     _blockValue.Block.OnBlockEntityTransformAfterActivated(this, _pos, _blockValue, blockEntities[_pos]);
@@ -143,6 +144,22 @@ public partial class World : WorldBase
         {
             AddFallingBlock(at);
         }
+    }
+
+    // The model a block's data names when its art is not here: a blank object of that name; a sign's carries a text
+    // mesh in the built-in font, which shows its text.
+    private static Transform BlankModel(Block _block)
+    {
+        string model = _block?.Properties.GetString("Model");
+        if (string.IsNullOrEmpty(model)) return null;
+        GameObject go = new GameObject(model.Substring(model.LastIndexOf('?') + 1));
+        if (_block.Properties.GetString("CompositeFeatures")?.Contains("TEFeatureSignable") == true)
+        {
+            Material text = new Material(Shader.Find("GUI/Text Shader"));
+            go.AddComponent<TextMesh>().font = new Font { material = new Material(text) { mainTexture = new Texture2D(8, 8) } };
+            go.GetComponent<MeshRenderer>().sharedMaterial = text;
+        }
+        return go.transform;
     }
 
     public void SetBlockRPC(Vector3i _blockPos, BlockValue _blockValue) => SetBlock(_blockPos, _blockValue);
