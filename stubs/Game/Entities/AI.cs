@@ -207,10 +207,8 @@ public partial class EAISetNearestEntityAsTarget : EAITarget
         public float seeDistMax;
     }
 
-    public List<TargetClass> targetClasses = new List<TargetClass>
-    {
-        new TargetClass { type = typeof(EntityPlayer), hearDistMax = 50f, seeDistMax = 30f }
-    };
+    // The classes it goes after: its data line's.
+    public List<TargetClass> targetClasses = new List<TargetClass>();
     public int playerTargetClassIndex;
     public EntityAlive targetEntity;
 
@@ -257,10 +255,8 @@ public partial class EAIApproachAndAttackTarget : EAIBase
         public float chaseTimeMax;
     }
 
-    public List<TargetClass> targetClasses = new List<TargetClass>
-    {
-        new TargetClass { type = typeof(EntityPlayer), chaseTimeMax = 30f }
-    };
+    // The classes it goes after: its data line's.
+    public List<TargetClass> targetClasses = new List<TargetClass>();
     public EntityAlive entityTarget;
     // How near it swings at its target.
     public float attackReach = 1.5f;
