@@ -168,10 +168,10 @@ namespace Example
         }
 
         // The game saving the world: each block that differs from the ground (air where one was taken), by name, with
-        // its tile entity's data.
+        // its tile entity's data; lowest first, so that a block is read back onto what bears it.
         public static void SaveWorld()
         {
-            List<Vector3i> changed = World.blocks.Keys.Union(Ground.Keys).Where(p => !World.GetBlock(p).Equals(Ground.GetValueOrDefault(p))).ToList();
+            List<Vector3i> changed = World.blocks.Keys.Union(Ground.Keys).Where(p => !World.GetBlock(p).Equals(Ground.GetValueOrDefault(p))).OrderBy(p => p.y).ToList();
             using (MemoryStream ms = new MemoryStream())
             {
                 using (PooledBinaryWriter bw = MemoryPools.poolBinaryWriter.AllocSync())

@@ -155,6 +155,7 @@ namespace Tests
             // left far behind, it despawns
             second.SetPosition(Player.position + new Vector3(200f, 0f, 0f));
             for (int i = 0; i < 150 && World.GetEntity(second.entityId) != null; i++) Host.Frame();
+            Assert.Null(World.GetEntity(second.entityId));
             Use(0);
             Assert.NotNull(Pet("necroZombieDog"));
         }
