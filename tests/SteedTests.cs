@@ -249,10 +249,22 @@ namespace Tests
 
             Host.World.worldTime = BloodMoonNight;
             Frames();
-            // in the tide about one knife hit in four is a double critical one
-            float[] tide = Hits("necroWpnBladeNecroKnife");
-            Assert.Contains(20f, tide);
-            Assert.All(tide, d => Assert.True(d == 10f || d == 20f));
+            // in the tide about one swing of the knife in four lands a double critical hit (25, or 50)
+            var joe = (EntityAlive)EntityFactory.CreateEntity(EntityClass.FromString("zombieJoe"), p.position + Vector3.forward * 1.5f, Vector3.zero);
+            Host.World.SpawnEntityInWorld(joe);
+            var taken = new System.Collections.Generic.List<int>();
+            for (int swing = 0; swing < 40 && !taken.Contains(50); swing++)
+            {
+                int before = joe.Health;
+                Game.LookAt(joe.getChestPosition());
+                p.inventory.holdingItem.ExecuteAction(0, p.inventory.holdingItemData, false);
+                Frames(18);
+                taken.Add(before - joe.Health);
+                joe.Health = before;
+            }
+            Host.World.RemoveEntity(joe.entityId, EnumRemoveEntityReason.Despawned);
+            Assert.Contains(50, taken);
+            Assert.All(taken, d => Assert.True(d == 25 || d == 50));
             // but not another weapon, nor a hit on a block, nor someone else's hit
             Assert.All(Hits("resourceBone"), d => Assert.Equal(10f, d));
             Assert.All(Hits("necroWpnBladeNecroKnife", "T_Block"), d => Assert.Equal(10f, d));
