@@ -15,7 +15,7 @@ namespace Tests
         private static EntityPlayerLocal Player => Game.Player;
         private static World World => Host.World;
         private readonly ItemStack[] slots;
-        private readonly int holding, tips, drops;
+        private readonly int holding, tips;
         private readonly HashSet<int> entities;
         private readonly List<Object> made = new List<Object>();
 
@@ -25,7 +25,6 @@ namespace Tests
             slots = (ItemStack[])Player.inventory.slots.Clone();
             holding = Player.inventory.holdingItemIdx;
             tips = GameManager.Tooltips.Count;
-            drops = GameManager.Instance.droppedLootContainers.Count;
             entities = new HashSet<int>(World.Entities.dict.Keys);
             Player.SetRotation(Vector3.zero);
             Player.PlayerUI.windowManager.CloseAllOpenModalWindows();
@@ -52,7 +51,6 @@ namespace Tests
             Player.inventory.slots = slots;
             Player.inventory.SetHoldingItemIdx(holding);
             Player.SetRotation(Vector3.zero);
-            GameManager.Instance.droppedLootContainers.RemoveRange(drops, GameManager.Instance.droppedLootContainers.Count - drops);
             foreach (Waypoint w in Player.Waypoints.Collection.list.Where(w => w.name.Text == WolfBag.WaypointName).ToList())
             {
                 Player.Waypoints.Collection.Remove(w);
@@ -88,6 +86,9 @@ namespace Tests
             World.SpawnEntityInWorld(e);
             return (EntityAlive)e;
         }
+
+        // The loot sacks dropped into the world since the test began.
+        private List<EntityLootContainer> Sacks() => World.Entities.list.OfType<EntityLootContainer>().Where(e => !entities.Contains(e.entityId)).ToList();
 
         // The player looks at the entity's chest (a frame goes by).
         private static void Aim(EntityAlive _at) => Game.LookAt(_at.getChestPosition());
@@ -254,8 +255,8 @@ namespace Tests
             Assert.Null(World.GetEntity(wolf.entityId));
             Assert.Null(Tracked(wolf));
             Assert.Contains("Your wolf is recalled", Tips);
-            (Vector3 pos, ItemStack[] items) sack = GameManager.Instance.droppedLootContainers.Last();
-            Assert.Equal("necroSkull", sack.items.Single().itemValue.ItemClass.GetItemName());
+            EntityLootContainer sack = Sacks().Last();
+            Assert.Equal("necroSkull", sack.bag.GetSlots().Single(i => !i.IsEmpty()).itemValue.ItemClass.GetItemName());
             Assert.True(WolfBag.Get().IsEmpty());
             Assert.Contains(Player.Waypoints.Collection.list, w => w.name.Text == WolfBag.WaypointName);
 
@@ -349,9 +350,9 @@ namespace Tests
             victim.DamageEntity(new DamageSourceEntity(EnumDamageSource.External, EnumDamageTypes.Piercing, Player.entityId), 100000, false, 1f);
             Assert.True(victim.IsDead());
             Assert.Equal(1, victim.bagsDropped);
-            (Vector3 pos, ItemStack[] items) share = GameManager.Instance.droppedLootContainers.Last();
-            Assert.Equal(victim.position + Vector3.up * 0.5f, share.pos);
-            Assert.Equal("necroSkull", share.items.Single().itemValue.ItemClass.GetItemName());
+            EntityLootContainer share = Sacks().Last();
+            Assert.Equal(victim.position + Vector3.up * 0.5f, share.position);
+            Assert.Equal("necroSkull", share.bag.GetSlots().Single(i => !i.IsEmpty()).itemValue.ItemClass.GetItemName());
 
             EntityAlive other = Spawn("zombieJoe", new Vector3(0f, 0f, 5f));
             other.Buffs.AddBuff(Patch_EntityAlive_dropItemOnDeath_VictimBag.VictimBuffName);
@@ -365,7 +366,7 @@ namespace Tests
                 LootContainer.NoLoot = false;
             }
             Assert.Equal(0, other.bagsDropped);
-            Assert.Equal(drops + 1, GameManager.Instance.droppedLootContainers.Count);
+            Assert.Single(Sacks());
         }
 
         [Fact]

@@ -18,7 +18,6 @@ public partial class GameManager : MonoBehaviour
     public readonly Dictionary<Vector3i, Transform> blockParticleEffects = new Dictionary<Vector3i, Transform>();
     public readonly List<ChunkManager.ChunkObserver> chunkObservers = new List<ChunkManager.ChunkObserver>();
     public int nextChunkObserverId = 1;
-    public readonly List<(Vector3 pos, ItemStack[] items)> droppedLootContainers = new List<(Vector3, ItemStack[])>();
     // The last save of the local player's data: the file object and the bytes it wrote.
     public PlayerDataFile lastSavedPlayerData;
     public byte[] lastSavedPlayerBytes;
@@ -95,14 +94,13 @@ public partial class GameManager : MonoBehaviour
 
     public void RemoveBlockParticleEffect(Vector3i _blockPos) => blockParticleEffects.Remove(_blockPos);
 
-    // The dropped container, the entity of that class, lies in the world with the items in its bag; it is recorded too.
+    // The dropped container, the entity of that class, lies in the world with the items in its bag.
     public void DropContentInLootContainerServer(int _droppedByID, string _containerEntity, Vector3 _pos, ItemStack[] _items, bool _skipIfEmpty = false, Vector3? _lootContainerSize = null)
     {
         if (_skipIfEmpty && TileEntityCollector.AllEmpty(_items))
         {
             return;
         }
-        droppedLootContainers.Add((_pos, _items));
         if (EntityFactory.CreateEntity(EntityClass.FromString(_containerEntity), _pos, Vector3.zero) is EntityContainerAbs sack)
         {
             sack.bag.SetSlots((ItemStack[])_items.Clone());
