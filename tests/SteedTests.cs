@@ -208,16 +208,17 @@ namespace Tests
             // the health bar beats purple with the heart
             Assert.True(sprite.Color.b > 0f);
             // health and stamina come back twice as fast: 1 a second becomes 2
+            int second = Mathf.RoundToInt(1f / UnityHost.frameStep);
             int health = p.Health;
             p.Health = 50;
             p.Stats.Stamina.Value = 50f;
-            Frames();
+            Frames(second);
             Assert.Equal(52f, p.Stats.Health.Value, 3);
             Assert.Equal(52f, p.Stats.Stamina.Value, 3);
 
-            // the tide ebbs: all back
+            // the tide ebbs: all back, 1 a second
             Host.World.worldTime = time;
-            Frames();
+            Frames(second);
             Assert.Equal(53f, p.Stats.Health.Value, 3);
             Assert.Equal(53f, p.Stats.Stamina.Value, 3);
             p.Health = health;

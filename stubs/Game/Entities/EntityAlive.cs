@@ -374,12 +374,13 @@ public partial class EntityAlive : Entity
         OnUpdateLive();
     }
 
+    // The host runs it once a frame, so buffs, stats and the ragdoll run by the frame's time.
     public virtual void OnUpdateLive()
     {
-        emodel?.FrameUpdate(0.05f);
+        emodel?.FrameUpdate(Time.deltaTime);
         if (IsDead()) return;
-        Buffs.Update(0.05f);
-        Stats.Tick(0.05f);
+        Buffs.Update(Time.deltaTime);
+        Stats.Tick(Time.deltaTime);
         inventory.OnUpdate();
         if (hasAI && !isEntityRemote)
         {
