@@ -20,6 +20,7 @@ namespace Example
         private static readonly List<XElement> Windows = new List<XElement>();
         private static readonly List<XElement> Atlases = new List<XElement>();
         private static readonly Dictionary<string, MaterialBlock> Materials = new Dictionary<string, MaterialBlock>();
+        private static readonly List<int> Paints = new List<int>();
         // Where the player starts, in the middle of the ground.
         private static readonly Vector3i SpawnAt = new Vector3i(100, 60, 100);
         private const int GroundRadius = 64;
@@ -124,6 +125,11 @@ namespace Example
             Player.PlayerUI.xui.AddWindowGroup("mainMenu", new XUiC_MainMenu());
             Player.PlayerUI.windowManager.Open("mainMenu", true);
             Player.PlayerUI.windowManager.Close("mainMenu");
+            // the world loads: the game builds its paint table from its painting data (each paint at its id, the slots
+            // between free), then reloads the block textures
+            BlockTextureData.list = new BlockTextureData[Paints.Max() + 1];
+            Paints.ForEach(id => BlockTextureData.list[id] = new BlockTextureData());
+            MeshDescription.meshes[0].ReloadTextureArrays();
             LoadWorld();
             // the player as the save game left it
             if (File.Exists(GameManager.Instance.LocalPlayerDataFile))
@@ -330,7 +336,7 @@ namespace Example
 
         // The game's XML data in its own shape, inside <configs><append xpath="/items"> as a mod's Config/ has it:
         // items, item modifiers, blocks, entity classes, vehicles, buffs, windows, atlases, screen effects, particle effects,
-        // spawners, entity groups, crafting skills, recipes and localization entries (key, english).
+        // paints, spawners, entity groups, crafting skills, recipes and localization entries (key, english).
         public static void LoadData(string _file)
         {
             XElement root = XDocument.Load(_file).Root;
@@ -375,6 +381,9 @@ namespace Example
                             break;
                         case "atlas":
                             Atlases.Add(e);
+                            break;
+                        case "paint":
+                            Paints.Add(int.Parse(e.Attribute("id").Value));
                             break;
                         case "screen_effect":
                             ScreenEffectNames.Add(name);

@@ -295,13 +295,13 @@ namespace Tests
         public void TheBlockAtlasIsReportedAfterTheTexturesReloadAtMostFourTimes()
         {
             Game.Start();
-            // the game loaded its block textures when it started: the first report
+            // the game loaded its block textures when it started: the first report; the world loaded its paint table
+            // (GameData's paints 1, 2 and 4) and reloaded them: the second counts the slots
             Assert.Contains(Debug.Logged, l => l.Contains("BlockAtlasProbe #1: opaque block atlas") && l.Contains("uvMapping entries: 0") && l.Contains("paint table: not built yet"));
+            Assert.Contains(Debug.Logged, l => l.Contains("BlockAtlasProbe #2: opaque block atlas") && l.Contains("paint slots: 3 used, 2 free, 5 total"));
             MeshDescription[] meshes = MeshDescription.meshes;
-            BlockTextureData[] paints = BlockTextureData.list;
             var opaque = new MeshDescription { textureAtlas = new TextureAtlasBlocks { uvMapping = new UVRectTiling[3], diffuseTexture = new Texture2DArray(512, 512, 4, TextureFormat.RGBA32, true) } };
             MeshDescription.meshes = new[] { opaque };
-            BlockTextureData.list = new[] { new BlockTextureData(), null, null };
 
             opaque.ReloadTextureArrays();
             string report = Debug.Logged.Last();
@@ -309,12 +309,10 @@ namespace Tests
             Assert.Contains("uvMapping entries: 3", report);
             Assert.Contains("diffuse : 512x512 slices=4 format=RGBA32", report);
             Assert.Contains("normal  : null", report);
-            Assert.Contains("paint slots: 1 used, 2 free, 3 total", report);
             for (int i = 0; i < 5; i++) opaque.ReloadTextureArrays();
             Assert.Equal(4, Debug.Logged.Count(l => l.Contains("BlockAtlasProbe #")));
 
             MeshDescription.meshes = meshes;
-            BlockTextureData.list = paints;
         }
 
         [Fact]
