@@ -282,7 +282,7 @@ namespace Tests
             Assert.Equal(1, p.bag.DecItem(ItemClass.GetItem("cntCardboardBox"), 1));
 
             // another block has no "take", and another command on a bed is the bed's own
-            BlockValue urn = Block.GetBlockValue("necroGeoOssuary");
+            BlockValue urn = Block.GetBlockValue("woodFrameBlock");
             Assert.False(urn.Block.HasBlockActivationCommands(Host.World, urn, at, p));
             Assert.Empty(Commands(urn.Block, urn));
             Host.World.SetBlock(at, bed);
@@ -394,22 +394,51 @@ namespace Tests
         public void TheGeoOssuaryTakesOneOfEachOfItsResourcesOnly()
         {
             Game.Start();
-            // the collector window's mod grid with its slots
-            var grid = new XUiC_DewCollectorModGrid();
-            for (int i = 0; i < 5; i++) grid.AddChild(new XUiC_RequiredItemStack());
-            grid.Init();
-            var urn = new TileEntityCollector { blockValue = Block.GetBlockValue("necroGeoOssuary") };
-
-            grid.SetTileEntity(urn);
-            Assert.All(grid.itemControllers.Cast<XUiC_RequiredItemStack>(), slot =>
+            EntityPlayerLocal p = Game.Player;
+            var at = new Vector3i(102, 60, 100);
+            ItemValue coal = ItemClass.GetItem("resourceCoal");
+            // the player places the collector, looks at it and presses E: the collector window shows its mod slots
+            XUiC_RequiredItemStack Open(string _block)
             {
-                Assert.Equal(1, slot.OverrideStackCount);
-                Assert.True(slot.RequiredItemOnly);
-                Assert.Equal(new[] { "resourceRockSmall", "resourceCoal", "resourcePotassiumNitratePowder", "resourceScrapIron", "resourceOilShale" }, slot.AllowedItemClasses.Select(c => c.Name));
-            });
-            // an ordinary collector's slots hold any count
-            grid.SetTileEntity(new TileEntityCollector { blockValue = Block.GetBlockValue("cntDewCollector") });
-            Assert.All(grid.itemControllers.Cast<XUiC_RequiredItemStack>(), slot => Assert.Equal(-1, slot.OverrideStackCount));
+                p.PlayerUI.windowManager.Close(BlockCollector.WindowName);
+                Host.World.SetBlockRPC(at, Block.GetBlockValue(_block));
+                Game.LookAt(new Vector3(at.x, at.y + 0.5f, at.z + 0.5f));
+                p.playerInput.Activate.WasPressed = true;
+                Host.Frame();
+                p.playerInput.Activate.WasPressed = false;
+                Assert.True(p.PlayerUI.windowManager.IsWindowOpen(BlockCollector.WindowName));
+                return (XUiC_RequiredItemStack)p.PlayerUI.xui.GetChildByType<XUiC_DewCollectorModGrid>().itemControllers[0];
+            }
+            int held = p.inventory.holdingItemIdx;
+            try
+            {
+                // the ossuary's slot takes one coal of two, then neither a bone nor a second coal
+                XUiC_RequiredItemStack slot = Open("necroGeoOssuary");
+                Assert.Equal(1, slot.Drop(new ItemStack(coal, 2)).count);
+                Assert.Equal(1, slot.Drop(new ItemStack(ItemClass.GetItem("resourceBone"), 1)).count);
+                Assert.Equal(1, slot.Drop(new ItemStack(coal, 1)).count);
+                Assert.Equal(1, ((TileEntityCollector)Host.World.GetTileEntity(at)).ModSlots[0].count);
+
+                // the dew collector's slot takes both of its filters
+                slot = Open("cntDewCollector");
+                Assert.True(slot.Drop(new ItemStack(ItemClass.GetItem("modDewCollectorFilter"), 2)).IsEmpty());
+                Assert.Equal(1, slot.Drop(new ItemStack(coal, 1)).count);
+                Assert.Equal(2, ((TileEntityCollector)Host.World.GetTileEntity(at)).ModSlots[0].count);
+
+                // the vault will not take the collector with the filters in it
+                p.PlayerUI.windowManager.Close(BlockCollector.WindowName);
+                Hold("braceletSpatialVault");
+                p.inventory.holdingItemData.itemValue.modifications = new[] { ItemClass.GetItem("resourceBloodSphere") };
+                p.inventory.holdingItem.ExecuteAction(0, p.inventory.holdingItemData, true);
+                Assert.Equal("Empty it before picking it up.", GameManager.Tooltips.Last());
+                Assert.False(Host.World.GetBlock(at).isair);
+            }
+            finally
+            {
+                p.PlayerUI.windowManager.Close(BlockCollector.WindowName);
+                Host.World.SetBlockRPC(at, BlockValue.Air);
+                Unhold(held);
+            }
         }
     }
 }

@@ -26,6 +26,23 @@ public partial class XUiC_RequiredItemStack : XUiC_ItemStack
     {
         AllowedItemClasses = _itemClasses;
     }
+
+    // The player drops _stack on the slot. Refused when the slot is locked, the item is not allowed (RequiredItemOnly),
+    // the slot holds another item or is full (OverrideStackCount, else the item's stack size); else it takes what fits.
+    // Returns what stays in the player's hand.
+    public ItemStack Drop(ItemStack _stack)
+    {
+        ItemStack have = ItemStack ?? ItemStack.Empty;
+        int take = Math.Min(_stack.count, (OverrideStackCount > 0 ? OverrideStackCount : _stack.MaxStack()) - have.count);
+        if (IsLocked || take <= 0 || (RequiredItemOnly && Array.IndexOf(AllowedItemClasses ?? new ItemClass[0], _stack.itemValue.ItemClass) < 0)
+            || (!have.IsEmpty() && have.itemValue.type != _stack.itemValue.type))
+        {
+            return _stack;
+        }
+        ItemStack = new ItemStack(_stack.itemValue.Clone(), have.count + take);
+        (Parent as XUiC_ItemStackGrid)?.SlotChanged(this);
+        return new ItemStack(_stack.itemValue, _stack.count - take);
+    }
 }
 
 public partial class XUiC_ItemPartStack : XUiC_ItemStack
@@ -56,6 +73,9 @@ public partial class XUiC_ItemStackGrid : XUiController
         }
         itemControllers = slots.ToArray();
     }
+
+    // A slot's stack changed by the player's hand.
+    public virtual void SlotChanged(XUiC_ItemStack _slot) {}
 }
 
 public partial class XUiC_Backpack : XUiC_ItemStackGrid
@@ -74,9 +94,29 @@ public partial class XUiC_DewCollectorModGrid : XUiC_ItemStackGrid
 {
     public TileEntityCollector tileEntity;
 
+    // Shows the collector's mod slots: each holds its stack and takes only the item its block lists for it, one at a
+    // time; slots past the collector's are locked.
     public virtual void SetTileEntity(TileEntityCollector te)
     {
         tileEntity = te;
+        string[] mods = (te.blockValue.Block as BlockCollector)?.ModItems ?? new string[0];
+        for (int i = 0; i < itemControllers.Length; i++)
+        {
+            if (itemControllers[i] is XUiC_RequiredItemStack slot)
+            {
+                slot.IsLocked = i >= mods.Length;
+                slot.ItemStack = slot.IsLocked ? ItemStack.Empty.Clone() : te.ModSlots[i];
+                slot.SetAllowedItemClasses(slot.IsLocked ? new ItemClass[0] : new[] { ItemClass.GetItemClass(mods[i]) });
+                slot.RequiredItemOnly = true;
+                slot.OverrideStackCount = 1;
+            }
+        }
+    }
+
+    public override void SlotChanged(XUiC_ItemStack _slot)
+    {
+        tileEntity.ModSlots[Array.IndexOf(itemControllers, _slot)] = _slot.ItemStack;
+        tileEntity.SetModified();
     }
 }
 

@@ -155,11 +155,33 @@ public partial class BlockLadder : Block
     }
 }
 
+// A collector: placed, it gets a TileEntityCollector with a mod slot for each item its "ModSlots" lists; its command
+// opens the collector window, whose mod grid shows that tile entity.
 public partial class BlockCollector : Block
 {
+    public const string WindowName = "collector";
+
     public class OutputType
     {
         public string Name;
+    }
+
+    public string[] ModItems => Properties.GetString("ModSlots").Split(',', StringSplitOptions.RemoveEmptyEntries);
+
+    public override void OnBlockAdded(WorldBase _world, Chunk _chunk, Vector3i _blockPos, BlockValue _blockValue) =>
+        (_world as World)?.AddTileEntity(new TileEntityCollector { worldPos = _blockPos, blockValue = _blockValue, ModSlots = ItemStack.CreateArray(ModItems.Length) });
+
+    public override bool HasBlockActivationCommands(WorldBase _world, BlockValue _blockValue, Vector3i _blockPos, EntityAlive _entityFocusing) => true;
+
+    public override BlockActivationCommand[] GetBlockActivationCommands(WorldBase _world, BlockValue _blockValue, Vector3i _blockPos, EntityAlive _entityFocusing) =>
+        new[] { new BlockActivationCommand("Search", "search", true) };
+
+    public override bool OnBlockActivated(string _commandName, WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, EntityPlayerLocal _player)
+    {
+        if (_commandName != "Search" || !((_world as World)?.GetTileEntity(_blockPos) is TileEntityCollector te)) return false;
+        _player.PlayerUI.xui.GetChildByType<XUiC_DewCollectorModGrid>().SetTileEntity(te);
+        _player.PlayerUI.windowManager.Open(WindowName, true);
+        return true;
     }
 }
 
