@@ -407,23 +407,38 @@ namespace Tests
             for (int i = 0; i < 80; i++) Host.Frame();
             Assert.Equal(3f, (bear.position - Player.position).magnitude, 0);
 
-            // guard: what hurt the owner
-            EntityAlive biter = Spawn("zombieArlene", new Vector3(0f, 0f, 5f));
-            Player.SetRevengeTarget(biter);
+            // guard: what hurt the owner, a zombie that reached him
+            int health = Player.Health;
+            EntityAlive biter = Spawn("zombieYo", new Vector3(0f, 0f, 2f));
+            for (int i = 0; i < 60 && Player.GetRevengeTarget() != biter; i++) Host.Frame();
+            Assert.True(Player.Health < health);
             Tick();
-            Player.SetRevengeTarget(null);
             Assert.Same(biter, bear.GetAttackTarget());
+            World.RemoveEntity(biter.entityId, EnumRemoveEntityReason.Despawned);
+            Player.SetRevengeTarget(null);
+            Player.Health = health;
 
-            // an order holds until its target is dead
-            EntityAlive other = Spawn("zombieArlene", new Vector3(0f, 0f, -5f));
-            Aim(other);
+            // an order holds until its target is dead: the dog ordered at joe and bitten by boe, whom it bit before,
+            // is drawn off to boe and comes back to joe (both out of sight of the player)
+            Hold("bookSummonZombieDog");
             Use(0);
-            bear.SetAttackTarget(biter, 100);
+            EntityAlive dog = Pet("necroZombieDog");
+            EntityAlive boe = Spawn("zombieBoe", new Vector3(0f, 0f, 55f));
+            EntityAlive joe = Spawn("zombieJoe", new Vector3(-5f, 0f, 55f));
+            dog.SetPosition(boe.position + new Vector3(-1f, 0f, 0f));
+            Aim(boe);
+            Use(0);
+            for (int i = 0; i < 60 && boe.GetAttackTarget() != dog; i++) Host.Frame();
+            Aim(joe);
+            Use(0);
+            for (int i = 0; i < 60 && dog.GetAttackTarget() != boe; i++) Host.Frame();
+            Assert.Same(boe, dog.GetAttackTarget());
+            Assert.True(dog.Health < dog.GetMaxHealth());
+            for (int i = 0; i < 60 && dog.GetAttackTarget() != joe; i++) Host.Frame();
+            Assert.Same(joe, dog.GetAttackTarget());
+            joe.Kill(DamageResponse.New(new DamageSource(EnumDamageSource.Internal, EnumDamageTypes.Suicide), true));
             Tick();
-            Assert.Same(other, bear.GetAttackTarget());
-            other.Kill(DamageResponse.New(new DamageSource(EnumDamageSource.Internal, EnumDamageTypes.Suicide), true));
-            Tick();
-            Assert.Equal(-1, Tracked(bear).OrderTargetId);
+            Assert.Equal(-1, Tracked(dog).OrderTargetId);
 
             // the griffin is brought back within fifteen metres; a pet gone from the world is no longer tracked
             Hold("bookSummonZombieGriffin");

@@ -234,9 +234,17 @@ namespace Tests
         public void TheRancherFadesAndSpitsASwarmAndTheScreamerCallsHerHorde()
         {
             EntityAlive rancher = Spawn("zombieRancher", P.position + V(0f, 10f));
-            EntityAlive hunter = Spawn("zombieArlene", rancher.position + V(2f, 0f));
+            EntityAlive hunter = Spawn("zombieArlene", rancher.position + V(0f, 1f));
             hunter.SetAttackTarget(rancher, 400);
             Assert.True(Possession.Enter(P, rancher));
+            // two swings of the body's hand at the zombie in front of it hurt it, and it knows who did
+            int health = hunter.Health;
+            Tap(In.Primary);
+            Frames(15);
+            Tap(In.Primary);
+            Frames(15);
+            Assert.Equal(health - 20, hunter.Health);
+            Assert.Same(rancher, hunter.GetRevengeTarget());
             Host.Seen();
             Tap(In.Activate);
             Assert.Equal(PossessionPowers.InvisFade, rancher.renderFadeMax);

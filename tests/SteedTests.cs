@@ -253,20 +253,26 @@ namespace Tests
             var joe = (EntityAlive)EntityFactory.CreateEntity(EntityClass.FromString("zombieJoe"), p.position + Vector3.forward * 1.5f, Vector3.zero);
             Host.World.SpawnEntityInWorld(joe);
             var taken = new System.Collections.Generic.List<int>();
-            for (int swing = 0; swing < 40 && !taken.Contains(50); swing++)
+            // one swing of the held item at joe: the damage it took (both healed after, for joe bites back)
+            int Swing()
             {
                 int before = joe.Health;
                 Game.LookAt(joe.getChestPosition());
                 p.inventory.holdingItem.ExecuteAction(0, p.inventory.holdingItemData, false);
                 Frames(18);
-                taken.Add(before - joe.Health);
+                int damage = before - joe.Health;
                 joe.Health = before;
+                p.Health = p.GetMaxHealth();
+                return damage;
             }
-            Host.World.RemoveEntity(joe.entityId, EnumRemoveEntityReason.Despawned);
+            for (int swing = 0; swing < 40 && !taken.Contains(50); swing++) taken.Add(Swing());
             Assert.Contains(50, taken);
             Assert.All(taken, d => Assert.True(d == 25 || d == 50));
-            // but not another weapon, nor a hit on a block, nor someone else's hit
-            Assert.All(Hits("resourceBone"), d => Assert.Equal(10f, d));
+            // but not another weapon: the bare hand hurts, never critically
+            Hold("meleeHandPlayer");
+            Assert.All(Enumerable.Range(0, 20).Select(i => Swing()), d => Assert.Equal(5, d));
+            Host.World.RemoveEntity(joe.entityId, EnumRemoveEntityReason.Despawned);
+            // nor a hit on a block, nor someone else's hit
             Assert.All(Hits("necroWpnBladeNecroKnife", "T_Block"), d => Assert.Equal(10f, d));
             Assert.All(Hits("necroWpnBladeNecroKnife", "E_BP_Head", zombie.entityId), d => Assert.Equal(10f, d));
 

@@ -247,6 +247,23 @@ public partial class EAISetNearestEntityAsTarget : EAITarget
     public override bool Continue() => false;
 }
 
+// A creature hurt by another turns on it.
+public partial class EAISetAsTargetIfHurt : EAITarget
+{
+    public override bool CanExecute()
+    {
+        EntityAlive hurtBy = theEntity.GetRevengeTarget();
+        return hurtBy != theEntity.GetAttackTarget() && check(hurtBy);
+    }
+
+    public override void Start()
+    {
+        theEntity.SetAttackTarget(theEntity.GetRevengeTarget(), 200);
+    }
+
+    public override bool Continue() => false;
+}
+
 public partial class EAIApproachAndAttackTarget : EAIBase
 {
     public class TargetClass

@@ -130,14 +130,20 @@ public partial class ItemActionMelee : ItemActionAttack
         return _actionData is InventoryDataMelee d && d.bAttackStarted;
     }
 
-    // The swing lands as it ends: the local player's weapon hits what the player looks at within its range, with the
-    // weapon's damage.
+    // The swing lands as it ends: the holder's weapon hits what it looks at within its range, with the weapon's damage;
+    // the local player what the player looks at, any other holder the first body or block from its eyes along its look.
     public override void OnHoldingUpdate(ItemActionData _actionData)
     {
         if (_actionData is InventoryDataMelee d && d.bAttackStarted && Time.time >= d.attackStartTime + AvatarController.AttackTime)
         {
             d.bAttackStarted = false;
-            WorldRayHitInfo hit = (d.invData.holdingEntity as EntityPlayerLocal)?.HitInfo;
+            EntityAlive holder = d.invData.holdingEntity;
+            WorldRayHitInfo hit = holder is EntityPlayerLocal player ? player.HitInfo : null;
+            if (hit == null && Physics.Raycast(holder.getHeadPosition() - Origin.position, Quaternion.Euler(holder.rotation.x, holder.rotation.y, 0f) * Vector3.forward, out RaycastHit ray, Range))
+            {
+                Entity entity = ray.transform.GetComponent<Entity>();
+                hit = new WorldRayHitInfo { bHitValid = true, tag = entity != null ? "E_BP_Body" : "B_Mesh", transform = entity != null ? ray.transform : null, hit = new HitInfoDetails { distanceSq = ray.distance * ray.distance } };
+            }
             if (hit != null && hit.bHitValid && hit.hit.distanceSq <= Range * Range)
             {
                 ItemValue weapon = d.invData.itemValue;
