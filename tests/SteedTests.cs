@@ -11,16 +11,19 @@ namespace Tests
     {
         private const string VanillaPrefab = "@:Entities/Vehicles/VMotorcycle/VMotorcycleP.prefab";
 
-        // A steed as the player placed it from its item, with these blood mods in its slots and paint from before; the
-        // game sets it up on its first frame.
+        // A steed the player puts down from its item, held in hand, with these blood mods in its slots and coal in its
+        // paint slot from before; the game sets it up on its first frame.
         private static EntityVehicle Steed(params string[] _mods)
         {
-            var steed = (EntityVehicle)EntityFactory.CreateEntity(EntityClass.FromString("necroBoneSteed"), Game.Player.position + Vector3.right * 3f, Vector3.zero);
-            ItemValue item = steed.GetVehicle().itemValue;
+            ItemValue item = ItemClass.GetItem("necroBoneSteedPlaceable");
             item.modifications = _mods.Select(m => ItemClass.GetItem(m)).ToArray();
-            item.CosmeticMods = new[] { ItemClass.GetItem("resourceBone") };
-            Host.World.SpawnEntityInWorld(steed);
-            return steed;
+            item.CosmeticMods = new[] { ItemClass.GetItem("resourceCoal") };
+            int held = Hold(item);
+            ItemInventoryData data = Game.Player.inventory.holdingItemData;
+            data.item.ExecuteAction(1, data, true);
+            Assert.Null(Game.Player.inventory.GetItem(8));
+            Unhold(held);
+            return Host.World.Entities.list.OfType<EntityVehicle>().Last();
         }
 
         private static Shader Rmom(string _name)
@@ -114,13 +117,19 @@ namespace Tests
         public void TheSteedIsMendedWithBonesAndTakesOnlyBloodParts()
         {
             Game.Start();
-            EntityVehicle steed = Steed();
+            EntityPlayerLocal p = Game.Player;
+            EntityVehicle steed = Steed("resourceBloodSphere", "resourceBloodSphere");
             Host.Frame();
             Vehicle v = steed.GetVehicle();
+            var tank = v.FindPart<VPFuelTank>();
+            // put down with four slots, the paint taken off, two spheres of blood
+            Assert.Equal(4, v.itemValue.ModificationCount);
+            Assert.Equal(0, v.itemValue.CosmeticModCount);
+            Assert.Equal((240f, 480f), (tank.GetFuelLevel(), tank.GetMaxFuelLevel()));
             v.itemValue.UseTimes = 2500f;
-            XUi xui = Game.Player.PlayerUI.xui;
+            XUi xui = p.PlayerUI.xui;
             ItemValue bone = ItemClass.GetItem("resourceBone");
-            Game.Player.inventory.SetItem(9, new ItemStack(bone, 30));
+            p.inventory.SetItem(9, new ItemStack(bone, 30));
             Host.Seen();
 
             // 30 bones are not enough: denied, nothing taken
@@ -128,25 +137,37 @@ namespace Tests
             Assert.Equal(new[] { "tooltip: You need 50 bones to mend the bone steed", "sound: misc/missingitemtorepair" }, Host.Seen());
             Assert.Equal(1500, v.GetHealth());
             // 30 more in the backpack: 1000 health mended, the toolbelt's bones first
-            Game.Player.bag.AddItem(new ItemStack(bone, 30));
+            p.bag.AddItem(new ItemStack(bone, 30));
             Assert.True(XUiM_Vehicle.RepairVehicle(xui, v));
             Assert.Equal(2500, v.GetHealth());
-            Assert.Null(Game.Player.inventory.GetItem(9));
-            Assert.Equal(10, Game.Player.bag.DecItem(bone, 100));
+            Assert.Null(p.inventory.GetItem(9));
+            Assert.Equal(10, p.bag.DecItem(bone, 100));
             Assert.Contains("sound: craft_complete_item", Host.Seen());
 
-            // the assemble window takes a blood stone (a full tank), not a bone nor a spent sphere
-            xui.AssembleItem.CurrentItem = new ItemStack(v.itemValue, 1);
-            var slot = new XUiC_ItemPartStack { ItemValue = ItemValue.None };
-            slot.SetXui(xui, null);
-            ItemValue spent = ItemClass.GetItem("resourceBloodSphere");
-            spent.UseTimes = 100f;
-            Assert.False(slot.CanSwap(new ItemStack(spent, 1)));
-            Assert.False(xui.AssembleItem.AddPartToItem(new ItemStack(bone, 1), out ItemStack back));
-            Assert.True(xui.AssembleItem.AddPartToItem(new ItemStack(ItemClass.GetItem("resourceBloodStone"), 1), out back));
-            Assert.True(back.IsEmpty());
-            Assert.Equal(480f, v.FindPart<VPFuelTank>().GetFuelLevel());
-            xui.AssembleItem.CurrentItem = null;
+            // "modify" opens the assemble window on the steed's item: a half-used sphere goes in, a spent one and coal
+            // are handed back, a blood stone fills the tank
+            Assert.True(steed.OnEntityActivated("modify", p));
+            Host.Frame();
+            XUiC_ItemPartStack slot = xui.GetChildByType<XUiC_AssembleWindow>().Children.OfType<XUiC_ItemPartStack>().Last();
+            Assert.True(slot.ItemValue.IsEmpty());
+            ItemValue Sphere(float _used)
+            {
+                ItemValue s = ItemClass.GetItem("resourceBloodSphere");
+                s.UseTimes = _used;
+                return s;
+            }
+            slot.Drop(new ItemStack(Sphere(15f), 1));
+            Assert.Equal(300f, tank.GetFuelLevel());
+            ItemValue coal = ItemClass.GetItem("resourceCoal");
+            slot.Drop(new ItemStack(Sphere(30f), 1));
+            slot.Drop(new ItemStack(coal, 1));
+            Assert.Equal((1, 1), (p.bag.DecItem(Sphere(30f), 1), p.bag.DecItem(coal, 5)));
+            slot.Drop(new ItemStack(ItemClass.GetItem("resourceBloodStone"), 1));
+            Host.Frame();
+            Assert.True(BoneSteedFuel.IsStone(slot.ItemValue));
+            Assert.Equal(480f, tank.GetFuelLevel());
+            p.PlayerUI.windowManager.Close("assemble");
+            Assert.Null(xui.AssembleItem.CurrentItem);
             Host.World.RemoveEntity(steed.entityId, EnumRemoveEntityReason.Despawned);
         }
 
@@ -165,13 +186,15 @@ namespace Tests
         }
 
         // Takes the item in hand from toolbelt slot 8; returns the slot held before.
-        private static int Hold(string _item)
+        private static int Hold(ItemValue _item)
         {
             int held = Game.Player.inventory.holdingItemIdx;
-            Game.Player.inventory.SetItem(8, new ItemStack(ItemClass.GetItem(_item), 1));
+            Game.Player.inventory.SetItem(8, new ItemStack(_item, 1));
             Game.Player.inventory.SetHoldingItemIdx(8);
             return held;
         }
+
+        private static int Hold(string _item) => Hold(ItemClass.GetItem(_item));
 
         private static void Unhold(int _held)
         {

@@ -52,6 +52,18 @@ public partial class EntityVehicle : EntityAlive
         }
     }
 
+    // A command the player picks from the vehicle's wheel: "modify" opens the assemble window on the vehicle's item.
+    public virtual bool OnEntityActivated(string _commandName, EntityAlive _entityFocusing)
+    {
+        if (_commandName != "modify" || !(_entityFocusing is EntityPlayerLocal player))
+        {
+            return false;
+        }
+        player.PlayerUI.xui.AssembleItem.CurrentItem = new ItemStack(vehicle.itemValue, 1);
+        player.PlayerUI.windowManager.Open("assemble", true);
+        return true;
+    }
+
     // Fills the tank from the fuel item in the player's backpack, one fuel per item.
     public virtual bool AddFuelFromInventory(EntityAlive _entity)
     {

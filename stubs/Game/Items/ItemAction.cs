@@ -261,6 +261,24 @@ public partial class ItemActionSpawnEntity : ItemAction
     }
 }
 
+// Putting a vehicle down from its item: on release the action's "Vehicle" (its entity class) is made two metres in front
+// of the holder with the held item's value, which it takes on its first frame; the item is used up.
+public partial class ItemActionSpawnVehicle : ItemAction
+{
+    public override void ExecuteAction(ItemActionData _actionData, bool _bReleased)
+    {
+        EntityAlive holder = _actionData?.invData?.holdingEntity;
+        if (!_bReleased || holder?.world == null)
+        {
+            return;
+        }
+        EntityVehicle vehicle = (EntityVehicle)EntityFactory.CreateEntity(EntityClass.FromString(Properties.GetString("Vehicle")), holder.position + holder.GetForwardVector() * 2f, holder.rotation);
+        vehicle.GetVehicle().itemValue = _actionData.invData.itemValue.Clone();
+        holder.world.SpawnEntityInWorld(vehicle);
+        holder.inventory.DecHoldingItem(1);
+    }
+}
+
 public partial class ItemActionVomit : ItemActionAttack
 {
     // The shot's speed, from the action's "Velocity".

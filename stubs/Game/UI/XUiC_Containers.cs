@@ -36,6 +36,47 @@ public partial class XUiC_ItemPartStack : XUiC_ItemStack
     {
         return !IsLocked;
     }
+
+    // The player drops the part held on the cursor into the slot: if the slot takes it, the assembled item fits it; what
+    // is not fitted goes back to the player's backpack.
+    public virtual void Drop(ItemStack _stack)
+    {
+        ItemStack back = _stack;
+        if (CanSwap(_stack))
+        {
+            xui.AssembleItem.AddPartToItem(_stack, out back);
+        }
+        if (!back.IsEmpty())
+        {
+            xui.playerUI.entityPlayer.bag.AddItem(back);
+        }
+    }
+}
+
+// The assemble window on xui.AssembleItem's item: its part slots show the item's modifications, one a slot; closed, it
+// lets the item go.
+public partial class XUiC_AssembleWindow : XUiController
+{
+    public override void Update(float _dt)
+    {
+        base.Update(_dt);
+        ItemValue item = xui.AssembleItem.CurrentItem?.itemValue;
+        int i = 0;
+        foreach (XUiController child in Children)
+        {
+            if (child is XUiC_ItemPartStack slot)
+            {
+                slot.ItemValue = item != null && i < item.ModificationCount ? item.GetModification(i) : ItemValue.None;
+                i++;
+            }
+        }
+    }
+
+    public override void OnClose()
+    {
+        base.OnClose();
+        xui.AssembleItem.CurrentItem = null;
+    }
 }
 
 // A grid's slots are its item stack children, gathered at Init.
