@@ -489,10 +489,13 @@ namespace Tests
             Host.World.SpawnEntityInWorld(sack);
             Assert.True(Possession.EnterPet(P, wolf));
             Host.Frame();
+            Host.Frame();
             Host.Seen();
-            // E opens the sack beside the backpack; take all moves it into the wolf's bag
+            // E opens the sack, named in the prompt and the window, beside the backpack; take all moves it into the wolf's bag
+            Assert.EndsWith(" Search Loot Bag", XUiC_InteractionPrompt.Text);
             Tap(In.Activate);
             Assert.True(Windows.IsWindowOpen("bagStorage") && Windows.IsWindowOpen("backpack"));
+            Assert.Equal("Loot Bag", P.PlayerUI.xui.GetChildByType<XUiC_BagStorageWindowGroup>().title);
             P.PlayerUI.xui.GetChildByType<XUiC_BagStorageWindowGroup>().containerWindow.standardControls.MoveAll();
             Assert.Contains("tooltip: Wolf's bag (1/3): Bone x3", Host.Seen());
             Assert.True(sack.bag.IsEmpty());
@@ -543,15 +546,18 @@ namespace Tests
             Windows.Open("map");
             Assert.Equal(griffin.GetPosition(), P.PlayerUI.xui.GetChildByType<XUiC_MapArea>().mapMiddlePosition);
             Windows.Close("map");
-            // E grabs the creature beside and carries it under the claws, E again lets it go
-            EntityAlive rabbit = Spawn("animalRabbit", griffin.position + new Vector3(1f, -1f, 0f));
+            // E grabs the creature beside and carries it under the claws: its model's cast shows there, E again lets it go
+            EntityAlive chicken = Spawn("animalChicken", griffin.position + new Vector3(1f, -1f, 0f));
             Tap(In.Activate);
-            Assert.True(Logged("несёт animalRabbit (" + rabbit.entityId + ")"));
+            Assert.True(Logged("несёт animalChicken (" + chicken.entityId + ")"));
             Assert.Contains(Debug.Logged, l => l.Contains("лапы necroZombieGriffin: LeftFoot, RightFoot;"));
-            Assert.Equal(griffin.position.x, rabbit.position.x, 2);
-            Assert.True(rabbit.position.y < griffin.position.y);
+            Assert.Equal(griffin.position.x, chicken.position.x, 2);
+            Assert.True(chicken.position.y < griffin.position.y);
+            MeshRenderer cast = Object.FindObjectsOfType<MeshRenderer>(false).Single(r => r.transform.parent?.name == "necroCarry_" + chicken.entityId);
+            Assert.True(cast.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0 && cast.bounds.max.y < griffin.position.y);
+            Assert.True(chicken.GetComponentInChildren<SkinnedMeshRenderer>(true).forceRenderingOff);
             Tap(In.Activate);
-            Assert.True(Logged("animalRabbit отпущен"));
+            Assert.True(Logged("animalChicken отпущен"));
             // down on the ground, the neck turns back toward its flight pose
             In.Crouch.IsPressed = true;
             Frames(20);
@@ -565,7 +571,7 @@ namespace Tests
             Assert.Contains("\n  Neck сейчас", show);
             Possession.Exit("test");
             Assert.Contains("костей нет", Game.Run("necroneck show"));
-            Remove(griffin, rabbit);
+            Remove(griffin, chicken);
         }
     }
 }

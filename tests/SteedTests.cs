@@ -72,6 +72,8 @@ namespace Tests
             // E seats the rider: the engine starts by itself, silent, and burns the sphere away in two minutes
             int minute = Mathf.RoundToInt(60f / UnityHost.frameStep);
             Game.LookAt(steed.getChestPosition());
+            Host.Frame();
+            Assert.Equal("Bone Steed", Game.Player.moveController.strTextLabelPointingTo);
             Interact();
             Host.Frame();
             Assert.True(engine.isRunning);

@@ -149,7 +149,8 @@ namespace Tests
             int played = XUiC_VideoPlayer.Played.Count;
             Read("noteSurvivor01");
             Assert.Equal(played, XUiC_VideoPlayer.Played.Count);
-            Assert.Equal("noteSurvivor01", box.Title);
+            Assert.Equal("Survivor's Note", box.Title);
+            Assert.StartsWith("Day twelve.", box.Text);
             box.buttons[0].Press();
             Assert.False(Windows.IsWindowOpen(XUiC_MessageBoxWindowGroup.WindowName));
             Game.Player.Buffs.CVars.Remove(NecroTomeBook.LetterReadCVar);

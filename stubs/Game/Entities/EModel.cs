@@ -31,7 +31,8 @@ public partial class EModelBase : MonoBehaviour
 
     // The model and its mesh are the entity's own transform here; nothing is drawn. A class that names its Mesh gets a
     // copy of that prefab (a registered asset) under the model, or a blank creature of that name when none is registered:
-    // a renderer skinned over the bones hips, neck, head and feet, with the eyes' renderer and material on the head.
+    // a renderer skinned over the bones hips, neck, head and feet, its mesh from the feet up to the head, with the eyes'
+    // renderer and material on the head.
     // The model's bone "Head" is the head.
     public virtual void createModel(Vector3 _position, EntityClass _entityClass)
     {
@@ -58,7 +59,9 @@ public partial class EModelBase : MonoBehaviour
             eyes.SetColor("_Color", Color.white);
             eyes.SetColor("_EmissionColor", Color.black);
             Bone("Eyes", head, new Vector3(0f, 0f, 0.1f)).gameObject.AddComponent<MeshRenderer>().sharedMaterial = eyes;
-            go.AddComponent<SkinnedMeshRenderer>().bones = new[] { hips, neck, head, Bone("LeftFoot", hips, new Vector3(-0.15f, -0.3f, 0f)), Bone("RightFoot", hips, new Vector3(0.15f, -0.3f, 0f)) };
+            SkinnedMeshRenderer skin = go.AddComponent<SkinnedMeshRenderer>();
+            skin.sharedMesh = new Mesh { name = mesh, vertices = new[] { new Vector3(-0.15f, 0f, 0f), new Vector3(0.15f, 0f, 0f), new Vector3(0f, 0.5f, 0.4f) }, triangles = new[] { 0, 1, 2 } };
+            skin.bones = new[] { hips, neck, head, Bone("LeftFoot", hips, new Vector3(-0.15f, -0.3f, 0f)), Bone("RightFoot", hips, new Vector3(0.15f, -0.3f, 0f)) };
         }
         headTransform = modelTransform.FindInChildren("Head");
     }

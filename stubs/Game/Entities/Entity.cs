@@ -19,7 +19,8 @@ public partial class Entity : MonoBehaviour
 
     public EntityClass EntityClass => EntityClass.list[entityClass];
 
-    public virtual string LocalizedEntityName => EntityClass?.entityClassName ?? GetType().Name;
+    // The class's name in the player's language.
+    public virtual string LocalizedEntityName => Localization.Get(EntityClass?.entityClassName ?? GetType().Name);
 
     // The entity's body collider, which casts hit: a box on its feet, as tall as a living body stands.
     public virtual void Awake()
