@@ -330,7 +330,7 @@ namespace Example
 
         // The game's XML data in its own shape, inside <configs><append xpath="/items"> as a mod's Config/ has it:
         // items, item modifiers, blocks, entity classes, vehicles, buffs, windows, atlases, screen effects, particle effects,
-        // spawners, entity groups, crafting skills, recipes and localization entries (key, english).
+        // loot lists, spawners, entity groups, crafting skills, recipes and localization entries (key, english).
         public static void LoadData(string _file)
         {
             XElement root = XDocument.Load(_file).Root;
@@ -401,6 +401,9 @@ namespace Example
                             break;
                         case "recipe":
                             CraftingManager.recipes.Add(new Recipe { itemValueType = ItemClass.GetItem(name).type });
+                            break;
+                        case "lootcontainer":
+                            LootContainer.lootList[name] = new LootContainer(name) { items = e.Elements("item").Select(i => new ItemStack(ItemClass.GetItem(i.Attribute("name").Value), int.Parse(i.Attribute("count").Value))).ToList() };
                             break;
                         case "entry":
                             Localization.dictionary[e.Attribute("key").Value] = e.Attribute("english").Value;

@@ -349,7 +349,8 @@ namespace Tests
             UnityEngine.Random.InitState(Enumerable.Range(0, 1000).First(s => new System.Random(s).NextDouble() < NecroSkull.Chance));
             victim.DamageEntity(new DamageSourceEntity(EnumDamageSource.External, EnumDamageTypes.Piercing, Player.entityId), 100000, false, 1f);
             Assert.True(victim.IsDead());
-            Assert.Equal(1, victim.bagsDropped);
+            // its bag from the class's loot list, then the share
+            Assert.Equal(2, Sacks()[0].bag.GetItemCount(ItemClass.GetItem("resourceBone")));
             EntityLootContainer share = Sacks().Last();
             Assert.Equal(victim.position + Vector3.up * 0.5f, share.position);
             Assert.Equal("necroSkull", share.bag.GetSlots().Single(i => !i.IsEmpty()).itemValue.ItemClass.GetItemName());
@@ -365,8 +366,7 @@ namespace Tests
             {
                 LootContainer.NoLoot = false;
             }
-            Assert.Equal(0, other.bagsDropped);
-            Assert.Single(Sacks());
+            Assert.Equal(2, Sacks().Count);
         }
 
         [Fact]

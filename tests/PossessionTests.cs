@@ -453,8 +453,8 @@ namespace Tests
         public void TheZombieBagFillsFromTheSecondBeltSlotAndFallsWhenTheZombieIsLeft()
         {
             string file = NoBag("zombiebag");
-            EntityAlive boe = Spawn("zombieBoe", P.position + V(0f, 10f));
-            EntityItem bones = Drop(Bones(4), Ahead(boe, 1.5f));
+            EntityAlive boe = Spawn("zombieBoe", P.position + V(0f, 3f));
+            EntityItem bones = Drop(Bones(3), Ahead(boe, 1.5f));
             Assert.True(Possession.Enter(P, boe));
             Host.Seen();
             Input.axes["Mouse ScrollWheel"] = 1f;
@@ -462,20 +462,40 @@ namespace Tests
             Input.axes.Remove("Mouse ScrollWheel");
             Tap(In.Primary);
             Assert.Null(Host.World.GetEntity(bones.entityId));
-            Assert.Contains("tooltip: Zombie's bag (1/3): Bone x4", Host.Seen());
+            Assert.Contains("tooltip: Zombie's bag (1/3): Bone x3", Host.Seen());
             Assert.True(File.Exists(file));
             Assert.Equal(0, boe.emodel.avatarController.attacksStarted);
+            EntityItem coal = Drop(new ItemStack(ItemClass.GetItem("resourceCoal"), 2), Ahead(boe, 1.5f));
+            Tap(In.Primary);
+            Assert.Null(Host.World.GetEntity(coal.entityId));
             // with nothing to pick up, the hand opens the bag; leaving the zombie drops the bag with a marker
             Tap(In.Primary);
             Assert.True(Windows.IsWindowOpen("bagStorage"));
             Possession.Exit("test");
             Assert.False(Windows.IsWindowOpen("bagStorage") || File.Exists(file));
-            EntityLootContainer sack = Host.World.Entities.list.OfType<EntityLootContainer>().Single();
-            Assert.Equal(4, sack.bag.GetItemCount(ItemClass.GetItem("resourceBone")));
-            Remove(sack);
-            P.Waypoints.Collection.Remove(P.Waypoints.Collection.list.Single(w => w.name.Text == ZombieBag.WaypointName));
-            NoBag("zombiebag");
             Remove(boe);
+            EntityLootContainer sack = Host.World.Entities.list.OfType<EntityLootContainer>().Single();
+            Waypoint marker = P.Waypoints.Collection.list.Single(w => w.name.Text == ZombieBag.WaypointName);
+            // E on the sack opens it beside the backpack; Take All moves it into the backpack, Move All there back
+            ItemStack[] backpack = P.bag.GetSlots();
+            P.bag.SetSlots(ItemStack.CreateArray(8));
+            Game.LookAt(sack.position + Vector3.up * 0.25f);
+            Tap(In.Activate);
+            Assert.True(Windows.IsWindowOpen("bagStorage") && Windows.IsWindowOpen("backpack"));
+            XUiC_ContainerStandardControls takeAll = P.PlayerUI.xui.GetChildByType<XUiC_BagStorageWindowGroup>().containerWindow.standardControls;
+            takeAll.MoveAll();
+            Assert.True(sack.bag.IsEmpty());
+            P.PlayerUI.xui.GetChildByType<XUiC_BackpackWindow>().GetChildByType<XUiC_ContainerStandardControls>().MoveAll();
+            Assert.Equal(2, sack.bag.GetItemCount(ItemClass.GetItem("resourceCoal")));
+            takeAll.MoveAll();
+            Assert.Equal(3, P.bag.GetItemCount(ItemClass.GetItem("resourceBone")));
+            Assert.Equal(2, P.bag.GetItemCount(ItemClass.GetItem("resourceCoal")));
+            P.bag.SetSlots(backpack);
+            // the emptied sack goes with its marker when its window closes
+            Windows.CloseAllOpenModalWindows();
+            Assert.Null(Host.World.GetEntity(sack.entityId));
+            Assert.DoesNotContain(marker, P.Waypoints.Collection.list);
+            NoBag("zombiebag");
         }
 
         [Fact]

@@ -261,7 +261,7 @@ namespace Tests
         {
             EntityAlive snake = EnterSnake();
             EntityAlive zombie = Spawn("zombieJoe", snake.position + Vector3.forward * 5f);
-            int xp = Game.Player.killXP, sounds = Audio.Manager.Played.Count;
+            int xp = Game.Player.killXP, sounds = Audio.Manager.Played.Count, sacks = Host.World.Entities.list.OfType<EntityLootContainer>().Count();
             QuestEventManager.Current.challengeCredits.TryGetValue(NecroChallenges.SnakeKill, out int kills);
             Input.axes["Mouse Y"] = 15f / PlayerMoveController.Instance.mouseLookSensitivity.y; // level the view
             Frames(1);
@@ -272,7 +272,7 @@ namespace Tests
             Press(Game.Player.playerInput.Primary, 5);
             Assert.True(zombie.IsDead());
             Assert.Null(Host.World.GetEntity(zombie.entityId));
-            Assert.Equal(0, zombie.bagsDropped);
+            Assert.Equal(sacks, Host.World.Entities.list.OfType<EntityLootContainer>().Count());
             Assert.Equal(xp, Game.Player.killXP);
             Assert.Equal(new[] { "snakeattack", "gore_head" }, Audio.Manager.Played.Skip(sounds));
             Assert.Equal(kills + 1, QuestEventManager.Current.challengeCredits[NecroChallenges.SnakeKill]);

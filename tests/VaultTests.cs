@@ -363,7 +363,7 @@ namespace Tests
             NecromancyValue.Level = 0;
             P.SetCVar("necroZombieKillsCVar", 39f);
             int notes = P.PlayerUI.xui.CollectedItemList.CraftingSkillNotifications.Count, xp = P.killXP;
-            // the player knifes a zombie: four swings of 25 kill it, it drops its bag and gives its experience
+            // the player knifes a zombie: four swings of 25 kill it, it drops its bag at its body and gives its experience
             EntityAlive joe = Spawn("zombieJoe");
             P.inventory.SetItem(9, new ItemStack(ItemClass.GetItem("necroWpnBladeNecroKnife"), 1));
             P.inventory.SetHoldingItemIdx(9);
@@ -374,7 +374,9 @@ namespace Tests
                 for (int i = 0; i < 18; i++) Host.Frame();
             }
             Assert.True(joe.IsDead());
-            Assert.Equal(1, joe.bagsDropped);
+            EntityLootContainer sack = Host.World.Entities.list.OfType<EntityLootContainer>().Single(s => s.position == joe.position + Vector3.up * 0.5f);
+            Assert.Equal(2, sack.bag.GetItemCount(ItemClass.GetItem("resourceBone")));
+            Host.World.RemoveEntity(sack.entityId, EnumRemoveEntityReason.Despawned);
             Assert.Equal(xp + 100, P.killXP);
             Host.World.RemoveEntity(joe.entityId, EnumRemoveEntityReason.Killed);
             Assert.Equal(40f, P.GetCVar("necroZombieKillsCVar"));

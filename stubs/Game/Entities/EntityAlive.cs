@@ -54,7 +54,6 @@ public partial class EntityAlive : Entity
     public EntityAlive entityThatKilledMe;
     public int ticksNoPlayerAdjacent;
     public bool isDead;
-    public int bagsDropped;
     public List<string> navObjects = new List<string>();
     public List<OwnedEntityData> ownedEntities = new List<OwnedEntityData>();
 
@@ -186,9 +185,11 @@ public partial class EntityAlive : Entity
         if (lootDropProb > 0f && rand.RandomFloat < lootDropProb) DropBagServer();
     }
 
+    // The loot bag lies as a sack at the body, filled from the class's loot list (LootListOnDeath).
     public virtual void DropBagServer()
     {
-        bagsDropped++;
+        LootContainer loot = LootContainer.GetLootContainer(EntityClass?.GetString("LootListOnDeath"), false);
+        if (loot != null) GameManager.Instance.DropContentInLootContainerServer(entityId, "DroppedLootContainer", position + Vector3.up * 0.5f, loot.items.ConvertAll(i => i.Clone()).ToArray(), true);
     }
 
     // Targets

@@ -9,6 +9,8 @@ public partial class LootContainer
     public static Dictionary<string, LootContainer> lootList = new Dictionary<string, LootContainer>();
 
     public string Name;
+    // What a bag of this list holds.
+    public List<ItemStack> items = new List<ItemStack>();
 
     public LootContainer(string _name)
     {

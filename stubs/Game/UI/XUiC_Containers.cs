@@ -90,14 +90,44 @@ public partial class XUiC_BagContainer : XUiC_ItemStackGrid
     }
 }
 
-// The container buttons; each press is written to Actions (moving the items is the windows' business, not drawn here).
+// The container buttons; each press but Move All is written to Actions (moving the items is the windows' business, not drawn here).
 public partial class XUiC_ContainerStandardControls : XUiController
 {
     public static readonly List<string> Actions = new List<string>();
 
+    // A container window's Take All moves its stacks into the player's backpack, as far as they fit; the backpack's
+    // Move All moves the backpack into the open container (the loot window's, else the bag window's).
     public virtual void MoveAll()
     {
-        Actions.Add("MoveAll");
+        ItemStack[] backpack = xui.playerUI.entityPlayer.bag.GetSlots();
+        ItemStack[] container = GetParentByType<XUiC_LootWindow>()?.te?.ItemGrid.items ?? GetParentByType<XUiC_BagStorageWindowGroup>()?.bag?.GetSlots();
+        if (container != null)
+        {
+            MoveStacks(container, backpack);
+            return;
+        }
+        XUiC_LootWindow loot = xui.GetChildByType<XUiC_LootWindow>();
+        XUiC_BagStorageWindowGroup bag = xui.GetChildByType<XUiC_BagStorageWindowGroup>();
+        container = loot != null && loot.ViewComponent.IsVisible ? loot.te?.ItemGrid.items
+            : bag != null && xui.playerUI.windowManager.IsWindowOpen(XUiC_BagStorageWindowGroup.WindowName) ? bag.bag?.GetSlots() : null;
+        if (GetParentByType<XUiC_BackpackWindow>() != null && container != null)
+        {
+            MoveStacks(backpack, container);
+        }
+    }
+
+    // Each stack tops up the same item's stacks, then takes an empty slot; what does not fit stays.
+    private static void MoveStacks(ItemStack[] _from, ItemStack[] _to)
+    {
+        Bag to = new Bag { ItemGrid = new ItemStackGrid(_to) };
+        for (int i = 0; i < _from.Length; i++)
+        {
+            if (_from[i] == null || _from[i].IsEmpty()) continue;
+            to.TryStackItem(0, _from[i]);
+            int free = Array.FindIndex(_to, s => s == null || s.IsEmpty());
+            if (_from[i].count > 0 && free >= 0) _to[free] = _from[i];
+            if (_from[i].count <= 0 || free >= 0) _from[i] = ItemStack.Empty.Clone();
+        }
     }
 
     public virtual void Sort()
