@@ -342,22 +342,15 @@ namespace Tests
             Unhold(slot);
         }
 
-        // A chalkboard block placed in the world; the game gives it its sign tile entity.
-        private static TEFeatureSignable Board(string _block, Vector3i _pos)
-        {
-            Host.World.SetBlock(_pos, Block.GetBlockValue(_block));
-            return ((TileEntityComposite)Host.World.GetTileEntity(_pos)).GetFeature<TEFeatureSignable>();
-        }
-
         [Fact]
         public void TheChalkboardWritesWithTheFontAtlasAndOnlyWritersMayEditIt()
         {
             Game.Start();
             EntityPlayerLocal p = Game.Player;
+            GUIWindowManager windows = p.PlayerUI.windowManager;
             Vector3i main = World.worldToBlockPos(p.getHeadPosition()) + new Vector3i(0, 0, 2), own = main + new Vector3i(2, 0, 0);
-            TEFeatureSignable board = Board("necroChalkboard", main);
-            TEFeatureSignable mine = Board("necroChalkboardPlayer", own);
-            string[] Edit(TEFeatureSignable _s) => _s.Parent.GetBlockActivationCommands(Host.World, _s.ToWorldPos(), _s.Parent.blockValue, p).Where(c => c.enabled).Select(c => c.text).ToArray();
+            Host.World.SetBlock(main, Block.GetBlockValue("necroChalkboard"));
+            Host.World.SetBlock(own, Block.GetBlockValue("necroChalkboardPlayer"));
             string Prompt(Vector3i _at)
             {
                 Game.LookAt(_at.ToVector3() + Vector3.one * 0.5f);
@@ -365,8 +358,15 @@ namespace Tests
                 return p.moveController.strTextLabelPointingTo;
             }
 
-            // written on, the board shows the text on its model, its material with the font's atlas, again when the font rebuilds it
-            mine.SetText("Hi");
+            // E at the player's board opens the sign window; "Hi", OK: the board shows it on its model, its material with
+            // the font's atlas, again when the font rebuilds it
+            Assert.Equal("[E] Your Chalkboard", Prompt(own));
+            Interact();
+            XUiC_SignWindow sign = p.PlayerUI.xui.GetChildByType<XUiC_SignWindow>();
+            Assert.True(windows.IsWindowOpen(XUiC_SignWindow.WindowName));
+            sign.Text = "Hi";
+            sign.Ok();
+            Assert.False(windows.IsWindowOpen(XUiC_SignWindow.WindowName));
             TextMesh text = Host.World.blockEntities[own].transform.GetComponent<TextMesh>();
             Material ink = text.GetComponent<MeshRenderer>().sharedMaterial;
             Font font = text.font;
@@ -376,17 +376,18 @@ namespace Tests
             Font.OnTextureRebuilt(font);
             Assert.Same(font.material.mainTexture, ink.mainTexture);
 
-            // the main board is locked: no edit, and no prompt where the player looks at it; the player's board is not
-            Assert.DoesNotContain("edit", Edit(board));
+            // the main board is locked: no prompt where the player looks at it, and E opens nothing
             Assert.Equal("", Prompt(main));
-            Assert.Contains("edit", Edit(mine));
-            Assert.Equal("[E] Your Chalkboard", Prompt(own));
-            p.SetRotation(Vector3.zero);
-            // with the creative menu one may write on it
-            GameStats.Set(EnumGameStats.IsCreativeMenuEnabled, true);
-            Assert.Contains("edit", Edit(board));
-            GameStats.Set(EnumGameStats.IsCreativeMenuEnabled, false);
+            Interact();
+            Assert.False(windows.IsWindowOpen(XUiC_SignWindow.WindowName));
+            // with the debug pref that lets a writer write on it, E opens the window there too
+            GamePrefs.Set(EnumGamePrefs.DebugStopEnemiesMovement, true);
+            Interact();
+            GamePrefs.Set(EnumGamePrefs.DebugStopEnemiesMovement, false);
+            Assert.True(windows.IsWindowOpen(XUiC_SignWindow.WindowName));
+            windows.Close(XUiC_SignWindow.WindowName);
 
+            p.SetRotation(Vector3.zero);
             Host.World.SetBlock(main, BlockValue.Air);
             Host.World.SetBlock(own, BlockValue.Air);
         }

@@ -1,4 +1,4 @@
-// Stand-in for 7 Days to Die's single XUi windows and widgets (HUD bars, compass, map, main menu, buttons, prompts, recipes, vehicle) (the real game cannot be had here); only what src/ uses.
+// Stand-in for 7 Days to Die's single XUi windows and widgets (HUD bars, compass, map, main menu, buttons, prompts, recipes, vehicle, sign) (the real game cannot be had here); only what src/ uses.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -87,6 +87,29 @@ public partial class XUiC_InteractionPrompt : XUiController
         {
             Shown.Add(_text);
         }
+    }
+}
+
+// The sign window: Text is what the player types in it (the sign's text at first); OK sets it on the sign and closes.
+public partial class XUiC_SignWindow : XUiController
+{
+    public const string WindowName = "signText";
+
+    public TEFeatureSignable sign;
+    public string Text;
+
+    public static void Open(XUi _xui, TEFeatureSignable _sign)
+    {
+        XUiC_SignWindow window = _xui.FindOrAddWindowGroup<XUiC_SignWindow>(WindowName);
+        window.sign = _sign;
+        window.Text = _sign.GetAuthoredText().Text;
+        _xui.playerUI.windowManager.Open(WindowName, true);
+    }
+
+    public void Ok()
+    {
+        sign.SetText(Text);
+        xui.playerUI.windowManager.Close(windowGroup);
     }
 }
 

@@ -361,6 +361,17 @@ public partial class TEFeatureSignable : TEFeatureAbs
 
     public override bool AllowBlockActivationCommand(ITileEntityFeature _module, ReadOnlySpan<char> _commandName) => true;
 
+    // "edit" opens the sign window on this sign.
+    public override bool OnBlockActivated(ReadOnlySpan<char> _commandName, WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, EntityPlayerLocal _player)
+    {
+        if (!MemoryExtensions.SequenceEqual(_commandName, "edit".AsSpan()))
+        {
+            return false;
+        }
+        XUiC_SignWindow.Open(_player.PlayerUI.xui, this);
+        return true;
+    }
+
     public override string GetActivationText(WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, EntityAlive _entityFocusing, string _activateHotkeyMarkup, string _focusedTileEntityName) =>
         _activateHotkeyMarkup + " " + _focusedTileEntityName;
 }
