@@ -124,13 +124,7 @@ public partial class EntityPlayerLocal : EntityPlayer
         {
             return;
         }
-        Vector3 point = hit.point + Origin.position;
-        Entity entity = hit.transform.GetComponent<Entity>();
-        HitInfo.bHitValid = true;
-        HitInfo.tag = entity != null ? "E_BP_Body" : "B_Mesh";
-        HitInfo.transform = entity != null ? hit.transform : null;
-        Vector3i blockPos = World.worldToBlockPos(entity != null ? point : point - hit.normal * 0.01f);
-        HitInfo.hit = new HitInfoDetails { pos = point, blockPos = blockPos, blockValue = world?.GetBlock(blockPos) ?? BlockValue.Air, distanceSq = hit.distance * hit.distance };
+        HitInfo.Set(hit, world);
     }
 }
 

@@ -141,8 +141,8 @@ public partial class ItemActionMelee : ItemActionAttack
             WorldRayHitInfo hit = holder is EntityPlayerLocal player ? player.HitInfo : null;
             if (hit == null && Physics.Raycast(holder.getHeadPosition() - Origin.position, Quaternion.Euler(holder.rotation.x, holder.rotation.y, 0f) * Vector3.forward, out RaycastHit ray, Range))
             {
-                Entity entity = ray.transform.GetComponent<Entity>();
-                hit = new WorldRayHitInfo { bHitValid = true, tag = entity != null ? "E_BP_Body" : "B_Mesh", transform = entity != null ? ray.transform : null, hit = new HitInfoDetails { distanceSq = ray.distance * ray.distance } };
+                hit = new WorldRayHitInfo();
+                hit.Set(ray, holder.world);
             }
             if (hit != null && hit.bHitValid && hit.hit.distanceSq <= Range * Range)
             {

@@ -15,6 +15,18 @@ public partial class WorldRayHitInfo
         transform = null;
         hit = default(HitInfoDetails);
     }
+
+    // Takes what a cast hit: a body (its transform), else the solid block just behind the hit point.
+    public void Set(RaycastHit _hit, World _world)
+    {
+        Vector3 point = _hit.point + Origin.position;
+        Entity entity = _hit.transform.GetComponent<Entity>();
+        bHitValid = true;
+        tag = entity != null ? "E_BP_Body" : "B_Mesh";
+        transform = entity != null ? _hit.transform : null;
+        Vector3i blockPos = World.worldToBlockPos(entity != null ? point : point - _hit.normal * 0.01f);
+        hit = new HitInfoDetails { pos = point, blockPos = blockPos, blockValue = _world?.GetBlock(blockPos) ?? BlockValue.Air, distanceSq = _hit.distance * _hit.distance };
+    }
 }
 
 public struct HitInfoDetails
