@@ -48,6 +48,14 @@ namespace Tests
             return to.magnitude;
         }
 
+        // The player presses the interact key (E) for a frame.
+        public static void Interact()
+        {
+            Player.playerInput.Activate.WasPressed = true;
+            Host.Frame();
+            Player.playerInput.Activate.WasPressed = false;
+        }
+
         public static EntityPlayerLocal Player
         {
             get

@@ -401,9 +401,7 @@ namespace Tests
                 p.PlayerUI.windowManager.Close(BlockCollector.WindowName);
                 Host.World.SetBlockRPC(at, Block.GetBlockValue(_block));
                 Game.LookAt(new Vector3(at.x, at.y + 0.5f, at.z + 0.5f));
-                p.playerInput.Activate.WasPressed = true;
-                Host.Frame();
-                p.playerInput.Activate.WasPressed = false;
+                Game.Interact();
                 Assert.True(p.PlayerUI.windowManager.IsWindowOpen(BlockCollector.WindowName));
                 return (XUiC_RequiredItemStack)p.PlayerUI.xui.GetChildByType<XUiC_DewCollectorModGrid>().itemControllers[0];
             }

@@ -307,9 +307,7 @@ namespace Tests
         private static void PressInteract()
         {
             Host.Frame();
-            Player.playerInput.Activate.WasPressed = true;
-            Host.Frame();
-            Player.playerInput.Activate.WasPressed = false;
+            Game.Interact();
         }
 
         [Fact]

@@ -77,7 +77,7 @@ namespace Tests
             Game.LookAt(steed.getChestPosition());
             Host.Frame();
             Assert.Equal("Bone Steed", Game.Player.moveController.strTextLabelPointingTo);
-            Interact();
+            Game.Interact();
             Host.Frame();
             Assert.True(engine.isRunning);
             Frames(minute);
@@ -107,7 +107,7 @@ namespace Tests
             Assert.Equal(Color.white, eyes.GetComponent<MeshRenderer>().m_PropertyBlock.colors["_EmissionColor"]);
 
             Game.Player.PlayerUI.windowManager.Close("vehicle");
-            Interact();
+            Game.Interact();
             Assert.Null(Game.Player.AttachedToEntity);
             Game.Player.SetRotation(Vector3.zero);
             DataLoader.assets.Remove(VanillaPrefab);
@@ -173,15 +173,7 @@ namespace Tests
             Host.World.RemoveEntity(steed.entityId, EnumRemoveEntityReason.Despawned);
         }
 
-        // The player presses the interact key (E) for a frame.
-        private static void Interact()
-        {
-            Game.Player.playerInput.Activate.WasPressed = true;
-            Host.Frame();
-            Game.Player.playerInput.Activate.WasPressed = false;
-        }
-
-        // 20 frames, a second: past the blood tide driver's half-second buff check.
+        // 20 frames, two thirds of a second: past the blood tide driver's half-second buff check.
         private static void Frames(int _n = 20)
         {
             for (int i = 0; i < _n; i++) Host.Frame();
@@ -393,7 +385,7 @@ namespace Tests
             // E at the player's board opens the sign window; "Hi", OK: the board shows it on its model, its material with
             // the font's atlas, again when the font rebuilds it
             Assert.Equal("[E] Your Chalkboard", Prompt(own));
-            Interact();
+            Game.Interact();
             XUiC_SignWindow sign = p.PlayerUI.xui.GetChildByType<XUiC_SignWindow>();
             Assert.True(windows.IsWindowOpen(XUiC_SignWindow.WindowName));
             sign.Text = "Hi";
@@ -410,11 +402,11 @@ namespace Tests
 
             // the main board is locked: no prompt where the player looks at it, and E opens nothing
             Assert.Equal("", Prompt(main));
-            Interact();
+            Game.Interact();
             Assert.False(windows.IsWindowOpen(XUiC_SignWindow.WindowName));
             // with the debug pref that lets a writer write on it, E opens the window there too
             GamePrefs.Set(EnumGamePrefs.DebugStopEnemiesMovement, true);
-            Interact();
+            Game.Interact();
             GamePrefs.Set(EnumGamePrefs.DebugStopEnemiesMovement, false);
             Assert.True(windows.IsWindowOpen(XUiC_SignWindow.WindowName));
             windows.Close(XUiC_SignWindow.WindowName);
