@@ -336,8 +336,7 @@ namespace Example
 
         // The game's XML data in its own shape, inside <configs><append xpath="/items"> as a mod's Config/ has it:
         // items, item modifiers, blocks, entity classes, vehicles, buffs, windows, atlases, screen effects, particle effects,
-        // paints, loot lists, spawners, entity groups, crafting skills, recipes and localization entries (key,
-        // english).
+        // paints, loot lists, spawners, entity groups, crafting skills, recipes and localization entries (key, english).
         public static void LoadData(string _file)
         {
             XElement root = XDocument.Load(_file).Root;
