@@ -522,6 +522,11 @@ namespace Example
                     field.SetValue(controller, Enum.Parse(field.FieldType, a.Value));
                 }
             }
+            // a button shows the localized text of its caption_key
+            if (controller is XUiC_SimpleButton button && _e.Attribute("caption_key") != null)
+            {
+                button.Text = Localization.Get(_e.Attribute("caption_key").Value);
+            }
             string id = _e.Attribute("name")?.Value;
             switch (_e.Name.LocalName)
             {

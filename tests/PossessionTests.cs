@@ -103,7 +103,7 @@ namespace Tests
             TileEntityComposite box = (TileEntityComposite)Host.World.GetTileEntity(at);
             box.GetFeature<TEFeatureLockable>().locked = _locked;
             TEFeatureStorage storage = box.GetFeature<TEFeatureStorage>();
-            storage.ItemGrid = new ItemStackGrid(_items);
+            for (int i = 0; i < _items.Length; i++) storage.UpdateSlot(i, _items[i]);
             return storage;
         }
 

@@ -82,6 +82,16 @@ namespace Tests
             Assert.True(engine.isRunning);
             Frames(minute);
             Assert.Equal(60f, tank.GetFuelLevel(), 2);
+            // E gets off: the engine stops and the blood stays; E gets on again and it starts
+            Game.Interact();
+            Assert.False(engine.isRunning);
+            float blood = tank.GetFuelLevel();
+            Frames(minute / 2);
+            Assert.Equal(blood, tank.GetFuelLevel());
+            Game.LookAt(steed.getChestPosition());
+            Game.Interact();
+            Host.Frame();
+            Assert.True(engine.isRunning);
             Frames(minute + 30);
             Assert.False(engine.isRunning);
             Assert.True(v.itemValue.GetModification(0).IsEmpty());

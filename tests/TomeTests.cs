@@ -30,6 +30,7 @@ namespace Tests
         [Fact]
         public void TheTomeOpensOnItsContentsAndTurnsAChaptersPages()
         {
+            Game.Start();
             ulong time = Host.World.worldTime;
             Host.World.worldTime = 0;
             try
@@ -50,6 +51,8 @@ namespace Tests
             Assert.Equal("Contents", Label(tome, "lblTitle"));
             // the chapters open from the start, in one centred column, on one page
             Assert.Equal(new[] { "The Necromancer", "The Knife", "Possession", "The Rat" }, Contents(tome));
+            // the four page buttons show their captions
+            Assert.Equal(new[] { "Contents", "Previous", "Next", "Close" }, new[] { "btnToc", "btnPrev", "btnNext", "btnClose" }.Select(b => Button(tome, b).Text));
             Assert.Equal(370, Button(tome, "btnCh4").ViewComponent.Position.x);
             Assert.False(Button(tome, "btnNext").ViewComponent.IsVisible);
             Assert.False(Button(tome, "btnToc").ViewComponent.IsVisible);

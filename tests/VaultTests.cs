@@ -230,6 +230,38 @@ namespace Tests
         });
 
         [Fact]
+        public void APlacedBoxHoldsWhatThePlayerMovesInAndGoesIntoTheVaultOnlyEmpty() => Restoring(() =>
+        {
+            NecromancyValue.Level = 10;
+            Vaults[P.entityId] = new Bag(new Vector2i(1, 1), XUiC_ItemStack.StackLocationTypes.Equipment);
+            ItemValue bone = ItemClass.GetItem("resourceBone"), coal = ItemClass.GetItem("resourceCoal");
+            ItemStack[] backpack = P.bag.GetSlots();
+            P.bag.SetSlots(new[] { new ItemStack(bone, 3), new ItemStack(coal, 2) });
+            // the player places a box and opens it with E; the backpack's Move All puts its bones and coal in it
+            Host.World.SetBlockRPC(BlockPos, Block.GetBlockValue("cntCardboardBox"));
+            Game.LookAt(new Vector3(BlockPos.x, BlockPos.y + 0.5f, BlockPos.z + 0.5f));
+            Game.Interact();
+            Assert.True(Windows.IsWindowOpen("looting"));
+            P.PlayerUI.xui.GetChildByType<XUiC_BackpackWindow>().GetChildByType<XUiC_ContainerStandardControls>().MoveAll();
+            Assert.True(P.bag.IsEmpty());
+            // the vault will not take the box while it holds them
+            Windows.Close("looting");
+            Hold(Bracelet, Sphere(0f));
+            Release(0);
+            Assert.Equal("Empty it before picking it up.", GameManager.Tooltips.Last());
+            // Take All brings them back, and the empty box goes into the vault
+            Game.Interact();
+            P.PlayerUI.xui.GetChildByType<XUiC_LootWindow>().GetChildByType<XUiC_ContainerStandardControls>().MoveAll();
+            Assert.Equal(3, P.bag.GetItemCount(bone));
+            Assert.Equal(2, P.bag.GetItemCount(coal));
+            Windows.Close("looting");
+            Release(0);
+            FramesWhile(() => Windows.IsWindowOpen("timer"));
+            Assert.Equal("cntCardboardBox", Vaults[P.entityId].GetSlots()[0].itemValue.ItemClass.Name);
+            P.bag.SetSlots(backpack);
+        });
+
+        [Fact]
         public void TheVaultIsSavedWithThePlayerAndKeptUnreadWhenItMustNotBeRead() => Restoring(() =>
         {
             NecromancyValue.Level = 10;
@@ -376,7 +408,17 @@ namespace Tests
             Assert.True(joe.IsDead());
             EntityLootContainer sack = Host.World.Entities.list.OfType<EntityLootContainer>().Single(s => s.position == joe.position + Vector3.up * 0.5f);
             Assert.Equal(2, sack.bag.GetItemCount(ItemClass.GetItem("resourceBone")));
-            Host.World.RemoveEntity(sack.entityId, EnumRemoveEntityReason.Despawned);
+            // the body lies down: the player looks at the sack, E opens it, Take All empties it, closed it goes
+            ItemStack[] backpack = P.bag.GetSlots();
+            P.bag.SetSlots(ItemStack.CreateArray(8));
+            Game.LookAt(sack.position + Vector3.up * 0.25f);
+            Assert.Equal("Loot Bag", P.moveController.strTextLabelPointingTo);
+            Game.Interact();
+            P.PlayerUI.xui.GetChildByType<XUiC_BagStorageWindowGroup>().containerWindow.standardControls.MoveAll();
+            Assert.Equal(2, P.bag.GetItemCount(ItemClass.GetItem("resourceBone")));
+            P.bag.SetSlots(backpack);
+            Windows.CloseAllOpenModalWindows();
+            Assert.Null(Host.World.GetEntity(sack.entityId));
             Assert.Equal(xp + 100, P.killXP);
             Host.World.RemoveEntity(joe.entityId, EnumRemoveEntityReason.Killed);
             Assert.Equal(40f, P.GetCVar("necroZombieKillsCVar"));

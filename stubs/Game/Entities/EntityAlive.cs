@@ -161,6 +161,13 @@ public partial class EntityAlive : Entity
         if (isDead) return;
         Health = 0;
         isDead = true;
+        // the dead body falls and lies on the ground: its box lies flat, as long as the body stood tall
+        BoxCollider body = GetComponent<BoxCollider>();
+        if (body != null)
+        {
+            body.size = new Vector3(0.6f, 0.3f, physicsHeight);
+            body.center = new Vector3(0f, 0.15f, 0f);
+        }
         ClientKill(_dmResponse);
     }
 

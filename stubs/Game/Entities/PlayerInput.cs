@@ -52,13 +52,14 @@ public partial class PlayerMoveController : MonoBehaviour
         HandleInteraction(input.Activate.WasPressed || input.PermanentActions.Activate.WasPressed);
     }
 
-    // The interact key uses what the player looks at: a vehicle seats the player (the key again gets off), a container
-    // opens (its lock granted), a block runs its first enabled command.
+    // The interact key uses what the player looks at: a vehicle seats the player (the key again gets off and stops the
+    // engine), a container opens (its lock granted), a block runs its first enabled command.
     public virtual void HandleInteraction(bool _activate)
     {
         if (_activate && entityPlayerLocal.AttachedToEntity is EntityVehicle ridden)
         {
             ridden.HasDriver = false;
+            ridden.GetVehicle().FindPart<VPEngine>()?.stopEngine(true);
             entityPlayerLocal.AttachedToEntity = entityPlayerLocal.PlayerUI.xui.Vehicle.CurrentVehicle = null;
             return;
         }

@@ -289,10 +289,12 @@ public partial class XUiC_LootWindowGroup : XUiController
         }
     }
 
+    // Closed, the container is no longer in use.
     public override void OnClose()
     {
         base.OnClose();
         lootWindow.ViewComponent.IsVisible = false;
+        lootWindow.te?.Parent?.SetUserAccessing(false);
         xui.playerUI.windowManager.Close(BackpackWindow);
     }
 }

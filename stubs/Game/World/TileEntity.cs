@@ -281,8 +281,12 @@ public partial class TEFeatureStorage : TEFeatureAbs, ILockTarget
     public override string GetActivationText(WorldBase _world, Vector3i _blockPos, BlockValue _blockValue, EntityAlive _entityFocusing, string _activateHotkeyMarkup, string _focusedTileEntityName) =>
         _activateHotkeyMarkup + " " + _focusedTileEntityName;
 
-    // Placed, the storage takes the lock its block has beside it.
-    public override void OnAdded(Vector3i _blockPos, BlockValue _blockValue) => lockFeature = Parent.GetFeature<TEFeatureLockable>();
+    // Placed, the storage takes the lock its block has beside it and the slots its block's data gives (StorageSlots).
+    public override void OnAdded(Vector3i _blockPos, BlockValue _blockValue)
+    {
+        lockFeature = Parent.GetFeature<TEFeatureLockable>();
+        ItemGrid = new ItemStackGrid(_blockValue.Block.Properties.GetInt("StorageSlots"));
+    }
 
     // Answer of LockManager to a lock request: on success the container is open for the local player, in the loot window.
     public void OnLockResponseLocal(bool _success)
