@@ -22,7 +22,7 @@ namespace Tests
         private static Dictionary<int, Bag> Vaults => Patch_ItemActionEat_ExecuteAction_SpatialVault.PlayerVaults;
 
         // Runs the test with the player's state put back afterwards: held slot, cvars, necromancy level,
-        // vault caches, position, where the player looks, windows, world block at BlockPos.
+        // vault caches, backpack, position, where the player looks, windows, world block at BlockPos.
         private static void Restoring(Action _test)
         {
             Game.Start();
@@ -32,6 +32,7 @@ namespace Tests
             int level = NecromancyValue.Level;
             var vaults = new Dictionary<int, Bag>(Vaults);
             Bag lastLoaded = SpatialVaultPersistence.LastLoadedVault;
+            ItemStack[] backpack = P.bag.GetSlots();
             Vector3 pos = P.position;
             Vector3 look = P.rotation;
             try
@@ -52,6 +53,7 @@ namespace Tests
                 SpatialVaultPersistence.LastLoadedVault = lastLoaded;
                 SpatialVaultPersistence.UnreadableByEntity.Remove(P.entityId);
                 P.PersistentPlayerData.HasBedrollPos = false;
+                P.bag.SetSlots(backpack);
                 P.SetPosition(pos);
                 P.SetRotation(look);
                 Host.World.SetBlockRPC(BlockPos, BlockValue.Air);
@@ -235,7 +237,6 @@ namespace Tests
             NecromancyValue.Level = 10;
             Vaults[P.entityId] = new Bag(new Vector2i(1, 1), XUiC_ItemStack.StackLocationTypes.Equipment);
             ItemValue bone = ItemClass.GetItem("resourceBone"), coal = ItemClass.GetItem("resourceCoal");
-            ItemStack[] backpack = P.bag.GetSlots();
             P.bag.SetSlots(new[] { new ItemStack(bone, 3), new ItemStack(coal, 2) });
             // the player places a box and opens it with E; the backpack's Move All puts its bones and coal in it
             Host.World.SetBlockRPC(BlockPos, Block.GetBlockValue("cntCardboardBox"));
@@ -258,7 +259,6 @@ namespace Tests
             Release(0);
             FramesWhile(() => Windows.IsWindowOpen("timer"));
             Assert.Equal("cntCardboardBox", Vaults[P.entityId].GetSlots()[0].itemValue.ItemClass.Name);
-            P.bag.SetSlots(backpack);
         });
 
         [Fact]
@@ -409,14 +409,12 @@ namespace Tests
             EntityLootContainer sack = Host.World.Entities.list.OfType<EntityLootContainer>().Single(s => s.position == joe.position + Vector3.up * 0.5f);
             Assert.Equal(2, sack.bag.GetItemCount(ItemClass.GetItem("resourceBone")));
             // the body lies down: the player looks at the sack, E opens it, Take All empties it, closed it goes
-            ItemStack[] backpack = P.bag.GetSlots();
             P.bag.SetSlots(ItemStack.CreateArray(8));
             Game.LookAt(sack.position + Vector3.up * 0.25f);
             Assert.Equal("Loot Bag", P.moveController.strTextLabelPointingTo);
             Game.Interact();
             P.PlayerUI.xui.GetChildByType<XUiC_BagStorageWindowGroup>().containerWindow.standardControls.MoveAll();
             Assert.Equal(2, P.bag.GetItemCount(ItemClass.GetItem("resourceBone")));
-            P.bag.SetSlots(backpack);
             Windows.CloseAllOpenModalWindows();
             Assert.Null(Host.World.GetEntity(sack.entityId));
             Assert.Equal(xp + 100, P.killXP);
