@@ -348,24 +348,35 @@ namespace Tests
         {
             Game.Start();
             EntityPlayerLocal p = Game.Player;
-            // a placed centre skull decoration: the block's model with its skull and collider
-            var block = new GameObject("necroSkullDecorCenterPrefab(Clone)");
-            BoxCollider box = block.AddComponent<BoxCollider>();
-            var skull = new GameObject("skull");
-            skull.transform.SetParent(block.transform, false);
-            skull.transform.localPosition = new Vector3(0f, 0.2f, 0f);
-            skull.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(0.4f, 0.4f, 0.4f)) };
+            // the centre skull decoration's model as the game loads it, with its skull and collider, and a placed copy
+            var prefab = new GameObject("necroSkullDecorCenterPrefab");
+            prefab.AddComponent<BoxCollider>();
+            var part = new GameObject("skull");
+            part.transform.SetParent(prefab.transform, false);
+            part.transform.localPosition = new Vector3(0f, 0.2f, 0f);
+            part.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(0.4f, 0.4f, 0.4f)) };
+            DataLoader.assets[prefab.name] = prefab;
+            GameObject block = Object.Instantiate(prefab);
+            BoxCollider box = block.GetComponent<BoxCollider>();
+            GameObject skull = block.transform.GetChild(0).gameObject;
 
             string said = Game.Run("necroskulldecor center pos 10 0 0");
             Assert.Contains("center: черепов 1, сдвиг (см) 10 0 0", said);
             Assert.Contains("габарит (м) от -0.1 0 -0.2 до 0.3 0.4 0.2 - в клетке", said);
             Assert.Equal(new Vector3(0.1f, 0.2f, 0f), skull.transform.localPosition);
+            // the loaded model is left as it is: a skull placed after the command gets the offset once
+            GameObject second = Object.Instantiate(prefab);
+            Game.Run("necroskulldecor center pos 10 0 0");
+            Assert.Equal(new Vector3(0.1f, 0.2f, 0f), second.transform.GetChild(0).localPosition);
+            Object.Destroy(second);
             Assert.Contains("ВЫЛЕЗАЕТ ИЗ КЛЕТКИ", Game.Run("necroskulldecor center scale 3"));
             Assert.Contains("center|back", Game.Run("necroskulldecor center scale 0"));
             Game.Run("necroskulldecor center off");
             Assert.Equal(new Vector3(0f, 0.2f, 0f), skull.transform.localPosition);
             Assert.Equal(new Vector3(0.4f, 0.4f, 0.4f), box.size);
             Object.Destroy(block);
+            DataLoader.assets.Remove(prefab.name);
+            Object.Destroy(prefab);
 
             // the block-shape wheel of the held decoration: leave decoration mode, or centre/back
             int held = Hold("necroSkullDecorCenter");

@@ -451,6 +451,12 @@ namespace Tests
             Windows.Close("bagStorage");
             Assert.Null(Host.World.GetEntity(sack.entityId));
             Assert.DoesNotContain(marker, P.Waypoints.Collection.list);
+            // a bag file that cannot be read is left as it is when the bag is opened and closed
+            File.WriteAllBytes(file, new byte[] { 99 });
+            WolfBag.Forget();
+            Tap(In.Secondary);
+            Windows.Close("bagStorage");
+            Assert.Equal(new byte[] { 99 }, File.ReadAllBytes(file));
             Possession.Exit("test");
             Remove(wolf);
             NoBag("wolfbag");
@@ -503,6 +509,19 @@ namespace Tests
             Windows.CloseAllOpenModalWindows();
             Assert.Null(Host.World.GetEntity(sack.entityId));
             Assert.DoesNotContain(marker, P.Waypoints.Collection.list);
+            // a bag file that cannot be read is left as it is when the bag is opened and closed
+            File.WriteAllBytes(file, new byte[] { 99 });
+            ZombieBag.Forget();
+            boe = Spawn("zombieBoe", P.position + V(0f, 3f));
+            Assert.True(Possession.Enter(P, boe));
+            Input.axes["Mouse ScrollWheel"] = 1f;
+            Host.Frame();
+            Input.axes.Remove("Mouse ScrollWheel");
+            Tap(In.Primary);
+            Assert.True(Windows.IsWindowOpen("bagStorage"));
+            Possession.Exit("test");
+            Assert.Equal(new byte[] { 99 }, File.ReadAllBytes(file));
+            Remove(boe);
             NoBag("zombiebag");
         }
 
@@ -519,6 +538,11 @@ namespace Tests
             Host.Frame();
             Host.Frame();
             Host.Seen();
+            // a sack another player holds open stays shut, and E opens it once let go
+            LockManager.Instance.heldByOthers.Add(sack);
+            Tap(In.Activate);
+            Assert.False(Windows.IsWindowOpen("bagStorage"));
+            LockManager.Instance.heldByOthers.Clear();
             // E opens the sack, named in the prompt and the window, beside the backpack; take all moves it into the wolf's bag
             Assert.EndsWith(" Search Loot Bag", XUiC_InteractionPrompt.Text);
             Tap(In.Activate);

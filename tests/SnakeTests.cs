@@ -203,6 +203,13 @@ namespace Tests
             EntityAlive stray = Spawn(SnakeMode.SnakeClassName, Game.Player.position + Vector3.right * -3f);
             EntityAlive zombie = Spawn("zombieArlene", Game.Player.position + Vector3.right * 40f);
             zombie.Buffs.AddBuff("buffNecroSnakeSight");
+            // while another player is in the world, the snake and its sight may be that player's: they stay
+            EntityPlayer other = new EntityPlayer();
+            Host.World.SpawnEntityInWorld(other);
+            Frames(61);
+            Assert.NotNull(Host.World.GetEntity(stray.entityId));
+            Assert.True(zombie.Buffs.HasBuff("buffNecroSnakeSight"));
+            Host.World.RemoveEntity(other.entityId, EnumRemoveEntityReason.Unloaded);
             Frames(61);
             Assert.Null(Host.World.GetEntity(stray.entityId));
             Assert.False(zombie.Buffs.HasBuff("buffNecroSnakeSight"));

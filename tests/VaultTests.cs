@@ -302,6 +302,19 @@ namespace Tests
             Load(saved);
             Assert.False(SpatialVaultPersistence.IsLocked(P));
             Assert.Equal(1, Vaults[P.entityId].GetUsedSlotCount());
+
+            // the host, with no vault, reads another player's file with one: the host's save stays without a vault
+            Vaults.Remove(P.entityId);
+            SpatialVaultPersistence.LastLoadedVault = null;
+            byte[] other = (byte[])saved.Clone();
+            BitConverter.GetBytes(P.entityId + 1).CopyTo(other, 4);
+            using (PooledBinaryReader br = MemoryPools.poolBinaryReader.AllocSync())
+            {
+                br.SetBaseStream(new MemoryStream(other));
+                new PlayerDataFile().Read(br, br.ReadUInt32());
+            }
+            Load(Save());
+            Assert.False(Vaults.ContainsKey(P.entityId));
         });
 
         [Fact]

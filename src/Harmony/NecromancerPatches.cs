@@ -19,6 +19,8 @@ namespace NecromancerTome {
 		private const float PickupAimDeg = 25f;
 		private static global::Bag _bag;
 		private static string _dir;
+		// The file could not be read: it is left as it is, the bag is not saved over it.
+		private static bool _unread;
 
 		private static string FilePath {
 			get {
@@ -34,6 +36,7 @@ namespace NecromancerTome {
 			}
 			_dir = dir;
 			_bag = null;
+			_unread = false;
 			try {
 				if (File.Exists(FilePath)) {
 					_bag = SpatialVaultPersistence.ParsePayload(File.ReadAllBytes(FilePath));
@@ -41,6 +44,7 @@ namespace NecromancerTome {
 			} catch (Exception e) {
 				Debug.LogWarning("[NecromancerTome] WolfBag: файл сумки не прочитан (" + e.Message + ") - оставлен как есть, сумка пустая");
 				_bag = new global::Bag(new global::Vector2i(Slots, 1), global::XUiC_ItemStack.StackLocationTypes.Equipment, null);
+				_unread = true;
 				return _bag;
 			}
 			if (_bag == null) {
@@ -76,6 +80,9 @@ namespace NecromancerTome {
 		// An empty bag removes its file.
 		private static void Save() {
 			Version++;
+			if (_unread) {
+				return;
+			}
 			try {
 				if (_bag == null || _bag.IsEmpty()) {
 					if (File.Exists(FilePath)) {

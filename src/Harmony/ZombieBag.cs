@@ -13,6 +13,8 @@ namespace NecromancerTome {
 		public static bool WindowOpen;
 		private static global::Bag _bag;
 		private static string _dir;
+		// The file could not be read: it is left as it is, the bag is not saved over it.
+		private static bool _unread;
 
 		public static bool Active {
 			get {
@@ -35,12 +37,14 @@ namespace NecromancerTome {
 				}
 				_dir = dir;
 				_bag = null;
+				_unread = false;
 				try {
 					if (File.Exists(FilePath)) {
 						_bag = SpatialVaultPersistence.ParsePayload(File.ReadAllBytes(FilePath));
 					}
 				} catch (Exception e) {
 					Debug.LogWarning("[NecromancerTome] ZombieBag: файл сумки не прочитан (" + e.Message + ") - сумка пустая");
+					_unread = true;
 				}
 				if (_bag == null) {
 					_bag = new global::Bag(new global::Vector2i(WolfBag.Slots, 1), global::XUiC_ItemStack.StackLocationTypes.Equipment, null);
@@ -53,6 +57,9 @@ namespace NecromancerTome {
 
 		// An empty bag removes its file.
 		public static void SaveNow() {
+			if (_unread) {
+				return;
+			}
 			try {
 				if (_bag == null || _bag.IsEmpty()) {
 					if (File.Exists(FilePath)) {

@@ -18,11 +18,15 @@ namespace NecromancerTome
             string[] lines;
             try
             {
-                lines = File.ReadAllLines(CmdFile);
-                if (lines.Length == 0)
-                    return;
-                // Emptied before running, so a line is never run twice.
-                File.WriteAllText(CmdFile, "");
+                // Read and emptied through one handle that no writer shares, before running: a line is never run twice,
+                // and none written between the read and the emptying is lost.
+                using (FileStream file = new FileStream(CmdFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                {
+                    lines = new StreamReader(file).ReadToEnd().Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
+                    if (lines.Length == 0)
+                        return;
+                    file.SetLength(0);
+                }
             }
             catch (IOException e)
             {

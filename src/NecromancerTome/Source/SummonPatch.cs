@@ -80,7 +80,7 @@ namespace NecromancerTome
 			}
 		}
 
-		public static void Postfix(ItemActionSpawnEntity __instance)
+		public static void Postfix(ItemActionSpawnEntity __instance, ItemActionData _actionData)
 		{
 			if (!summonAllowedThisCall) return;
 			summonAllowedThisCall = false;
@@ -91,10 +91,11 @@ namespace NecromancerTome
 			if (world == null || world.EntityAlives == null) return;
 
 			int classId = EntityClass.GetId(__instance.entityToSpawn);
+			List<OwnedEntityData> owned = _actionData.invData.holdingEntity.GetOwnedEntities(classId);
 			for (int i = world.EntityAlives.Count - 1; i >= 0; i--)
 			{
 				EntityAlive pet = world.EntityAlives[i];
-				if (pet != null && pet.entityClass == classId && pet.GetAttackTarget() != null)
+				if (pet != null && pet.entityClass == classId && pet.GetAttackTarget() != null && owned.Exists(o => o.Id == pet.entityId))
 				{
 					pet.SetAttackTarget(null, 0);
 					UnityEngine.Debug.Log("[NecromancerTome] SummonPatch: cleared the target vanilla Spawn handed to fresh pet " + pet.entityId + " (this species never attacks on its own)");

@@ -278,6 +278,10 @@ namespace NecromancerTome
                     {
                         uvBase += vertices.Length;
                     }
+                    if (skinned != null)
+                    {
+                        Object.Destroy(mesh);
+                    }
                 }
 
                 string folder = Path.Combine(global::GameIO.GetUserGameDataDir(), "NecroMailbox", "obj");

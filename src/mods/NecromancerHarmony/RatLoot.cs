@@ -271,9 +271,9 @@ namespace NecromancerTome
         [HarmonyPatch(typeof(Entity), "OnLockResponseLocal")]
         public static class Patch_Entity_OnLockResponseLocal
         {
-            public static void Postfix(Entity __instance, bool __result)
+            public static void Postfix(Entity __instance, bool _success)
             {
-                if (__result || !Viewing || _viewBag == null || __instance != _viewBag) return;
+                if (_success || !Viewing || _viewBag == null || __instance != _viewBag) return;
                 Viewing = false;
                 _viewBag = null;
             }

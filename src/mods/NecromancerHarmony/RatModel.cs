@@ -88,6 +88,9 @@ namespace NecromancerTome
                     if (smr.bones == null || smr.bones.Length != _mesh.bindposes.Length)
                     {
                         Debug.LogWarning("[NecromancerTome] RatModel: у волка " + (smr.bones?.Length ?? 0) + " костей, у крысы " + _mesh.bindposes.Length + " - модель не поставлена");
+                        // шерсть, уже скрытая раньше в иерархии, остаётся у волка
+                        foreach (SkinnedMeshRenderer hair in _model.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+                            if (hair.name == "DireWolfHair") { hair.enabled = true; hair.forceRenderingOff = false; }
                         return;
                     }
                     smr.sharedMesh = _mesh;

@@ -65,14 +65,13 @@ public partial class Entity : MonoBehaviour
 
     // The lock manager's answer to a lock request on this entity (a loot bag): true when it may be opened; the bag
     // then opens in the bag window, and goes away when the window closes on it emptied.
-    public virtual bool OnLockResponseLocal(bool _success)
+    public virtual void OnLockResponseLocal(bool _success)
     {
         XUi xui = LocalPlayerUI.GetUIForPrimaryPlayer()?.xui;
         if (_success && this is EntityContainerAbs container && xui != null)
         {
             XUiC_BagStorageWindowGroup.Open(xui, null, container.bag, null, LocalizedEntityName, null, () => { if (container.bag.IsEmpty()) container.removeBackpack(); });
         }
-        return _success;
     }
 
     // Sounds go through the game's audio manager, which records them.

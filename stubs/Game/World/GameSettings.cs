@@ -31,7 +31,7 @@ public enum EnumGamePrefs
     OptionsUiCrosshairOpacity,
     OptionsUiCrosshairSpeed,
     OptionsGfxViewDistance,
-    DebugStopEnemiesMovement,
+    DebugMenuEnabled,
 }
 
 public static class GamePrefs
@@ -45,7 +45,7 @@ public static class GamePrefs
         { EnumGamePrefs.OptionsUiCrosshairOpacity, 1f },
         { EnumGamePrefs.OptionsUiCrosshairSpeed, 1f },
         { EnumGamePrefs.OptionsGfxViewDistance, 6 },
-        { EnumGamePrefs.DebugStopEnemiesMovement, false },
+        { EnumGamePrefs.DebugMenuEnabled, false },
     };
 
     public static bool GetBool(EnumGamePrefs _eProperty) => (bool)values[_eProperty];

@@ -446,17 +446,18 @@ public partial class TileEntityLootContainer : TileEntity {}
 
 public partial interface ILockTarget {}
 
-// Lock requests for containers; there is one local user here, so a request is granted at once and answered to the container.
+// Lock requests for containers, answered at once to the container: granted, unless another player holds it open.
 public class LockManager
 {
     public static LockManager Instance = new LockManager();
 
     public readonly List<ILockTarget> requests = new List<ILockTarget>();
+    public readonly List<ILockTarget> heldByOthers = new List<ILockTarget>();
 
     public void LockRequestLocal(ILockTarget _target, ushort _lockedPos)
     {
         requests.Add(_target);
-        (_target as TEFeatureStorage)?.OnLockResponseLocal(_target != null);
-        (_target as Entity)?.OnLockResponseLocal(true);
+        (_target as TEFeatureStorage)?.OnLockResponseLocal(_target != null && !heldByOthers.Contains(_target));
+        (_target as Entity)?.OnLockResponseLocal(!heldByOthers.Contains(_target));
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's GameObject (the real Unity cannot be had here); only what src/ uses.
+// Stand-in for Unity's GameObject and the Scene it is in (the real Unity cannot be had here); only what src/ uses.
 using System;
 using System.Collections.Generic;
 
@@ -26,6 +26,9 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
+
+        // The scene it is in: none (not valid) for a loaded asset, one the game's DataLoader holds, and what hangs under it.
+        public SceneManagement.Scene scene => new SceneManagement.Scene(!global::DataLoader.assets.ContainsValue(transform.root.gameObject));
 
         public bool activeSelf => m_Active;
 
@@ -164,5 +167,17 @@ namespace UnityEngine
             }
             return copy;
         }
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene
+    {
+        private readonly bool m_Valid;
+
+        internal Scene(bool valid) { m_Valid = valid; }
+
+        public bool IsValid() => m_Valid;
     }
 }

@@ -59,7 +59,7 @@ namespace NecromancerTome
                 return;
             }
             int necromancyLevel = player.Progression?.GetProgressionValue(NecromancySkillName)?.Level ?? 0;
-            int slotCount = Mathf.RoundToInt(necromancyLevel / 10f);
+            int slotCount = necromancyLevel / 10;
 
             if (slotCount <= 0)
             {
@@ -77,7 +77,7 @@ namespace NecromancerTome
                 }
                 PlayerVaults[player.entityId] = vault;
             }
-            else if (vault.SlotCount < slotCount)
+            if (vault.SlotCount < slotCount)
             {
                 vault.Resize(new Vector2i(slotCount, 1));
             }

@@ -186,7 +186,9 @@ namespace NecromancerTome
                     return;
                 }
                 SpatialVaultPersistence.Attach(__instance, bag);
-                if (bag != null)
+                // another player's file, read by the host, is not the local player's last loaded vault
+                EntityPlayerLocal local = GameManager.Instance?.World?.GetPrimaryPlayer();
+                if (bag != null && (local == null || local.entityId == __instance.id))
                 {
                     SpatialVaultPersistence.LastLoadedVault = bag;
                 }

@@ -187,13 +187,13 @@ namespace NecromancerTome
                     modValue.ItemClass.Name != ChargeItemName)
                     continue;
                 int maxUseTimes = modValue.MaxUseTimes;
-                modValue.UseTimes += _job.ChannelSeconds;
-                spent += _job.ChannelSeconds;
                 if (maxUseTimes <= 0)
                 {
                     Debug.LogWarning($"[NecromancerTome] SpatialVaultPickup: sphere in slot {slot} has MaxUseTimes 0 - nothing to spend, flask kept. Check the DegradationMax passive_effect in Config/item_modifiers.xml");
                     continue;
                 }
+                modValue.UseTimes += _job.ChannelSeconds;
+                spent += _job.ChannelSeconds;
                 if (modValue.UseTimes >= maxUseTimes)
                 {
                     braceletValue.SetModification(slot, ItemValue.None);

@@ -42,7 +42,7 @@ namespace NecromancerTome
             int n = 0;
             foreach (Transform skull in Resources.FindObjectsOfTypeAll<Transform>())
             {
-                if (skull == null || skull.name != "skull" || skull.parent == null) continue;
+                if (skull == null || skull.name != "skull" || skull.parent == null || !skull.gameObject.scene.IsValid()) continue;
                 if (KindOf(skull.parent) != _kind) continue;
 
                 int id = skull.GetInstanceID();
@@ -83,7 +83,7 @@ namespace NecromancerTome
         {
             foreach (Transform skull in Resources.FindObjectsOfTypeAll<Transform>())
             {
-                if (skull == null || skull.name != "skull" || skull.parent == null) continue;
+                if (skull == null || skull.name != "skull" || skull.parent == null || !skull.gameObject.scene.IsValid()) continue;
                 if (KindOf(skull.parent) != _kind) continue;
 
                 BoxCollider box = skull.parent.GetComponent<BoxCollider>();

@@ -337,7 +337,7 @@ namespace NecromancerTome
         }
 
 
-        // вне режима сервер подчищает оставшихся змей
+        // вне режима сервер подчищает оставшихся змей; при других игроках в мире змея может быть их, в их режиме
         private static void SweepStraySnakes(World _world)
         {
             _sweepTimer += Time.deltaTime;
@@ -347,7 +347,7 @@ namespace NecromancerTome
             }
             _sweepTimer = 0f;
 
-            if (!SingletonMonoBehaviour<ConnectionManager>.Instance.IsServer)
+            if (!SingletonMonoBehaviour<ConnectionManager>.Instance.IsServer || _world.Players.list.Count > 1)
             {
                 return;
             }

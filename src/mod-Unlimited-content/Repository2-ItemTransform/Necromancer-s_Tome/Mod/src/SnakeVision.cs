@@ -97,6 +97,11 @@ namespace NecromancerTome
 
         private static void Apply(ScreenEffects _fx)
         {
+            // то, что больше не подстроено, - исходное значение материала
+            foreach (var _pair in _savedFloats)
+            {
+                _grade.SetFloat(_pair.Key, _pair.Value);
+            }
             _grade.SetColor("_color", _tunedColor ?? DefaultColor);
             SetF("contrast", DefaultContrast);
             SetF("saturation", DefaultSaturation);
