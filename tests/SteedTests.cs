@@ -414,10 +414,10 @@ namespace Tests
             Assert.Equal("", Prompt(main));
             Game.Interact();
             Assert.False(windows.IsWindowOpen(XUiC_SignWindow.WindowName));
-            // with the debug menu on, E opens the window there too
-            GamePrefs.Set(EnumGamePrefs.DebugMenuEnabled, true);
+            // with the debug pref that lets a writer write on it, E opens the window there too
+            GamePrefs.Set(EnumGamePrefs.DebugStopEnemiesMovement, true);
             Game.Interact();
-            GamePrefs.Set(EnumGamePrefs.DebugMenuEnabled, false);
+            GamePrefs.Set(EnumGamePrefs.DebugStopEnemiesMovement, false);
             Assert.True(windows.IsWindowOpen(XUiC_SignWindow.WindowName));
             windows.Close(XUiC_SignWindow.WindowName);
 

@@ -31,7 +31,7 @@ public enum EnumGamePrefs
     OptionsUiCrosshairOpacity,
     OptionsUiCrosshairSpeed,
     OptionsGfxViewDistance,
-    DebugMenuEnabled,
+    DebugStopEnemiesMovement,
 }
 
 public static class GamePrefs
@@ -45,7 +45,7 @@ public static class GamePrefs
         { EnumGamePrefs.OptionsUiCrosshairOpacity, 1f },
         { EnumGamePrefs.OptionsUiCrosshairSpeed, 1f },
         { EnumGamePrefs.OptionsGfxViewDistance, 6 },
-        { EnumGamePrefs.DebugMenuEnabled, false },
+        { EnumGamePrefs.DebugStopEnemiesMovement, false },
     };
 
     public static bool GetBool(EnumGamePrefs _eProperty) => (bool)values[_eProperty];

@@ -40,7 +40,7 @@ namespace NecromancerTome
         {
             return (GameManager.Instance != null && GameManager.Instance.IsEditMode())
                 || GameStats.GetBool(EnumGameStats.IsCreativeMenuEnabled)
-                || GamePrefs.GetBool(EnumGamePrefs.DebugMenuEnabled);
+                || GamePrefs.GetBool(EnumGamePrefs.DebugStopEnemiesMovement);
         }
 
         /// <summary>
