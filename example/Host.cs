@@ -248,8 +248,11 @@ namespace Example
             }
         }
 
-        // The game loading the player's file: the version, the body, then the data goes onto the player.
-        public static void LoadPlayer(byte[] _bytes)
+        // The game loading the player's file: the file is read, then the data goes onto the player.
+        public static void LoadPlayer(byte[] _bytes) => ReadPlayer(_bytes).ToPlayer(Player);
+
+        // The game reading a player's file (the host reads its players' files): the version, then the body.
+        public static PlayerDataFile ReadPlayer(byte[] _bytes)
         {
             PlayerDataFile file = new PlayerDataFile();
             using (MemoryStream ms = new MemoryStream(_bytes))
@@ -258,7 +261,7 @@ namespace Example
                 br.SetBaseStream(ms);
                 file.Read(br, br.ReadUInt32());
             }
-            file.ToPlayer(Player);
+            return file;
         }
 
         private static IEnumerable<Type> SafeTypes(Assembly _assembly)

@@ -308,11 +308,7 @@ namespace Tests
             SpatialVaultPersistence.LastLoadedVault = null;
             byte[] other = (byte[])saved.Clone();
             BitConverter.GetBytes(P.entityId + 1).CopyTo(other, 4);
-            using (PooledBinaryReader br = MemoryPools.poolBinaryReader.AllocSync())
-            {
-                br.SetBaseStream(new MemoryStream(other));
-                new PlayerDataFile().Read(br, br.ReadUInt32());
-            }
+            Host.ReadPlayer(other);
             Load(Save());
             Assert.False(Vaults.ContainsKey(P.entityId));
         });

@@ -457,7 +457,8 @@ public class LockManager
     public void LockRequestLocal(ILockTarget _target, ushort _lockedPos)
     {
         requests.Add(_target);
-        (_target as TEFeatureStorage)?.OnLockResponseLocal(_target != null && !heldByOthers.Contains(_target));
-        (_target as Entity)?.OnLockResponseLocal(!heldByOthers.Contains(_target));
+        bool granted = !heldByOthers.Contains(_target);
+        (_target as TEFeatureStorage)?.OnLockResponseLocal(granted);
+        (_target as Entity)?.OnLockResponseLocal(granted);
     }
 }
