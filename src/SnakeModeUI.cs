@@ -7,6 +7,7 @@ namespace NecromancerTome
     // Knife radial: 0 - human, 1 - snake spirit, 2 - mind palace.
     // By day slots 1 and 2 show the clock instead.
     [HarmonyPatch(typeof(ItemAction), "HasRadial")]
+    [HarmonyPriority(Priority.High)] // before the hand holds' radial
     public static class Patch_ItemAction_HasRadial_SnakeKnife
     {
         public static void Postfix(ItemAction __instance, ref bool __result)
@@ -20,6 +21,7 @@ namespace NecromancerTome
 
 
     [HarmonyPatch(typeof(ItemAction), "SetupRadial")]
+    [HarmonyPriority(Priority.High)] // before the hand holds' radial
     public static class Patch_ItemAction_SetupRadial_SnakeKnife
     {
         public const string MindPalaceIcon = "ui_game_symbol_book";

@@ -7,6 +7,7 @@ namespace NecromancerTome
 	// Only one pet of each limited species may be active per owner, and only one companion at a time.
 	// The second action of a summon book possesses the active pet instead of summoning.
 	[HarmonyPatch(typeof(ItemActionSpawnEntity), "Spawn", new[] { typeof(ItemActionData) })]
+	[HarmonyPriority(Priority.High)] // before the possessed rancher's swarm
 	public static class Patch_ItemActionSpawnEntity_Spawn_PetLimit
 	{
 		public const int RecallActionIndex = 1;

@@ -168,6 +168,7 @@ public static class Patch_DynamicMeshManager_Update_Snake
 
 /// <summary>Помеченные существа при смерти лут не роняют (метка при этом снимается).</summary>
 [HarmonyPatch(typeof(EntityAlive), "dropItemOnDeath")]
+[HarmonyPriority(Priority.High)] // раньше префикса мешка жертвы: метка снимается всегда
 public static class Patch_EntityAlive_dropItemOnDeath_Snake
 {
     public static bool Prefix(EntityAlive __instance) => !SnakeControl.NoLoot.Remove(__instance.entityId);
