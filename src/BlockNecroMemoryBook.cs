@@ -105,16 +105,16 @@ namespace NecromancerTome
                 _font = DataLoader.LoadAsset<Font>(FontAsset, false);
             }
 
-            GameObject obj = existing != null ? existing.gameObject : new GameObject(AuthorChild);
-            obj.layer = _root.gameObject.layer;
-            Transform t = obj.transform;
+            GameObject label = existing != null ? existing.gameObject : new GameObject(AuthorChild);
+            label.layer = _root.gameObject.layer;
+            Transform t = label.transform;
             t.SetParent(_root, false);
             t.localPosition = AuthorPos;
             t.localRotation = Quaternion.LookRotation(Vector3.down, AuthorUp.normalized);
             t.localScale = Vector3.one;
 
-            TextMesh tm = obj.GetComponent<TextMesh>() ?? obj.AddComponent<TextMesh>();
-            MeshRenderer r = obj.GetComponent<MeshRenderer>();
+            TextMesh tm = label.GetComponent<TextMesh>() ?? label.AddComponent<TextMesh>();
+            MeshRenderer r = label.GetComponent<MeshRenderer>();
             if (_font != null)
             {
                 tm.font = _font;
@@ -139,7 +139,7 @@ namespace NecromancerTome
             r.receiveShadows = false;
             tm.characterSize = 1f;
 
-            NecroAuthorFit fit = obj.GetComponent<NecroAuthorFit>() ?? obj.AddComponent<NecroAuthorFit>();
+            NecroAuthorFit fit = label.GetComponent<NecroAuthorFit>() ?? label.AddComponent<NecroAuthorFit>();
             fit.enabled = true;
         }
     }

@@ -52,9 +52,9 @@ namespace NecromancerTome
                 return;
             }
 
-            List<BlockActivationCommand> list = new List<BlockActivationCommand>(__result ?? Array.Empty<BlockActivationCommand>());
-            list.Add(new BlockActivationCommand("take", "hand", true));
-            __result = list.ToArray();
+            List<BlockActivationCommand> commands = new List<BlockActivationCommand>(__result ?? Array.Empty<BlockActivationCommand>());
+            commands.Add(new BlockActivationCommand("take", "hand", true));
+            __result = commands.ToArray();
         }
 
         /// <summary>

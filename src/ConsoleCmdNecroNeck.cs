@@ -27,19 +27,19 @@ namespace NecromancerTome
 
         public override void Execute(List<string> _params, CommandSenderInfo _senderInfo)
         {
-            string text = ((_params.Count > 0) ? _params[0] : "show");
-            switch (text)
+            string command = ((_params.Count > 0) ? _params[0] : "show");
+            switch (command)
             {
                 case "on":
                 case "off":
-                    VultureNeck.Enabled = ((text == "on"));
+                    VultureNeck.Enabled = ((command == "on"));
                     Out("доворот шеи " + (VultureNeck.Enabled ? "включён" : "выключен"));
                     break;
                 case "mix":
                     {
-                        if (_params.Count > 1 && float.TryParse(_params[1].Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var result))
+                        if (_params.Count > 1 && float.TryParse(_params[1].Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var mix))
                         {
-                            VultureNeck.Mix = Mathf.Clamp(result, -0.5f, 1.5f);
+                            VultureNeck.Mix = Mathf.Clamp(mix, -0.5f, 1.5f);
                         }
                         Out("mix " + VultureNeck.Mix.ToString("0.##", CultureInfo.InvariantCulture));
                         break;

@@ -413,9 +413,9 @@ namespace NecromancerTome
                     continue;
                 }
                 string txt = (s.GetAuthoredText()?.Text ?? "").Trim();
-                if (int.TryParse(txt, out int num))
+                if (int.TryParse(txt, out int tag))
                 {
-                    tags[lp] = num;
+                    tags[lp] = tag;
                 }
                 else
                 {

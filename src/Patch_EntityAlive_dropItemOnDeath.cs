@@ -27,12 +27,12 @@ namespace NecromancerTome
 
             // Stock chance: the base drop chance, raised by the killer's held item,
             // times the world's bag chance.
-            float num = __instance.lootDropProb;
+            float dropChance = __instance.lootDropProb;
             if (__instance.entityThatKilledMe)
             {
-                num = EffectManager.GetValue(PassiveEffects.LootDropProb, __instance.entityThatKilledMe.inventory.holdingItemItemValue, num, __instance.entityThatKilledMe, null, default(FastTags<TagGroup.Global>), _calcEquipment: true, _useMods: true, _useMutations: true, _useProgression: true, _useBuff: true);
+                dropChance = EffectManager.GetValue(PassiveEffects.LootDropProb, __instance.entityThatKilledMe.inventory.holdingItemItemValue, dropChance, __instance.entityThatKilledMe, null, default(FastTags<TagGroup.Global>), _calcEquipment: true, _useMods: true, _useMutations: true, _useProgression: true, _useBuff: true);
             }
-            num *= LootContainer.LootBagChance;
+            dropChance *= LootContainer.LootBagChance;
 
             if (LootContainer.NoLoot)
             {
@@ -40,11 +40,11 @@ namespace NecromancerTome
                 return false;
             }
 
-            float num2 = __instance.rand.RandomFloat;
-            Debug.Log("[NecromancerTome] VictimPatch: " + __instance.entityId + " - бросок на обычный мешок: шанс " + num.ToCultureInvariantString("0.000") + " против " + num2.ToCultureInvariantString("0.000") + " -> " + ((num > num2) ? "ВЫПАЛ" : "не выпал"));
-            if (num > num2)
+            float roll = __instance.rand.RandomFloat;
+            Debug.Log("[NecromancerTome] VictimPatch: " + __instance.entityId + " - бросок на обычный мешок: шанс " + dropChance.ToCultureInvariantString("0.000") + " против " + roll.ToCultureInvariantString("0.000") + " -> " + ((dropChance > roll) ? "ВЫПАЛ" : "не выпал"));
+            if (dropChance > roll)
             {
-                __instance.lootDropProb = num;
+                __instance.lootDropProb = dropChance;
                 __instance.DropBagServer();
                 Debug.Log("[NecromancerTome] VictimPatch: " + __instance.entityId + " - обычный мешок выпал по ролу; «Жертва» ждёт в трупе");
             }

@@ -53,16 +53,16 @@ namespace NecromancerTome
                 _flyTime += Time.deltaTime;
                 if (_flyTime >= FlightSettle)
                 {
-                    float num = _hasFlight ? Mathf.Min(1f, Time.deltaTime * 4f) : 1f;
+                    float follow = _hasFlight ? Mathf.Min(1f, Time.deltaTime * 4f) : 1f;
                     for (int i = 0; i < _chain.Length; i++)
                     {
-                        Transform transform = _chain[i];
-                        if (transform == null)
+                        Transform bone = _chain[i];
+                        if (bone == null)
                         {
                             _chain = null;
                             return;
                         }
-                        _flight[i] = Quaternion.Slerp(_flight[i], transform.localRotation, num);
+                        _flight[i] = Quaternion.Slerp(_flight[i], bone.localRotation, follow);
                     }
                     _hasFlight = true;
                 }
@@ -79,16 +79,16 @@ namespace NecromancerTome
                 return;
             }
 
-            float num2 = Mix * Mathf.SmoothStep(0f, 1f, _weight);
+            float blend = Mix * Mathf.SmoothStep(0f, 1f, _weight);
             for (int j = 0; j < _chain.Length; j++)
             {
-                Transform transform2 = _chain[j];
-                if (transform2 == null)
+                Transform bone = _chain[j];
+                if (bone == null)
                 {
                     _chain = null;
                     return;
                 }
-                transform2.localRotation = Quaternion.Slerp(transform2.localRotation, _flight[j], num2);
+                bone.localRotation = Quaternion.Slerp(bone.localRotation, _flight[j], blend);
             }
         }
 
@@ -96,35 +96,35 @@ namespace NecromancerTome
         // up to FallbackChain plain parents instead.
         private static bool FindChain()
         {
-            Transform transform = _v?.emodel != null ? _v.emodel.GetHeadTransform() : null;
-            if (transform == null)
+            Transform head = _v?.emodel != null ? _v.emodel.GetHeadTransform() : null;
+            if (head == null)
             {
                 return false;
             }
-            var transformList = new System.Collections.Generic.List<Transform> { transform };
-            for (Transform transform2 = transform.parent; transform2 != null && transform2.name.ToLowerInvariant().Contains("neck"); transform2 = transform2.parent)
+            var chain = new System.Collections.Generic.List<Transform> { head };
+            for (Transform neck = head.parent; neck != null && neck.name.ToLowerInvariant().Contains("neck"); neck = neck.parent)
             {
-                transformList.Add(transform2);
+                chain.Add(neck);
             }
-            if (transformList.Count == 1)
+            if (chain.Count == 1)
             {
-                for (Transform transform3 = transform.parent; transform3 != null && transformList.Count <= FallbackChain; transform3 = transform3.parent)
+                for (Transform parent = head.parent; parent != null && chain.Count <= FallbackChain; parent = parent.parent)
                 {
-                    transformList.Add(transform3);
+                    chain.Add(parent);
                 }
             }
-            _chain = transformList.ToArray();
+            _chain = chain.ToArray();
             if (_flight == null || _flight.Length != _chain.Length)
             {
                 _flight = new Quaternion[_chain.Length];
                 _hasFlight = false;
             }
-            string text = "";
-            foreach (Transform transform4 in _chain)
+            string names = "";
+            foreach (Transform bone in _chain)
             {
-                text = text + ((text.Length > 0) ? " < " : "") + transform4.name;
+                names = names + ((names.Length > 0) ? " < " : "") + bone.name;
             }
-            Debug.Log("[NecromancerTome] VultureNeck: кости " + text);
+            Debug.Log("[NecromancerTome] VultureNeck: кости " + names);
             return true;
         }
 
