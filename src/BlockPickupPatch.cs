@@ -45,23 +45,23 @@ namespace NecromancerTome
             return false;
         }
 
-        public static void AppendTakeCommand(BlockValue _blockValue, ref BlockActivationCommand[] __result)
+        public static void AppendTakeCommand(BlockValue _blockValue, ref BlockActivationCommand[] _commands)
         {
             if (!IsTargetBlock(_blockValue))
             {
                 return;
             }
 
-            List<BlockActivationCommand> commands = new List<BlockActivationCommand>(__result ?? Array.Empty<BlockActivationCommand>());
+            List<BlockActivationCommand> commands = new List<BlockActivationCommand>(_commands ?? Array.Empty<BlockActivationCommand>());
             commands.Add(new BlockActivationCommand("take", "hand", true));
-            __result = commands.ToArray();
+            _commands = commands.ToArray();
         }
 
         /// <summary>
         /// Handles only the take command on target blocks; everything else
         /// goes on to the original method.
         /// </summary>
-        public static bool HandleTakeActivation(string _commandName, Vector3i _blockPos, BlockValue _blockValue, EntityPlayerLocal _player, ref bool __result)
+        public static bool HandleTakeActivation(string _commandName, Vector3i _blockPos, BlockValue _blockValue, EntityPlayerLocal _player, ref bool _activated)
         {
             if (_commandName != "take" || !IsTargetBlock(_blockValue))
             {
@@ -70,7 +70,7 @@ namespace NecromancerTome
 
             Debug.Log("[NecromancerTome] BlockPickupPatch: take activated on " + _blockValue.Block.GetBlockName() + " at " + _blockPos);
             Block.TakeItemWithTimer(_blockPos, _blockValue, _player, TakeDelay);
-            __result = true;
+            _activated = true;
             return false;
         }
 

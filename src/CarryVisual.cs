@@ -277,7 +277,7 @@ namespace NecromancerTome
                 Debug.Log($"[NecromancerTome] CarryVisual: кости {_c.EntityName}: " + string.Join(", ", names));
             }
 
-            Vector3 back = _c.transform.forward;
+            Vector3 forward = _c.transform.forward;
             Vector3 wingOut = _c.transform.right;
             Vector3 root = _c.transform.position;
             foreach (Transform b in order)
@@ -294,7 +294,7 @@ namespace NecromancerTome
                 }
                 else if (nm.Contains("neck") || nm.Contains("head"))
                 {
-                    outDir = (Vector3.down + back * NeckForward).normalized;
+                    outDir = (Vector3.down + forward * NeckForward).normalized;
                     necks++;
                 }
                 else

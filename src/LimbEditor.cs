@@ -147,20 +147,20 @@ namespace NecromancerTome
                     {
                         if (_params.Count >= 2)
                         {
-                            float hz = 0, hy = 0, hr = 0;
-                            if (_params.Count >= 3) Num(_params[2], out hz);
-                            if (_params.Count >= 4) Num(_params[3], out hy);
-                            if (_params.Count >= 5) Num(_params[4], out hr);
+                            float tilt = 0, back = 0, turn = 0;
+                            if (_params.Count >= 3) Num(_params[2], out tilt);
+                            if (_params.Count >= 4) Num(_params[3], out back);
+                            if (_params.Count >= 5) Num(_params[4], out turn);
                             if (HandPose.Bone(_params[1]) == null)
                             {
                                 Out("нет кости " + _params[1]);
                                 return;
                             }
                             HandPose.Overrides.Remove(_params[1]);
-                            HandPose.CamOverrides[_params[1]] = HandPose.PalmToCamera(hz, hy, hr);
+                            HandPose.CamOverrides[_params[1]] = HandPose.PalmToCamera(tilt, back, turn);
                             HandPose.Enabled = true;
-                            Out(_params[1] + " от камеры: наклон " + HandPose.F(hz) + ", от себя " +
-                                HandPose.F(hy) + ", разворот " + HandPose.F(hr));
+                            Out(_params[1] + " от камеры: наклон " + HandPose.F(tilt) + ", от себя " +
+                                HandPose.F(back) + ", разворот " + HandPose.F(turn));
                             return;
                         }
                         break;

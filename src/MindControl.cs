@@ -108,11 +108,11 @@ namespace NecromancerTome
                 for (float up = 0.15f; up <= StepUp + 0.001f; up += 0.15f)
                     if (!Blocked(nf + Vector3.up * up))
                     {
-                        var up2 = nf + Vector3.up * up;
-                        if (Physics.Raycast(up2 + Vector3.up * 0.05f - Origin.position, Vector3.down, out var ch,
+                        var stepped = nf + Vector3.up * up;
+                        if (Physics.Raycast(stepped + Vector3.up * 0.05f - Origin.position, Vector3.down, out var ch,
                             up + 0.05f, 1 << 16, QueryTriggerInteraction.Ignore))
-                            up2.y = ch.point.y + Origin.position.y;
-                        _feet = up2;
+                            stepped.y = ch.point.y + Origin.position.y;
+                        _feet = stepped;
                         return true;
                     }
             LogBlocker(nf);

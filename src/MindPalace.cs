@@ -665,7 +665,7 @@ namespace NecromancerTome
             // Рамка вокруг префаба заливается камнем.
             BlockValue stone = Block.GetBlockValue("terrStone");
 
-            int cleared = 0;
+            int filled = 0;
             for (int y = -4; y < p.size.y + 3; y++)
             {
                 for (int z = -3; z < p.size.z + 3; z++)
@@ -686,14 +686,14 @@ namespace NecromancerTome
                         if (bv.type != stone.type && (bv.isair || (blk != null && blk.shape.IsTerrain())))
                         {
                             batch.Add(new BlockChangeInfo(wp, stone, MarchingCubes.DensityTerrain));
-                            cleared++;
+                            filled++;
                         }
                     }
                 }
             }
-            if (cleared > 0)
+            if (filled > 0)
             {
-                UnityEngine.Debug.Log("[NecromancerTome] MindPalace: рамка вокруг залита камнем - " + cleared + " клеток");
+                UnityEngine.Debug.Log("[NecromancerTome] MindPalace: рамка вокруг залита камнем - " + filled + " клеток");
             }
             BlockValue bedrockBv = Block.GetBlockValue(ShellTo);
             for (int z = 0; z < p.size.z; z++)
@@ -713,10 +713,10 @@ namespace NecromancerTome
                         for (int x = 0; x < p.size.x; x++)
                         {
                             int wantY = pass == 1 ? p.size.y - 1 - y : y;
-                            bool parapet = wantY == 0 || wantY == p.size.y - 1
+                            bool shell = wantY == 0 || wantY == p.size.y - 1
                                 || x == 0 || z == 0 || x == p.size.x - 1 || z == p.size.z - 1;
                             Vector3i wp = _o + new Vector3i(x, wantY, z);
-                            if (pass == 0 && parapet || pass == 2 && !parapet)
+                            if (pass == 0 && shell || pass == 2 && !shell)
                             {
                                 if (Expected(p, x, wantY, z, out BlockValue exp, out sbyte dens))
                                 {
@@ -724,7 +724,7 @@ namespace NecromancerTome
                                 }
                                 continue;
                             }
-                            if (pass == 1 && !parapet)
+                            if (pass == 1 && !shell)
                             {
                                 batch.Add(new BlockChangeInfo(wp, BlockValue.Air, MarchingCubes.DensityAir));
                             }

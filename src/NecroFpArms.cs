@@ -159,18 +159,18 @@ namespace NecromancerTome
             _rig.name = "necroZombieArmsFP";
 
             int hold = LayerMask.NameToLayer("HoldingItem");
-            int fakeMats = 0;
+            int tintedMats = 0;
             // тонируем материалы
             foreach (var smr in _rig.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
                 smr.gameObject.layer = hold;
-                foreach (Material mtx in smr.sharedMaterials)
+                foreach (Material mat in smr.sharedMaterials)
                 {
-                    if (mtx != null && mtx.HasColor("_Tint"))
+                    if (mat != null && mat.HasColor("_Tint"))
                     {
-                        mtx.SetColor("_Tint", Tint);
-                        if (!Albedo && mtx.HasProperty("_Albedo")) mtx.SetTexture("_Albedo", null);
-                        ++fakeMats;
+                        mat.SetColor("_Tint", Tint);
+                        if (!Albedo && mat.HasProperty("_Albedo")) mat.SetTexture("_Albedo", null);
+                        ++tintedMats;
                     }
                 }
             }
@@ -182,7 +182,7 @@ namespace NecromancerTome
             _layerWasShown = _player.playerCamera != null && (_player.playerCamera.cullingMask & (1 << hold)) != 0;
             _player.ShowHoldingItemLayer(true);
 
-            Debug.Log("[NecromancerTome] FpArms: руки " + a.Name + " для " + _z.EntityName + ", серых материалов " + fakeMats + ", родитель " + mount.name);
+            Debug.Log("[NecromancerTome] FpArms: руки " + a.Name + " для " + _z.EntityName + ", серых материалов " + tintedMats + ", родитель " + mount.name);
         }
 
         /// <summary>Снимок того, что сидит перед камерой - вызывается из консоли</summary>
@@ -304,17 +304,17 @@ namespace NecromancerTome
             if (_rig == null) return "рук нет";
             string s = "";
             foreach (SkinnedMeshRenderer smr in _rig.GetComponentsInChildren<SkinnedMeshRenderer>(true))
-                foreach (Material mtx in smr.sharedMaterials)
+                foreach (Material mat in smr.sharedMaterials)
                 {
-                    if (mtx == null) continue;
-                    s += "\n  " + smr.name + " / " + mtx.name + " / " + mtx.shader.name + ":";
-                    for (int i = 0; i < mtx.shader.GetPropertyCount(); ++i)
+                    if (mat == null) continue;
+                    s += "\n  " + smr.name + " / " + mat.name + " / " + mat.shader.name + ":";
+                    for (int i = 0; i < mat.shader.GetPropertyCount(); ++i)
                     {
-                        UnityEngine.Rendering.ShaderPropertyType t = mtx.shader.GetPropertyType(i);
-                        string n = mtx.shader.GetPropertyName(i);
-                        if (t == UnityEngine.Rendering.ShaderPropertyType.Color) s += " " + n + "=" + mtx.GetColor(n);
-                        else if (t == UnityEngine.Rendering.ShaderPropertyType.Texture) s += " " + n + "[" + (mtx.GetTexture(n) != null ? mtx.GetTexture(n).name : "-") + "]";
-                        else s += " " + n + "=" + mtx.GetFloat(n).ToString("F2", CultureInfo.InvariantCulture);
+                        UnityEngine.Rendering.ShaderPropertyType t = mat.shader.GetPropertyType(i);
+                        string n = mat.shader.GetPropertyName(i);
+                        if (t == UnityEngine.Rendering.ShaderPropertyType.Color) s += " " + n + "=" + mat.GetColor(n);
+                        else if (t == UnityEngine.Rendering.ShaderPropertyType.Texture) s += " " + n + "[" + (mat.GetTexture(n) != null ? mat.GetTexture(n).name : "-") + "]";
+                        else s += " " + n + "=" + mat.GetFloat(n).ToString("F2", CultureInfo.InvariantCulture);
                     }
                 }
             return s;
@@ -323,10 +323,10 @@ namespace NecromancerTome
         /// <summary>После смены настроек: пересоздаём руки для текущего зомби</summary>
         public static void Rebuild()
         {
-            if (_rig == null || !Possession.Active || Possession.Zombie == null) return;
+            if (_rig == null || !Possession.Active || Possession.Body == null) return;
             EntityPlayerLocal p = Possession.Player;
             Hide(p);
-            Show(p, Possession.Zombie);
+            Show(p, Possession.Body);
         }
 
         /// <summary>Убрать руки и вернуть слой HoldingItem, как был</summary>

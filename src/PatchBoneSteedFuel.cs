@@ -22,8 +22,8 @@ namespace NecromancerTome
             {
                 if (steedItemType < 0)
                 {
-                    var i = ItemClass.GetItem("necroBoneSteedPlaceable", false);
-                    steedItemType = i != null ? i.type : 0;
+                    var item = ItemClass.GetItem("necroBoneSteedPlaceable", false);
+                    steedItemType = item != null ? item.type : 0;
                 }
                 return steedItemType;
             }
@@ -146,10 +146,10 @@ namespace NecromancerTome
         {
             if (_event != VehiclePart.Event.FuelRemove || !BoneSteedFuel.IsSteedTank(__instance)) return true;
             var v = __instance.vehicle;
-            bool was = BoneSteedFuel.FuelOf(v) > 0f;
+            bool hadFuel = BoneSteedFuel.FuelOf(v) > 0f;
             float left = _amount > 0f ? BoneSteedFuel.Burn(v, _amount) : BoneSteedFuel.FuelOf(v);
             __instance.fuelLevel = left;
-            if (was && left <= 0f && EntityVehicle.VehicleFuelUsageModifier > 0f)
+            if (hadFuel && left <= 0f && EntityVehicle.VehicleFuelUsageModifier > 0f)
                 v.FireEvent(VehiclePart.Event.FuelEmpty, __instance, 0f);
             return false;
         }

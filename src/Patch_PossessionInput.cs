@@ -29,7 +29,7 @@ namespace NecromancerTome
     {
         public static void Postfix(EntityAlive __instance, ref bool __result)
         {
-            if (__result || !Possession.Striking || __instance != Possession.Zombie || __instance.IsDead() || __instance.Electrocuted)
+            if (__result || !Possession.Striking || __instance != Possession.Body || __instance.IsDead() || __instance.Electrocuted)
             {
                 return;
             }
@@ -43,8 +43,8 @@ namespace NecromancerTome
     {
         public static void Postfix(AvatarZombieController __instance, ref bool __result)
         {
-            if (__result && Possession.Striking && Possession.Zombie != null && Possession.Zombie.emodel != null &&
-                Possession.Zombie.emodel.avatarController == __instance)
+            if (__result && Possession.Striking && Possession.Body != null && Possession.Body.emodel != null &&
+                Possession.Body.emodel.avatarController == __instance)
             {
                 __result = false;
             }
@@ -79,9 +79,9 @@ namespace NecromancerTome
     {
         public static void Postfix(XUiC_MapArea __instance)
         {
-            if (Possession.Active && Possession.Flying && Possession.Zombie != null)
+            if (Possession.Active && Possession.Flying && Possession.Body != null)
             {
-                __instance.PositionMapAt(Possession.Zombie.GetPosition());
+                __instance.PositionMapAt(Possession.Body.GetPosition());
             }
         }
     }
@@ -91,11 +91,11 @@ namespace NecromancerTome
     {
         public static bool Prefix(XUiC_MapArea __instance)
         {
-            if (!Possession.Active || !Possession.Flying || Possession.Zombie == null)
+            if (!Possession.Active || !Possession.Flying || Possession.Body == null)
             {
                 return true;
             }
-            __instance.PositionMapAt(Possession.Zombie.GetPosition());
+            __instance.PositionMapAt(Possession.Body.GetPosition());
             return false;
         }
     }
@@ -222,7 +222,7 @@ namespace NecromancerTome
     {
         public static void Postfix(EAIRunawayFromEntity __instance)
         {
-            EntityAlive zombie = Possession.Zombie;
+            EntityAlive zombie = Possession.Body;
             EntityAlive self = __instance.theEntity;
             if (__instance.enemy != null || !Possession.Active || zombie == null || zombie.IsDead() ||
                 self == null || self == zombie || SnakeControl.IsNecroEntity(self))

@@ -98,7 +98,7 @@ namespace NecromancerTome
 
         private void OnGUI()
         {
-            EntityAlive body = Possession.Active ? Possession.Zombie : null;
+            EntityAlive body = Possession.Active ? Possession.Body : null;
             if (body == null || Event.current.type != EventType.Repaint)
             {
                 return;

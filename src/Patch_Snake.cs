@@ -29,13 +29,13 @@ public static class Patch_AvatarAnimalController_LateUpdate_Snake
     public static void Prefix(AvatarAnimalController __instance, out bool __state)
     {
         __state = false;
-        var zombie = __instance.entity;
-        if (!SnakeControl.Controlling || zombie == null || zombie.entityClass != EntityClass.FromString("necroSnakeSpirit") || !zombie.IsFlyMode.Value)
+        var snake = __instance.entity;
+        if (!SnakeControl.Controlling || snake == null || snake.entityClass != EntityClass.FromString("necroSnakeSpirit") || !snake.IsFlyMode.Value)
             return;
         __state = true;
-        zombie.IsFlyMode.Value = false;
-        zombie.speedForward = SnakeControl.AnimForward;
-        zombie.speedStrafe = 0;
+        snake.IsFlyMode.Value = false;
+        snake.speedForward = SnakeControl.AnimForward;
+        snake.speedStrafe = 0;
     }
 
     public static void Postfix(AvatarAnimalController __instance, bool __state)

@@ -160,7 +160,7 @@ public static class Patch_SpawnManagerBiomes_SpawnUpdate_Snake
     {
         __state = Vector3.zero;
         var world = GameManager.Instance.World;
-        var body = SnakeControl.Controlling ? SnakeMode.Snake(world) : Possession.Active ? Possession.Zombie : null;
+        var body = SnakeControl.Controlling ? SnakeMode.Snake(world) : Possession.Active ? Possession.Body : null;
         var player = world?.GetPrimaryPlayer();
         if (player == null || body == null)
             return;

@@ -12,15 +12,15 @@ public static class Patch_EntityAlive_CheckDespawn_Snake
     /// у существ рядом с телом проверка пропускается целиком.</summary>
     public static bool Prefix(EntityAlive __instance, ref int ___ticksNoPlayerAdjacent)
     {
-        var gui = SnakeControl.Controlling ? SnakeMode.Snake(__instance.world) : (Possession.Active ? Possession.Zombie : null);
-        if (gui == null)
+        var body = SnakeControl.Controlling ? SnakeMode.Snake(__instance.world) : (Possession.Active ? Possession.Body : null);
+        if (body == null)
             return true;
-        if (gui == __instance)
+        if (body == __instance)
         {
             ___ticksNoPlayerAdjacent = 0;
             return !Possession.IsPossessed(__instance);
         }
-        else if ((__instance.position - gui.position).sqrMagnitude <= 80f * 80f)
+        else if ((__instance.position - body.position).sqrMagnitude <= 80f * 80f)
         {
             ___ticksNoPlayerAdjacent = 0;
             return false;
@@ -67,13 +67,13 @@ public static class SnakeAudioSwap
             mEar.position = MindControl.FeetPos;
             return body;
         }
-        if (Possession.Active && Possession.Zombie != null)
+        if (Possession.Active && Possession.Body != null)
         {
             var mEar = GameManager.Instance?.World?.GetPrimaryPlayer();
             if (mEar == null)
                 return Vector3.zero;
             var body = mEar.position;
-            mEar.position = Possession.Zombie.position;
+            mEar.position = Possession.Body.position;
             //в мертвеце: обзор чанков расширяется, если задан
             if (Possession.FullViewDim > 0 && mEar.ChunkObserver != null)
                 mEar.ChunkObserver.viewDim = Possession.FullViewDim;

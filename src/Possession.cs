@@ -30,7 +30,7 @@ namespace NecromancerTome
         }
 
         public static bool Active;
-        public static EntityAlive Zombie;
+        public static EntityAlive Body;
         public static EntityPlayerLocal Player;
         public static bool IsPet;
         public static bool Striking;
@@ -74,7 +74,7 @@ namespace NecromancerTome
 
         public static bool IsPossessed(Entity _e)
         {
-            return Active && _e != null && _e == Zombie;
+            return Active && _e != null && _e == Body;
         }
 
         public static bool IsCarried(EntityAlive _e)
@@ -107,7 +107,7 @@ namespace NecromancerTome
             }
             Active = true;
             Player = _player;
-            Zombie = _body;
+            Body = _body;
             IsPet = _pet;
             FirstPerson = !_pet;
             Flying = _body is EntityVulture;
@@ -157,7 +157,7 @@ namespace NecromancerTome
             }
             World world = GameManager.Instance?.World;
             EntityPlayerLocal player = Player;
-            EntityAlive body = Zombie;
+            EntityAlive body = Body;
 
             FpArms.Hide(player);
             if (world != null)
@@ -219,7 +219,7 @@ namespace NecromancerTome
             PossessionHud.Forget();
             _allowed.Clear();
             Active = false;
-            Zombie = null;
+            Body = null;
             Player = null;
             IsPet = false;
             Striking = false;
@@ -265,7 +265,7 @@ namespace NecromancerTome
                 return;
             }
             EntityPlayerLocal player = Player;
-            EntityAlive body = Zombie;
+            EntityAlive body = Body;
             if (player == null || player.IsDead())
             {
                 Exit("игрок погиб");
@@ -595,7 +595,7 @@ namespace NecromancerTome
         /// <summary>In the body's eyes, or behind a pet's head, looking where the mouse turned.</summary>
         public static void PlaceCamera(Transform _camera)
         {
-            EntityAlive body = Zombie;
+            EntityAlive body = Body;
             if (!Active || body == null)
             {
                 return;
@@ -623,7 +623,7 @@ namespace NecromancerTome
             Transform cam = Player != null ? Player.cameraTransform : null;
             if (cam == null)
             {
-                return Zombie.getHeadPosition() + Zombie.GetForwardVector() * PossessionPowers.ThrowAimRange;
+                return Body.getHeadPosition() + Body.GetForwardVector() * PossessionPowers.ThrowAimRange;
             }
             Vector3 from = cam.position + Origin.position;
             if (Voxel.Raycast(_world, new Ray(from, cam.forward), PossessionPowers.ThrowAimRange, AimLayerMask, 69, 0f))
@@ -637,16 +637,16 @@ namespace NecromancerTome
         public static Vector3 SpitTarget(Vector3 _start)
         {
             World world = GameManager.Instance?.World;
-            if (world == null || Zombie == null)
+            if (world == null || Body == null)
             {
                 return _start;
             }
-            return PossessionPowers.ThrowTarget(world, Zombie, AimPoint(world));
+            return PossessionPowers.ThrowTarget(world, Body, AimPoint(world));
         }
 
         public static int Cooldowns(Cooldown[] _into)
         {
-            EntityAlive body = Zombie;
+            EntityAlive body = Body;
             if (!Active || body == null || _into == null)
             {
                 return 0;

@@ -263,9 +263,9 @@ namespace NecromancerTome
                 }
                 return;
             }
-            int id = _hordeQueue[_hordeQueue.Count - 1];
+            int classId = _hordeQueue[_hordeQueue.Count - 1];
             _hordeQueue.RemoveAt(_hordeQueue.Count - 1);
-            Entity e = EntityFactory.CreateEntity(id, pos, new Vector3(0f, Random.Range(0f, 360f), 0f));
+            Entity e = EntityFactory.CreateEntity(classId, pos, new Vector3(0f, Random.Range(0f, 360f), 0f));
             e.SetSpawnerSource(EnumSpawnerSource.Dynamic);
             _world.SpawnEntityInWorld(e);
             EntityAlive a = e as EntityAlive;

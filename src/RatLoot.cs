@@ -15,7 +15,7 @@ namespace NecromancerTome
         const float Reach = 2.5f;
 
         static string Who {
-            get { return Possession.Zombie != null && WolfControl.Is(Possession.Zombie) ? "волк" : "крыса"; }
+            get { return Possession.Body != null && WolfControl.Is(Possession.Body) ? "волк" : "крыса"; }
         }
 
         const float BagAimDeg = 25f;
@@ -221,7 +221,7 @@ namespace NecromancerTome
             {
                 __state = null;
                 EntityPlayerLocal p = __instance.xui.playerUI.entityPlayer;
-                EntityAlive rat = Possession.Zombie;
+                EntityAlive rat = Possession.Body;
                 if (!Viewing || p == null || rat == null) return;
                 __state = p.position;
                 p.position = rat.position;
@@ -286,7 +286,7 @@ namespace NecromancerTome
             {
                 __state = null;
                 EntityPlayerLocal p = __instance.xui.playerUI.entityPlayer;
-                EntityAlive rat = Possession.Zombie;
+                EntityAlive rat = Possession.Body;
                 if (!Viewing || _viewBag == null || p == null || rat == null) return;
                 __state = p.position;
                 p.position = rat.position;
@@ -350,16 +350,16 @@ namespace NecromancerTome
             public static void Postfix(XUiC_ItemStack __instance)
             {
                 if (!Viewing || !__instance.isOver || __instance.ItemStack == null || __instance.ItemStack.IsEmpty()) return;
-                XUiC_Backpack rugsack = __instance.GetParentByType<XUiC_Backpack>();
-                if (rugsack != null)
+                XUiC_Backpack backpack = __instance.GetParentByType<XUiC_Backpack>();
+                if (backpack != null)
                 {
                     CursorControllerAbs mouse = __instance.xui.playerUI.CursorController;
                     if (WolfBagBackpack.On && (mouse.GetMouseButtonDown(UICamera.MouseButton.LeftButton) || mouse.GetMouseButtonDown(UICamera.MouseButton.RightButton)))
                     {
-                        int slot = rugsack.itemControllers != null ? Array.IndexOf(rugsack.itemControllers, __instance) : -1;
+                        int slot = backpack.itemControllers != null ? Array.IndexOf(backpack.itemControllers, __instance) : -1;
                         XUiC_LootWindow lw = __instance.xui.GetChildByType<XUiC_LootWindow>();
-                        TEFeatureStorage own = lw != null && lw.ViewComponent.IsVisible ? lw.te : null;
-                        if (slot >= 0 && own != null) WolfBag.PutTo(own, slot);
+                        TEFeatureStorage lootStorage = lw != null && lw.ViewComponent.IsVisible ? lw.te : null;
+                        if (slot >= 0 && lootStorage != null) WolfBag.PutTo(lootStorage, slot);
                         else if (slot >= 0 && _viewBag != null) WolfBag.PutTo(_viewBag, slot);
                     }
                     return;
@@ -370,9 +370,9 @@ namespace NecromancerTome
                 CursorControllerAbs cursor = __instance.xui.playerUI.CursorController;
                 if (!cursor.GetMouseButtonDown(UICamera.MouseButton.LeftButton) && !cursor.GetMouseButtonDown(UICamera.MouseButton.RightButton)) return;
                 TEFeatureStorage te = __instance.GetParentByType<XUiC_LootWindow>()?.te;
-                int slot_ = grid.itemControllers != null ? Array.IndexOf(grid.itemControllers, __instance) : -1;
-                if (Taking && te != null && slot_ >= 0) WolfBag.TakeFrom(te, slot_);
-                else if (Taking && _viewBag != null && grid is XUiC_BagContainer && slot_ >= 0) WolfBag.TakeFrom(_viewBag, slot_);
+                int gridSlot = grid.itemControllers != null ? Array.IndexOf(grid.itemControllers, __instance) : -1;
+                if (Taking && te != null && gridSlot >= 0) WolfBag.TakeFrom(te, gridSlot);
+                else if (Taking && _viewBag != null && grid is XUiC_BagContainer && gridSlot >= 0) WolfBag.TakeFrom(_viewBag, gridSlot);
                 else Deny();
             }
         }

@@ -104,10 +104,10 @@ namespace NecromancerTome
 			}
 		}
 
-		public static void TryPossessPet(EntityAlive holdingEntity, List<OwnedEntityData> owned, PetInfo tooltips)
+		public static void TryPossessPet(EntityAlive holdingEntity, List<OwnedEntityData> owned, PetInfo petInfo)
 		{
 			EntityPlayerLocal player = holdingEntity as EntityPlayerLocal;
-			if (player == null || tooltips.RecalledKey == null) return;
+			if (player == null || petInfo.RecalledKey == null) return;
 
 			EntityAlive pet = owned.Count > 0 && holdingEntity.world != null ? holdingEntity.world.GetEntity(owned[0].Id) as EntityAlive : null;
 			if (pet == null || pet.IsDead())
@@ -120,7 +120,7 @@ namespace NecromancerTome
 				UnityEngine.Debug.Log("[NecromancerTome] SummonPatch: вселиться в питомца " + pet.entityId + " нельзя (змея, чертоги, транспорт или уже одержимость)");
 		}
 
-		public static void RecallHeldBookPet(EntityAlive holdingEntity, string entityToSpawn, PetInfo tooltips)
+		public static void RecallHeldBookPet(EntityAlive holdingEntity, string entityToSpawn, PetInfo petInfo)
 		{
 			int classId = EntityClass.GetId(entityToSpawn);
 			if (classId == -1) return;
@@ -128,18 +128,18 @@ namespace NecromancerTome
 			List<OwnedEntityData> owned = holdingEntity.GetOwnedEntities(classId);
 			if (owned.Count > 0)
 			{
-				RecallPet(holdingEntity, owned[0].Id, tooltips.RecalledKey, tooltips.ConsumesBook ? tooltips.SummonItemName : null);
+				RecallPet(holdingEntity, owned[0].Id, petInfo.RecalledKey, petInfo.ConsumesBook ? petInfo.SummonItemName : null);
 				return;
 			}
 
 			if (holdingEntity.world != null && RemoveOrphans(holdingEntity.world) > 0)
 			{
-				GameManager.ShowTooltip(GameManager.Instance.World.GetPrimaryPlayer(), tooltips.RecalledKey, false, false, 0f);
+				GameManager.ShowTooltip(GameManager.Instance.World.GetPrimaryPlayer(), petInfo.RecalledKey, false, false, 0f);
 				return;
 			}
 
 			if (holdingEntity.world != null)
-				GameManager.ShowTooltip(GameManager.Instance.World.GetPrimaryPlayer(), tooltips.NothingToRecallKey, false, false, 0f);
+				GameManager.ShowTooltip(GameManager.Instance.World.GetPrimaryPlayer(), petInfo.NothingToRecallKey, false, false, 0f);
 		}
 
 		// Removes living pets of a limited species that no player owns (server only).
@@ -189,7 +189,7 @@ namespace NecromancerTome
 
 		public static void RecallPet(EntityAlive owner, int petEntityId, string recalledTooltipKey, string summonItemName)
 		{
-			if (Possession.Active && Possession.Zombie != null && Possession.Zombie.entityId == petEntityId)
+			if (Possession.Active && Possession.Body != null && Possession.Body.entityId == petEntityId)
 				Possession.Exit("питомец отозван");
 
 			World world = owner.world;

@@ -336,8 +336,8 @@ namespace NecromancerTome
                 if (GameManager.Instance.HasBlockParticleEffect(pos))
                 {
                     Transform pt = GameManager.Instance.GetBlockParticleEffect(pos);
-                    bool ring = pos.y <= -1000;
-                    ApplyGlowTint(pt, ring ? 0.35f : 1f, 0.9f);
+                    bool isRingParticle = pos.y <= -1000;
+                    ApplyGlowTint(pt, isRingParticle ? 0.35f : 1f, 0.9f);
                     pendingTint.RemoveAt(i);
                 }
             }

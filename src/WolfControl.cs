@@ -17,7 +17,7 @@ namespace NecromancerTome
     {
         public static bool On
         {
-            get { return Possession.Active && WolfControl.Is(Possession.Zombie); }
+            get { return Possession.Active && WolfControl.Is(Possession.Body); }
         }
     }
 }

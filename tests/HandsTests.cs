@@ -164,7 +164,7 @@ namespace Tests
             Press();
             Frames(5);
             Assert.True(Possession.Active);
-            Assert.Same(zombie, Possession.Zombie);
+            Assert.Same(zombie, Possession.Body);
             Assert.Contains("sound: lockpick_success", Host.Seen());
             Possession.Exit("test");
 

@@ -239,7 +239,7 @@ namespace Tests
             Use(1);
             Assert.True(Possession.Active);
             Assert.True(Possession.IsPet);
-            Assert.Same(Pet("necroZombieWolf"), Possession.Zombie);
+            Assert.Same(Pet("necroZombieWolf"), Possession.Body);
             Possession.Exit("test");
         }
 

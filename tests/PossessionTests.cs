@@ -130,7 +130,7 @@ namespace Tests
             QuestEventManager.Current.challengeCredits.TryGetValue(NecroChallenges.PossessZombie, out int credits);
             PifPaf();
             Assert.Contains("sound: lockpick_success", Host.Seen());
-            Assert.Same(zombie, Possession.Zombie);
+            Assert.Same(zombie, Possession.Body);
             // the challenge is credited
             Assert.Equal(credits + 1, QuestEventManager.Current.challengeCredits[NecroChallenges.PossessZombie]);
             Assert.False(P.bFirstPersonView);

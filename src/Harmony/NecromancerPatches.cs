@@ -198,14 +198,14 @@ namespace NecromancerTome {
 		}
 
 		// With _similarOnly, only items the container already holds a stack of.
-		public static void PutAll(global::TEFeatureStorage _te, global::EntityLootContainer _bag, bool _similarOnly) {
+		public static void PutAll(global::TEFeatureStorage _te, global::EntityLootContainer _lootBag, bool _similarOnly) {
 			bool any = false;
 			global::ItemStack[] slots = Target.ItemGrid.items;
 			for (int i = 0; i < slots.Length; i++) {
 				if (slots[i] == null || slots[i].IsEmpty()) {
 					continue;
 				}
-				global::ItemStack[] grid = _te != null ? _te.ItemGrid.items : _bag != null ? _bag.bag.ItemGrid.items : null;
+				global::ItemStack[] grid = _te != null ? _te.ItemGrid.items : _lootBag != null ? _lootBag.bag.ItemGrid.items : null;
 				if (grid == null) {
 					continue;
 				}
@@ -213,7 +213,7 @@ namespace NecromancerTome {
 				if (_similarOnly && Array.FindIndex(grid, s => s != null && !s.IsEmpty() && s.itemValue.type == type) < 0) {
 					continue;
 				}
-				any |= _te != null ? PutTo(_te, i) : PutTo(_bag, i);
+				any |= _te != null ? PutTo(_te, i) : PutTo(_lootBag, i);
 			}
 			if (!any) {
 				Audio.Manager.PlayInsidePlayerHead("ui_denied", -1, 0f, false, false);

@@ -35,8 +35,8 @@ namespace NecromancerTome
 				colour = OnTarget;
 			Vector2 crosshairPosition2D = __instance.GetCrosshairPosition2D();
 			crosshairPosition2D.y = Screen.height - crosshairPosition2D.y;
-			float min = Screen.height * 0.059f * GamePrefs.GetFloat(EnumGamePrefs.OptionsUiCrosshairSize);
-			EntityPlayerLocal.DrawDynamicCrosshair(crosshairPosition2D.x, crosshairPosition2D.y, min * 0.22f, min * 0.22f, min / 3f, GamePrefs.GetFloat(EnumGamePrefs.OptionsUiCrosshairSpeed), colour.a, colour);
+			float size = Screen.height * 0.059f * GamePrefs.GetFloat(EnumGamePrefs.OptionsUiCrosshairSize);
+			EntityPlayerLocal.DrawDynamicCrosshair(crosshairPosition2D.x, crosshairPosition2D.y, size * 0.22f, size * 0.22f, size / 3f, GamePrefs.GetFloat(EnumGamePrefs.OptionsUiCrosshairSpeed), colour.a, colour);
 			return false;
 		}
 

@@ -26,7 +26,7 @@ namespace NecromancerTome
         /// <summary>
         /// The one the zombie flees from; it is dropped as attack/revenge target when the task resets.
         /// </summary>
-        public EntityAlive Forget;
+        public EntityAlive FleeFrom;
         private Vector3 targetPos;
         private int retargetTicks;
 
@@ -66,12 +66,12 @@ namespace NecromancerTome
 
         public override void Reset()
         {
-            if (Forget != null)
+            if (FleeFrom != null)
             {
                 if (FarEnough())
                     Until = 0;
-                ForgetNow(theEntity, Forget);
-                Forget = null;
+                ForgetNow(theEntity, FleeFrom);
+                FleeFrom = null;
             }
             theEntity.moveHelper.Stop();
             theEntity.SetLookPosition(Vector3.zero);
@@ -119,8 +119,8 @@ namespace NecromancerTome
         private bool FindFleePos()
         {
             // Fleeing until far enough - run from where the threat is now.
-            if (Forget != null && FarDistance > 0)
-                Threat = Forget.position;
+            if (FleeFrom != null && FarDistance > 0)
+                Threat = FleeFrom.position;
             var awayDir = theEntity.position - (HasThreat ? Threat : SnakePos);
             awayDir.y = 0;
             if (awayDir.sqrMagnitude < 0.01f)
@@ -161,15 +161,15 @@ namespace NecromancerTome
             }
             task.HasThreat = false;
             task.Speed = FleeSpeed;
-            task.Forget = null;
+            task.FleeFrom = null;
             task.FarDistance = 0;
             task.Until = Time.time + FearSeconds;
         }
 
         private bool FarEnough()
         {
-            if (FarDistance > 0 && Forget != null)
-                return (theEntity.position - Forget.position).sqrMagnitude > FarDistance * FarDistance;
+            if (FarDistance > 0 && FleeFrom != null)
+                return (theEntity.position - FleeFrom.position).sqrMagnitude > FarDistance * FarDistance;
             return false;
         }
 
@@ -194,7 +194,7 @@ namespace NecromancerTome
             task.HasThreat = true;
             task.Threat = _threat.position;
             task.Speed = _speed;
-            task.Forget = _threat;
+            task.FleeFrom = _threat;
             task.FarDistance = _farDistance;
             task.Until = Time.time + _seconds;
             // Drop the threat as a target right away.

@@ -214,7 +214,7 @@ namespace NecromancerTome
                 {
                     continue;
                 }
-                System.Text.StringBuilder params_ = new System.Text.StringBuilder();
+                System.Text.StringBuilder props = new System.Text.StringBuilder();
                 Shader shader = material.shader;
                 for (int i = 0; i < shader.GetPropertyCount(); i++)
                 {
@@ -222,18 +222,18 @@ namespace NecromancerTome
                     switch (shader.GetPropertyType(i))
                     {
                         case ShaderPropertyType.Color:
-                            params_.Append(' ').Append(name).Append('=').Append(material.GetColor(name).ToString("F2"));
+                            props.Append(' ').Append(name).Append('=').Append(material.GetColor(name).ToString("F2"));
                             break;
                         case ShaderPropertyType.Float:
                         case ShaderPropertyType.Range:
-                            params_.Append(' ').Append(name).Append('=').Append(material.GetFloat(name).ToString("0.###"));
+                            props.Append(' ').Append(name).Append('=').Append(material.GetFloat(name).ToString("0.###"));
                             break;
                         case ShaderPropertyType.Texture:
-                            params_.Append(' ').Append(name).Append("=tex");
+                            props.Append(' ').Append(name).Append("=tex");
                             break;
                     }
                 }
-                UnityEngine.Debug.Log("[NecromancerTome] ScreenEffect '" + effect.Name + "' shader '" + shader.name + "':" + params_);
+                UnityEngine.Debug.Log("[NecromancerTome] ScreenEffect '" + effect.Name + "' shader '" + shader.name + "':" + props);
             }
         }
 
@@ -783,7 +783,7 @@ namespace NecromancerTome
         {
             if (_ejectOffsets == null)
             {
-                List<Vector3> cand = new List<Vector3>();
+                List<Vector3> offsets = new List<Vector3>();
                 for (float r = 0f; r <= 4f; r += 0.5f)
                 {
                     int dirs = r == 0f ? 1 : 8;
@@ -791,12 +791,12 @@ namespace NecromancerTome
                     {
                         for (int i = 0; i < dirs; i++)
                         {
-                            cand.Add(Quaternion.Euler(0f, i * 45f, 0f) * Vector3.forward * r + Vector3.up * h);
+                            offsets.Add(Quaternion.Euler(0f, i * 45f, 0f) * Vector3.forward * r + Vector3.up * h);
                         }
                     }
                 }
-                cand.Sort((x, y) => EjectCost(x).CompareTo(EjectCost(y)));
-                _ejectOffsets = cand.ToArray();
+                offsets.Sort((x, y) => EjectCost(x).CompareTo(EjectCost(y)));
+                _ejectOffsets = offsets.ToArray();
             }
             for (int i = 0; i < _ejectOffsets.Length; i++)
             {
@@ -893,7 +893,7 @@ namespace NecromancerTome
             }
             Quaternion look = Quaternion.Euler(-_pitch, _yaw, 0f);
             Quaternion facing = Quaternion.Euler(0f, _yaw, 0f);
-            Vector3 run = _pos - Origin.position;
+            Vector3 snakeLocal = _pos - Origin.position;
             Transform head = snake.emodel != null ? snake.emodel.GetHeadTransform() : null;
             if (_headForward < 0f)
             {
@@ -910,7 +910,7 @@ namespace NecromancerTome
                     _headUp = 0.3f;
                 }
             }
-            Vector3 eye = run + Vector3.up * (_headUp + EyeUp) + facing * Vector3.forward * (_headForward + EyeForward);
+            Vector3 eye = snakeLocal + Vector3.up * (_headUp + EyeUp) + facing * Vector3.forward * (_headForward + EyeForward);
             Vector3 anchor = snake.position - Origin.position + Vector3.up * EyeUp;
             Vector3 probe = eye - anchor;
             RaycastHit hit;
