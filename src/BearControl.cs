@@ -158,7 +158,7 @@ namespace NecromancerTome
             Vector3 eye = _bear.getHeadPosition();
             Vector3 from = cam.transform.position + Origin.position;
             Ray ray = new Ray(from, cam.transform.forward);
-            if (!Voxel.Raycast(_world, ray, Vector3.Distance(from, eye) + SmashReach + 1f, -555528221, 69, 0f))
+            if (!Voxel.Raycast(_world, ray, Vector3.Distance(from, eye) + SmashReach + 1f, Possession.AimLayerMask, 69, 0f))
             {
                 return;
             }

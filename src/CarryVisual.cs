@@ -128,7 +128,7 @@ namespace NecromancerTome
             // низ слепка поднимаем на землю, если она выше
             float lowY = claws.y - _top - _gap;
             if (Physics.Raycast(claws + Vector3.up * 0.1f, Vector3.down, out RaycastHit hit,
-                _top - _bottom + _gap + 0.1f, 1073807360, QueryTriggerInteraction.Ignore))
+                _top - _bottom + _gap + 0.1f, SnakeControl.WallMask, QueryTriggerInteraction.Ignore))
             {
                 if (hit.point.y > lowY + _bottom)
                 {

@@ -76,7 +76,7 @@ namespace NecromancerTome
         {
             var b = _p + Vector3.up * 0.35f - Origin.position;
             var a = _p + Vector3.up * 1.45f - Origin.position;
-            return Physics.CheckCapsule(b, a, Radius, (1 << 16) | (1 << 30),
+            return Physics.CheckCapsule(b, a, Radius, SnakeControl.WallMask,
                 QueryTriggerInteraction.Ignore);
         }
 
@@ -88,7 +88,7 @@ namespace NecromancerTome
             var b = _p + Vector3.up * 0.35f - Origin.position;
             var a = _p + Vector3.up * 1.45f - Origin.position;
             var hit = new List<string>();
-            foreach (var c in Physics.OverlapCapsule(b, a, Radius, (1 << 16) | (1 << 30),
+            foreach (var c in Physics.OverlapCapsule(b, a, Radius, SnakeControl.WallMask,
                 QueryTriggerInteraction.Ignore))
             {
                 var root = c.transform.root;
@@ -110,7 +110,7 @@ namespace NecromancerTome
                     {
                         var stepped = nf + Vector3.up * up;
                         if (Physics.Raycast(stepped + Vector3.up * 0.05f - Origin.position, Vector3.down, out var ch,
-                            up + 0.05f, 1 << 16, QueryTriggerInteraction.Ignore))
+                            up + 0.05f, SnakeControl.TerrainMask, QueryTriggerInteraction.Ignore))
                             stepped.y = ch.point.y + Origin.position.y;
                         _feet = stepped;
                         return true;
@@ -165,7 +165,7 @@ namespace NecromancerTome
             if (dy > 0 && Blocked(_feet + Vector3.up * dy)) { _vy = 0; dy = 0; }
             // Стоя на земле, прилипаем к полу на спуске до StepUp
             float snap = _grounded && _vy <= 0 ? StepUp : 0f;
-            if (Physics.Raycast(_feet + Vector3.up * 0.5f - Origin.position, Vector3.down, out var h, 0.5f - dy + 0.05f + snap, 1 << 16,
+            if (Physics.Raycast(_feet + Vector3.up * 0.5f - Origin.position, Vector3.down, out var h, 0.5f - dy + 0.05f + snap, SnakeControl.TerrainMask,
                 QueryTriggerInteraction.Ignore) && dy <= 0)
             {
                 _feet.y = h.point.y + Origin.position.y;

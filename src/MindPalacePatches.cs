@@ -10,7 +10,7 @@ namespace NecromancerTome
     {
         public static bool Prefix(global::Vector3i _blockPos)
         {
-            return !MindPalace.InAnyPalace(_blockPos, 3);
+            return !MindPalace.InAnyPalace(_blockPos, MindPalace.LooseMargin);
         }
     }
 

@@ -150,7 +150,7 @@ namespace NecromancerTome
                     Debug.Log("[NecromancerTome] HandHolds: стервятник " + target.entityId + " отрицание - потерял цель");
                     return;
                 }
-                NecroFleeSnakeTask.ScareFrom(target, _player, 25f, DenySpeed, DenyFarDistance);
+                NecroFleeSnakeTask.ScareFrom(target, _player, DenyMaxSeconds, DenySpeed, DenyFarDistance);
             }
         }
 
@@ -173,7 +173,7 @@ namespace NecromancerTome
         static bool Visible(Vector3 _eye, Vector3 _to)
         {
             Vector3 delta = _to - _eye;
-            return !Physics.Raycast(_eye - Origin.position, delta.normalized, delta.magnitude - 0.3f, 1073807360, QueryTriggerInteraction.Ignore);
+            return !Physics.Raycast(_eye - Origin.position, delta.normalized, delta.magnitude - 0.3f, SnakeControl.WallMask, QueryTriggerInteraction.Ignore);
         }
 
         static EntityAlive FindTarget(World _world, EntityPlayerLocal _player)

@@ -205,7 +205,7 @@ namespace NecromancerTome
                 Vector3 p = origin + new Vector3(
                     Mathf.Cos(a) * EffectRadius, 0f, Mathf.Sin(a) * EffectRadius);
                 RaycastHit hit;
-                if (Physics.Raycast(p + Vector3.up * 12f, Vector3.down, out hit, 30f, 65536))
+                if (Physics.Raycast(p + Vector3.up * 12f, Vector3.down, out hit, 30f, SnakeControl.TerrainMask))
                 {
                     p.y = hit.point.y + 0.08f;
                 }
