@@ -75,8 +75,7 @@ namespace NecromancerTome
                     return;
                 case "freeze":
                     {
-                        bool on = _params.Count < 2 || _params[1] != "off";
-                        HandPose.Freeze = on;
+                        HandPose.Freeze = _params.Count < 2 || _params[1] != "off";
                         HandPose.Unfreeze();
                         Out("заморозка остальных костей " + (HandPose.Freeze ? "включена (снимок - в покое)" : "выключена"));
                         return;
@@ -118,7 +117,7 @@ namespace NecromancerTome
                                 return;
                             }
                             Vector3 cur = HandPose.Overrides.TryGetValue(bone, out var o)
-                                ? o : (Vector3)tr.localEulerAngles;
+                                ? o : tr.localEulerAngles;
                             HandPose.Overrides[bone] = cur + new Vector3(ax, ay, az);
                             HandPose.Enabled = true;
                             Out(bone + " = " + HandPose.F(HandPose.Overrides[bone]));

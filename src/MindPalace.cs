@@ -487,7 +487,7 @@ namespace NecromancerTome
             }
             HashSet<int> opened = OpenedDoors(_world.GetPrimaryPlayer());
             Vector3i ext = Size;
-            int changed = 0, boardsChanged = 0;
+            int changed = 0;
             for (int y = 0; y < ext.y; y++)
             {
                 for (int z = 0; z < ext.z; z++)

@@ -32,8 +32,7 @@ namespace NecromancerTome
                 return true; // some other item - leave it alone
             }
 
-            Entity holding = _actionData.invData.holdingEntity;
-            if (!(holding is EntityPlayerLocal player))
+            if (!(_actionData.invData.holdingEntity is EntityPlayerLocal player))
             {
                 return true; // defensive; held items should always have one
             }
@@ -119,8 +118,7 @@ namespace NecromancerTome
 
             Vector3i bedrollPos = pData.BedrollPos;
             Vector3 position = new Vector3(bedrollPos.x + 0.5f, bedrollPos.y + 1f, bedrollPos.z + 0.5f);
-            NetPackageTeleportPlayer package = NetPackageManager.GetPackage<NetPackageTeleportPlayer>();
-            ((NetPackageTeleportPlayer)package.Setup(position, null, false)).ProcessPackage(GameManager.Instance.World, GameManager.Instance);
+            NetPackageManager.GetPackage<NetPackageTeleportPlayer>().Setup(position, null, false).ProcessPackage(GameManager.Instance.World, GameManager.Instance);
 
             player.PlayOneShot("spawnInStinger");
 

@@ -41,7 +41,7 @@ public class SnakeCrosshair : MonoBehaviour
             : new Rect(_sprite.x / (float)tex.width, 1f - (_sprite.y + _sprite.height) / (float)tex.height, _sprite.width / (float)tex.width, _sprite.height / (float)tex.height);
         var ratio = _custom != null ? _custom.width / (float)_custom.height : _sprite.width / (float)_sprite.height;
         //высота 32px при 1080p, ширина - по пропорции картинки
-        float base32 = 32 * Screen.height / 1080f, h = base32;
+        float h = 32 * Screen.height / 1080f;
         float w = h * ratio;
         var rect = new Rect((Screen.width - w) * 0.5f, (Screen.height - h) * 0.5f, w, h);
         var saved = GUI.color;

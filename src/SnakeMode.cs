@@ -104,8 +104,7 @@ namespace NecromancerTome
                 return;
             }
 
-            var _maxHealth = _player.GetMaxHealth();
-            var _cost = Mathf.CeilToInt(_maxHealth * HealthCost);
+            var _cost = Mathf.CeilToInt(_player.GetMaxHealth() * HealthCost);
             _player.Health = Mathf.Max(1, _player.Health - _cost);
 
             var _spot = FindFreeSpot(_world, _player, out _snakeDir);

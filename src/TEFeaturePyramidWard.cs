@@ -265,8 +265,7 @@ namespace NecromancerTome
                 ParticleSystem.MainModule m = ps.main;
                 m.startSizeMultiplier *= sizeFactor;
                 ParticleSystem.MinMaxGradient colors = m.startColor;
-                ParticleSystemGradientMode mode = colors.mode;
-                switch (mode)
+                switch (colors.mode)
                 {
                     case ParticleSystemGradientMode.Color:
                     {

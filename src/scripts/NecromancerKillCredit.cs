@@ -43,10 +43,9 @@ namespace NecromancerTome
 
         private static float AddKillsCVar(EntityPlayer _player)
         {
-            float cur = _player.GetCVar(KillsCVarName);
-            float nxt = cur + 1f;
-            _player.SetCVar(KillsCVarName, nxt);
-            return nxt;
+            float kills = _player.GetCVar(KillsCVarName) + 1f;
+            _player.SetCVar(KillsCVarName, kills);
+            return kills;
         }
 
         /// <summary>
