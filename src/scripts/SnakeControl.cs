@@ -700,8 +700,7 @@ namespace NecromancerTome
                     }
                 }
             }
-            bool gnd2;
-            if (Inside(_world, target + Vector3.up * BodyUp, WallMask, out gnd2))
+            if (Inside(_world, target + Vector3.up * BodyUp, WallMask, out _))
             {
                 return false;
             }
