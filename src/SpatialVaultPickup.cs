@@ -296,7 +296,7 @@ namespace NecromancerTome
             }
             int necromancyLevel = _player.Progression?.GetProgressionValue(
                 Patch_ItemActionEat_ExecuteAction_SpatialVault.NecromancySkillName)?.Level ?? 0;
-            int slotCount = Mathf.RoundToInt(necromancyLevel / 10f);
+            int slotCount = necromancyLevel / 10;
             if (slotCount <= 0)
             {
                 Deny(_player, "braceletSpatialVaultTooWeak");

@@ -201,6 +201,14 @@ namespace Tests
             {
                 Host.World.TraderAreas.Clear();
             }
+            // at necromancy 7 the vault has no whole slot yet: a bed is refused before any channel and stays
+            NecromancyValue.Level = 7;
+            Host.World.SetBlockRPC(BlockPos, Block.GetBlockValue("bedMadeNoFrame"));
+            Host.Frame();
+            Refused("Your necromancy is too weak to open the vault.");
+            Assert.Equal("bedMadeNoFrame", Host.World.GetBlock(BlockPos).Block.GetBlockName());
+            NecromancyValue.Level = 10;
+            AimAtBlock();
             Vaults[P.entityId].AddItem(new ItemStack(ItemClass.GetItem("cobblestoneShapes"), 1));
             Refused("The vault is full.");
             Assert.False(Host.World.GetBlock(BlockPos).isair);
